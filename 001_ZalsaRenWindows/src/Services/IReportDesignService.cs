@@ -1,0 +1,60 @@
+using ZalsaRen.Windows.Models.Reports;
+using ZalsaRen.Windows.Reporting.Hosting;
+
+namespace ZalsaRen.Windows.Services;
+
+/// <summary>
+/// Orchestrates the report-designer UI: which report types and designs exist,
+/// which design is effective for the current school, and the per-school
+/// design preference.
+/// </summary>
+public interface IReportDesignService
+{
+    /// <summary>All report types.</summary>
+    Task<IReadOnlyList<ReportTypeInfo>> GetReportTypesAsync();
+
+    /// <summary>All designs for a report type (by catalog Code); empty when none.</summary>
+    Task<IReadOnlyList<ReportDesignInfo>> GetDesignsAsync(string reportTypeCode);
+
+    /// <summary>
+    /// Effective design: the current school's preference if one is stored,
+    /// else the type's default design, else its first; throws if no designs exist.
+    /// </summary>
+    Task<ReportDesignInfo> GetSelectedDesignAsync(string reportTypeCode);
+
+    /// <summary>Persist the current school's preferred design for a report type.</summary>
+    Task SetSelectedDesignAsync(string reportTypeCode, long designId);
+
+    /// <summary>
+    /// The current school's signing choice for a report type: the chosen
+    /// signatory (teacher id) or null for the school's report principal, and
+    /// whether the electronic stamp is shown. An absent preference yields
+    /// (null, false) — default signer, no stamp.
+    /// </summary>
+    Task<ReportSigningChoice> GetSigningAsync(string reportTypeCode);
+
+    /// <summary>
+    /// Persist the signing choice for a report type. Preserves the
+    /// currently effective design; signatoryId null means the school's
+    /// report principal.
+    /// </summary>
+    Task SetSigningAsync(string reportTypeCode, long? signatoryId, bool showStamp);
+
+    /// <summary>
+    /// The current school's letterhead for a report type: its stored
+    /// choice, or the catalogued default when none is stored.
+    /// </summary>
+    Task<LetterheadDesign> GetLetterheadAsync(string reportTypeCode);
+
+    /// <summary>
+    /// Persist the letterhead choice for a report type. Preserves the
+    /// currently effective design; the code stored is the one the catalogue
+    /// resolves the given code to.
+    /// </summary>
+    Task SetLetterheadAsync(string reportTypeCode, string letterheadCode);
+}
+
+/// <summary>A report's printing choice: who signs and whether the electronic stamp shows.</summary>
+/// <param name="SignatoryId">Teacher id of the chosen signer, or null for the school's report principal.</param>
+/// <param name="ShowStamp">Whether the school's electronic stamp is printed next to the signature.</param>
+public sealed record ReportSigningChoice(long? SignatoryId, bool ShowStamp);

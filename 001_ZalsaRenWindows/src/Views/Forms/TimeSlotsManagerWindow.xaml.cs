@@ -1,0 +1,20 @@
+/*
+ * Binds the time slots manager view model and runs its asynchronous initialisation once the window
+ * has loaded, keeping the view model in a field for that handler.
+ */
+namespace ZalsaRen.Windows.Views.Forms;
+
+using System.Windows;
+using ZalsaRen.Windows.ViewModels.Forms;
+
+public partial class TimeSlotsManagerWindow : Window
+{
+    private readonly TimeSlotsManagerViewModel _vm;
+
+    public TimeSlotsManagerWindow(TimeSlotsManagerViewModel vm)
+    {
+        InitializeComponent();
+        DataContext = _vm = vm;
+        Loaded += async (_, _) => await _vm.InitializeAsync();
+    }
+}
