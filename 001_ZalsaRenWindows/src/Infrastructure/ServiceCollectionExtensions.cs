@@ -90,6 +90,10 @@ public static class ServiceCollectionExtensions
         // InvalidOperationException when that page or report is first resolved, not when this
         // method runs.
         services.AddSqliteDataAccess(configuration);
+        // The printed verification address, from appsettings.json's DocumentVerification section.
+        var verification = new DocumentVerificationOptions();
+        verification.BaseUrl = configuration[$"{DocumentVerificationOptions.SectionName}:BaseUrl"] ?? verification.BaseUrl;
+        services.AddSingleton(verification);
 
         // ---------------------------------------------------------------
         // Licensing & provisioning

@@ -6,6 +6,13 @@
  * called on thread-pool tasks that are not awaited and whose exceptions are discarded.
  */
 using System.Windows.Controls;
+using ZalsaRen.Windows.Views.Pages;
+using ZalsaRen.Windows.Views.Pages.Submodules.AcademicReport;
+using ZalsaRen.Windows.Views.Pages.Submodules.Academics;
+using ZalsaRen.Windows.Views.Pages.Submodules.Finance;
+using ZalsaRen.Windows.Views.Pages.Submodules.FinanceReport;
+using ZalsaRen.Windows.Views.Pages.Submodules.Management;
+using ZalsaRen.Windows.Views.Pages.Submodules.Registration;
 
 namespace ZalsaRen.Windows.Navigation;
 
@@ -48,6 +55,33 @@ public class NavigationService : INavigationService
         // Registering a name again replaces its type, and names that differ only in case are the
         // same entry.
         _pageRegistry[pageName] = pageType;
+    }
+
+    /// <summary>
+    /// Registers every module and submodule page under its type name without the "Page" suffix:
+    /// the names the sidebar, the submodule table's PageName column and NavigateTo calls use.
+    /// </summary>
+    public void RegisterPages()
+    {
+        Type[] pages =
+        {
+            typeof(HomePage), typeof(RegistrationPage), typeof(FinancePage), typeof(FinanceReportPage),
+            typeof(AcademicsPage), typeof(AcademicReportPage), typeof(ManagementPage),
+            typeof(RegistrationStudentsPage), typeof(RegistrationSubjectsPage), typeof(RegistrationClassesPage),
+            typeof(RegistrationEmployeesPage), typeof(RegistrationRegistrationsPage), typeof(RegistrationExamsPage),
+            typeof(FinanceFeeCollectionPage), typeof(FinanceServiceCollectionPage), typeof(FinanceCashPaymentPage),
+            typeof(FinanceOtherIncomePage), typeof(FinanceAccountManagementPage),
+            typeof(FinanceReportAnalysisPage), typeof(FinanceReportFeeControlPage), typeof(FinanceReportPersonnelPage),
+            typeof(FinanceReportStatementsPage), typeof(FinanceReportOtherPage),
+            typeof(AcademicsCourseEnrollmentPage), typeof(AcademicsMarkEntryPage), typeof(AcademicsMarkDeadlinesPage),
+            typeof(AcademicsDisciplinePage), typeof(AcademicsOtherPage), typeof(AcademicsTimeTablePage),
+            typeof(AcademicReportTimeTablePage), typeof(AcademicReportResultsPage), typeof(AcademicReportCardsPage),
+            typeof(AcademicReportTranscriptsPage),
+            typeof(ManagementUsersPage), typeof(ManagementStudentsPage), typeof(ManagementEmployeesPage),
+            typeof(ManagementSettingsPage), typeof(ManagementPostsPage),
+        };
+        foreach (var page in pages)
+            RegisterPage(page.Name[..^"Page".Length], page);
     }
 
     public bool IsPageRegistered(string pageName)

@@ -14,7 +14,7 @@ public interface IClassBatchReportService
     /// The class-scoped student reports offered by the Class Management grid's
     /// selection window, in display order.
     /// </summary>
-    IReadOnlyList<(string TypeCode, string ProcedureName, string Label)> AvailableReports { get; }
+    IReadOnlyList<(string Code, string TitleKey, string TitleDefault)> AvailableReports { get; }
 
     /// <summary>
     /// Builds the selected report for <paramref name="classes"/> and shows the result

@@ -1,3 +1,8 @@
+/*
+ * Stores Settings-page choices per report type code: the design list and the selected design, the
+ * signing choice, and the letterhead. Each getter has a setter keyed by the same code. Repository
+ * calls must run on the UI thread.
+ */
 using ZalsaRen.Windows.Models.Reports;
 using ZalsaRen.Windows.Reporting.Hosting;
 

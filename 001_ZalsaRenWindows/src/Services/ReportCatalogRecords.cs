@@ -27,10 +27,3 @@ public sealed record ReportDesignInfo(
     /// <summary>True when the design is a file the report engine is to read.</summary>
     public bool UsesReportEngine => TemplatePath is not null;
 }
-
-/// <summary>
-/// What the printing dialog read off its own controls, handed back to the code that runs the print.
-/// </summary>
-/// <param name="SignatoryId">The signatory chosen, or <c>null</c> for no signature.</param>
-/// <param name="ShowStamp">Whether the school stamp is to be drawn beside the signature.</param>
-public readonly record struct ReportSigningChoice(long? SignatoryId, bool ShowStamp);

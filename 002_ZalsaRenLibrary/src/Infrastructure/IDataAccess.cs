@@ -10,8 +10,8 @@ namespace ZalsaRen.Library.Infrastructure;
 public interface IDataAccess
 {
     string GetConnectionString(string name);
-    Task<List<T>> LoadDataAsync<T, U>(string sqlStatement, U parameters, string connectionStringName, bool isStoredProcedure = false);
-    Task<int> SaveDataAsync<T>(string sqlStatement, T parameters, string connectionStringName, bool isStoredProcedure = false);
+    Task<List<T>> LoadDataAsync<T, U>(string sqlStatement, U parameters, string connectionStringName = "Default", bool isStoredProcedure = false);
+    Task<int> SaveDataAsync<T>(string sqlStatement, T parameters, string connectionStringName = "Default", bool isStoredProcedure = false);
     IDataTransaction BeginTransaction(string connectionStringName = "Default");
     Task<IDbConnection> OpenConnectionAsync(string connectionStringName);
     bool HasConnectionString(string name);

@@ -15,5 +15,8 @@ public enum CollectionKind
     /// </summary>
     Fee = 0,
     Service = 1,
-    Other = 2
+    Other = 2,
+
+    /// <summary>The name the desktop's statements use for <see cref="Fee"/>.</summary>
+    SchoolFee = Fee
 }

@@ -7,5 +7,10 @@ namespace ZalsaRen.Library.Models;
 public enum Language
 {
     English,
-    French
+    French,
+
+    // Other names the desktop uses for the same two languages.
+    En = English,
+    Fr = French,
+    Francais = French
 }

@@ -144,7 +144,7 @@ namespace ZalsaRen.Library.Repositories
             // no LastName comes back as "Ana " with a trailing space, and one with no matching
             // student row comes back as an empty string.
             return await _dataAccess.LoadDataAsync<MarkHistoryRowDto, object>(
-                sql, args, ConnName, useSchoolDatabase: false);
+                sql, args, ConnName);
         }
     }
 }

@@ -30,7 +30,7 @@ namespace ZalsaRen.Library.Repositories
             // Inactive modules are left out. SortOrder sets the menu order, and ModuleName orders
             // modules that share a SortOrder.
             const string sql = @"SELECT Id, ModuleCode, ModuleName, IconKind, SortOrder, IsActive FROM modules WHERE IsActive = 1 ORDER BY SortOrder, ModuleName;";
-            return await _dataAccess.LoadDataAsync<Module, object>(sql, new { }, ConnName, useSchoolDatabase: false);
+            return await _dataAccess.LoadDataAsync<Module, object>(sql, new { }, ConnName);
         }
 
         public async Task<IEnumerable<Submodule>> GetAllSubmodulesAsync()
@@ -38,14 +38,14 @@ namespace ZalsaRen.Library.Repositories
             // Sorted by ModuleId first so each module's submodules come out together, then by
             // SortOrder and name within the module.
             const string sql = @"SELECT Id, ModuleId, SubmoduleCode, SubmoduleName, PageName, IconKind, SortOrder, IsActive FROM submodules WHERE IsActive = 1 ORDER BY ModuleId, SortOrder, SubmoduleName;";
-            return await _dataAccess.LoadDataAsync<Submodule, object>(sql, new { }, ConnName, useSchoolDatabase: false);
+            return await _dataAccess.LoadDataAsync<Submodule, object>(sql, new { }, ConnName);
         }
 
         public async Task<IEnumerable<SubmodulePermission>> GetAllSubmodulePermissionsAsync()
         {
             // Unlike the two queries above, this returns every link without an active filter.
             const string sql = @"SELECT Id, SubmoduleId, PermissionId FROM submodulepermissions;";
-            return await _dataAccess.LoadDataAsync<SubmodulePermission, object>(sql, new { }, ConnName, useSchoolDatabase: false);
+            return await _dataAccess.LoadDataAsync<SubmodulePermission, object>(sql, new { }, ConnName);
         }
 
         public async Task<IReadOnlyDictionary<long, string>> GetPermissionCodesByIdsAsync(IEnumerable<long> permissionIds)
@@ -61,7 +61,7 @@ namespace ZalsaRen.Library.Repositories
             // are simply absent from the returned dictionary.
             const string sql = @"SELECT Id, PermissionCode FROM permissions WHERE Id IN @Ids;";
             var rows = await _dataAccess.LoadDataAsync<PermissionCodeRow, object>(
-                sql, new { Ids = ids }, ConnName, useSchoolDatabase: false);
+                sql, new { Ids = ids }, ConnName);
             return rows.ToDictionary(r => r.Id, r => r.PermissionCode);
         }
 

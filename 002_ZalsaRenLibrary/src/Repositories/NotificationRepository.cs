@@ -30,20 +30,20 @@ namespace ZalsaRen.Library.Repositories
         {
             const string sql = "SELECT COUNT(*) FROM notifications WHERE UserId = @UserId AND SchoolId = @SchoolId AND IsRead = 0;";
             // COUNT(*) yields one row; FirstOrDefault falls back to 0 if none comes back.
-            return (await _dataAccess.LoadDataAsync<int, object>(sql, new { UserId = userId, SchoolId = schoolId }, ConnName, useSchoolDatabase: false)).FirstOrDefault();
+            return (await _dataAccess.LoadDataAsync<int, object>(sql, new { UserId = userId, SchoolId = schoolId }, ConnName)).FirstOrDefault();
         }
 
         public async Task<IEnumerable<Notification>> GetRecentAsync(long userId, long schoolId, int limit = 20)
         {
             // Newest first by CreatedAt, capped at limit (20 by default).
             const string sql = "SELECT " + Cols + " FROM notifications WHERE UserId = @UserId AND SchoolId = @SchoolId ORDER BY CreatedAt DESC LIMIT @Limit;";
-            return await _dataAccess.LoadDataAsync<Notification, object>(sql, new { UserId = userId, SchoolId = schoolId, Limit = limit }, ConnName, useSchoolDatabase: false);
+            return await _dataAccess.LoadDataAsync<Notification, object>(sql, new { UserId = userId, SchoolId = schoolId, Limit = limit }, ConnName);
         }
 
         public async Task<bool> MarkReadAsync(long notificationId)
         {
             const string sql = "UPDATE notifications SET IsRead = 1 WHERE Id = @Id;";
-            await _dataAccess.SaveDataAsync(sql, new { Id = notificationId }, ConnName, useSchoolDatabase: false);
+            await _dataAccess.SaveDataAsync(sql, new { Id = notificationId }, ConnName);
             // Returns true once the update runs, whether or not any row had that id.
             return true;
         }
@@ -52,7 +52,7 @@ namespace ZalsaRen.Library.Repositories
         {
             // The IsRead = 0 filter means only rows still unread are touched.
             const string sql = "UPDATE notifications SET IsRead = 1 WHERE UserId = @UserId AND SchoolId = @SchoolId AND IsRead = 0;";
-            await _dataAccess.SaveDataAsync(sql, new { UserId = userId, SchoolId = schoolId }, ConnName, useSchoolDatabase: false);
+            await _dataAccess.SaveDataAsync(sql, new { UserId = userId, SchoolId = schoolId }, ConnName);
             return true;
         }
 
@@ -65,7 +65,7 @@ namespace ZalsaRen.Library.Repositories
             const string sql = @"
             INSERT INTO notifications (Id, UserId, SchoolId, Title, Message, IsRead, CreatedAt)
             VALUES (@Id, @UserId, @SchoolId, @Title, @Message, @IsRead, @CreatedAt);";
-            await _dataAccess.SaveDataAsync(sql, notification, ConnName, useSchoolDatabase: false);
+            await _dataAccess.SaveDataAsync(sql, notification, ConnName);
             return notification.Id;
         }
 
@@ -79,8 +79,7 @@ namespace ZalsaRen.Library.Repositories
             var recipients = (await _dataAccess.LoadDataAsync<long, object>(
                 recipientsSql,
                 new { SchoolId = schoolId },
-                ConnName,
-                useSchoolDatabase: false)).ToList();
+                ConnName)).ToList();
 
             // With no active members, nothing is written and 0 is returned before a transaction is
             // opened.
@@ -109,8 +108,7 @@ namespace ZalsaRen.Library.Repositories
                         Message = message,
                         CreatedAt = createdAt
                     },
-                    ConnName,
-                    useSchoolDatabase: false);
+                    ConnName);
                 written++;
             }
 

@@ -34,20 +34,20 @@ namespace ZalsaRen.Library.Repositories
         {
             // Ordered by name for display; inactive options are included.
             const string sql = "SELECT Id, SchoolId, DepartmentId, OptionCode, OptionName, IsActive FROM options WHERE SchoolId = @SchoolId ORDER BY OptionName;";
-            return await _dataAccess.LoadDataAsync<Option, object>(sql, new { SchoolId = schoolId }, ConnName, useSchoolDatabase: false);
+            return await _dataAccess.LoadDataAsync<Option, object>(sql, new { SchoolId = schoolId }, ConnName);
         }
 
         public async Task<Option?> GetOptionByIdAsync(long schoolId, long optionId)
         {
             const string sql = "SELECT Id, SchoolId, DepartmentId, OptionCode, OptionName, IsActive FROM options WHERE Id = @Id AND SchoolId = @SchoolId;";
             // Returns null when the id is missing or belongs to another school.
-            return (await _dataAccess.LoadDataAsync<Option, object>(sql, new { Id = optionId, SchoolId = schoolId }, ConnName, useSchoolDatabase: false)).FirstOrDefault();
+            return (await _dataAccess.LoadDataAsync<Option, object>(sql, new { Id = optionId, SchoolId = schoolId }, ConnName)).FirstOrDefault();
         }
 
         public async Task<IEnumerable<Option>> GetOptionsByDepartmentAsync(long schoolId, long departmentId)
         {
             const string sql = "SELECT Id, SchoolId, DepartmentId, OptionCode, OptionName, IsActive FROM options WHERE SchoolId = @SchoolId AND DepartmentId = @DepartmentId ORDER BY OptionName;";
-            return await _dataAccess.LoadDataAsync<Option, object>(sql, new { SchoolId = schoolId, DepartmentId = departmentId }, ConnName, useSchoolDatabase: false);
+            return await _dataAccess.LoadDataAsync<Option, object>(sql, new { SchoolId = schoolId, DepartmentId = departmentId }, ConnName);
         }
 
         public async Task<long> InsertOptionAsync(long schoolId, Option option)
@@ -82,7 +82,7 @@ namespace ZalsaRen.Library.Repositories
             option.Id = await _idGenerator.NextIdAsync("options", schoolId);
 
             const string sql = @"INSERT INTO options (Id, SchoolId, DepartmentId, OptionCode, OptionName, IsActive) VALUES (@Id, @SchoolId, @DepartmentId, @OptionCode, @OptionName, @IsActive);";
-            await _dataAccess.SaveDataAsync(sql, option, ConnName, useSchoolDatabase: false);
+            await _dataAccess.SaveDataAsync(sql, option, ConnName);
             try
             {
                 // The row is already saved at this point, so a tracking failure leaves the insert
@@ -137,7 +137,7 @@ namespace ZalsaRen.Library.Repositories
             option.SchoolId = schoolId;
 
             const string sql = @"UPDATE options SET OptionCode = @OptionCode, OptionName = @OptionName,     DepartmentId = @DepartmentId, IsActive = @IsActive, SchoolId = @SchoolId WHERE Id = @Id AND SchoolId = @SchoolId;";
-            await _dataAccess.SaveDataAsync(sql, option, ConnName, useSchoolDatabase: false);
+            await _dataAccess.SaveDataAsync(sql, option, ConnName);
             try
             {
                 await _syncTracker.LogChangeAsync("options", "UPDATE", schoolId, option.Id, option);
@@ -184,7 +184,7 @@ namespace ZalsaRen.Library.Repositories
             // There is no existence check. Deleting an id that is absent or in another school
             // changes nothing, still logs a DELETE with a null payload, and returns true.
             const string sql = @"DELETE FROM options WHERE Id = @Id AND SchoolId = @SchoolId;";
-            await _dataAccess.SaveDataAsync(sql, new { Id = optionId, SchoolId = schoolId }, ConnName, useSchoolDatabase: false);
+            await _dataAccess.SaveDataAsync(sql, new { Id = optionId, SchoolId = schoolId }, ConnName);
             try
             {
                 await _syncTracker.LogChangeAsync("options", "DELETE", schoolId, optionId, null);
@@ -201,7 +201,7 @@ namespace ZalsaRen.Library.Repositories
         {
             const string sql = "SELECT COUNT(1) FROM options WHERE Id = @Id AND SchoolId = @SchoolId;";
             // COUNT(1) yields one row; a count above zero means the option is in this school.
-            return (await _dataAccess.LoadDataAsync<int, object>(sql, new { Id = optionId, SchoolId = schoolId }, ConnName, useSchoolDatabase: false)).FirstOrDefault() > 0;
+            return (await _dataAccess.LoadDataAsync<int, object>(sql, new { Id = optionId, SchoolId = schoolId }, ConnName)).FirstOrDefault() > 0;
         }
 
         public async Task<bool> OptionCodeExistsAsync(long schoolId, string optionCode, long? excludeOptionId = null)
@@ -215,7 +215,7 @@ namespace ZalsaRen.Library.Repositories
             // ExcludeId is always in the parameter object; when it is null, the SQL has no
             // @ExcludeId and the value goes unused.
             var parameters = new { SchoolId = schoolId, OptionCode = optionCode, ExcludeId = excludeOptionId };
-            return (await _dataAccess.LoadDataAsync<int, object>(sql, parameters, ConnName, useSchoolDatabase: false)).FirstOrDefault() > 0;
+            return (await _dataAccess.LoadDataAsync<int, object>(sql, parameters, ConnName)).FirstOrDefault() > 0;
         }
     }
 }

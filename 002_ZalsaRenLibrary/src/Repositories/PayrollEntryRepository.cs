@@ -65,6 +65,7 @@ namespace ZalsaRen.Library.Repositories
             pe.TotalDeductions,
             pe.NetSalary,
             pe.Status,
+            pe.CreatedBy,
             pe.AmountPaid,
             pe.PaymentDate,
             pe.PayrollPeriodId  AS PeriodId

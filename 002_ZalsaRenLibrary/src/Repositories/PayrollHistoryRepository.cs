@@ -1,7 +1,7 @@
 /*
  * Records payroll audit events in the payrollhistory table and reads them back for one school,
  * with employee, editor and period names joined in. AppendAsync stamps each entry with the school,
- * a fresh id, a source passed through ChangeSources.Canonical and a timestamp when missing,
+ * a fresh id, a source passed through MarkWriteSources.Canonical and a timestamp when missing,
  * inserts the entries one at a time, then hands the whole list to the sync tracker in one call.
  * Every read appends its own condition, ordering and limit to one shared SELECT and runs it
  * through QueryAsync.
@@ -102,7 +102,7 @@ public class PayrollHistoryRepository : IPayrollHistoryRepository
             // positive id.
             entry.Id = await _ids.NextIdAsync("payrollhistory", schoolId);
             // Store the source in its canonical spelling.
-            entry.Source = ChangeSources.Canonical(entry.Source);
+            entry.Source = MarkWriteSources.Canonical(entry.Source);
             // Fills only a missing timestamp, so a ChangedAt set by the caller is kept.
             if (entry.ChangedAt == default) entry.ChangedAt = DateTime.UtcNow;
 

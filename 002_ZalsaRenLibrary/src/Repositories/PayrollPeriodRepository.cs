@@ -63,7 +63,7 @@ namespace ZalsaRen.Library.Repositories
                 FROM payrollperiods
                WHERE SchoolId = @SchoolId
                ORDER BY PeriodYear DESC, PeriodMonth DESC;";
-            return await _db.LoadDataAsync<PayrollPeriod, object>(sql, new { SchoolId = schoolId }, ConnName, singleTransaction: false);
+            return await _db.LoadDataAsync<PayrollPeriod, object>(sql, new { SchoolId = schoolId }, ConnName);
         }
 
         public async Task<PayrollPeriod?> GetByIdAsync(long schoolId, long id)
@@ -72,7 +72,7 @@ namespace ZalsaRen.Library.Repositories
                 FROM payrollperiods
                WHERE SchoolId = @SchoolId AND Id = @Id;";
             // FirstOrDefault yields null when no row has this Id within this school.
-            return (await _db.LoadDataAsync<PayrollPeriod, object>(sql, new { SchoolId = schoolId, Id = id }, ConnName, singleTransaction: false)).FirstOrDefault();
+            return (await _db.LoadDataAsync<PayrollPeriod, object>(sql, new { SchoolId = schoolId, Id = id }, ConnName)).FirstOrDefault();
         }
 
         public async Task<PayrollPeriod?> GetByYearMonthAsync(long schoolId, int year, int month)
@@ -84,7 +84,7 @@ namespace ZalsaRen.Library.Repositories
             // when there is none.
             return (await _db.LoadDataAsync<PayrollPeriod, object>(sql,
                 new { SchoolId = schoolId, Year = year, Month = month },
-                ConnName, singleTransaction: false)).FirstOrDefault();
+                ConnName)).FirstOrDefault();
         }
 
         public async Task<long> InsertAsync(long schoolId, PayrollPeriod period)
@@ -108,7 +108,7 @@ namespace ZalsaRen.Library.Repositories
             VALUES
                 (@Id, @SchoolId, @PeriodYear, @PeriodMonth, @PeriodName,
                  @StartDate, @EndDate, @Status, @ApprovedBy, @ApprovedAt, @Notes, @CreatedAt, @UpdatedAt);";
-            await _db.SaveDataAsync(sql, period, ConnName, singleTransaction: false);
+            await _db.SaveDataAsync(sql, period, ConnName);
             // The sync log runs only after the row is saved; any exception from it is caught, so
             // the insert stands and the Id is still returned.
             try { await _sync.LogChangeAsync("payrollperiods", "INSERT", schoolId, period.Id, period); } catch { /* outbox best-effort */ }
@@ -129,7 +129,7 @@ namespace ZalsaRen.Library.Repositories
                 ApprovedBy = @ApprovedBy, ApprovedAt = @ApprovedAt,
                 Notes = @Notes, UpdatedAt = @UpdatedAt
             WHERE Id = @Id AND SchoolId = @SchoolId;";
-            await _db.SaveDataAsync(sql, period, ConnName, singleTransaction: false);
+            await _db.SaveDataAsync(sql, period, ConnName);
             try { await _sync.LogChangeAsync("payrollperiods", "UPDATE", schoolId, period.Id, period); } catch { /* outbox best-effort */ }
             // Returns true whenever the statement runs without throwing, whether or not a row
             // matched.
@@ -156,7 +156,7 @@ namespace ZalsaRen.Library.Repositories
                 @"SELECT COUNT(*) AS Entries, COALESCE(SUM(AmountPaid), 0) AS Total
                 FROM payrollentries
                WHERE SchoolId = @SchoolId AND PayrollPeriodId = @Id AND AmountPaid > 0;",
-                new { SchoolId = schoolId, Id = id }, ConnName, singleTransaction: false)).First();
+                new { SchoolId = schoolId, Id = id }, ConnName)).First();
             // Entries counts only rows with AmountPaid > 0, and Total sums their AmountPaid, with
             // COALESCE giving 0 when none match. Any such entry blocks the delete: for example, 3
             // paid entries totalling 150000 return (false, 3, 150000) and nothing is removed.
@@ -171,7 +171,7 @@ namespace ZalsaRen.Library.Repositories
             const string sql = "DELETE FROM payrollperiods WHERE Id = @Id AND SchoolId = @SchoolId;";
             // Only the period row is targeted; the SchoolId filter leaves another school's period
             // with the same Id untouched.
-            await _db.SaveDataAsync(sql, new { Id = id, SchoolId = schoolId }, ConnName, singleTransaction: false);
+            await _db.SaveDataAsync(sql, new { Id = id, SchoolId = schoolId }, ConnName);
             try { await _sync.LogChangeAsync("payrollperiods", "DELETE", schoolId, id, new { Id = id }); } catch { /* outbox best-effort */ }
 
             // HISTORY is NOT deleted (contract rule) — it records the removal itself.

@@ -33,7 +33,7 @@ public class PlatformAdminRepository(IDataAccess dataAccess) : IPlatformAdminRep
         if (string.IsNullOrWhiteSpace(userName)) return null;
         var rows = await _dataAccess.LoadDataAsync<PlatformAdmin, object>(
             SelectColumns + " WHERE UserName = @UserName LIMIT 1;",
-            new { UserName = userName.Trim() }, ConnName, singleTransaction: false);
+            new { UserName = userName.Trim() }, ConnName);
         return rows.FirstOrDefault();
     }
 
@@ -41,7 +41,7 @@ public class PlatformAdminRepository(IDataAccess dataAccess) : IPlatformAdminRep
     {
         var rows = await _dataAccess.LoadDataAsync<PlatformAdmin, object>(
             SelectColumns + " WHERE Id = @Id LIMIT 1;",
-            new { Id = id }, ConnName, singleTransaction: false);
+            new { Id = id }, ConnName);
         return rows.FirstOrDefault();
     }
 
@@ -49,14 +49,14 @@ public class PlatformAdminRepository(IDataAccess dataAccess) : IPlatformAdminRep
     {
         return await _dataAccess.LoadDataAsync<PlatformAdmin, object>(
             SelectColumns + " ORDER BY UserName;",
-            new { }, ConnName, singleTransaction: false);
+            new { }, ConnName);
     }
 
     public async Task<bool> AnyExistAsync()
     {
         var rows = await _dataAccess.LoadDataAsync<long, object>(
             "SELECT COUNT(*) FROM platformadmins;",
-            new { }, ConnName, singleTransaction: false);
+            new { }, ConnName);
         // True when platformadmins has at least one row; if no count row came back, FirstOrDefault
         // gives 0 and the result is false.
         return (rows.FirstOrDefault()) > 0;
@@ -69,7 +69,7 @@ public class PlatformAdminRepository(IDataAccess dataAccess) : IPlatformAdminRep
         // (values above 900,000,000), allocated explicitly via MAX(Id)+1.
         var allocated = await _dataAccess.LoadDataAsync<long, object>(
             "SELECT GREATEST(COALESCE(MAX(Id), 0), @Base) + 1 FROM platformadmins;",
-            new { Base = 900000000L }, ConnName, singleTransaction: false);
+            new { Base = 900000000L }, ConnName);
         // GREATEST keeps the result above the base. On an empty table it gives 900000001, and with
         // a highest Id of 900000005 it gives 900000006. Any Id already set on the object is
         // overwritten.
@@ -83,7 +83,7 @@ public class PlatformAdminRepository(IDataAccess dataAccess) : IPlatformAdminRep
             VALUES
                 (@Id, @UserName, @PasswordHash, @PasswordSalt, @FullName, @Email,
                  @IsActive, @MustChangePassword, @LastLoginAt, @CreatedAt);",
-            admin, ConnName, singleTransaction: false);
+            admin, ConnName);
         return admin.Id;
     }
 
@@ -93,7 +93,7 @@ public class PlatformAdminRepository(IDataAccess dataAccess) : IPlatformAdminRep
             UPDATE platformadmins
                SET PasswordHash = @Hash, PasswordSalt = @Salt, MustChangePassword = @MustChange
              WHERE Id = @Id;",
-            new { Id = id, Hash = hash, Salt = salt, MustChange = mustChange }, ConnName, singleTransaction: false);
+            new { Id = id, Hash = hash, Salt = salt, MustChange = mustChange }, ConnName);
         // False when the data layer reports no affected rows, for example for an unknown Id.
         return rows > 0;
     }
@@ -104,13 +104,13 @@ public class PlatformAdminRepository(IDataAccess dataAccess) : IPlatformAdminRep
     /// </summary>
     public Task RecordSignInAsync(long id) => _dataAccess.SaveDataAsync(
         "UPDATE platformadmins SET LastLoginAt = @At WHERE Id = @Id;",
-        new { Id = id, At = DateTime.UtcNow }, ConnName, singleTransaction: false);
+        new { Id = id, At = DateTime.UtcNow }, ConnName);
 
     public async Task<bool> SetActiveAsync(long id, bool isActive)
     {
         var rows = await _dataAccess.SaveDataAsync(
             "UPDATE platformadmins SET IsActive = @IsActive WHERE Id = @Id;",
-            new { Id = id, IsActive = isActive }, ConnName, singleTransaction: false);
+            new { Id = id, IsActive = isActive }, ConnName);
         // True when the data layer reports at least one row changed.
         return rows > 0;
     }
@@ -127,7 +127,7 @@ public class PlatformAdminRepository(IDataAccess dataAccess) : IPlatformAdminRep
                 (PlatformUserId, ActionType, TargetSchoolId, Description, IpAddress, CreatedAt)
             VALUES
                 (@PlatformUserId, @ActionType, @TargetSchoolId, @Description, @IpAddress, @CreatedAt);",
-            entry, ConnName, singleTransaction: false);
+            entry, ConnName);
     }
 
     public async Task<IReadOnlyList<PlatformAuditEntry>> GetAuditAsync(long? targetSchoolId, int limit)
@@ -141,6 +141,6 @@ public class PlatformAdminRepository(IDataAccess dataAccess) : IPlatformAdminRep
             WHERE (@TargetSchoolId IS NULL OR TargetSchoolId = @TargetSchoolId)
             ORDER BY CreatedAt DESC, Id DESC
             LIMIT @Limit;",
-            new { TargetSchoolId = targetSchoolId, Limit = limit }, ConnName, singleTransaction: false);
+            new { TargetSchoolId = targetSchoolId, Limit = limit }, ConnName);
     }
 }

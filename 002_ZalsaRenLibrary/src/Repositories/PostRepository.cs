@@ -56,7 +56,7 @@ namespace ZalsaRen.Library.Repositories
              LIMIT @Limit;";
             // Now is read once per call, so a post that expired a moment ago is already excluded.
             // The inner JOIN drops posts with no matching school row, and limit defaults to 10.
-            return await _dataAccess.LoadDataAsync<PublicPostDto, object>(sql, new { Limit = limit, Now = DateTime.UtcNow }, ConnName, singleTransaction: false);
+            return await _dataAccess.LoadDataAsync<PublicPostDto, object>(sql, new { Limit = limit, Now = DateTime.UtcNow }, ConnName);
         }
 
         public async Task<IEnumerable<Post>> GetSchoolPostsAsync(long schoolId, int limit = 10)
@@ -68,7 +68,7 @@ namespace ZalsaRen.Library.Repositories
             WHERE `SchoolId` = @SchoolId AND `Status` = 'published' AND {NotExpired}
             ORDER BY `PublishedAtUtc` DESC
             LIMIT @Limit;";
-            return await _dataAccess.LoadDataAsync<Post, object>(sql, new { SchoolId = schoolId, Limit = limit, Now = DateTime.UtcNow }, ConnName, singleTransaction: false);
+            return await _dataAccess.LoadDataAsync<Post, object>(sql, new { SchoolId = schoolId, Limit = limit, Now = DateTime.UtcNow }, ConnName);
         }
 
         public async Task<IEnumerable<PostListItemDto>> GetPostsForManagementAsync(long schoolId)
@@ -87,21 +87,21 @@ namespace ZalsaRen.Library.Repositories
               LEFT JOIN `users` u ON u.Id = p.UserId
              WHERE p.SchoolId = @SchoolId
              ORDER BY COALESCE(p.PublishedAtUtc, p.CreatedAtUtc) DESC, p.Id DESC;";
-            return await _dataAccess.LoadDataAsync<PostListItemDto, object>(sql, new { SchoolId = schoolId }, ConnName, singleTransaction: false);
+            return await _dataAccess.LoadDataAsync<PostListItemDto, object>(sql, new { SchoolId = schoolId }, ConnName);
         }
 
         public async Task<Post?> GetPostByIdAsync(long postId)
         {
             string sql = $"SELECT {Cols} FROM `posts` WHERE `Id` = @Id;";
             // Returns null when no post has this Id; the lookup is not limited to a school.
-            return (await _dataAccess.LoadDataAsync<Post, object>(sql, new { Id = postId }, ConnName, singleTransaction: false)).FirstOrDefault();
+            return (await _dataAccess.LoadDataAsync<Post, object>(sql, new { Id = postId }, ConnName)).FirstOrDefault();
         }
 
         public async Task<Post?> GetPostBySlugAsync(long schoolId, string slug)
         {
             string sql = $"SELECT {Cols} FROM `posts` WHERE `SchoolId` = @SchoolId AND `Slug` = @Slug;";
             // The slug match is limited to one school, so two schools can use the same slug.
-            return (await _dataAccess.LoadDataAsync<Post, object>(sql, new { SchoolId = schoolId, Slug = slug }, ConnName, singleTransaction: false)).FirstOrDefault();
+            return (await _dataAccess.LoadDataAsync<Post, object>(sql, new { SchoolId = schoolId, Slug = slug }, ConnName)).FirstOrDefault();
         }
 
         /// <summary>True when another post in the school already uses this slug —
@@ -116,7 +116,7 @@ namespace ZalsaRen.Library.Repositories
                AND `Slug` = @Slug
                AND (@ExceptId IS NULL OR `Id` <> @ExceptId);";
             var count = (await _dataAccess.LoadDataAsync<long, object>(sql,
-                new { SchoolId = schoolId, Slug = slug, ExceptId = exceptId }, ConnName, singleTransaction: false)).FirstOrDefault();
+                new { SchoolId = schoolId, Slug = slug, ExceptId = exceptId }, ConnName)).FirstOrDefault();
             return count > 0;
         }
 
@@ -137,7 +137,7 @@ namespace ZalsaRen.Library.Repositories
                  @PostType, @Status, @Visibility, @IsImportant, @AllowComments, @ViewCount,
                  @CreatedAtUtc, @UpdatedAtUtc, @PublishedAtUtc,
                  @EventStartUtc, @EventEndUtc, @ExpiresAtUtc);";
-            await _dataAccess.SaveDataAsync(sql, post, ConnName, singleTransaction: false);
+            await _dataAccess.SaveDataAsync(sql, post, ConnName);
             return post.Id;
         }
 
@@ -156,7 +156,7 @@ namespace ZalsaRen.Library.Repositories
                 EventStartUtc = @EventStartUtc, EventEndUtc = @EventEndUtc,
                 ExpiresAtUtc = @ExpiresAtUtc
             WHERE Id = @Id;";
-            await _dataAccess.SaveDataAsync(sql, post, ConnName, singleTransaction: false);
+            await _dataAccess.SaveDataAsync(sql, post, ConnName);
             // Returns true whenever the statement completes, whether or not a post had that Id.
             return true;
         }
@@ -164,7 +164,7 @@ namespace ZalsaRen.Library.Repositories
         public async Task<bool> DeletePostAsync(long postId)
         {
             const string sql = "DELETE FROM `posts` WHERE `Id` = @Id;";
-            await _dataAccess.SaveDataAsync(sql, new { Id = postId }, ConnName, singleTransaction: false);
+            await _dataAccess.SaveDataAsync(sql, new { Id = postId }, ConnName);
             // Returns true whenever the statement completes, even when no post had that Id.
             return true;
         }
@@ -174,7 +174,7 @@ namespace ZalsaRen.Library.Repositories
             // The increment is computed in SQL from the stored value, so each call adds exactly
             // one to the stored count; an unknown Id updates nothing.
             const string sql = "UPDATE `posts` SET `ViewCount` = `ViewCount` + 1 WHERE `Id` = @Id;";
-            await _dataAccess.SaveDataAsync(sql, new { Id = postId }, ConnName, singleTransaction: false);
+            await _dataAccess.SaveDataAsync(sql, new { Id = postId }, ConnName);
         }
     }
 }

@@ -79,7 +79,7 @@ public class SalaryAdvanceRepository : ISalaryAdvanceRepository
             ORDER BY sa.GrantedOn DESC, u.FirstName, u.LastName;";
 
         return await _db.LoadDataAsync<SalaryAdvanceRowDto, object>(sql, new { SchoolId = schoolId },
-            ConnName, flagAsProc: false);
+            ConnName, isStoredProcedure: false);
     }
 
     /// <summary>Outstanding advances of one employee, oldest first — the cascade order used for recovery.</summary>
@@ -92,7 +92,7 @@ public class SalaryAdvanceRepository : ISalaryAdvanceRepository
             WHERE SchoolId = @SchoolId AND EmployeeId = @EmployeeId
               AND Status = 'Outstanding' AND AmountRecovered < AmountGranted
             ORDER BY GrantedOn;";
-        return await _db.LoadDataAsync<SalaryAdvance, object>(sql, new { SchoolId = schoolId, EmployeeId = employeeId }, ConnName, flagAsProc: false);
+        return await _db.LoadDataAsync<SalaryAdvance, object>(sql, new { SchoolId = schoolId, EmployeeId = employeeId }, ConnName, isStoredProcedure: false);
     }
 
     /// <summary>
@@ -108,7 +108,7 @@ public class SalaryAdvanceRepository : ISalaryAdvanceRepository
             ORDER BY EmployeeId, GrantedOn;";
         // Sorting by EmployeeId and then GrantedOn matters because rows are appended to their
         // bucket in read order, so each list keeps the oldest-first order.
-        var rows = await _db.LoadDataAsync<SalaryAdvance, object>(sql, new { SchoolId = schoolId }, ConnName, flagAsProc: false);
+        var rows = await _db.LoadDataAsync<SalaryAdvance, object>(sql, new { SchoolId = schoolId }, ConnName, isStoredProcedure: false);
 
         // Employees with no outstanding advance get no key at all, so callers must use TryGetValue
         // rather than the indexer.
@@ -131,7 +131,7 @@ public class SalaryAdvanceRepository : ISalaryAdvanceRepository
     {
         // The SchoolId filter means an id belonging to another school returns null.
         var sql = $@"SELECT {Cols} FROM salaryadvances WHERE SchoolId = @SchoolId AND Id = @Id;";
-        return (await _db.LoadDataAsync<SalaryAdvance, object>(sql, new { SchoolId = schoolId, Id = id }, ConnName, flagAsProc: false)).FirstOrDefault();
+        return (await _db.LoadDataAsync<SalaryAdvance, object>(sql, new { SchoolId = schoolId, Id = id }, ConnName, isStoredProcedure: false)).FirstOrDefault();
     }
 
     public async Task<SalaryAdvance?> GetByPaymentIdAsync(long schoolId, long paymentId)
@@ -139,7 +139,7 @@ public class SalaryAdvanceRepository : ISalaryAdvanceRepository
         // If several advances share a PaymentId, the query has no ORDER BY, so which one is
         // returned is not fixed.
         var sql = $@"SELECT {Cols} FROM salaryadvances WHERE SchoolId = @SchoolId AND PaymentId = @PaymentId;";
-        return (await _db.LoadDataAsync<SalaryAdvance, object>(sql, new { SchoolId = schoolId, PaymentId = paymentId }, ConnName, flagAsProc: false)).FirstOrDefault();
+        return (await _db.LoadDataAsync<SalaryAdvance, object>(sql, new { SchoolId = schoolId, PaymentId = paymentId }, ConnName, isStoredProcedure: false)).FirstOrDefault();
     }
 
     public async Task<long> InsertAsync(long schoolId, SalaryAdvance advance)
@@ -161,7 +161,7 @@ public class SalaryAdvanceRepository : ISalaryAdvanceRepository
             VALUES
                 (@Id, @SchoolId, @EmployeeId, @PaymentId, @AmountGranted, @AmountRecovered,
                  @Instalments, @GrantedOn, @Status, @Notes, @CreatedAt);";
-        await _db.SaveDataAsync(sql, advance, ConnName, flagAsProc: false);
+        await _db.SaveDataAsync(sql, advance, ConnName, isStoredProcedure: false);
         // Any exception from the sync log is swallowed, so the saved row stays even when logging
         // fails.
         try { await _sync.LogChangeAsync("salaryadvances", "INSERT", schoolId, advance.Id, advance); } catch { }
@@ -188,7 +188,7 @@ public class SalaryAdvanceRepository : ISalaryAdvanceRepository
                 Status          = @Status,
                 Notes           = @Notes
             WHERE Id = @Id AND SchoolId = @SchoolId;";
-        await _db.SaveDataAsync(sql, advance, ConnName, flagAsProc: false);
+        await _db.SaveDataAsync(sql, advance, ConnName, isStoredProcedure: false);
         try { await _sync.LogChangeAsync("salaryadvances", "UPDATE", schoolId, advance.Id, advance); } catch { }
         // Returns true even when no row matched the Id and SchoolId.
         return true;
@@ -197,7 +197,7 @@ public class SalaryAdvanceRepository : ISalaryAdvanceRepository
     public async Task<bool> DeleteAsync(long schoolId, long id)
     {
         var sql = "DELETE FROM salaryadvances WHERE Id = @Id AND SchoolId = @SchoolId;";
-        await _db.SaveDataAsync(sql, new { Id = id, SchoolId = schoolId }, ConnName, flagAsProc: false);
+        await _db.SaveDataAsync(sql, new { Id = id, SchoolId = schoolId }, ConnName, isStoredProcedure: false);
         // Deletes are logged with a null payload; only the id identifies the row.
         try { await _sync.LogChangeAsync("salaryadvances", "DELETE", schoolId, id, null); } catch { }
         return true;
@@ -225,7 +225,7 @@ public class SalaryAdvanceRepository : ISalaryAdvanceRepository
                     WHERE l.SchoolId = salaryadvances.SchoolId
                       AND l.SourceAdvanceId = salaryadvances.Id), 0)
             WHERE SchoolId = @SchoolId AND Status <> 'Cancelled';";
-        await _db.SaveDataAsync(recoveredSql, new { SchoolId = schoolId }, ConnName, flagAsProc: false);
+        await _db.SaveDataAsync(recoveredSql, new { SchoolId = schoolId }, ConnName, isStoredProcedure: false);
 
         // This must run after the sum, because it reads the new AmountRecovered. For example, with
         // 500 granted and lines of 200 and 300, recovered is 500 and the status becomes Recovered.
@@ -238,11 +238,11 @@ public class SalaryAdvanceRepository : ISalaryAdvanceRepository
                     ELSE 'Outstanding'
                 END
             WHERE SchoolId = @SchoolId AND Status <> 'Cancelled';";
-        await _db.SaveDataAsync(statusSql, new { SchoolId = schoolId }, ConnName, flagAsProc: false);
+        await _db.SaveDataAsync(statusSql, new { SchoolId = schoolId }, ConnName, isStoredProcedure: false);
 
         // Read back the recomputed rows and log each one so the new AmountRecovered/Status is synced.
         var rows = (await _db.LoadDataAsync<SalaryAdvance, object>($@"SELECT {Cols} FROM salaryadvances WHERE SchoolId = @SchoolId AND Status <> 'Cancelled';",
-            new { SchoolId = schoolId }, ConnName, flagAsProc: false)).ToList();
+            new { SchoolId = schoolId }, ConnName, isStoredProcedure: false)).ToList();
         // Every non-cancelled row is logged, including rows whose values did not change. The
         // return value is the number of those rows, not the number changed.
         foreach (var r in rows)

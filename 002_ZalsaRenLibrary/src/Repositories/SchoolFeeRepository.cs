@@ -41,7 +41,7 @@ public class SchoolFeeRepository : ISchoolFeeRepository
                     ORDER BY ClassId, FeeId;";
 
         var results = await _dataAccess.LoadDataAsync<SchoolFee, object>(sql,
-            new { SchoolId = schoolId, AcademicYearId = academicYearId }, ConnName, flagAsProc: false);
+            new { SchoolId = schoolId, AcademicYearId = academicYearId }, ConnName, isStoredProcedure: false);
         return results;
     }
 
@@ -62,7 +62,7 @@ public class SchoolFeeRepository : ISchoolFeeRepository
                     ORDER BY sf.IsCompulsory DESC, f.FeeName, sf.Id;";
 
         var results = await _dataAccess.LoadDataAsync<SchoolFee, object>(sql,
-            new { SchoolId = schoolId, ClassId = classId, AcademicYearId = academicYearId }, ConnName, flagAsProc: false);
+            new { SchoolId = schoolId, ClassId = classId, AcademicYearId = academicYearId }, ConnName, isStoredProcedure: false);
         return results;
     }
 
@@ -74,7 +74,7 @@ public class SchoolFeeRepository : ISchoolFeeRepository
         fee.Id = await _idGenerator.NextIdAsync("schoolfees", schoolId);
 
         string sql = @"INSERT INTO schoolfees (Id, SchoolId, AcademicYearId, ClassId, FeeId, FeeAmount, IsCompulsory) VALUES (@Id, @SchoolId, @AcademicYearId, @ClassId, @FeeId, @FeeAmount, @IsCompulsory);";
-        await _dataAccess.SaveDataAsync(sql, fee, ConnName, flagAsProc: false);
+        await _dataAccess.SaveDataAsync(sql, fee, ConnName, isStoredProcedure: false);
         // A failed sync log is swallowed after the row is saved.
         try { await _syncTracker.LogChangeAsync("schoolfees", "INSERT", schoolId, fee.Id, fee); } catch { }
         return fee.Id;
@@ -88,7 +88,7 @@ public class SchoolFeeRepository : ISchoolFeeRepository
         // Only FeeAmount and IsCompulsory change here. AcademicYearId, ClassId and FeeId stay as
         // they were inserted, whatever the passed object holds.
         string sql = @"UPDATE schoolfees SET FeeAmount = @FeeAmount, IsCompulsory = @IsCompulsory WHERE Id = @Id AND SchoolId = @SchoolId;";
-        await _dataAccess.SaveDataAsync(sql, fee, ConnName, flagAsProc: false);
+        await _dataAccess.SaveDataAsync(sql, fee, ConnName, isStoredProcedure: false);
         try { await _syncTracker.LogChangeAsync("schoolfees", "UPDATE", schoolId, fee.Id, fee); } catch { }
         // Returns true even when no row of this school had the Id.
         return true;
@@ -97,7 +97,7 @@ public class SchoolFeeRepository : ISchoolFeeRepository
     public async Task<bool> DeleteSchoolFeeAsync(long schoolId, long id)
     {
         string sql = "DELETE FROM schoolfees WHERE Id = @Id AND SchoolId = @SchoolId;";
-        await _dataAccess.SaveDataAsync(sql, new { Id = id, SchoolId = schoolId }, ConnName, flagAsProc: false);
+        await _dataAccess.SaveDataAsync(sql, new { Id = id, SchoolId = schoolId }, ConnName, isStoredProcedure: false);
         // Deletes are logged with a null payload; only the id identifies the removed row.
         try { await _syncTracker.LogChangeAsync("schoolfees", "DELETE", schoolId, id, null); } catch { }
         return true;

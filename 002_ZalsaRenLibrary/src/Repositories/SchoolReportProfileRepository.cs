@@ -54,7 +54,7 @@ public class SchoolReportProfileRepository : ISchoolReportProfileRepository
         // With no ORDER BY, if a school ever had two live rows, which one is returned is not
         // fixed.
         string sql = $@"SELECT {Columns} FROM schoolreportprofiles WHERE SchoolId = @SchoolId AND DeletedAt IS NULL;";
-        var results = await _dataAccess.LoadDataAsync<SchoolReportProfile, object>(sql, new { SchoolId = schoolId }, ConnName, flagAsProc: false);
+        var results = await _dataAccess.LoadDataAsync<SchoolReportProfile, object>(sql, new { SchoolId = schoolId }, ConnName);
         return System.Linq.Enumerable.FirstOrDefault(results);
     }
 
@@ -81,7 +81,7 @@ public class SchoolReportProfileRepository : ISchoolReportProfileRepository
         string sql = @"
             INSERT INTO schoolreportprofiles (Id, SchoolId, CreatedAt, UpdatedAt, RowVersion)
             VALUES (@Id, @SchoolId, @CreatedAt, @UpdatedAt, @RowVersion);";
-        await _dataAccess.SaveDataAsync(sql, profile, ConnName, flagAsProc: false);
+        await _dataAccess.SaveDataAsync(sql, profile, ConnName);
         try { await _syncTracker.LogChangeAsync(Table, "INSERT", schoolId, profile.Id, profile); } catch { }
 
         return profile;
@@ -123,7 +123,7 @@ public class SchoolReportProfileRepository : ISchoolReportProfileRepository
                 UpdatedAt = @UpdatedAt, RowVersion = @RowVersion
             WHERE Id = @Id AND SchoolId = @SchoolId;";
 
-        await _dataAccess.SaveDataAsync(sql, profile, ConnName, flagAsProc: false);
+        await _dataAccess.SaveDataAsync(sql, profile, ConnName);
         try { await _syncTracker.LogChangeAsync(Table, "UPDATE", schoolId, profile.Id, profile); } catch { }
 
         // Returns true whether or not a row matched.

@@ -1,7 +1,7 @@
 /*
  * Reads and writes students and their per-year class registrations for one school at a time, and
  * every query is filtered by SchoolId. Reads and single-row writes go through IDataAccess with
- * anonymous parameter objects on the "Default" connection, always with caching off. The full
+ * anonymous parameter objects on the "Default" connection. The full
  * delete and the bulk import instead open a raw DbConnection and run their statements inside one
  * local transaction. After each successful write, the change is passed to
  * ISyncTracker.LogChangeAsync inside its own try/catch, so a tracking failure never undoes or
@@ -77,8 +77,7 @@ namespace ZalsaRen.Library.Repositories
                 {
                     SchoolId = schoolId
                 },
-                ConnName,
-                useCache: false);
+                ConnName);
         }
 
         /// <summary>
@@ -99,7 +98,7 @@ namespace ZalsaRen.Library.Repositories
                  Id = studentId,
                  SchoolId = schoolId
              },
-                ConnName, useCache: false);
+                ConnName);
             // Id is matched exactly, so there is at most one expected row; null is returned when
             // nothing matches.
             return results.FirstOrDefault();
@@ -121,7 +120,7 @@ namespace ZalsaRen.Library.Repositories
                 StudentCode = studentCode,
                 SchoolId = schoolId
             },
-                 ConnName, useCache: false);
+                 ConnName);
             // Returns null when the code is unknown in this school.
             return results.FirstOrDefault();
         }
@@ -153,7 +152,7 @@ namespace ZalsaRen.Library.Repositories
                    ClassId = classId,
                    AcademicYearId = academicYearId
                },
-                ConnName, useCache: false);
+                ConnName);
         }
 
         #endregion
@@ -190,7 +189,7 @@ namespace ZalsaRen.Library.Repositories
                      @GovUniqueIdentifier, @ImageUrl, @IsActive);";
 
             // The insert completes before tracking starts; if it throws, nothing is logged.
-            await _dataAccess.SaveDataAsync(sql, student, ConnName, useCache: false);
+            await _dataAccess.SaveDataAsync(sql, student, ConnName);
             try
             {
                 // The full Student object is sent as the sync payload.
@@ -246,7 +245,7 @@ namespace ZalsaRen.Library.Repositories
 
             // Returns true after any successful execution, even when no row matched the Id and
             // school.
-            await _dataAccess.SaveDataAsync(sql, student, ConnName, useCache: false);
+            await _dataAccess.SaveDataAsync(sql, student, ConnName);
             try
             {
                 await _syncTracker.LogChangeAsync("students", "UPDATE", schoolId, student.Id, student);
@@ -273,12 +272,12 @@ namespace ZalsaRen.Library.Repositories
             var regIds = (await _dataAccess.LoadDataAsync<long, object>(
                 "SELECT Id FROM studentregistration WHERE StudentId = @Id AND SchoolId = @SchoolId;",
                 new { Id = studentId, SchoolId = schoolId },
-                ConnName, useCache: false)).ToList();
+                ConnName)).ToList();
 
             var discountIds = (await _dataAccess.LoadDataAsync<long, object>(
                 "SELECT Id FROM discounts WHERE StudentId = @Id AND SchoolId = @SchoolId;",
                 new { Id = studentId, SchoolId = schoolId },
-                ConnName, useCache: false)).ToList();
+                ConnName)).ToList();
 
             // A raw connection is opened here so both DELETE statements share one transaction.
             using var conn = (DbConnection)await _dataAccess.OpenConnectionAsync(ConnName);
@@ -528,7 +527,7 @@ namespace ZalsaRen.Library.Repositories
 
             // Unlike the batch import, there is no check here that studentId exists or that the
             // name fields are set.
-            await _dataAccess.SaveDataAsync(sql, reg, ConnName, useCache: false);
+            await _dataAccess.SaveDataAsync(sql, reg, ConnName);
             try
             {
                 await _syncTracker.LogChangeAsync("studentregistration", "INSERT", schoolId, id, reg);
@@ -563,7 +562,7 @@ namespace ZalsaRen.Library.Repositories
                     (Id, SchoolId, AcademicYearId, ClassId, StudentId, PreviousClassId, IsActive)
                 VALUES (@Id, @SchoolId, @AcademicYearId, @ClassId, @StudentId, @PreviousClassId, @IsActive);";
 
-            await _dataAccess.SaveDataAsync(sql, reg, ConnName, useCache: false);
+            await _dataAccess.SaveDataAsync(sql, reg, ConnName);
              try
             {
                 await _syncTracker.LogChangeAsync("studentregistration", "INSERT", schoolId, id, reg);
@@ -613,7 +612,7 @@ namespace ZalsaRen.Library.Repositories
                 AcademicYearId = currentAcademicYearId,
                 PreviousYearId = lastYearId
             },
-                ConnName, useCache: false);
+                ConnName);
         }
 
         /// <summary>
@@ -664,7 +663,7 @@ namespace ZalsaRen.Library.Repositories
                 PreviousYearId = lastYearId,
                 LastYearClassId = lastYearClassId
             },
-                ConnName, useCache: false);
+                ConnName);
         }
 
         #endregion
@@ -716,7 +715,7 @@ namespace ZalsaRen.Library.Repositories
                 AcademicYearId = currentAcademicYearId,
                 ClassId = classId
             },
-                ConnName, useCache: false);
+                ConnName);
         }
 
         /// <summary>
@@ -733,8 +732,7 @@ namespace ZalsaRen.Library.Repositories
                     Id = registrationId,
                     SchoolId = schoolId
                 },
-                ConnName,
-                useCache: false);
+                ConnName);
             try
             {
                 // Only Id, SchoolId and ClassId are sent as the payload, not the full registration
@@ -769,8 +767,7 @@ namespace ZalsaRen.Library.Repositories
                     Id = studentId,
                     SchoolId = schoolId
                 },
-                ConnName,
-                useCache: false);
+                ConnName);
             // COUNT(1) always yields one row; a result above zero means the student exists.
             return result.FirstOrDefault() > 0;
         }
@@ -789,7 +786,7 @@ namespace ZalsaRen.Library.Repositories
             {
                 SchoolId = schoolId,
                 AcademicYearId = academicYearId
-            }, ConnName, useCache: false);
+            }, ConnName);
             // COUNT always returns a row, so 0 is returned when no student is registered.
             return result.FirstOrDefault();
         }
@@ -812,7 +809,7 @@ namespace ZalsaRen.Library.Repositories
                 SchoolId = schoolId,
                 StudentCode = studentCode,
                 ExcludeId = excludeStudentId ?? 0
-            }, ConnName, useCache: false);
+            }, ConnName);
             // True when any matching row exists, active or inactive.
             return result.FirstOrDefault() > 0;
         }
@@ -852,7 +849,7 @@ namespace ZalsaRen.Library.Repositories
                     SchoolId = schoolId,
                     AcademicYearId = academicYearId
                 },
-                ConnName, useCache: false);
+                ConnName);
 
             return results.FirstOrDefault();
         }
@@ -888,7 +885,7 @@ namespace ZalsaRen.Library.Repositories
                     SchoolId = schoolId,
                     AcademicYearId = academicYearId
                 },
-                ConnName, useCache: false);
+                ConnName);
         }
 
         #endregion
@@ -961,7 +958,7 @@ namespace ZalsaRen.Library.Repositories
                      SchoolId = schoolId,
                      AcademicYearId = currentAcademicYearId
                  },
-                 ConnName, useCache: false);
+                 ConnName);
         }
         /// <summary>
         /// Counts boys, girls, new and old students among current-year registrations of active
@@ -988,7 +985,7 @@ namespace ZalsaRen.Library.Repositories
 
             var result = await _dataAccess.LoadDataAsync<StudentSummaryStatsDto, object>(sql, 
                 new { SchoolId = schoolId, AcademicYearId = academicYearId }, 
-                ConnName, useCache: false);
+                ConnName);
 
             // An empty result becomes a DTO with default values rather than null.
             return result.FirstOrDefault() ?? new StudentSummaryStatsDto();
@@ -1013,7 +1010,7 @@ namespace ZalsaRen.Library.Repositories
 
             return await _dataAccess.LoadDataAsync<ClassStudentCountDto, object>(sql,
                        new { SchoolId = schoolId, AcademicYearId = academicYearId },
-                       ConnName, useCache: false);
+                       ConnName);
         }
 
         /// <summary>
@@ -1040,7 +1037,7 @@ namespace ZalsaRen.Library.Repositories
 
             return await _dataAccess.LoadDataAsync<ClassGenderCountDto, object>(sql,
                    new { SchoolId = schoolId, AcademicYearId = academicYearId },
-                   ConnName, useCache: false);
+                   ConnName);
         }
 
         #endregion

@@ -64,7 +64,7 @@ public class SubjectRegistrationRepository : ISubjectRegistrationRepository
             sql,
             new { SchoolId = schoolId },
             ConnName,
-            isProcedure: false);
+            isStoredProcedure: false);
 
         return rows.ToList();
     }
@@ -96,7 +96,7 @@ public class SubjectRegistrationRepository : ISubjectRegistrationRepository
             sql,
             new { SchoolId = schoolId, ClassId = classId },
             ConnName,
-            isProcedure: false);
+            isStoredProcedure: false);
 
         return rows.ToList();
     }
@@ -115,7 +115,7 @@ public class SubjectRegistrationRepository : ISubjectRegistrationRepository
             sql,
             new { Id = id, SchoolId = schoolId },
             ConnName,
-            isProcedure: false);
+            isStoredProcedure: false);
 
         return rows.FirstOrDefault();
     }
@@ -133,7 +133,7 @@ public class SubjectRegistrationRepository : ISubjectRegistrationRepository
             sql,
             new { SchoolId = schoolId, ClassId = classId },
             ConnName,
-            isProcedure: false);
+            isStoredProcedure: false);
 
         return new HashSet<long>(rows);
     }
@@ -163,7 +163,7 @@ public class SubjectRegistrationRepository : ISubjectRegistrationRepository
                         (@Id, @SchoolId, @ClassId, @SubjectId,
                          @CategoryId, @Coefficient, @TotalMark, @IsActive);";
 
-        await _dataAccess.SaveDataAsync(sql, reg, ConnName, isProcedure: false);
+        await _dataAccess.SaveDataAsync(sql, reg, ConnName, isStoredProcedure: false);
 
         // Enqueue for sync (non-blocking; sync failure must not fail the transaction)
         try { await _syncTracker.LogChangeAsync("subjectregistration", "INSERT", schoolId, reg.Id, reg); } catch { }
@@ -265,7 +265,7 @@ public class SubjectRegistrationRepository : ISubjectRegistrationRepository
                         IsActive    = @IsActive
                     WHERE Id = @Id AND SchoolId = @SchoolId;";
 
-        await _dataAccess.SaveDataAsync(sql, reg, ConnName, isProcedure: false);
+        await _dataAccess.SaveDataAsync(sql, reg, ConnName, isStoredProcedure: false);
 
         try { await _syncTracker.LogChangeAsync("subjectregistration", "UPDATE", schoolId, reg.Id, reg); } catch { }
 
@@ -282,10 +282,10 @@ public class SubjectRegistrationRepository : ISubjectRegistrationRepository
             sql,
             new { Id = id, SchoolId = schoolId },
             ConnName,
-            isProcedure: false);
+            isStoredProcedure: false);
 
         // The DELETE sync entry carries only the id and no row data.
-        try { await _syncTracker.LogChangeAsync("subjectregistration", "DELETE", schoolId, id); } catch { }
+        try { await _syncTracker.LogChangeAsync("subjectregistration", "DELETE", schoolId, id, null); } catch { }
 
         return true;
     }
@@ -305,7 +305,7 @@ public class SubjectRegistrationRepository : ISubjectRegistrationRepository
             sql,
             new { SchoolId = schoolId, ClassId = classId, SubjectId = subjectId },
             ConnName,
-            isProcedure: false);
+            isStoredProcedure: false);
 
         return rows.FirstOrDefault() > 0;
     }

@@ -41,7 +41,7 @@ public class SubjectRepository : ISubjectRepository
             WHERE SchoolId = @SchoolId
             ORDER BY SubjectTitle;";
 
-        return await _dataAccess.LoadDataAsync<Subject, dynamic>(sql, new { SchoolId = schoolId }, ConnName, isProcedure: false);
+        return await _dataAccess.LoadDataAsync<Subject, dynamic>(sql, new { SchoolId = schoolId }, ConnName, isStoredProcedure: false);
     }
 
     /// <summary>
@@ -59,7 +59,7 @@ public class SubjectRepository : ISubjectRepository
             sql,
             new { Id = subjectId, SchoolId = schoolId },
             ConnName,
-            isProcedure: false);
+            isStoredProcedure: false);
 
         return rows.FirstOrDefault();
     }
@@ -77,7 +77,7 @@ public class SubjectRepository : ISubjectRepository
             sql,
             new { SchoolId = schoolId, OptionId = optionId },
             ConnName,
-            isProcedure: false);
+            isStoredProcedure: false);
     }
 
     public async Task<IEnumerable<Subject>> GetSubjectsByCategoryAsync(long schoolId, long categoryId)
@@ -93,7 +93,7 @@ public class SubjectRepository : ISubjectRepository
             sql,
             new { SchoolId = schoolId, CategoryId = categoryId },
             ConnName,
-            isProcedure: false);
+            isStoredProcedure: false);
     }
 
     /// <summary>
@@ -126,7 +126,7 @@ public class SubjectRepository : ISubjectRepository
             VALUES (@Id, @SchoolId, @OptionId, @CategoryId, @SubjectCode, @SubjectTitle,
                     @GceCode, @Coefficient, @TotalMark, @IsActive);";
 
-        await _dataAccess.SaveDataAsync(sql, subject, ConnName, isProcedure: false);
+        await _dataAccess.SaveDataAsync(sql, subject, ConnName, isStoredProcedure: false);
 
         try { await _syncTracker.LogChangeAsync("subjects", "INSERT", schoolId, subject.Id, subject); } catch { }
 
@@ -172,7 +172,7 @@ public class SubjectRepository : ISubjectRepository
                 TotalMark = @TotalMark, IsActive = @IsActive
             WHERE Id = @Id AND SchoolId = @SchoolId;";
 
-        await _dataAccess.SaveDataAsync(sql, subject, ConnName, isProcedure: false);
+        await _dataAccess.SaveDataAsync(sql, subject, ConnName, isStoredProcedure: false);
 
         try { await _syncTracker.LogChangeAsync("subjects", "UPDATE", schoolId, subject.Id, subject); } catch { }
 
@@ -201,7 +201,7 @@ public class SubjectRepository : ISubjectRepository
             subject.Id = await _idGenerator.NextIdAsync("subjects", schoolId);
             // Each row is its own SaveDataAsync call with no shared transaction. An exception ends
             // the loop and propagates before the sync log is written.
-            await _dataAccess.SaveDataAsync(sql, subject, ConnName, isProcedure: false);
+            await _dataAccess.SaveDataAsync(sql, subject, ConnName, isStoredProcedure: false);
         }
 
         try { await _syncTracker.LogBatchChangeAsync("subjects", "INSERT", schoolId, subjects); } catch { }
@@ -218,10 +218,10 @@ public class SubjectRepository : ISubjectRepository
             sql,
             new { Id = subjectId, SchoolId = schoolId },
             ConnName,
-            isProcedure: false);
+            isStoredProcedure: false);
 
         // As with the other deletes, the sync entry carries only the id.
-        try { await _syncTracker.LogChangeAsync("subjects", "DELETE", schoolId, subjectId); } catch { }
+        try { await _syncTracker.LogChangeAsync("subjects", "DELETE", schoolId, subjectId, null); } catch { }
 
         return true;
     }
@@ -234,7 +234,7 @@ public class SubjectRepository : ISubjectRepository
             sql,
             new { Id = subjectId, SchoolId = schoolId },
             ConnName,
-            isProcedure: false);
+            isStoredProcedure: false);
 
         return rows.FirstOrDefault() > 0;
     }
@@ -253,7 +253,7 @@ public class SubjectRepository : ISubjectRepository
             sql,
             new { SchoolId = schoolId, Code = subjectCode, Exclude = excludeSubjectId ?? 0L },
             ConnName,
-            isProcedure: false);
+            isStoredProcedure: false);
 
         // COUNT(1) returns a single row, so any count above zero means the code is taken.
         return rows.FirstOrDefault() > 0;

@@ -21,8 +21,7 @@ public class TeachingRequestRepository : ITeachingRequestRepository
     private readonly IIdGenerator _idGenerator;
     private readonly ISyncTracker _syncTracker;
     /// <summary>
-    /// Connection name passed to every data-access call. Every statement here runs with
-    /// useTransaction set to false.
+    /// Connection name passed to every data-access call.
     /// </summary>
     private const string ConnName = "Default";
 
@@ -110,7 +109,7 @@ public class TeachingRequestRepository : ITeachingRequestRepository
                 "ProposedCategoryId = @ProposedCategoryId, Coefficient = @Coefficient, TotalMark = @TotalMark, " +
                 "Status = @Status, Note = @Note, ReviewNote = NULL, RequestedAt = @RequestedAt, " +
                 "ReviewedBy = NULL, ReviewedAt = NULL, SubjectRegistrationId = NULL, EnrolledCount = 0 " +
-                "WHERE Id = @Id AND SchoolId = @SchoolId;", updated, ConnName, useTransaction: false);
+                "WHERE Id = @Id AND SchoolId = @SchoolId;", updated, ConnName);
 
             try { await _syncTracker.LogChangeAsync("teachingrequests", "UPDATE", request.SchoolId, existingId, updated); }
             catch { /* Sync is best effort. */ }
@@ -139,7 +138,7 @@ public class TeachingRequestRepository : ITeachingRequestRepository
             " @SubjectId, @ProposedTitle, @ProposedCode, @ProposedCategoryId, " +
             " @Coefficient, @TotalMark, @Status, @Note, NULL, " +
             " @RequestedAt, NULL, NULL, NULL, 0);",
-            request, ConnName, useTransaction: false);
+            request, ConnName);
 
         // Row(request) limits the sync payload to the stored columns.
         try { await _syncTracker.LogChangeAsync("teachingrequests", "INSERT", request.SchoolId, request.Id, Row(request)); }
@@ -156,7 +155,7 @@ public class TeachingRequestRepository : ITeachingRequestRepository
                   "\r\n            WHERE tr.SchoolId = @SchoolId AND tr.Id = @Id;";
 
         var rows = await _dataAccess.LoadDataAsync<TeachingRequest, object>(
-            sql, new { Id = id, SchoolId = schoolId }, ConnName, useTransaction: false);
+            sql, new { Id = id, SchoolId = schoolId }, ConnName);
         return rows.FirstOrDefault();
     }
 
@@ -172,7 +171,7 @@ public class TeachingRequestRepository : ITeachingRequestRepository
 
         var rows = await _dataAccess.LoadDataAsync<TeachingRequest, object>(sql,
             new { SchoolId = schoolId, AcademicYearId = academicYearId, Status = "Pending" },
-            ConnName, useTransaction: false);
+            ConnName);
         return rows.ToList();
     }
 
@@ -188,7 +187,7 @@ public class TeachingRequestRepository : ITeachingRequestRepository
 
         var rows = await _dataAccess.LoadDataAsync<TeachingRequest, object>(sql,
             new { SchoolId = schoolId, AcademicYearId = academicYearId, EmployeeId = employeeId },
-            ConnName, useTransaction: false);
+            ConnName);
         return rows.ToList();
     }
 
@@ -221,7 +220,7 @@ public class TeachingRequestRepository : ITeachingRequestRepository
                 EmployeeId = employeeId,
                 ClassId = classId,
                 Title = proposedTitle.Trim().ToUpperInvariant()
-            }, ConnName, useTransaction: false);
+            }, ConnName);
         return found.FirstOrDefault() > 0;
     }
 
@@ -270,7 +269,7 @@ public class TeachingRequestRepository : ITeachingRequestRepository
             snapshot.SubjectRegistrationId,
             snapshot.EnrolledCount,
             Pending = "Pending"
-        }, ConnName, useTransaction: false);
+        }, ConnName);
 
         // Zero changed rows means the id is unknown for this school or the request is no longer
         // Pending. In that case nothing is logged and the caller gets false.
@@ -296,7 +295,7 @@ public class TeachingRequestRepository : ITeachingRequestRepository
         var deleted = await _dataAccess.SaveDataAsync(sql,
             new { Id = id, SchoolId = schoolId, EmployeeId = employeeId,
                   Pending = "Pending" },
-            ConnName, useTransaction: false);
+            ConnName);
         // False covers a wrong id, a wrong school, another employee's request, or a request that
         // is already decided.
         if (deleted <= 0) return false;
@@ -328,7 +327,7 @@ public class TeachingRequestRepository : ITeachingRequestRepository
             new { Id = id, SchoolId = schoolId, ClassId = classId, SubjectId = subjectId,
                   Coefficient = coefficient, TotalMark = totalMark,
                   Pending = "Pending" },
-            ConnName, useTransaction: false);
+            ConnName);
         // False when the row is missing, belongs to another school or is no longer Pending.
         if (changed <= 0) return false;
 
@@ -364,7 +363,7 @@ public class TeachingRequestRepository : ITeachingRequestRepository
         var found = await _dataAccess.LoadDataAsync<long, object>(sql,
             new { SchoolId = schoolId, AcademicYearId = academicYearId, EmployeeId = employeeId,
                   ClassId = classId, SubjectId = subjectId },
-            ConnName, useTransaction: false);
+            ConnName);
         // Returns null when no row matches. LIMIT 1 picks a single row if several exist.
         return found.Any() ? found.First() : null;
     }

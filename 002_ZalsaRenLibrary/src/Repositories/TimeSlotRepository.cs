@@ -55,7 +55,7 @@ public class TimeSlotRepository : ITimeSlotRepository
         // variants skip soft-deleted slots and sort by SlotOrder, then by StartTime.
         return await _dataAccess.LoadDataAsync<TimeSlot, object>(
             sql, new { SchoolId = schoolId, TypeId = appliesToTypeId ?? 0L},
-            ConnName, useTransaction: false);
+            ConnName);
     }
 
     public async Task<TimeSlot?> GetByIdAsync(long schoolId, long id)
@@ -65,7 +65,7 @@ public class TimeSlotRepository : ITimeSlotRepository
             @"SELECT Id, SchoolId, Name, StartTime, EndTime, SlotOrder, IsBreak, AppliesToTypeId,
                                     CreatedAt, UpdatedAt, DeletedAt, RowVersion
                              FROM timeslots WHERE Id = @Id AND SchoolId = @SchoolId;",
-            new { Id = id, SchoolId = schoolId}, ConnName, useTransaction: false);
+            new { Id = id, SchoolId = schoolId}, ConnName);
         return rows.FirstOrDefault();
     }
 
@@ -88,7 +88,7 @@ public class TimeSlotRepository : ITimeSlotRepository
                                    AppliesToTypeId, CreatedAt, UpdatedAt, RowVersion)
             VALUES (@Id, @SchoolId, @Name, @StartTime, @EndTime, @SlotOrder, @IsBreak,
                     @AppliesToTypeId, @CreatedAt, @UpdatedAt, @RowVersion);",
-            entity, ConnName, useTransaction: false);
+            entity, ConnName);
 
         try { await _syncTracker.LogChangeAsync(Table, "INSERT", schoolId, entity.Id, entity); }
         catch { }
@@ -112,7 +112,7 @@ public class TimeSlotRepository : ITimeSlotRepository
                 IsBreak = @IsBreak, AppliesToTypeId = @AppliesToTypeId,
                 UpdatedAt = @UpdatedAt, RowVersion = @RowVersion
             WHERE Id = @Id AND SchoolId = @SchoolId;",
-            entity, ConnName, useTransaction: false);
+            entity, ConnName);
 
         try { await _syncTracker.LogChangeAsync(Table, "UPDATE", schoolId, entity.Id, entity); }
         catch { }
@@ -128,7 +128,7 @@ public class TimeSlotRepository : ITimeSlotRepository
             @"UPDATE timeslots SET DeletedAt = @Now, UpdatedAt = @Now, RowVersion = RowVersion + 1
                              WHERE Id = @Id AND SchoolId = @SchoolId;",
             new { Id = id, SchoolId = schoolId, Now = DateTime.UtcNow },
-            ConnName, useTransaction: false);
+            ConnName);
 
         try { await _syncTracker.LogChangeAsync(Table, "DELETE", schoolId, id, null); }
         catch { }
@@ -143,7 +143,7 @@ public class TimeSlotRepository : ITimeSlotRepository
                              FROM timeslotdays
                              WHERE SchoolId = @SchoolId AND TimeSlotId = @SlotId
                              ORDER BY DayOfWeek;",
-            new { SchoolId = schoolId, SlotId = timeSlotId}, ConnName, useTransaction: false);
+            new { SchoolId = schoolId, SlotId = timeSlotId}, ConnName);
     }
 
     public async Task<IEnumerable<TimeSlotDay>> GetDaysForSchoolAsync(long schoolId)
@@ -151,7 +151,7 @@ public class TimeSlotRepository : ITimeSlotRepository
         return await _dataAccess.LoadDataAsync<TimeSlotDay, object>(
             @"SELECT Id, SchoolId, TimeSlotId, DayOfWeek, IsEnabled
                              FROM timeslotdays WHERE SchoolId = @SchoolId;",
-            new { SchoolId = schoolId}, ConnName, useTransaction: false);
+            new { SchoolId = schoolId}, ConnName);
     }
 
     public async Task SetDaysAsync(long schoolId, long timeSlotId,
@@ -181,7 +181,7 @@ public class TimeSlotRepository : ITimeSlotRepository
                     @"UPDATE timeslotdays SET IsEnabled = @IsEnabled
                                          WHERE Id = @Id AND SchoolId = @SchoolId;",
                     new { Id = row.Id, SchoolId = schoolId, IsEnabled = enabled},
-                    ConnName, useTransaction: false);
+                    ConnName);
 
                 try { await _syncTracker.LogChangeAsync(DayTable, "UPDATE", schoolId, row.Id,
                         new { Id = row.Id, IsEnabled = enabled}); }
@@ -198,7 +198,7 @@ public class TimeSlotRepository : ITimeSlotRepository
                                      VALUES (@Id, @SchoolId, @TimeSlotId, @DayOfWeek, @IsEnabled);",
                     new { Id = id, SchoolId = schoolId, TimeSlotId = timeSlotId,
                           DayOfWeek = day, IsEnabled = enabled},
-                    ConnName, useTransaction: false);
+                    ConnName);
 
                 try { await _syncTracker.LogChangeAsync(DayTable, "INSERT", schoolId, id,
                         new { Id = id, SchoolId = schoolId, TimeSlotId = timeSlotId,

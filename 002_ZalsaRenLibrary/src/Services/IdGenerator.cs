@@ -118,7 +118,7 @@ public partial class IdGenerator : IIdGenerator
         // This check must come before the global-table one, because "schools" is in both sets; the
         // allocator runs on this connection with no transaction.
         if (string.Equals(tableName, "schools", StringComparison.OrdinalIgnoreCase))
-            return await SchoolIdAllocator.ReserveAsync(conn, transaction: null);
+            return await SchoolIdAllocator.ReserveAsync(conn, transaction: null, count: 1);
 
         if (BootstrapGlobalTables.Contains(tableName))
         {

@@ -3,8 +3,6 @@
  * reporting. Nothing here queries or updates them, so whoever fills the object decides how current
  * they are.
  */
-using ZalsaRen.Library.Sync;
-
 namespace ZalsaRen.Library.Services;
 
 /// <summary>

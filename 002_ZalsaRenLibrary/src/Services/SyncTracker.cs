@@ -13,7 +13,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
 using System.Runtime.CompilerServices;
 using Dapper;
-using ZalsaRen.Library.Entities;
 using ZalsaRen.Library.Infrastructure;
 
 namespace ZalsaRen.Library.Services;

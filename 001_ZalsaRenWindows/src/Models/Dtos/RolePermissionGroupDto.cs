@@ -1,6 +1,6 @@
 /*
  * Groups a role's permissions under one heading that can be opened and closed, counts how many
- * permissions have a state other than None against the total for a summary, and colours the role's
+ * permissions have a state other than NotGranted against the total for a summary, and colours the role's
  * name with the same palette the role chips use.
  */
 using System.Collections.ObjectModel;
@@ -32,12 +32,12 @@ public class RolePermissionGroupDto : ViewModelBase
         get
         {
             // Counted afresh on every read by walking the collection, so a permission in any state
-            // other than None counts as granted; nothing in this class raises a change notice for
+            // other than NotGranted counts as granted; nothing in this class raises a change notice for
             // this count or for TotalCount.
             var count = 0;
             foreach (var permission in Permissions)
             {
-                if (permission.State != PermissionState.None)
+                if (permission.State != PermissionState.NotGranted)
                 {
                     count++;
                 }

@@ -1,3 +1,5 @@
+using ZalsaRen.Windows.Reporting.Core.Layout;
+
 namespace ZalsaRen.Windows.Reporting.Core;
 
 /// <summary>A single problem found while checking a template.</summary>

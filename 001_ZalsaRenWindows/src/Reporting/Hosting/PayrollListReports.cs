@@ -142,8 +142,8 @@ public static class PayrollListReports
         // Any code other than the bank-transfer code gets a register sample, and only the first
         // sampled document is used.
         object document = reportTypeCode == BankTransferReportTypeCode
-            ? PayrollListSamples.BankTransfer(sampled: 1, photos).First()
-            : PayrollListSamples.Register(sampled: 1, photos).First();
+            ? PayrollListSamples.BankTransfer(count: 1, photos).First()
+            : PayrollListSamples.Register(count: 1, photos).First();
 
         // The sample's school is replaced by the context's school. The sample's own bank details
         // stay only when the school has none.

@@ -81,5 +81,5 @@ public static class PayslipReports
     /// Windows, "Term 1/2" becomes "Term 12" and then "Term_12".
     /// </summary>
     private static string Safe(string value) =>
-        new(value.Where(c => !Path.GetInvalidFileNameChars().Contains(c)).ToArray()).Replace(' ', '_');
+        new string(value.Where(c => !Path.GetInvalidFileNameChars().Contains(c)).ToArray()).Replace(' ', '_');
 }

@@ -118,7 +118,7 @@ public static class PrintVerification
             Payer: null, Blank(service.StudentName), Blank(service.ClassName), service.AcademicYear, service.TotalPaid, Currency,
             [.. service.Lines.Select(l => new SnapshotLine(l.ServiceName, l.AmountPaid))]),
         OtherIncomeReceiptDocument other => new ReceiptSnapshot(
-            Payer: Blank(other.PayerName), StudentName: null, ClassName: null, other.AcademicYear, other.Total, Currency,
+            Payer: Blank(other.PayerName), Student: null, Class: null, other.AcademicYear, other.Total, Currency,
             [.. other.Lines.Select(l => new SnapshotLine(string.IsNullOrWhiteSpace(l.Details) ? l.Source : $"{l.Source} — {l.Details}", l.Amount))]),
         _ => throw new ArgumentOutOfRangeException(nameof(receipt)),
     };

@@ -62,7 +62,7 @@ public static class ReceiptReports
         // Loading the template is a separate call from PrepareAsync; it only supplies the schema
         // key, and two sample documents are made from it.
         var documents = SampleDocuments.For(host.LoadTemplate(templatePath).Template.DataSchema, count: 2,
-            photosDirectory: Path.Combine(AppContext.BaseDirectory, "Assets", "AppImages"));
+            imagesDirectory: Path.Combine(AppContext.BaseDirectory, "Assets", "AppImages"));
         // Only documents that are receipts get the school's details; anything else is left as
         // generated.
         foreach (var receipt in documents.OfType<ReceiptDocument>())

@@ -42,16 +42,16 @@ namespace ZalsaRen.Windows.Reporting.Hosting
 
         /// <summary>
         /// Position and OutOf of 0 or less become null, and the promotion comment is dropped when
-        /// no promotion was decided. A constant 20 is passed both as the snapshot Coefficient and
+        /// no promotion was decided. A constant 20 is passed both as the snapshot's OutOf and
         /// as the third value of every subject entry. Only Subject lines go into the snapshot, so
         /// category and subtotal lines never appear in it.
         /// </summary>
         private static ReportCardSnapshot SnapshotOf(ReportCardDocument document, string year) => new(
-            StudentName: document.StudentName, ClassName: document.ClassName, SessionName: document.SessionName, AcademicYear: year,
-            Average: document.Average, Coefficient: 20, Position: document.Position > 0 ? document.Position : null,
-            OutOf: document.OutOf > 0 ? document.OutOf : null,
-            PromotionComment: document.PromotionDecided ? document.PromotionComment : null,
-            OverallRemark: string.IsNullOrWhiteSpace(document.OverallRemark) ? null : document.OverallRemark,
+            Student: document.StudentName, Class: document.ClassName, Term: document.SessionName, AcademicYear: year,
+            Average: document.Average, OutOf: 20, Position: document.Position > 0 ? document.Position : null,
+            ClassSize: document.OutOf > 0 ? document.OutOf : null,
+            Decision: document.PromotionDecided ? document.PromotionComment : null,
+            Remark: string.IsNullOrWhiteSpace(document.OverallRemark) ? null : document.OverallRemark,
             Subjects:
             [
                 .. document.Lines.Where(l => l.IsSubject).Select(l => new SnapshotSubject(l.Title, l.Average, 20, l.Coefficient, null, string.IsNullOrWhiteSpace(l.Remark) ? null : l.Remark)),

@@ -56,6 +56,7 @@ public sealed class ReportRunner : IReportRunner
         // The signing images and names are merged into the school identity, so templates read them
         // as school fields.
         var identity = branding.Identity.WithSigning(signing.Signature, signing.Name, signing.Title, signing.Stamp);
+        LetterheadDesign letterhead = await designs.GetLetterheadAsync(reportTypeCode).ConfigureAwait(false);
         var context = new ReportRunContext
         {
             ReportTypeCode = reportTypeCode,
@@ -64,9 +65,8 @@ public sealed class ReportRunner : IReportRunner
             Theme = branding.Theme,
             Language = language,
             PrintedBy = _services.GetService<IUserSessionService>()?.CurrentUser?.FullName ?? string.Empty,
+            Letterhead = letterhead,
         };
-        LetterheadDesign letterhead = await designs.GetLetterheadAsync(reportTypeCode).ConfigureAwait(false);
-        context.Letterhead = letterhead;
         return context;
     }
 

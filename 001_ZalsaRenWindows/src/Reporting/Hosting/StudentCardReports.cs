@@ -3,7 +3,6 @@ using System.IO;
 using Microsoft.Extensions.DependencyInjection;
 using ZalsaRen.Library.Services;
 using ZalsaRen.Library.Services.Verification;
-using ZalsaRen.Windows.Reporting.Catalog;
 using ZalsaRen.Windows.Reporting.Core.Binding;
 using ZalsaRen.Windows.Reporting.Documents;
 using ZalsaRen.Windows.Reporting.Documents.IdCards;
@@ -30,7 +29,7 @@ public static class StudentCardReports
 
     /// <summary>Staff access card.</summary>
     public static readonly StudentCardKind AccessCard = new(
-        "AccessCard", "StudentDetails_Report_AccessCard", "Access Card", "AccessCard", VerifiableDocument.StaffAccessCard);
+        "AccessCard", "StudentDetails_Report_AccessCard", "Access Card", "AccessCard", VerifiableDocument.AccessCard);
 
     /// <summary>All card reports.</summary>
     public static IReadOnlyList<StudentCardKind> All { get; } = [IdCard, AccessCard];

@@ -67,16 +67,16 @@ public static class StudentLetterReports
                 continue;
             }
 
-            // The codes are awaited one at a time in list order, with approval and record ids
+            // The codes are awaited one at a time in list order, with the period and headline
             // passed as 0. A blank reference is sent as null rather than as an empty string.
             document.QrContent = await PrintVerification.ForStudentDocumentAsync(
                 verification,
                 VerifiableDocument.Certificate,
                 schoolId,
                 source.StudentId,
-                approvalId: 0,
+                periodId: 0,
                 yearId,
-                recordId: 0,
+                headline: 0,
                 new CertificateSnapshot(
                     document.Student.FullName,
                     document.Student.ClassName,

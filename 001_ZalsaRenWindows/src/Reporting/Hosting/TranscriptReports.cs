@@ -254,17 +254,17 @@ public static class TranscriptReports
                 schoolId, data.StudentId, 0, yearId,
                 (long)Math.Round((document.CumulativeAverage ?? 0) * 100, MidpointRounding.AwayFromZero),
                 new ReportCardSnapshot(
-                    studentName: document.StudentName,
-                    className: document.CurrentClass,
-                    periodName: document.PeriodLabel,
-                    academicYearName: schoolContext.CurrentAcademicYearName ?? string.Empty,
-                    average: document.CumulativeAverage,
-                    totalOutOf: 20d,
-                    classPosition: null,
-                    classSize: null,
-                    conduct: null,
-                    remark: string.IsNullOrWhiteSpace(document.CumulativeRemark) ? null : document.CumulativeRemark,
-                    subjects: null),
+                    Student: document.StudentName,
+                    Class: document.CurrentClass,
+                    Term: document.PeriodLabel,
+                    AcademicYear: schoolContext.CurrentAcademicYearName ?? string.Empty,
+                    Average: document.CumulativeAverage,
+                    OutOf: 20d,
+                    Position: null,
+                    ClassSize: null,
+                    Decision: null,
+                    Remark: string.IsNullOrWhiteSpace(document.CumulativeRemark) ? null : document.CumulativeRemark,
+                    Subjects: null),
                 issuedBy);
         }
     }

@@ -159,7 +159,7 @@ public static class GdiPrinter
     /// B5 ISO from B5 JIS or Letter from Letter Plus, and the driver prints to whichever it
     /// was handed – so a wrong match here is an invisible wrong-size print.
     /// </summary>
-    private static PaperSize? PaperFor(PrinterSettings settings, PrintTicket ticket)
+    private static System.Drawing.Printing.PaperSize? PaperFor(PrinterSettings settings, PrintTicket ticket)
     {
         // With no media size in the ticket, the driver's paper is left untouched.
         var media = ticket.PageMediaSize;
@@ -177,7 +177,7 @@ public static class GdiPrinter
                 // Letter given as 816 × 1056 becomes 850 × 1100. It matches an 850 × 1100 or 1100
                 // × 850 paper within Close's tolerance, and the first match in the driver's list
                 // wins.
-                foreach (PaperSize p in settings.PaperSizes)
+                foreach (System.Drawing.Printing.PaperSize p in settings.PaperSizes)
                     if ((Close(p.Width, pw) && Close(p.Height, ph)) ||
                         (Close(p.Height, pw) && Close(p.Width, ph)))
                         return p;
@@ -186,7 +186,7 @@ public static class GdiPrinter
             // Reached only when no size matched or the ticket gave none; the first paper of that
             // kind is taken.
             if (KindOf(media.PageMediaSizeName) is { } kind)
-                foreach (PaperSize p in settings.PaperSizes)
+                foreach (System.Drawing.Printing.PaperSize p in settings.PaperSizes)
                     if (p.Kind == kind)
                         return p;
         }

@@ -528,7 +528,7 @@ public sealed class ReportViewerViewModel : ViewModelBase, IDisposable
                               ?? throw new InvalidOperationException("These pages cannot be ganged onto sheets.");
             // Receipts are ganged with no rotation, every page in document order, so an original
             // and its duplicate land next to each other.
-            _sheets = Imposition.NUp(ticket, sheetLayout, rotateAlternate: false, mirror: false);
+            _sheets = Imposition.NUp(ticket, sheetLayout, mirrorColumns: false, adoptPages: false);
             // Labels count from 1, and Index is the position in Pages, which CurrentIndex relies
             // on.
             for (var i = 0; i < _sheets.Count; i++)
@@ -547,10 +547,10 @@ public sealed class ReportViewerViewModel : ViewModelBase, IDisposable
                                               _sheetOrientation)
                               ?? throw new InvalidOperationException("These pages cannot be ganged onto sheets.");
 
-            // Backs are ganged with rotateAlternate set and fronts without, so the back sheet at
+            // Backs are ganged with their columns mirrored and fronts without, so the back sheet at
             // each index pairs with the front sheet at the same index.
-            var fronts = Imposition.NUp(singles, sheetLayout, rotateAlternate: false, mirror: false);
-            var sheetBacks = Imposition.NUp(backs, sheetLayout, rotateAlternate: true, mirror: false);
+            var fronts = Imposition.NUp(singles, sheetLayout, mirrorColumns: false, adoptPages: false);
+            var sheetBacks = Imposition.NUp(backs, sheetLayout, mirrorColumns: true, adoptPages: false);
             _sheets = new List<RenderPage>();
             // Fronts and backs alternate in both lists: with three front sheets and two back
             // sheets the order is front 1, back 1, front 2, back 2, front 3.

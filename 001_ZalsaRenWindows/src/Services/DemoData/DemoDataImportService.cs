@@ -12,7 +12,6 @@ using System.Collections.Concurrent;
 using System.Data.Common;
 using System.Diagnostics;
 using System.IO;
-using ZalsaRen.Library.Constants;
 using ZalsaRen.Library.Infrastructure;
 using ZalsaRen.Library.Services;
 using Microsoft.Extensions.Logging;

@@ -23,6 +23,7 @@ using ZalsaRen.Library.Repositories.Interfaces;
 using ZalsaRen.Library.Services;
 using ZalsaRen.Windows.Infrastructure;
 using ZalsaRen.Windows.Services;
+using ZalsaRen.Windows.ViewModels.Forms;
 using ZalsaRen.Windows.ViewModels;
 
 namespace ZalsaRen.Windows.ViewModels.Controls;

@@ -12,6 +12,7 @@ using ZalsaRen.Library.Repositories.Interfaces;
 using ZalsaRen.Library.Services;
 using ZalsaRen.Windows.Infrastructure;
 using ZalsaRen.Windows.Services;
+using ZalsaRen.Windows.ViewModels.Forms;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

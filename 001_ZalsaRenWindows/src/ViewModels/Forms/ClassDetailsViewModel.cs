@@ -200,7 +200,7 @@ public class ClassDetailsViewModel : ViewModelBase
         // Each report becomes a menu item with its localized title. The first is preselected so
         // the preview command is enabled at once; an empty report list leaves it disabled.
         AvailableReports.ReplaceAll(_reports.AvailableReports
-            .Select(r => new ClassReportMenuItem(r.Code, _localization.Translate(r.Key, r.Fallback))));
+            .Select(r => new ClassReportMenuItem(r.Code, _localization.Translate(r.TitleKey, r.TitleDefault))));
         SelectedReport = AvailableReports.FirstOrDefault();
         PreviewReportCommand = new AsyncRelayCommand(_ => PreviewReportAsync(),
             _ => !IsReportBusy && SelectedReport is not null);

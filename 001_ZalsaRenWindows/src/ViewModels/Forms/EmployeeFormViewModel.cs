@@ -30,7 +30,6 @@ using ZalsaRen.Library.Services;
 using ZalsaRen.Windows.Infrastructure;
 using ZalsaRen.Windows.Models;
 using ZalsaRen.Windows.Services;
-using ZalsaRen.Windows.Ui;
 using ZalsaRen.Windows.ViewModels.Pages.Submodules.Registration;
 
 namespace ZalsaRen.Windows.ViewModels.Forms;

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Models.DTOs;
 using ZalsaRen.Library.Services;
-using ZalsaRen.Library.Workflows;
 using ZalsaRen.Windows.Infrastructure;
 
 namespace ZalsaRen.Windows.ViewModels.Forms;

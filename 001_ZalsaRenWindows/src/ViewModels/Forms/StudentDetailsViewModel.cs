@@ -14,7 +14,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Windows.Media;
-using ZalsaRen.Library.Data.Common;
 using ZalsaRen.Library.Models.DTOs;
 using ZalsaRen.Library.Repositories.Interfaces;
 using ZalsaRen.Library.Services;

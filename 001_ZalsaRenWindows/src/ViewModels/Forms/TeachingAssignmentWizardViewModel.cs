@@ -16,8 +16,6 @@ using ZalsaRen.Library.Repositories.Interfaces;
 using ZalsaRen.Library.Services;
 using ZalsaRen.Windows.Infrastructure;
 using ZalsaRen.Windows.Services;
-using ZalsaRen.Windows.Services.Dialogs;
-using ZalsaRen.Windows.ViewModels.Lines;
 
 namespace ZalsaRen.Windows.ViewModels.Forms;
 

@@ -6,7 +6,6 @@
  * base-class SetField and SetFieldChanged helpers.
  */
 using ZalsaRen.Library.Models;
-using ZalsaRen.Windows.ViewModels.HigherForms;
 
 namespace ZalsaRen.Windows.ViewModels.Forms;
 

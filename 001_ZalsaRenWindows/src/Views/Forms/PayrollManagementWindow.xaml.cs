@@ -3,7 +3,6 @@
  * window has loaded.
  */
 using Microsoft.Extensions.DependencyInjection;
-using ZalsaRen.Library.Configuration;
 using ZalsaRen.Windows.Services;
 using ZalsaRen.Windows.ViewModels.Pages.Submodules.Management;
 using System.Windows;

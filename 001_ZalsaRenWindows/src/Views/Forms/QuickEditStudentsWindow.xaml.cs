@@ -2,7 +2,6 @@
  * Shows the quick student edit form bound to its view model and closes it with a true dialog
  * result when the view model raises RequestClose.
  */
-using ZalsaRen.Windows.Common.Dialogs;
 using ZalsaRen.Windows.ViewModels.Forms;
 using System.Windows;
 

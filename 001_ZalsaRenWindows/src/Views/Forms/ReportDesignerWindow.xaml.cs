@@ -2,7 +2,6 @@
  * Hosts the report designer and calls the view model's Close whenever the window closes, whatever
  * closed it.
  */
-using ZalsaRen.Windows.Common.Dialogs;
 using ZalsaRen.Windows.ViewModels.Settings;
 using System.Windows;
 

@@ -2,7 +2,6 @@
  * Runs the restore from the server. When the view model raises CloseRequested, the window closes
  * with Restored as its dialog result. Any close is refused while a restore is running.
  */
-using ZalsaRen.Windows.Common.Dialogs;
 using ZalsaRen.Windows.ViewModels.Forms;
 using System.Windows;
 

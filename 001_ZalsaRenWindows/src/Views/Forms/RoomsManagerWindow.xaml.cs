@@ -2,7 +2,6 @@
  * Shows the rooms manager and initialises its view model after the window loads. No close request
  * is wired, so only the window itself closes it.
  */
-using ZalsaRen.Windows.Common.Dialogs;
 using ZalsaRen.Windows.ViewModels.Forms;
 using System.Windows;
 

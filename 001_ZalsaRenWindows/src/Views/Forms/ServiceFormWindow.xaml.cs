@@ -2,7 +2,6 @@
  * Shows the service add/edit form and closes it on CloseRequested, without setting a dialog
  * result.
  */
-using ZalsaRen.Windows.Common.Dialogs;
 using ZalsaRen.Windows.ViewModels.Forms;
 using System.Windows;
 

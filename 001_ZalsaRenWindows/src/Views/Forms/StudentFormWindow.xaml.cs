@@ -2,7 +2,6 @@
  * Shows the student add/edit form and loads its view model after the window loads. It closes with
  * whatever result the view model passes through CloseRequested.
  */
-using ZalsaRen.Windows.Common.Dialogs;
 using ZalsaRen.Windows.ViewModels.Forms;
 using System.Windows;
 

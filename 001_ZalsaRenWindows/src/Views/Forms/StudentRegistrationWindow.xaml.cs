@@ -3,7 +3,6 @@
  * the returning-student list loads on the first visit to the second tab. The window closes on
  * CloseRequested.
  */
-using ZalsaRen.Windows.Common.Dialogs;
 using ZalsaRen.Windows.ViewModels;
 using ZalsaRen.Windows.ViewModels.Forms;
 using System.Windows;

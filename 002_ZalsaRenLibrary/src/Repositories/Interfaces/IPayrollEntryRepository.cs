@@ -64,6 +64,6 @@ namespace ZalsaRen.Library.Repositories.Interfaces
         Task<int> DeleteByPeriodAsync(long schoolId, long periodId);
         /// <summary>Regenerate's delete, scoped to UNPAID entries only — a Paid slip is the money
         /// record and survives; returns (entriesRemoved, paidEntriesKept). IMPLEMENTATION CONTRACT.</summary>
-        Task<(int removed, int keptPaid)> DeleteUnpaidByPeriodAsync(long schoolId, long periodId);
+        Task<(int Deleted, int Kept)> DeleteUnpaidByPeriodAsync(long schoolId, long periodId);
     }
 }

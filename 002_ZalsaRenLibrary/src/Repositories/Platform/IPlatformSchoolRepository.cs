@@ -14,6 +14,6 @@ public interface IPlatformSchoolRepository
 {
     Task<IReadOnlyList<SchoolAdminRow>> GetAllAsync();
     Task<SchoolAdminRow?> GetAsync(long schoolId);
-    Task<(long id, string label)?> GetCurrentAcademicYearAsync();
+    Task<(long Id, string Name)?> GetCurrentAcademicYearAsync();
     Task<IReadOnlyList<SchoolDeviceRow>> GetDevicesAsync(long schoolId);
 }

@@ -66,3 +66,13 @@ public sealed record EnrolmentDropBatch(
     /// the tray must say so rather than offer a control that does not work.</summary>
     public bool CanRestore => !RestoredAt.HasValue;
 }
+
+/// <summary>Previews, performs and undoes drops of unmarked enrollments.</summary>
+public interface ICourseEnrolmentDropService
+{
+    Task<EnrolmentDropPreview> PreviewAsync(EnrolmentDropRequest request, CancellationToken ct = default);
+
+    Task<EnrolmentDropOutcome> DropAsync(EnrolmentDropRequest request, long? droppedBy, CancellationToken ct = default);
+
+    Task<int> RestoreAsync(long schoolId, string batchId, long? restoredBy, CancellationToken ct = default);
+}

@@ -7,14 +7,12 @@
  */
 using Dapper;
 using MySqlConnector;
-using ZalsaRen.Library.Data;
 using ZalsaRen.Library.Models;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Text;
-using static ZalsaRen.Library.Services.Academics.ReportCardEngine;
 
 namespace ZalsaRen.Library.Services.Academics
 {

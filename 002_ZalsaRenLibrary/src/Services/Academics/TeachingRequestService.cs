@@ -243,22 +243,22 @@ public sealed class TeachingRequestService : ITeachingRequestService
         // accept the decision, AlreadyDecided is returned and the writes above stay in place.
         if (!await _requests.DecideAsync(
                 schoolId, requestId, "Approved", reviewedBy, reviewNote,
-                registrationId: registrationId, enrollmentsCreated: enrolled))
+                subjectRegistrationId: registrationId, enrolledCount: enrolled))
             return TeachingRequestOutcome.AlreadyDecided;
 
         // The teacher is told only after the decision has been saved.
         await TellTeacherAsync(schoolId, request, approved: true, reason: null, ct);
 
         return new TeachingRequestOutcome(
-            Decided: true,
+            Approved: true,
             SubjectId: subjectId,
             SubjectWasCreated: subjectWasCreated,
-            RegistrationId: registrationId,
+            SubjectRegistrationId: registrationId,
             RegistrationWasCreated: registrationWasCreated,
             TeacherWasAssigned: teacherWasAssigned,
-            StudentsRead: studentIds.Distinct().Count(),
-            ExamsCovered: examIds.Count,
-            EnrollmentsCreated: enrolled,
+            StudentsChosen: studentIds.Distinct().Count(),
+            AssessmentsFound: examIds.Count,
+            Enrolled: enrolled,
             SlotsWanted: slotsWanted);
     }
 

@@ -19,7 +19,7 @@ public sealed record PhoneCountry(
     string DialCode,
     string NameEn,
     string NameFr,
-    int    MinDigits           = DefaultMinDigits,
+    int    MinDigits           = PhoneCountry.DefaultMinDigits,
     int    MaxDigits           = 0,
     bool   KeepsLeadingZero    = false)
 {

@@ -81,12 +81,12 @@ public sealed class CashPaymentService : ICashPaymentService {
 
         // ---- 1. The basic gates, in order. ----
         if (request.ExpenseAccountId <= 0)
-            return CashPaymentSaveResult.Refuse(CashPaymentRefusal.ExpenseAccountRequired);
+            return CashPaymentSaveResult.Refuse(CashPaymentRefusal.ExpenseRequired);
 
         // A withdrawal always names the account it came from; the UI submits the
         // resolved account id.
         if (request.CashAccountId <= 0)
-            return CashPaymentSaveResult.Refuse(CashPaymentRefusal.CashAccountRequired);
+            return CashPaymentSaveResult.Refuse(CashPaymentRefusal.CashRequired);
 
         // A zero or negative amount is refused.
         if (request.Amount <= 0)
@@ -122,7 +122,7 @@ public sealed class CashPaymentService : ICashPaymentService {
             // is refused.
             existing = await _payments.GetPaymentByIdAsync(schoolId, existingId);
             if (existing is null)
-                return CashPaymentSaveResult.Refuse(CashPaymentRefusal.PaymentNotFound);
+                return CashPaymentSaveResult.Refuse(CashPaymentRefusal.NotFound);
         }
 
         // These two values must be captured here because step 6 overwrites the same existing
@@ -145,7 +145,7 @@ public sealed class CashPaymentService : ICashPaymentService {
                 // For example, if 3000 has been recovered, an edit to 2500 or to the Expense type
                 // is refused and 3000 is returned to the caller.
                 return CashPaymentSaveResult.Refuse(
-                    CashPaymentRefusal.AdvancePartlyRecovered,
+                    CashPaymentRefusal.AdvanceAlreadyRecovered,
                     existingAdvance.AmountRecovered);
             }
         }
@@ -162,7 +162,7 @@ public sealed class CashPaymentService : ICashPaymentService {
                 entry.Status == "Pending") {
                 // A missing entry, another employee's entry and a Pending entry all give the same
                 // refusal.
-                return CashPaymentSaveResult.Refuse(CashPaymentRefusal.PayrollEntryNotPayable);
+                return CashPaymentSaveResult.Refuse(CashPaymentRefusal.EntryNotPayable);
             }
 
             // Editing a voucher frees up what it had already paid, so that money is
@@ -178,7 +178,7 @@ public sealed class CashPaymentService : ICashPaymentService {
             // Amount equal to allowed is accepted and pays the entry off exactly; the refusal
             // reports allowed as the maximum.
             if (request.Amount > allowed)
-                return CashPaymentSaveResult.Refuse(CashPaymentRefusal.AmountExceedsOutstanding, allowed);
+                return CashPaymentSaveResult.Refuse(CashPaymentRefusal.OverPaysEntry, allowed);
         }
 
         // This is the last cancellation point before any write; after it the voucher, advance and
@@ -251,7 +251,7 @@ public sealed class CashPaymentService : ICashPaymentService {
         // The lookup is school-scoped, like the one in SaveAsync.
         var payment = await _payments.GetPaymentByIdAsync(schoolId, paymentId);
         if (payment is null)
-            return CashPaymentDeleteResult.Refuse(CashPaymentRefusal.PaymentNotFound);
+            return CashPaymentDeleteResult.Refuse(CashPaymentRefusal.NotFound);
 
         // The advance is found through the voucher id, the same link that SyncAdvanceAsync writes.
         var advance = await _advances.GetByPaymentIdAsync(schoolId, paymentId);
@@ -261,7 +261,7 @@ public sealed class CashPaymentService : ICashPaymentService {
         // to go first.
         if (advance is not null && advance.AmountRecovered > 0)
             return CashPaymentDeleteResult.Refuse(
-                CashPaymentRefusal.AdvancePartlyRecovered, advance.AmountRecovered);
+                CashPaymentRefusal.AdvanceAlreadyRecovered, advance.AmountRecovered);
 
         ct.ThrowIfCancellationRequested();
 

@@ -98,12 +98,12 @@ public sealed class FeeCollectionService : IFeeCollectionService {
                     SchoolFeeId        : sf.Id,
                     FeeId              : sf.FeeId,
                     FeeName            : feeNames.TryGetValue(sf.FeeId, out var n) ? n : string.Empty,
-                    SchoolFee          : sf.FeeAmount,
+                    Due                : sf.FeeAmount,
                     Paid               : paid,
                     Discount           : discountByFee.GetValueOrDefault(sf.Id),
                     ExistingCollectionId: batchRow?.Id,
-                    ReceiptNumber      : batchRow?.ReceiptNumber,
-                    Amount             : batchRow?.AmountReceived ?? 0);
+                    ExistingReceiptNumber: batchRow?.ReceiptNumber,
+                    ExistingAmount     : batchRow?.AmountReceived ?? 0);
             })
             .ToList();
 
@@ -117,9 +117,9 @@ public sealed class FeeCollectionService : IFeeCollectionService {
         // Gates run in this order and the first failure is returned; nothing is read or written
         // before they pass.
         if (request.StudentId <= 0)
-            return FeeCollectionSaveResult.Refuse(FeeCollectionRefusal.StudentRequired);
+            return FeeCollectionSaveResult.Refuse(FeeCollectionRefusal.NoStudent);
         if (request.CashAccountId <= 0)
-            return FeeCollectionSaveResult.Refuse(FeeCollectionRefusal.CashAccountRequired);
+            return FeeCollectionSaveResult.Refuse(FeeCollectionRefusal.NoCashAccount);
 
         // Entries with a zero amount are dropped before every later check, so they are neither
         // saved nor counted.
@@ -127,9 +127,9 @@ public sealed class FeeCollectionService : IFeeCollectionService {
             .Where(e => e.Amount != 0)
             .ToList();
         if (entries.Count == 0)
-            return FeeCollectionSaveResult.Refuse(FeeCollectionRefusal.NothingToSave);
+            return FeeCollectionSaveResult.Refuse(FeeCollectionRefusal.NothingEntered);
         if (entries.Any(e => e.Amount < 0))
-            return FeeCollectionSaveResult.Refuse(FeeCollectionRefusal.AmountInvalid);
+            return FeeCollectionSaveResult.Refuse(FeeCollectionRefusal.NegativeAmount);
 
         // Ground the entries in the student's real charge sheet: every fee must be
         // one charged to this class and year; the line carries the authoritative

@@ -146,12 +146,12 @@ public static class FeeControlCalculator
         // PercentPaid is Math.Round with its default banker's rounding of the mean, so students at
         // 100 and 25 give 62.5, which rounds to 62.
         return new FeeControlSummary(
-            TotalStudents: rows.Count,
+            StudentCount: rows.Count,
             TotalDue: rows.Sum(r => r.FeeDue),
             TotalPaid: rows.Sum(r => r.Paid),
             TotalDiscount: rows.Sum(r => r.Discount),
-            TotalOutstanding: rows.Sum(r => r.Balance),
-            PercentPaid: (int)Math.Round(rows.Average(r => r.PercentPaid)));
+            TotalBalance: rows.Sum(r => r.Balance),
+            AveragePercentPaid: (int)Math.Round(rows.Average(r => r.PercentPaid)));
     }
 
     /// <summary>
@@ -196,7 +196,7 @@ public static class FeeControlCalculator
             .Select(sf => new StudentFeeLine(
                 SchoolFeeId: sf.Id,
                 FeeName: feeNameById.GetValueOrDefault(sf.FeeId, string.Empty),
-                FeeAmount: sf.FeeAmount,
+                Amount: sf.FeeAmount,
                 Paid: paidByFee.GetValueOrDefault(sf.Id),
                 Discount: discountByFee.GetValueOrDefault(sf.Id)))
             .OrderByDescending(l => l.Balance)

@@ -78,12 +78,12 @@ public static class FinanceAnalysisCalculator
             : 0;
 
         return new FinanceAnalysisResult(
-            Revenue: revenue,
-            Expenses: expenses,
+            TotalRevenue: revenue,
+            TotalExpenses: expenses,
             NetCashFlow: revenue - expenses,
-            ExpectedStudentFees: expectedStudentFees,
-            CollectedStudentFees: collectedStudentFees,
-            FeeCollectionRate: feeCollectionRate,
+            ExpectedFees: expectedStudentFees,
+            FeeRevenue: collectedStudentFees,
+            CollectionRate: feeCollectionRate,
             Monthly: ComputeMonthly(periodCollections, periodPayments),
             RevenueByType: ComputeRevenueByType(periodCollections, fees, schoolFees, accounts, labels),
             ByClass: ComputeByClass(yearStudentCollections, schoolFees, codeToCount, classIdToCode));
@@ -169,7 +169,7 @@ public static class FinanceAnalysisCalculator
         foreach (var sf in schoolFees)
         {
             // These are the same lookups the headline figure uses, so the class rows' expected
-            // values add up to ExpectedStudentFees.
+            // values add up to ExpectedFees.
             if (!classIdToCode.TryGetValue(sf.ClassId, out var code)) continue;
             expected[code] = expected.GetValueOrDefault(code) + sf.FeeAmount * codeToCount.GetValueOrDefault(code, 0);
         }

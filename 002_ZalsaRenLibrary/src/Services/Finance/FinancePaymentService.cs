@@ -3,11 +3,9 @@
  * reasons. It also defines the result records for saving and deleting a payment. Each result
  * record has factories that keep success and refusal values consistent.
  */
-using ZalsaRen.Library.Helpers;
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Repositories;
 using ZalsaRen.Library.Repositories.Interfaces;
-using ZalsaRen.Library.Services.Receipts;
 
 namespace ZalsaRen.Library.Services.Finance;
 
@@ -47,7 +45,17 @@ public enum CashPaymentRefusal
     CashNotAsset,
     EmployeeRequired,
     Overdraft,
-    Unsaved
+    Unsaved,
+    ExpenseRequired,
+    CashRequired,
+    AmountInvalid,
+    PaymentTypeInvalid,
+    PayrollEntryRequired,
+    InstalmentsInvalid,
+    NotFound,
+    OverPaysEntry,
+    AdvanceAlreadyRecovered,
+    EntryNotPayable
 }
 
 /// <summary>The outcome of saving a cash payment.</summary>

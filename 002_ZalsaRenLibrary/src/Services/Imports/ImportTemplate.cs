@@ -10,6 +10,8 @@ public sealed class ImportTemplateException : Exception
 {
     /// <summary>What went wrong, as a stable value the caller can branch on.</summary>
     public ImportTemplateProblem Problem { get; }
+
+    public ImportTemplateException(ImportTemplateProblem problem) : base(problem.ToString()) => Problem = problem;
 }
 /// <summary>
 /// One literal word in the template, known in both of this template's

@@ -47,7 +47,7 @@ public sealed class MarkCompletionService : IMarkCompletionService
         // Expected 25 for that subject and exam. With 20 marks entered and 12 of them approved,
         // the row carries Entered 20 and Approved 12. The latest entry time comes back as text in
         // LastEnteredAtText, taken from the group's maximum EnteredAt.
-        return await _dataAccess.LoadDataAsync<MarkCompletionRow, object>(sql: @"
+        return await _dataAccess.LoadDataAsync<MarkCompletionRow, object>(sqlStatement: @"
             SELECT
                 ce.ClassId,
                 c.ClassCode,
@@ -118,8 +118,8 @@ public sealed class MarkCompletionService : IMarkCompletionService
             ORDER BY c.ClassCode, s.SubjectTitle, e.ExamCode;",
             parameters: new { SchoolId = schoolId, AcademicYearId = academicYearId,
                               SessionId = sessionId, ExamId = examId ?? 0 },
-            connectionId: ConnName,
-            useStoredProcedure: false);
+            connectionStringName: ConnName,
+            isStoredProcedure: false);
     }
 
     /// <summary>
@@ -133,7 +133,7 @@ public sealed class MarkCompletionService : IMarkCompletionService
         // TeachersAssigned ignores the session and exam, so it stays the same across every session
         // of a year. It counts people rather than assignments: three assignments held by two
         // employees give 2.
-        var row = await _dataAccess.LoadDataAsync<MarkReportScope, object>(sql: @"
+        var row = await _dataAccess.LoadDataAsync<MarkReportScope, object>(sqlStatement: @"
             SELECT
                 -- COUNTED THE SAME WAY AS THE ROWS. This is the figure a screen shows
                 -- beside the list, and the two disagreeing is worse than either being
@@ -193,8 +193,8 @@ public sealed class MarkCompletionService : IMarkCompletionService
                     AND st.AcademicYearId = @AcademicYearId)             AS TeachersAssigned",
             parameters: new { SchoolId = schoolId, AcademicYearId = academicYearId,
                               SessionId = sessionId, ExamId = examId ?? 0 },
-            connectionId: ConnName,
-            useStoredProcedure: false);
+            connectionStringName: ConnName,
+            isStoredProcedure: false);
 
         // The statement is a single SELECT of scalar subqueries with no FROM, so it yields one
         // row, and the all-zero fallback only covers an empty result.
@@ -215,7 +215,7 @@ public sealed class MarkCompletionService : IMarkCompletionService
         // Email and Telephone stay null for such staff. Only the subject registration and employee
         // joins are inner, so an assignment whose registration or employee row is missing drops
         // out.
-        return await _dataAccess.LoadDataAsync<MarkCompletionTeacher, object>(sql: @"
+        return await _dataAccess.LoadDataAsync<MarkCompletionTeacher, object>(sqlStatement: @"
             SELECT
                 st.ClassId,
                 sr.SubjectId,
@@ -245,8 +245,8 @@ public sealed class MarkCompletionService : IMarkCompletionService
               AND st.AcademicYearId = @AcademicYearId
             ORDER BY TeacherName;",
             parameters: new { SchoolId = schoolId, AcademicYearId = academicYearId },
-            connectionId: ConnName,
-            useStoredProcedure: false);
+            connectionStringName: ConnName,
+            isStoredProcedure: false);
     }
 
     /// <summary>
@@ -264,7 +264,7 @@ public sealed class MarkCompletionService : IMarkCompletionService
         // that are all equal. Six zeros give AllZero with Value 0, seven marks of 40 give
         // AllIdentical with Value 40, and four equal marks give nothing. A group can appear under
         // both findings, for example five marks of 60 against a total of 50.
-        return await _dataAccess.LoadDataAsync<SuspiciousMarkRow, object>(sql: @"
+        return await _dataAccess.LoadDataAsync<SuspiciousMarkRow, object>(sqlStatement: @"
             SELECT
                 ce.ClassId, c.ClassName,
                 ce.SubjectId, s.SubjectTitle,
@@ -314,7 +314,7 @@ public sealed class MarkCompletionService : IMarkCompletionService
             ORDER BY 2, 4, 6;",
             parameters: new { SchoolId = schoolId, AcademicYearId = academicYearId,
                               SessionId = sessionId, ExamId = examId ?? 0 },
-            connectionId: ConnName,
-            useStoredProcedure: false);
+            connectionStringName: ConnName,
+            isStoredProcedure: false);
     }
 }

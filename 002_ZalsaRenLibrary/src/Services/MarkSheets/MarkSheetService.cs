@@ -233,7 +233,7 @@ public sealed class MarkSheetService : IMarkSheetService
         // scope service or the repositories. An unreadable sheet is reported before bad rows, and
         // bad rows before an empty sheet.
         if (parsed.SheetsRead.Count == 0) return MarkSheetImportResult.Refuse(MarkSheetRefusal.Unreadable);
-        if (parsed.Errors.Count > 0)      return MarkSheetImportResult.Refuse(MarkSheetRefusal.BadRows, errors: parsed.Errors);
+        if (parsed.Errors.Count > 0)      return MarkSheetImportResult.Refuse(MarkSheetRefusal.BadRows, rows: parsed.Errors);
         if (parsed.Marks.Count == 0)      return MarkSheetImportResult.Refuse(MarkSheetRefusal.NothingToApply);
 
         // Enrolment ids are de-duplicated so that the reach check and the snapshot lookup each see
@@ -255,7 +255,7 @@ public sealed class MarkSheetService : IMarkSheetService
         List<MarkSheetRowError> gone = parsed.Marks.Where(m => !current.ContainsKey(m.EnrollmentId))
             .Select(m => new MarkSheetRowError(m.SheetName, m.RowNumber, m.StudentName, m.ExamName, m.RawValue, MarkSheetRowProblem.NoReference))
             .ToList();
-        if (gone.Count > 0) return MarkSheetImportResult.Refuse(MarkSheetRefusal.BadRows, errors: gone);
+        if (gone.Count > 0) return MarkSheetImportResult.Refuse(MarkSheetRefusal.BadRows, rows: gone);
 
         // Would this sheet change a mark that is Approved now?
         //
@@ -271,7 +271,7 @@ public sealed class MarkSheetService : IMarkSheetService
                 .Distinct().ToList();
 
             if (lost.Count > 0)
-                return MarkSheetImportResult.Refuse(MarkSheetRefusal.WouldUnapprove, wouldUnapprove: lost);
+                return MarkSheetImportResult.Refuse(MarkSheetRefusal.WouldUnapprove, blocked: lost);
         }
 
         // One timestamp is shared by every entry, so the whole batch carries the same entry time
@@ -309,6 +309,6 @@ public sealed class MarkSheetService : IMarkSheetService
         // This is reached only when nothing was refused, and it reports the counts under the batch
         // id.
         return new MarkSheetImportResult(MarkSheetRefusal.None, outcome.Written, outcome.Unchanged,
-            outcome.BatchId, Array.Empty<MarkSheetRowError>());
+            outcome.BatchId, Array.Empty<MarkSheetRowError>(), Array.Empty<string>());
     }
 }

@@ -151,7 +151,7 @@ public sealed class PhotoFolder
     /// <summary>
     /// Returns null when the file does not exist, instead of throwing.
     /// </summary>
-    public (long Size, DateTime LastWriteUtc)? Stat(string category, string fileName)
+    public (long Bytes, DateTime ChangedAt)? Stat(string category, string fileName)
     {
         var info = new FileInfo(PathFor(category, fileName));
         return info.Exists ? (info.Length, info.LastWriteTimeUtc) : null;

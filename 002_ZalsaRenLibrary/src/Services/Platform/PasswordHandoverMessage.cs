@@ -5,6 +5,7 @@
  * salutation from the holder's gender.
  */
 using System.Text;
+using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Models.DTOs.Platform;
 
 namespace ZalsaRen.Library.Services.Platform;

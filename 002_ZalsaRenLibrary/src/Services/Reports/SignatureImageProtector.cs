@@ -15,29 +15,6 @@ using ZalsaRen.Library.Services.Reports;
 namespace ZalsaRen.Library.Services.Reports;
 
 /// <summary>
-/// Seals and opens representative signature images.
-/// </summary>
-public interface ISignatureImageProtector
-{
-    /// <summary>The largest image accepted, in bytes.</summary>
-    int MaxImageBytes { get; }
-
-    /// <summary>
-    /// Seals a PNG onto a signatory, replacing anything already there. The dimensions and length
-    /// are stored in the clear.
-    /// </summary>
-    void Protect(SchoolSignatory signatory, byte[] png, int width, int height);
-
-    /// <summary>Removes a signatory's image.</summary>
-    void ClearImage(SchoolSignatory signatory);
-
-    /// <summary>
-    /// Opens a signatory's image. Returns false when there is no image or it cannot be opened or verified.
-    /// </summary>
-    bool TryUnprotect(SchoolSignatory signatory, out byte[] png);
-}
-
-/// <summary>
 /// Keeps no image state of its own; everything lives on the SchoolSignatory passed into each call.
 /// </summary>
 public sealed class SignatureImageProtector : ISignatureImageProtector

@@ -56,14 +56,14 @@ internal static class StudentTemplateLayout
     /// Only the writer uses these labels. The reader finds metadata by row, so rewording a label
     /// does not affect reading.
     /// </summary>
-    public static readonly TemplateWord ClassCodeLabel = new("ClassCode", en: "Class code", fr: "Code de la classe");
-    public static readonly TemplateWord ClassNameLabel = new("ClassName", en: "Class", fr: "Classe");
+    public static readonly TemplateWord ClassCodeLabel = new("ClassCode", "Class code", "Code de la classe");
+    public static readonly TemplateWord ClassNameLabel = new("ClassName", "Class", "Classe");
     /// <summary>
     /// The academic year is written as the caller passes it, and the reader returns it unchanged
     /// apart from trimming.
     /// </summary>
-    public static readonly TemplateWord AcademicYearLabel = new("AcademicYear", en: "Academic year", fr: "Année scolaire");
-    public static readonly TemplateWord SchoolCodeLabel = new("SchoolCode", en: "School code", fr: "Code de l'établissement");
+    public static readonly TemplateWord AcademicYearLabel = new("AcademicYear", "Academic year", "Année scolaire");
+    public static readonly TemplateWord SchoolCodeLabel = new("SchoolCode", "School code", "Code de l'établissement");
 
     // ---------------- The table ----------------
 
@@ -128,13 +128,13 @@ internal static class StudentTemplateLayout
     /// </summary>
     public static readonly TemplateWord[] Columns =
     {
-        new(ColFirstName, en: "First name", fr: "Prénom"),
-        new(ColLastName, en: "Last name", fr: "Nom"),
-        new(ColGender, en: "Sex", fr: "Sexe"),
-        new(ColDateOfBirth, en: "Date of birth", fr: "Date de naissance"),
-        new(ColPlaceOfBirth, en: "Place of birth", fr: "Lieu de naissance"),
-        new(ColAddress, en: "Address", fr: "Adresse"),
-        new(ColGovId, en: "Unique identifier", fr: "Identifiant unique"),
+        new(ColFirstName, "First name", "Prénom"),
+        new(ColLastName, "Last name", "Nom"),
+        new(ColGender, "Sex", "Sexe"),
+        new(ColDateOfBirth, "Date of birth", "Date de naissance"),
+        new(ColPlaceOfBirth, "Place of birth", "Lieu de naissance"),
+        new(ColAddress, "Address", "Adresse"),
+        new(ColGovId, "Unique identifier", "Identifiant unique"),
     };
 
     /// <summary>
@@ -149,34 +149,34 @@ internal static class StudentTemplateLayout
     /// <summary>
     /// The values the school picks from the Sex dropdown.
     /// </summary>
-    public static readonly TemplateWord Male = new("Male", en: "Male", fr: "Masculin");
+    public static readonly TemplateWord Male = new("Male", "Male", "Masculin");
     /// <summary>
     /// Both captions of the sheet's language go into the dropdown's list string, so neither may
     /// contain a comma.
     /// </summary>
-    public static readonly TemplateWord Female = new("Female", en: "Female", fr: "Féminin");
+    public static readonly TemplateWord Female = new("Female", "Female", "Féminin");
 
     // Error bubbles shown by the data validation on the Sex and date-of-birth columns.
-    public static readonly TemplateWord BadSexTitle = new("Invalid gender", en: "Invalid sex", fr: "Sexe non valable");
+    public static readonly TemplateWord BadSexTitle = new("Invalid gender", "Invalid sex", "Sexe non valable");
     /// <summary>
     /// The first argument is the key. The writer shows the en or fr text, chosen through
     /// In(language).
     /// </summary>
     public static readonly TemplateWord BadSexMessage = new(
         "Choose Male or Female.",
-        en: "Choose one of the two values offered.",
-        fr: "Choisissez l'une des deux valeurs proposées.");
+        "Choose one of the two values offered.",
+        "Choisissez l'une des deux valeurs proposées.");
 
     public static readonly TemplateWord BadDateTitle = new(
         "Check the date of birth",
-        en: "Check the date of birth",
-        fr: "Vérifiez la date de naissance");
+        "Check the date of birth",
+        "Vérifiez la date de naissance");
     /// <summary>
     /// The French message spells the format with French letters for year, month and day, but the
     /// cell format and the parser are the same in both languages.
     /// </summary>
     public static readonly TemplateWord BadDateMessage = new(
         "Enter a real date, formatted yyyy-mm-dd.",
-        en: "Enter a real date, written yyyy-mm-dd.",
-        fr: "Saisissez une date réelle, au format aaaa-mm-jj.");
+        "Enter a real date, written yyyy-mm-dd.",
+        "Saisissez une date réelle, au format aaaa-mm-jj.");
 }

@@ -9,8 +9,10 @@ namespace ZalsaRen.Library.Services.StudentImport;
 /// <summary>One sheet of the import template, as read back for the form — column names exactly
 /// as written (withheld marks keep their stored name), every data row with its native
 /// cells, and the title-block lines the old tab never had (v2.md §21.8).</summary>
-public sealed class StudentTemplateSheet
+public sealed partial class StudentTemplateSheet
 {
+    public StudentTemplateSheet() { }
+
     /// <summary>
     /// The lists are kept by reference, not copied, so any later change the caller makes to them
     /// shows through the sheet.

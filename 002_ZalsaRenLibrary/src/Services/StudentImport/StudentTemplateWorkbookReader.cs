@@ -14,7 +14,7 @@ namespace ZalsaRen.Library.Services.StudentImport;
 /// One sheet of a multi-class enrollment workbook. The class code / name / year come from the
 /// sheet's metadata block, so each field applies to every student row beneath it.
 /// </summary>
-public sealed class StudentTemplateSheet
+public sealed partial class StudentTemplateSheet
 {
     /// <summary>
     /// This is the worksheet's own name, which the writer derived from the class code and may have

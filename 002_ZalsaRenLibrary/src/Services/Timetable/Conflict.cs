@@ -1,6 +1,21 @@
+using ZalsaRen.Library.Models;
+
 namespace ZalsaRen.Library.Services.Timetable;
 
-/// <summary>One clash found while checking a timetable entry.</summary>
+/// <summary>One clash found while checking a timetable entry, in its display shape — the
+/// languages catalog §12's teacher conflict list (teacher, class, day, slot, and the
+/// catalog-English) plus the candidate's own day/slot (v2.md §18.5).
+///
+/// <para><see cref="Message"/> is English-only and for logs/tests, not the UI: MAUI catalogs
+/// the fragment per <see cref="Kind"/> and composes its own locale-aware sentence from
+/// the other fields (v2.md §16.4, §25: text lives in MAUI).</para>
+///
+/// <para><see cref="TeachingGroupId"/> is the affected group and <see cref="ClassId"/> its first
+/// member class.</para>
+///
+/// <para><c>Subject</c>/<c>SubjectName</c>/<c>Level</c>/<c>LevelName</c> are second-chance context,
+/// null where the conflict form has no such notion.</para>
+/// </summary>
 public sealed record Conflict(
     ConflictKind Kind,
     ConflictSeverity Severity,
@@ -11,4 +26,13 @@ public sealed record Conflict(
     long? TeachingGroupId = null,
     long? ClassId = null,
     int? DayOfWeek = null,
-    long? TimeSlotId = null);
+    long? TimeSlotId = null,
+    long? EntryId = null,
+    string? GroupName = null,
+    bool? IsPersonalGroup = null,
+    string? GroupNameFrontend = null,   // GroupsTranslations
+    string? GroupNameAlternative = null, // GroupsTranslations
+    long? Subject = null,
+    string? SubjectName = null,          // SubjectsCatalogue
+    long? Level = null,
+    string? LevelName = null);           // EducationLevels

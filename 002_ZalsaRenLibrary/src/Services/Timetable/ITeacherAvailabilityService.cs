@@ -7,7 +7,8 @@ using ZalsaRen.Library.Repositories.Interfaces;
 
 namespace ZalsaRen.Library.Services.Timetable;
 
-/// <summary>Thin orchestrator over <see cref="ITeacherAvailabilityRepository"/> — adds
+/// <summary>The times a teacher has marked themselves available or unavailable.
+/// Thin orchestrator over <see cref="ITeacherAvailabilityRepository"/> — adds
 /// defensive validation (DayOfWeek range, teacherId/slotId non-null) so the UI doesn't
 /// fumble. Business logic lives elsewhere, not here.</summary>
 public interface ITeacherAvailabilityService
@@ -21,7 +22,8 @@ public interface ITeacherAvailabilityService
     Task<bool> IsAvailableAsync(long schoolId, long teacherId, int dayOfWeek, long timeSlotId);
 
     /// <summary>Upsert one (teacher, day, slot) cell — typically from a single grid
-    /// click in the admin studio.</summary>
+    /// click in the admin studio. Returns the id of the record written, which ClearAsync later
+    /// takes to remove it.</summary>
     Task<long> SetAsync(long schoolId, long teacherId, int dayOfWeek, long timeSlotId,
                         bool isAvailable, string? reason = null);
 

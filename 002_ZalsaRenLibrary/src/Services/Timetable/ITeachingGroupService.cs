@@ -6,7 +6,6 @@
  */
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Repositories;
-using ZalsaRen.Library.Services.Data;
 namespace ZalsaRen.Library.Services.Timetable;
 
 /// <summary>
@@ -62,10 +61,7 @@ public interface ITeachingGroupService
     Task<TeacherSyncResult> GetQualifiedTeachersAsync(long schoolId, long academicYearId, long groupId,
         long? subjectIdOverride = null);
     Task<TeacherSyncResult> SyncTeachersFromSubjectAsync(long schoolId, long academicYearId, long groupId);
-    /// <summary>
-    /// The four counts come back as an unnamed tuple, so callers depend on their position.
-    /// </summary>
-    Task<(int, int, int, int)> SyncTeachersForYearAsync(long schoolId, long academicYearId);
+    Task<(int Synced, int Added, int Removed, int Warnings)> SyncTeachersForYearAsync(long schoolId, long academicYearId);
 
     Task<IReadOnlyList<long>> ResolveClassesAsync(long schoolId, long groupId);
     /// <summary>

@@ -5,9 +5,7 @@
  */
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Models.DTOs;
-using ZalsaRen.Library.Services.Academic;
 using ZalsaRen.Library.Repositories;
-using ZalsaRen.Library.Services.Data;
 namespace ZalsaRen.Library.Services.Timetable;
 
 /// <summary>

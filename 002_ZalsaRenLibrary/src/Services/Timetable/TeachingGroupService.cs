@@ -13,7 +13,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Repositories.Interfaces;
-using ZalsaRen.Library.Services.Interfaces;
 
 namespace ZalsaRen.Library.Services.Timetable;
 
@@ -118,7 +117,7 @@ public sealed class TeachingGroupService : ITeachingGroupService
     /// so it can tell suppressed rows from restorable ones.
     /// </summary>
     public Task<IReadOnlyList<TeachingGroupTeacher>> GetTeachersAsync(long schoolId, long groupId)
-        => _repo.GetTeachersAsync(schoolId, groupId, includeDetached: false);
+        => _repo.GetTeachersAsync(schoolId, groupId, includeDeleted: false);
 
     public Task<IReadOnlyList<TeachingGroupTeacher>> GetAllTeachersAsync(long schoolId)
         => _repo.GetAllTeachersAsync(schoolId);
@@ -248,7 +247,7 @@ public sealed class TeachingGroupService : ITeachingGroupService
         if (!applyChanges) return result;
 
         // now reconcile the unioned target set against existing rows.
-        var existing = await _repo.GetTeachersAsync(schoolId, groupId, includeDetached: true);
+        var existing = await _repo.GetTeachersAsync(schoolId, groupId, includeDeleted: true);
         // Detached rows are included so earlier removals are respected; if a teacher has several
         // rows, the first one returned stands for them.
         var byTeacher = existing.GroupBy(t => t.TeacherId)

@@ -396,7 +396,7 @@ public sealed class TimetableGenerationService : ITimetableGenerationService
 
             // Conflicts are not ignored, so the timetable service decides whether each entry fits
             // alongside everything already saved, including entries saved earlier in this loop.
-            var result = await _timetables.SaveEntryAsync(schoolId, entry, ignoreConflicts: false, ct);
+            var result = await _timetables.SaveEntryAsync(schoolId, entry, force: false, ct);
             if (result.Success)
             {
                 saved++;

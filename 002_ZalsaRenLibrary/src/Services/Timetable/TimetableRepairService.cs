@@ -203,7 +203,7 @@ public sealed class TimetableRepairService : ITimetableRepairService
             // move; warnings are ignored.
             Conflict? destinationCheck = ScheduleRules.Evaluate(
                 new PlacementCandidate(
-                    EntryId:        entry.Id,
+                    Id:             entry.Id,
                     TimetableId:    homeTimetable.Id,
                     TeachingGroupId:  entry.TeachingGroupId,
                     DayOfWeek:      entry.DayOfWeek,
@@ -232,7 +232,7 @@ public sealed class TimetableRepairService : ITimetableRepairService
                     entry.TimeSlotId,
                     entry.TeacherId,
                     entry.RoomId,
-                    IsFixed: false));
+                    IsMovable: true));
         }
 
         // Results follow the order of the filtered entries, one per misplaced lesson.

@@ -377,7 +377,7 @@ public sealed class TimetableService : ITimetableService
 		// A joint lesson's other rows are validated with the edit already applied to them,
 		// so "no conflicts" means no conflicts once the cascade below has been written.
 		var jointSiblings = candidate.Id > 0 && candidate.JointKey is { } key
-		? (await _entries.GetByJointKeyAsync(schoolId, key, exceptEntryId: candidate.Id)).ToList()
+		? (await _entries.GetByJointKeyAsync(schoolId, key, excludeId: candidate.Id)).ToList()
 		: new List<TimetableEntry>();
 
 		// ApplyJointFields changes the loaded sibling objects in memory, and those same objects
@@ -542,7 +542,7 @@ public sealed class TimetableService : ITimetableService
 
 		await using var tx = _data.BeginTransaction();
 
-		var siblings = await _entries.GetByJointKeyAsync(schoolId, key, exceptEntryId: entryId);
+		var siblings = await _entries.GetByJointKeyAsync(schoolId, key, excludeId: entryId);
 		// The siblings are deleted before the entry itself, all within one transaction.
 		foreach (var sibling in siblings)
 			await _entries.DeleteAsync(schoolId, sibling.Id);

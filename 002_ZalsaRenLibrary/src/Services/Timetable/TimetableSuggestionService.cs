@@ -114,7 +114,7 @@ public sealed class TimetableSuggestionService : ITimetableSuggestionService
 
             var verdict = ScheduleRules.Evaluate(new PlacementCandidate(
                 Id: 0,   // a free-period probe: nothing to exclude
-                TimeTableId: timetableId,
+                TimetableId: timetableId,
                 TeachingGroupId: teachingGroupId,
                 DayOfWeek: c.Day,
                 TimeSlotId: c.Slot.Id,
@@ -128,7 +128,7 @@ public sealed class TimetableSuggestionService : ITimetableSuggestionService
                 results.Add(new SlotSuggestion(
                     DayOfWeek: c.Day,
                     TimeSlotId: c.Slot.Id,
-                    Label: $"Day {c.Day}, {c.Slot.Name} ({c.Slot.StartTime}-{c.Slot.EndTime})"));
+                    Reason: $"Day {c.Day}, {c.Slot.Name} ({c.Slot.StartTime}-{c.Slot.EndTime})"));
             }
         }
 
@@ -174,7 +174,7 @@ public sealed class TimetableSuggestionService : ITimetableSuggestionService
 
             var verdict = ScheduleRules.Evaluate(new PlacementCandidate(
                 Id: 0,
-                TimeTableId: 0,
+                TimetableId: 0,
                 TeachingGroupId: teachingGroupId,
                 DayOfWeek: dayOfWeek,
                 TimeSlotId: timeSlotId,
@@ -186,7 +186,7 @@ public sealed class TimetableSuggestionService : ITimetableSuggestionService
                 // A blank teacher name is replaced by a placeholder, so the suggestion still has a
                 // label.
                 results.Add(new TeacherSuggestion(
-                    TeacherEmployeeId: teacher.EmployeeId,
+                    TeacherId: teacher.EmployeeId,
                     TeacherName: string.IsNullOrWhiteSpace(teacher.TeacherName) ? "(unknown teacher)" : teacher.TeacherName,
                     Reason: "Qualified for this subject and free at this period."));
             }

@@ -4,8 +4,6 @@
  */
 using Dapper;
 using ZalsaRen.Library.Infrastructure;
-using ZalsaRen.Library.Models.Schooling;
-using ZalsaRen.Library.Models.Transcript;
 using ZalsaRen.Library.Services;
 
 namespace ZalsaRen.Library.Services.Transcript;

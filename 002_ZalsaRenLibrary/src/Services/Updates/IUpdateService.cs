@@ -23,6 +23,8 @@ public enum UpdateStage
     Idle,
     Checking,
     UpToDate,
+    Available,
+    Required,
     Downloading,
     ReadyToInstall,
     NeedsAdministrator,

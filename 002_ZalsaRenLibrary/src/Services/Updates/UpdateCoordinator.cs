@@ -78,10 +78,10 @@
                 if (!decision.ShouldDownload)
                 {
                     // A decision not to download is published with no installer path; an Unknown
-                    // action counts as a failure, and any other action shows as Blocked with the
+                    // action counts as a failure, and any other action shows as UpToDate with the
                     // decision's own reason.
                     return Publish(new UpdateStatus(
-                        Stage: decision.Action == UpdateAction.Unknown ? UpdateStage.Failed : UpdateStage.Blocked,
+                        Stage: decision.Action == UpdateAction.Unknown ? UpdateStage.Failed : UpdateStage.UpToDate,
                         Message: decision.Reason,
                         Installed: decision.Installed,
                         Offered: decision.Offered,

@@ -7,6 +7,12 @@ using System.Collections.Generic;
 
 namespace ZalsaRen.Windows.Reporting.Core.Expressions;
 
+/// <summary>A node of a parsed expression, with the stretch of source it came from.</summary>
+public abstract record ExprNode(SourceSpan Span);
+/// <summary>
+/// A written value: a decimal number, text, true, false or null.
+/// </summary>
+public sealed record LiteralNode(object? Value, SourceSpan Span) : ExprNode(Span);
 public sealed record IdentifierNode(string Name, SourceSpan Span) : ExprNode(Span);
 public sealed record MemberNode(ExprNode Target, string Member, SourceSpan Span) : ExprNode(Span);
 public sealed record IndexNode(ExprNode Target, ExprNode Index, SourceSpan Span) : ExprNode(Span);

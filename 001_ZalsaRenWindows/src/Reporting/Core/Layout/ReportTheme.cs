@@ -8,7 +8,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using ZalsaRen.Windows.Reporting.Core.Definitions;
-using ZalsaRen.Windows.Reporting.Rendering;
 using SkiaSharp;
 
 namespace ZalsaRen.Windows.Reporting.Core.Layout;

@@ -3,7 +3,6 @@
  * flags recording whether words were split or lines were cut. Height and Width are recomputed from
  * the stored lines each time they are read.
  */
-using ZalsaRen.Windows.Reporting.Rendering;
 
 namespace ZalsaRen.Windows.Reporting.Core.Layout;
 

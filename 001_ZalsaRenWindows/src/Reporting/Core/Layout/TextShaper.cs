@@ -46,5 +46,35 @@ public sealed class TextShaper : IDisposable
         _font.SetFunctionsOpenType();
     }
 
+    /// <summary>
+    /// Shapes one run at <paramref name="size"/> points: glyph ids, their UTF-8 clusters, their
+    /// positions from the run's start (y down) and the run's advance.
+    /// </summary>
+    public ShapeResult Shape(string text, float size)
+    {
+        using var buffer = new HarfBuzzSharp.Buffer();
+        // UTF-8 input makes each cluster a byte offset into the run, as the layouter expects.
+        buffer.AddUtf8(text);
+        buffer.GuessSegmentProperties();
+        _font.Shape(buffer, NoLigatures);
+
+        var infos = buffer.GlyphInfos;
+        var placements = buffer.GlyphPositions;
+        var scale = size / Scale;
+        var glyphs = new ushort[infos.Length];
+        var clusters = new uint[infos.Length];
+        var positions = new SKPoint[infos.Length];
+        var pen = 0f;
+        for (var i = 0; i < infos.Length; i++)
+        {
+            glyphs[i] = (ushort)infos[i].Codepoint;
+            clusters[i] = infos[i].Cluster;
+            // HarfBuzz measures y upwards; the page measures it downwards.
+            positions[i] = new SKPoint(pen + placements[i].XOffset * scale, -placements[i].YOffset * scale);
+            pen += placements[i].XAdvance * scale;
+        }
+        return new ShapeResult(glyphs, clusters, positions, pen);
+    }
+
     public void Dispose() => _font.Dispose();
 }

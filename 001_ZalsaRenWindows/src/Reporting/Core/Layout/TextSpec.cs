@@ -1,6 +1,5 @@
 using ZalsaRen.Windows.Reporting.Core.Assets;
 using ZalsaRen.Windows.Reporting.Core.Definitions;
-using ZalsaRen.Windows.Reporting.Rendering;
 using SkiaSharp;
 
 namespace ZalsaRen.Windows.Reporting.Core.Layout;

@@ -59,7 +59,7 @@ public static class StudentIdCardSamples {
                 School = school,
                 AcademicYear = "2026/2027",
                 ValidUntil = new DateTime(2027, 8, 31),
-                QrContent = SampleVerification.For(VerifiableDocument.IdCard, 10_000_000 + index, DocumentCode.DayNumber(new DateOnly(DateTime.Today.Year + 1, 8, 31))),
+                QrContent = SampleVerification.For(VerifiableDocument.StudentIdCard, 10_000_000 + index, DocumentCode.DayNumber(new DateOnly(DateTime.Today.Year + 1, 8, 31))),
                 EmergencyPhone = "+237 6 99 12 34 56",
                 Student = new StudentCardDetails {
                     FullName = $"{FirstNames[index % FirstNames.Length]} {LastNames[index / 3 % LastNames.Length]}",

@@ -74,7 +74,7 @@ public static class StudentCertificateSamples {
                 BodyEnglish = StudentCertificateText.Body(kind, student, school.Name, school.Level, "2026/2027", french: false),
                 BodyFrench = StudentCertificateText.Body(kind, student, school.Name, school.Level, "2026/2027", french: true),
                 Student = student,
-                QrContent = SampleVerification.For(VerifiableDocument.StudentCertificate, 10_000_104 + index),
+                QrContent = SampleVerification.For(VerifiableDocument.Certificate, 10_000_104 + index, 0),
             };
         }
     }

@@ -31,7 +31,7 @@ public sealed class BroadsheetDocument : ISchoolDocument
     public bool IsExamMode => !string.IsNullOrWhiteSpace(ExamName);
     /// <summary>Whether this level weights subjects by coefficient.</summary>
     [DisplayName("Uses coefficients")]
-    public bool UsesCoefficients => MarkWeightingPolicy.ForLevel(School.Level) == MarkWeighting.Coefficients;
+    public bool UsesCoefficients => MarkWeightingPolicy.ForLevel(School.Level) == MarkWeighting.ByCoefficient;
 
     /// <summary>The broadsheet sheet.</summary>
     public List<BroadsheetDocument> Sheet => new() { this };

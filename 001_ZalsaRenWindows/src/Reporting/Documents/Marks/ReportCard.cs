@@ -288,14 +288,6 @@ public sealed class ReportCardDocument : ISchoolDocument
     public bool OwesFees { get => FeeBalance > 0; }
 }
 
-/// <summary>What kind of line of a report card a line is.</summary>
-public enum ReportCardLineKind
-{
-    Category,
-    Subject,
-    Subtotal,
-}
-
 /// <summary>
 /// One line of the report card: a category heading, a subject with its marks, or a sub-average.
 /// </summary>

@@ -6,6 +6,7 @@
  * grade or profile becomes empty text, and the money figures are copied from the source unchanged.
  */
 using ZalsaRen.Library.Models.Payroll;
+using ZalsaRen.Windows.Reporting.Documents.Common;
 
 namespace ZalsaRen.Windows.Reporting.Documents.Payroll;
 

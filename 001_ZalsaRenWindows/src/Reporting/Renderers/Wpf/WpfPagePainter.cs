@@ -11,6 +11,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ZalsaRen.Windows.Reporting.Core.Layout;
 using SkiaSharp;
+using Geometry = System.Windows.Media.Geometry;
 
 namespace ZalsaRen.Windows.Reporting.Renderers.Wpf;
 

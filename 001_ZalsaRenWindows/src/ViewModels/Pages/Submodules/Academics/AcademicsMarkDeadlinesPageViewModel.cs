@@ -15,7 +15,6 @@ using ZalsaRen.Windows.Infrastructure;
 using ZalsaRen.Windows.Navigation;
 using ZalsaRen.Windows.Services;
 using ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics;
-using ZalsaRen.Windows.ViewModels.Pages.Submodules.Generic;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -14,7 +14,6 @@ using System.Windows;
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Models.DTOs;
 using ZalsaRen.Library.Services.Academics;
-using ZalsaRen.Windows.ViewModels.Pages.Submodules.People;
 using System;
 using System.Linq.Expressions;
 using System.Windows.Controls;

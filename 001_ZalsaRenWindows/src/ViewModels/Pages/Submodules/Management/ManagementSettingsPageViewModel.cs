@@ -26,7 +26,6 @@ using ZalsaRen.Windows.Infrastructure;
 using ZalsaRen.Windows.Services;
 using ZalsaRen.Windows.ViewModels.Forms;
 using ZalsaRen.Windows.ViewModels.Settings;
-using ZalsaRen.Windows.ViewModels.Shell;
 
 namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Management;
 

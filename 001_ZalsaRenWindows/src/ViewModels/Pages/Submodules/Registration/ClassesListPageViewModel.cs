@@ -9,13 +9,7 @@
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Models.DTOs;
 using ZalsaRen.Library.Repositories.Interfaces;
-using ZalsaRen.Library.Services.Export;
-using ZalsaRen.Library.Services.Interfaces;
-using ZalsaRen.Library.Services.Pdf;
-using ZalsaRen.Windows.Dialogs;
 using ZalsaRen.Windows.Infrastructure;
-using ZalsaRen.Windows.Projections;
-using ZalsaRen.Windows.Security;
 using ZalsaRen.Windows.Services;
 using System.Windows;
 

@@ -149,7 +149,7 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Registration
             // then starts on the first entry, or on null when the service offers none, which keeps
             // PreviewReportCommand disabled.
             AvailableReports.ReplaceAll(_reports.AvailableReports.Select(
-                r => new ClassReportMenuItem(r.Code, _localization.Translate(r.DescKey, r.DescDefault))));
+                r => new ClassReportMenuItem(r.Code, _localization.Translate(r.TitleKey, r.TitleDefault))));
             SelectedReport = AvailableReports.FirstOrDefault();
 
             RefreshCommand = new AsyncRelayCommand(_ => LoadAsync());

@@ -18,7 +18,6 @@ using ZalsaRen.Windows.Infrastructure;
 using ZalsaRen.Windows.Navigation;
 using ZalsaRen.Windows.Services;
 using ZalsaRen.Windows.ViewModels.Forms;
-using ZalsaRen.Windows.ViewModels.Pages.Submodules.Common;
 using ZalsaRen.Windows.Views.Forms;
 using ZalsaRen.Windows.Reporting.Hosting;
 

@@ -2,7 +2,6 @@
  * Course-enrollment view that loads its markup and binds it to the view model it receives.
  */
 using System.Windows.Controls;
-using ZalsaRen.Windows.ViewModels.MessageBox;
 using ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics;
 using ZalsaRen.Library.Models.Academics;
 using System.Windows;

@@ -3,7 +3,6 @@
  * created.
  */
 using System.Windows.Controls;
-using ZalsaRen.Windows.ViewModels.MessageBox;
 using ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics;
 using ZalsaRen.Library.Models.Academics;
 using System.Windows;

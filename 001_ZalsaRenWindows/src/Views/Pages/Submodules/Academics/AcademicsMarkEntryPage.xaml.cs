@@ -2,7 +2,6 @@
  * Mark-entry view that builds its markup, then binds it to the supplied view model.
  */
 using System.Windows.Controls;
-using ZalsaRen.Windows.ViewModels.MessageBox;
 using ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics;
 using ZalsaRen.Library.Models.Academics;
 using System.Windows;

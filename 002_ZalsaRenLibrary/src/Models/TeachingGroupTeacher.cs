@@ -1,0 +1,35 @@
+/*
+ * One teacher (employee) of a teaching group, in SortOrder, flagged main teacher and whether the
+ * auto-sync assigned them.
+ */
+namespace ZalsaRen.Library.Models;
+
+public class TeachingGroupTeacher
+{
+    public long Id { get; set; }
+
+    public long SchoolId { get; set; }
+
+    public long TeachingGroupId { get; set; }
+
+    public long TeacherId { get; set; }
+
+    public int SortOrder { get; set; }
+
+    public bool IsAutoAssigned { get; set; }
+
+    public bool IsMainTeacher { get; set; }
+
+    public DateTime CreatedAt { get; set; }
+
+    public DateTime UpdatedAt { get; set; }
+
+    public DateTime? DeletedAt { get; set; }
+
+    public long RowVersion { get; set; }
+
+    /// <summary>Read from the joined user; not stored.</summary>
+    public string? TeacherName { get; set; }
+
+    public string? TeacherFirstName { get; set; }
+}
