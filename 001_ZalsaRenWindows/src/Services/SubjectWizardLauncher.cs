@@ -50,14 +50,14 @@ namespace ZalsaRen.Windows.Services
             // PreselectClassId is assigned in the object initializer, so it is in place before the
             // window is created and before InitializeAsync runs on Loaded.
             var vm = new TeachingAssignmentWizardViewModel(
-                presetEmployeeId: employeeId,
-                presetTeacherName: teacherName,
+                employeeId: employeeId,
+                teacherName: teacherName,
                 subjects: subjectRepo,
-                subjectGroups: groupRepo,
-                subjectCategories: categoryRepo,
+                categories: groupRepo,
+                options: categoryRepo,
                 classes: classRepo,
                 registrations: registrationRepo,
-                subjectTeachers: subjectTeacherRepo,
+                teachers: subjectTeacherRepo,
                 schoolContext: schoolContext,
                 localization: localization)
             {

@@ -103,7 +103,7 @@ CREATE TABLE IF NOT EXISTS users (
     PasswordSalt       TEXT    NOT NULL,
     FirstName          TEXT,
     LastName           TEXT,
-    Email              TEXT,
+    Email              TEXT    UNIQUE,
     Telephone          TEXT,
     Gender             TEXT,
     ImageUrl           TEXT,
@@ -112,7 +112,6 @@ CREATE TABLE IF NOT EXISTS users (
     LastLoginAt        TEXT,
     CreatedAt          TEXT
 );
-CREATE UNIQUE INDEX IF NOT EXISTS UX_users_Email ON users(Email) WHERE Email IS NOT NULL;
 
 CREATE TABLE IF NOT EXISTS userschools (
     Id              INTEGER NOT NULL PRIMARY KEY,
@@ -520,7 +519,7 @@ CREATE TABLE IF NOT EXISTS accounts (
     Id          INTEGER NOT NULL PRIMARY KEY,
     SchoolId    INTEGER NOT NULL REFERENCES schools(Id) ON DELETE CASCADE,
     AccountType TEXT    NOT NULL,
-    AccountCode TEXT    NOT NULL,
+    AccountCode INTEGER NOT NULL,
     AccountName TEXT    NOT NULL
 );
 CREATE INDEX IF NOT EXISTS IX_accounts_SchoolId ON accounts(SchoolId);
@@ -599,7 +598,7 @@ CREATE TABLE IF NOT EXISTS collections (
     ServiceRegistrationId INTEGER          REFERENCES serviceregistration(Id) ON DELETE SET NULL,
     CashAccount           INTEGER          REFERENCES accounts(Id)            ON DELETE RESTRICT,
     TransactionDate       TEXT    NOT NULL,
-    ReceiptNumber         TEXT,
+    ReceiptNumber         INTEGER,
     AmountReceived        INTEGER NOT NULL DEFAULT 0,
     TransactionDetails    TEXT,
     CollectionType        TEXT    NOT NULL DEFAULT 'Fee',
@@ -618,7 +617,7 @@ CREATE TABLE IF NOT EXISTS payments (
     CashAccount        INTEGER          REFERENCES accounts(Id)      ON DELETE RESTRICT,
     ExpenseAccount     INTEGER          REFERENCES accounts(Id)      ON DELETE RESTRICT,
     TransactionDate    TEXT    NOT NULL,
-    VoucherNumber      TEXT,
+    VoucherNumber      INTEGER,
     AmountPaid         INTEGER NOT NULL DEFAULT 0,
     TransactionDetails TEXT,
     EmployeeId         INTEGER,
@@ -925,7 +924,7 @@ CREATE INDEX IF NOT EXISTS IX_schoolreportprofiles_SchoolId ON schoolreportprofi
 CREATE TABLE IF NOT EXISTS schoolsignatories (
     Id          INTEGER NOT NULL PRIMARY KEY,
     SchoolId    INTEGER NOT NULL REFERENCES schools(Id) ON DELETE CASCADE,
-    Kind        INTEGER NOT NULL DEFAULT 0,
+    Kind        TEXT    NOT NULL DEFAULT 'Signature',
     Name        TEXT    NOT NULL,
     TitleEn     TEXT,
     TitleFr     TEXT,

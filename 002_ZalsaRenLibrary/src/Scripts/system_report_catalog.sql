@@ -1,8 +1,8 @@
--- The platform's report types and their designs, in MySQL's INSERT IGNORE form: the MySQL
--- initializer runs it as it is, and DatabaseHelper rewrites it to INSERT OR IGNORE for SQLite and
--- runs it on every start, so rows already present keep theirs and new ones are added. Ids 1 to 23
--- and 1 to 63 are the ones the numbered migrations gave; the desktop's ReportCatalog names the
--- template of each design by report type code and design code.
+-- The report types of the platform and their designs, in the INSERT IGNORE form of MySQL: the
+-- MySQL initializer runs it as it is, and DatabaseHelper rewrites it to INSERT OR IGNORE for SQLite
+-- and runs it on every start, so rows already present keep theirs and new ones are added. Type ids
+-- 1 to 23 and design ids 1 to 63 are the ones the numbered migrations gave. The ReportCatalog of the
+-- desktop names the template of each design by report type code and design code.
 
 INSERT IGNORE INTO reporttypes (Id, Code, Name, Description, Size, DataSourceName, IsSystem) VALUES
   (1, 'ClassStudentList', 'Class Student List', 'Roster of students enrolled in a class.', 'A4Portrait', 'Students', 1),

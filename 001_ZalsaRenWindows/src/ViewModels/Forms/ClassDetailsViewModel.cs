@@ -122,7 +122,7 @@ public class ClassDetailsViewModel : ViewModelBase
             // still empty strings if LoadAsync has not finished or has failed.
             await _reports.PreviewAsync(
                 SelectedReport.Code,
-                new ClassReportTarget(ClassId, ClassCode, ClassName));
+                [new ClassReportTarget(ClassId, ClassCode, ClassName)]);
         }
         catch (Exception ex)
         {

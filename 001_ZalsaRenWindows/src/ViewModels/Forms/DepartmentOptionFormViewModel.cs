@@ -254,7 +254,7 @@ public class DepartmentOptionFormViewModel : ViewModelBase
     {
         // The using declaration disposes the Busy scope when the method exits, whether it succeeds
         // or fails.
-        using var busy = Busy.Begin(refreshAfter: false);
+        using var busy = Busy.Begin();
         ErrorMessage = null;
         try
         {
@@ -365,7 +365,7 @@ public class DepartmentOptionFormViewModel : ViewModelBase
 
     private async Task SaveOptAsync()
     {
-        using var busy = Busy.Begin(refreshAfter: false);
+        using var busy = Busy.Begin();
         // The Busy scope is opened before this check, so it is disposed on this early return too.
         if (_selectedDepartment is null) return;
 

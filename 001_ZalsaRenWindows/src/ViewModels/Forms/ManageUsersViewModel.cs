@@ -385,7 +385,7 @@ public class ManageUsersViewModel : ViewModelBase
         NewUserName = string.Empty;
         NewUserRoles.Clear();
         foreach (var role in _assignableRoles)
-            NewUserRoles.Add(new RoleChoiceVm(role, selected: false));
+            NewUserRoles.Add(new RoleChoiceVm(role, isSelected: false));
         ErrorMessage = null;
         IsCreatingUser = true;
     }

@@ -242,13 +242,13 @@ namespace ZalsaRen.Windows.ViewModels.Forms
                 // the wizard simply does not open.
                 var vm = new TeachingAssignmentWizardViewModel(
                     employeeId: teacher.EmployeeId,
-                    employeeName: teacher.FullName,
-                    subjectRepo: Resolve<ISubjectRepository>(),
-                    subjectCategoryRepo: Resolve<ISubjectCategoryRepository>(),
-                    optionRepo: Resolve<IOptionRepository>(),
-                    classRepo: Resolve<IClassRepository>(),
-                    registrationRepo: Resolve<ISubjectRegistrationRepository>(),
-                    subjectTeacherRepo: _repo,
+                    teacherName: teacher.FullName,
+                    subjects: Resolve<ISubjectRepository>(),
+                    categories: Resolve<ISubjectCategoryRepository>(),
+                    options: Resolve<IOptionRepository>(),
+                    classes: Resolve<IClassRepository>(),
+                    registrations: Resolve<ISubjectRegistrationRepository>(),
+                    teachers: _repo,
                     schoolContext: _schoolContext,
                     localization: Resolve<ILocalizationService>());
 

@@ -1060,13 +1060,12 @@ public partial class TeachingGroupsManagerViewModel : ViewModelBase
     {
         using var busy = Busy.Begin();
         if (Selected is null || TeacherToAdd is null) return;
-        // Teachers added by hand are always non-primary and without the theory flag.
+        // Teachers added by hand are never the main teacher.
         await _service.AddTeacherAsync(
             _schoolContext.CurrentSchoolId,
             Selected.Id,
             TeacherToAdd.EmployeeId,
-            isPrimary: false,
-            canTeachTheory: false);
+            isMainTeacher: false);
         // Only the teacher tab reloads; the candidate list and banners keep their current values.
         TeacherToAdd = null;
         await LoadTeachersAsync();

@@ -83,7 +83,7 @@ public partial class SchoolSetupViewModel : ObservableObject
     [RelayCommand]
     private async Task InitializeAsync()
     {
-        using var busy = Busy.Begin(showOverlay: false);
+        using var busy = Busy.Begin();
         try
         {
             // If this check throws, ClockTampered keeps its false value, so a failed check shows

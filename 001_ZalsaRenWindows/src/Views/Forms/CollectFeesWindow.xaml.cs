@@ -44,7 +44,7 @@ public partial class CollectFeesWindow : Window
                 services.GetRequiredService<ZalsaRen.Windows.Services.IImageProcessor>(),
                 services.GetRequiredService<ZalsaRen.Windows.Services.ILocalizationService>(),
                 services.GetRequiredService<ZalsaRen.Library.Services.Students.IClassTransferService>(),
-                prefill: null);
+                existing: null);
             var oldStudentVm = new RegisterOldStudentsViewModel(
                 services.GetRequiredService<ZalsaRen.Library.Repositories.Interfaces.IStudentRepository>(),
                 services.GetRequiredService<ZalsaRen.Library.Repositories.Interfaces.IClassRepository>(),

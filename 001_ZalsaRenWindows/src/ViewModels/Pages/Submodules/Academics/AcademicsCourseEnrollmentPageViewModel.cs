@@ -282,7 +282,7 @@ public class AcademicsCourseEnrollmentPageViewModel
                titleKey: "Submodule_Academics_CourseEnrollment_Title",
                subtitleKey: "Submodule_Academics_CourseEnrollment_Subtitle",
                iconKind: "AccountMultiplePlus",
-               permission: "academics.enrollment")
+               helpAnchor: "academics.enrollment")
     {
         _localization = localization ?? throw new ArgumentNullException(nameof(localization));
         _classRepo    = classRepo    ?? throw new ArgumentNullException(nameof(classRepo));

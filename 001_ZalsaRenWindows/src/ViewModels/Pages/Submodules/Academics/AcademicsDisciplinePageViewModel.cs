@@ -14,5 +14,5 @@ public class AcademicsDisciplinePageViewModel : PlaceholderSubmoduleViewModel
                titleKey: "Submodule_Academics_Discipline_Title",
                subtitleKey: "Submodule_Academics_Discipline_Subtitle",
                iconKind: "Gavel",
-               permission: "academics.discipline") { }
+               helpAnchor: "academics.discipline") { }
 }

@@ -649,7 +649,7 @@ public class AcademicsTimeTablePageViewModel : PlaceholderSubmoduleViewModel, IN
     private async Task ComputeAvailableSlotsAsync()
     {
         // The busy scope is disposed when the method returns, after both sets have been published.
-        using var busy = Busy.Begin(pageSpinner: false);
+        using var busy = Busy.Begin();
         var available = new HashSet<(int, long)>();
         var occupied = new HashSet<(int, long)>();
 
@@ -701,7 +701,7 @@ public class AcademicsTimeTablePageViewModel : PlaceholderSubmoduleViewModel, IN
     {
         // The null check runs inside the busy scope, so the scope is opened and closed even when
         // there is no timetable.
-        using var busy = Busy.Begin(pageSpinner: false);
+        using var busy = Busy.Begin();
         if (CurrentTimetable is null) return;
         if (publish)
             await _timetables.PublishAsync(_schoolContext.CurrentSchoolId, CurrentTimetable.Id);
@@ -826,7 +826,7 @@ public class AcademicsTimeTablePageViewModel : PlaceholderSubmoduleViewModel, IN
     /// </summary>
     private async Task ReportRefusalAsync(SaveEntryResult result, TimetableEntry candidate)
     {
-        using var busy = Busy.Begin(pageSpinner: false);
+        using var busy = Busy.Begin();
         // The first error-severity conflict message explains the refusal; the translated generic
         // text covers a refusal without one.
         var reason = result.Conflicts.FirstOrDefault(c => c.Severity == ConflictSeverity.Error)?.Message

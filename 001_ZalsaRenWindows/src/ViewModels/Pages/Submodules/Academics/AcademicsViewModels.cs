@@ -303,6 +303,8 @@ public sealed class MarkDeadlineRowViewModel : ViewModelBase
 
     public bool HasNote => !string.IsNullOrWhiteSpace(this.Note);
 
+    public bool HasDeadline => this.ClosesAt.HasValue;
+
     // ------------------------------------------------------------------
     // Extensions
     // ------------------------------------------------------------------

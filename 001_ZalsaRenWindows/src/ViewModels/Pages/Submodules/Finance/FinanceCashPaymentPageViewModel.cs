@@ -88,7 +88,7 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Finance
             : base(localization,
                    titleKey: "Submodule_Finance_CashPayment_Title",
                    subtitleKey: "Submodule_Finance_CashPayment_Subtitle",
-                   iconKey: "CashMinus")
+                   iconKind: "CashMinus")
         {
             _localization = localization ?? throw new ArgumentNullException(nameof(localization));
             _paymentRepo = paymentRepo ?? throw new ArgumentNullException(nameof(paymentRepo));
@@ -382,8 +382,8 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Finance
                         transactionDetails: p.TransactionDetails,
                         paymentType: p.PaymentType,
                         payeeName: p.EmployeeId.HasValue && employeeNames.TryGetValue(p.EmployeeId.Value, out var name) ? name : null,
-                        salaryPaymentLabel: salaryLabel,
-                        salaryAdvanceLabel: advanceLabel))
+                        salaryLabel: salaryLabel,
+                        advanceLabel: advanceLabel))
                     .ToList();
 
                 // One card per expense account name, so all rows showing "—" share one card. Each

@@ -474,7 +474,7 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Finance
                         g.Key,
                         g.Sum(r => r.AmountReceived),
                         g.Count(),
-                        paletteIndex: i))
+                        index: i))
                     .OrderByDescending(s => s.TotalAmount)
                     .ToList();
 

@@ -422,13 +422,13 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Finance
                 var summaries = rows
                     .GroupBy(r => r.IncomeAccountName)
                     .Select((g, i) => new FeeSummaryCardViewModel(
-                        title: g.Key,
+                        feeName: g.Key,
                         totalAmount: g.Sum(r => r.Amount),
-                        studentCount: g.Count(),
-                        colorIndex: i,
-                        collectionPercentage: 0,
-                        percentageText: "",
-                        secondaryText: null))
+                        txCount: g.Count(),
+                        index: i,
+                        ratio: 0,
+                        subtitle: "",
+                        displayText: null))
                     .OrderByDescending(s => s.TotalAmount)
                     .ToList();
 

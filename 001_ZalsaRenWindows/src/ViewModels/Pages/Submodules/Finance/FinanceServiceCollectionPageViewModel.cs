@@ -365,9 +365,9 @@ public class FinanceServiceCollectionPageViewModel : PlaceholderSubmoduleViewMod
                 studentName: string.IsNullOrWhiteSpace(d.StudentName) ? "—" : d.StudentName,
                 className: string.IsNullOrWhiteSpace(d.ClassName) ? "—" : d.ClassName,
                 serviceName: string.IsNullOrWhiteSpace(d.ServiceName) ? "—" : d.ServiceName,
-                amount: d.AmountReceived,
-                date: d.TransactionDate,
-                details: d.TransactionDetails)).ToList();
+                amountReceived: d.AmountReceived,
+                transactionDate: d.TransactionDate,
+                transactionDetails: d.TransactionDetails)).ToList();
 
             // One card per service name, sorted by total, largest first. The index is taken before
             // sorting: services A (300) and B (500) give B first with index 1, then A with index

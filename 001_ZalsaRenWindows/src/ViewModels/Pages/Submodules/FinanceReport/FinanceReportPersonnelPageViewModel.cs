@@ -712,7 +712,7 @@ public class FinanceReportPersonnelPageViewModel : PlaceholderSubmoduleViewModel
             string.Format(
                 _localization.Translate("FinPersonnel_Card_Deductions_Sub", "{0}% of gross"),
                 (int)Math.Round(deductionRate * 100)),
-            displayValue: null));
+            displayText: null));
 
         SummaryCards.Add(new FeeSummaryCardViewModel(
             _localization.Translate("FinPersonnel_Card_Headcount", "Staff Paid"),
@@ -720,7 +720,7 @@ public class FinanceReportPersonnelPageViewModel : PlaceholderSubmoduleViewModel
             string.Format(
                 _localization.Translate("FinPersonnel_Card_Headcount_Sub", "avg {0} FCFA"),
                 $"{avgNet:N0}"),
-            displayValue: headcount.ToString("N0")));
+            displayText: headcount.ToString("N0")));
 
         SummaryCards.Add(new FeeSummaryCardViewModel(
             _localization.Translate("FinPersonnel_Card_Outstanding", "Outstanding"),
@@ -728,7 +728,7 @@ public class FinanceReportPersonnelPageViewModel : PlaceholderSubmoduleViewModel
             string.Format(
                 _localization.Translate("FinPersonnel_Card_Outstanding_Sub", "{0} not yet paid"),
                 _filteredRows.Count(r => !r.IsPaid)),
-            displayValue: null));
+            displayText: null));
     }
 
     /// <summary>

@@ -108,7 +108,7 @@ public class FinanceReportStatementsPageViewModel : PlaceholderSubmoduleViewMode
             titleKey: "Submodule_FinanceReport_Statements_Title",
             subtitleKey: "Submodule_FinanceReport_Statements_Subtitle",
             iconKind: "FileDocument",
-            featureCode: "finance-report.statements")
+            helpAnchor: "finance-report.statements")
     {
         _localization = localization ?? throw new ArgumentNullException(nameof(localization));
         _collectionRepo = collectionRepo ?? throw new ArgumentNullException(nameof(collectionRepo));

@@ -331,7 +331,7 @@ private string _periodName = string.Empty;
         {
 // The busy scope is held for the whole method by the using declaration, including the early
 // returns.
-using var busy = Busy.Begin(ownCursor: false);
+using var busy = Busy.Begin();
             if (row is null) return;
             // Reloads the period from the repository instead of trusting the row snapshot; if it
             // no longer exists, the form just stays closed.

@@ -648,7 +648,7 @@ public partial class AcademicsTimeTablePage : UserControl
                     Owner = Window.GetWindow(this),
                 };
                 if (dlg.ShowDialog() == true)
-                    await _vm.LoadEntriesAsync(fetchFromServer: false);
+                    await _vm.LoadEntriesAsync(useLoader: false);
             }
             else
             {
@@ -741,7 +741,7 @@ public partial class AcademicsTimeTablePage : UserControl
             if (_isShiftDrag)
                 await _vm.ShiftDropGroupAsync(drag.GroupId, ct.Day, ct.TimeSlotId, drag.TeacherId);
             else
-                await _vm.DropGroupAsync(groupId: drag.GroupId, day: ct.Day, timeSlotId: ct.TimeSlotId,
+                await _vm.DropGroupAsync(teachingGroupId: drag.GroupId, day: ct.Day, timeSlotId: ct.TimeSlotId,
                     teacherId: drag.TeacherId);
         }
         else if (e.Data.GetDataPresent(EntryDragFormat))
@@ -751,7 +751,7 @@ public partial class AcademicsTimeTablePage : UserControl
             // Ignore entries that are no longer on the board.
             var card = _vm.Entries.FirstOrDefault(c => c.Id == entryId);
             if (card is null) return;
-            await _vm.DropGroupAsync(groupId: 0, day: ct.Day, timeSlotId: ct.TimeSlotId, existingEntryId: entryId);
+            await _vm.DropGroupAsync(teachingGroupId: 0, day: ct.Day, timeSlotId: ct.TimeSlotId, movingEntryId: entryId);
         }
     }
 
