@@ -178,11 +178,11 @@ public static class ClassChangePrompt
         {
             ClassTransferKind.Discount => string.Format(
                 culture, T("ClassChange_Kind_Discount", "{0} (discount)"), line.Name),
-            ClassTransferKind.Service => string.Format(
+            ClassTransferKind.ServicePayment => string.Format(
                 culture, T("ClassChange_Kind_Service", "{0} (service)"), line.Name),
             ClassTransferKind.ServiceSignUp => string.Format(
                 culture, T("ClassChange_Kind_SignUp", "{0} (service sign-up)"), line.Name),
-            ClassTransferKind.Other => T(
+            ClassTransferKind.OtherPayment => T(
                 "ClassChange_Kind_Other", "Payments on no particular fee"),
             _ => line.Name
         };

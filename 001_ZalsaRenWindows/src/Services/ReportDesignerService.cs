@@ -111,7 +111,7 @@ public sealed class ReportDesignerService : IReportDesignerService
             // Only one sample document is needed, because only the first page is drawn.
             var documents = SampleDocuments.ForTemplate(
                 patched.Template.Key, patched.Template.DataSchema, count: 1,
-                imageRoot: Path.Combine(AppContext.BaseDirectory, "Assets", "AppImages"));
+                imagesDirectory: Path.Combine(AppContext.BaseDirectory, "Assets", "AppImages"));
             if (documents.Count == 0) return null;
 
             var info = new ReportInfo { Language = "en", PrintedBy = string.Empty, PrintedOn = DateTime.Now };
@@ -135,7 +135,7 @@ public sealed class ReportDesignerService : IReportDesignerService
             {
                 // PageCount reports all laid-out pages even though only page one is drawn; the
                 // finally block disposes every page, drawn or not, even if drawing throws.
-                var image = PageBitmapRenderer.Render(doc.Pages[0], scale, drawMargins: true);
+                var image = PageBitmapRenderer.Render(doc.Pages[0], scale, trimOnly: false);
                 return new RenderedPreview(image, doc.Pages.Count, patched.Rejected);
             }
             finally

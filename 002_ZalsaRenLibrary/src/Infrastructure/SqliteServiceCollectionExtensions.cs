@@ -618,12 +618,13 @@ public static class SqliteServiceCollectionExtensions
         else if (syncSettings.IsDirectMode)
         {
             // Without a remote connection string, fall back to the null transport
-            // instead of failing to start.
+            // instead of failing to start. The transport reaches the central MySQL database
+            // through a MySQL data access of its own, which opens the Remote connection string.
             services.AddSingleton<ISyncTransport>(sp =>
                 string.IsNullOrWhiteSpace(configuration.GetConnectionString("Remote"))
                     ? new NullSyncTransport()
                     : new DirectDbSyncTransport(
-                        sp.GetRequiredService<IDataAccess>(),
+                        new MySQL.MySqlDataAccess(configuration),
                         sp.GetRequiredService<SyncReplayEngine>()));
         }
         else

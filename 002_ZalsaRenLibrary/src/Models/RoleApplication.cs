@@ -24,10 +24,11 @@ namespace ZalsaRen.Library.Models
 
         public DateTime? ReviewedAt { get; set; }
 
-        public string? SchoolName { get; set; }
+        // Joined names, filled by Dapper; no public setter, so a sync payload leaves them out.
+        public string? SchoolName { get; private set; }
 
-        public string? RoleName { get; set; }
+        public string? RoleName { get; private set; }
 
-        public string? UserFullName { get; set; }
+        public string? UserFullName { get; private set; }
     }
 }

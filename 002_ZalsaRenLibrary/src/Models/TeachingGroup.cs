@@ -39,6 +39,9 @@ public class TeachingGroup
     /// <summary>True for a group of two or more different classes taught together.</summary>
     public bool IsCombinedClasses => GroupType == nameof(TeachingGroupType.CombinedClasses);
 
-    /// <summary>Read from the joined subject; not stored on the group.</summary>
-    public string? SubjectTitle { get; set; }
+    /// <summary>
+    /// Read from the joined subject; not stored on the group, so it has no public setter and a sync
+    /// payload leaves it out.
+    /// </summary>
+    public string? SubjectTitle { get; private set; }
 }

@@ -28,8 +28,11 @@ public class TeachingGroupTeacher
 
     public long RowVersion { get; set; }
 
-    /// <summary>Read from the joined user; not stored.</summary>
-    public string? TeacherName { get; set; }
+    /// <summary>
+    /// Read from the joined user; not stored, so it has no public setter and a sync payload leaves
+    /// it out.
+    /// </summary>
+    public string? TeacherName { get; private set; }
 
-    public string? TeacherFirstName { get; set; }
+    public string? TeacherFirstName { get; private set; }
 }

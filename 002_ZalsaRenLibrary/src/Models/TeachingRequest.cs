@@ -45,13 +45,14 @@ public class TeachingRequest
 
     public int EnrolledCount { get; set; }
 
-    public string? TeacherName { get; set; }
+    // Joined names, filled by Dapper; no public setter, so a sync payload leaves them out.
+    public string? TeacherName { get; private set; }
 
-    public string? ClassName { get; set; }
+    public string? ClassName { get; private set; }
 
-    public string? SubjectTitle { get; set; }
+    public string? SubjectTitle { get; private set; }
 
-    public string? SubjectCode { get; set; }
+    public string? SubjectCode { get; private set; }
 
     /// <summary>The existing subject's title, or the proposed one.</summary>
     public string DisplayTitle => string.IsNullOrWhiteSpace(SubjectTitle) ? ProposedTitle ?? string.Empty : SubjectTitle;

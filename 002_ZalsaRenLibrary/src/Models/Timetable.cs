@@ -2,6 +2,8 @@
  * One timetable of a year (and optionally a session) of a given type, for one class or (ClassId
  * null) school-wide, with its publish and lock flags.
  */
+using System.Text.Json.Serialization;
+
 namespace ZalsaRen.Library.Models;
 
 public class Timetable
@@ -36,6 +38,10 @@ public class Timetable
 
     public long RowVersion { get; set; }
 
-    /// <summary>The class as a list shows it; filled by the screen, not stored.</summary>
+    /// <summary>
+    /// The class as a list shows it; filled by the screen, not stored, so a sync payload leaves it
+    /// out.
+    /// </summary>
+    [JsonIgnore]
     public string ClassDisplay { get; set; } = string.Empty;
 }

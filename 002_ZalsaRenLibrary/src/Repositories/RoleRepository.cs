@@ -3,9 +3,9 @@
  * holds a permission at a school. A user's roles at a school are reached through userschools, the
  * user's link to that school, which must be active. From there the path goes to userschoolroles,
  * the roles attached to that link, and then to rolepermissions for the permissions. Inserts here
- * take their ids from the database through a trailing SELECT LAST_INSERT_ID(), and no change is
- * sent to a sync tracker. Deleting a role only clears IsActive, while removing a permission from a
- * role deletes the link row.
+ * take their ids from the database through a trailing SELECT LAST_INSERT_ID() (last_insert_rowid()
+ * on SQLite), and no change is sent to a sync tracker. Deleting a role only clears IsActive, while
+ * removing a permission from a role deletes the link row.
  */
 using Dapper;
 using ZalsaRen.Library.Infrastructure;
@@ -76,7 +76,7 @@ public class RoleRepository : IRoleRepository
             VALUES (@RoleName, @Description, @IsSystemRole, @IsActive);
             SELECT LAST_INSERT_ID();";
         // FirstOrDefault turns an empty result into 0.
-        return (await _dataAccess.LoadDataAsync<long, Role>(sql, role, ConnName)).FirstOrDefault();
+        return (await _dataAccess.LoadDataAsync<long, Role>(await ForDialectAsync(sql), role, ConnName)).FirstOrDefault();
     }
 
     public async Task<bool> UpdateRoleAsync(Role role)
@@ -170,7 +170,17 @@ public class RoleRepository : IRoleRepository
             INSERT INTO rolepermissions (RoleId, PermissionId)
             VALUES (@RoleId, @PermissionId);
             SELECT LAST_INSERT_ID();";
-        return (await _dataAccess.LoadDataAsync<long, RolePermission>(sql, rolePermission, ConnName)).FirstOrDefault();
+        return (await _dataAccess.LoadDataAsync<long, RolePermission>(await ForDialectAsync(sql), rolePermission, ConnName)).FirstOrDefault();
+    }
+
+    /// <summary>
+    /// LAST_INSERT_ID() is MySQL's; on SQLite the same batch reads the new id with
+    /// last_insert_rowid(), which also answers for the connection that ran the insert.
+    /// </summary>
+    private async Task<string> ForDialectAsync(string sql)
+    {
+        using var c = await _dataAccess.OpenConnectionAsync(ConnName);
+        return SqlDialect.IsMySql(c) ? sql : sql.Replace("LAST_INSERT_ID()", "last_insert_rowid()");
     }
 
     public async Task<bool> RemovePermissionFromRoleAsync(long roleId, long permissionId)

@@ -172,6 +172,32 @@ CREATE TABLE IF NOT EXISTS usersessionrevocations (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 -- =========================================================
+-- Tables the sync allow-list, the snapshot and the demo reset name without naming any column of
+-- theirs: each has the key they page by and, where SyncSnapshotTables reads one, the SchoolId
+-- that scopes it to a school.
+-- =========================================================
+
+CREATE TABLE IF NOT EXISTS commands (
+    Id BIGINT NOT NULL PRIMARY KEY
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS structures (
+    Id BIGINT NOT NULL PRIMARY KEY
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS schoolstructure (
+    Id       BIGINT NOT NULL PRIMARY KEY,
+    SchoolId BIGINT NOT NULL,
+    KEY IX_schoolstructure_SchoolId (SchoolId)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS postimages (
+    Id       BIGINT NOT NULL PRIMARY KEY,
+    SchoolId BIGINT NOT NULL,
+    KEY IX_postimages_SchoolId (SchoolId)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+-- =========================================================
 -- Demo snapshot: the metadata row of the last capture, in the shape DemoSnapshot creates it.
 -- The per-table copies (demosnap_ plus the table name) are made by each capture.
 -- =========================================================

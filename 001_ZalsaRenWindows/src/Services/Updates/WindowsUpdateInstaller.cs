@@ -104,8 +104,8 @@ public sealed class WindowsUpdateInstaller : IUpdateInstaller
 			}
 
 			_logger?.LogInformation("UPDATE_INSTALLER_STARTED: {Path}", installerPath);
-			return new UpdateApplyResult(Applied: true, RestartRequired: false,
-				Message: "The update is being installed. ZalsaRen will close and reopen.");
+			return new UpdateApplyResult(Started: true, Declined: false,
+				Reason: "The update is being installed. ZalsaRen will close and reopen.");
 		}
 		catch (System.ComponentModel.Win32Exception win32)
 			when (win32.NativeErrorCode == ErrorCancelled)

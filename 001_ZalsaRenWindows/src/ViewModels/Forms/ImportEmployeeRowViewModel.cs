@@ -262,7 +262,7 @@ namespace ZalsaRen.Windows.ViewModels.Forms
                 Email            = NullIfBlank(_email),
                 Telephone        = NullIfBlank(_telephone),
                 DepartmentId     = _department?.Id,
-                EmploymentTypeId = employmentChoice?.Id is null ? null : (long)employmentChoice.Id.Value,
+                EmploymentTypeId = employmentChoice?.Id is null ? null : (long)employmentChoice.Id,
             };
         }
 

@@ -370,11 +370,10 @@ public sealed class MarkSheetViewModel : ViewModelBase
                 SelectedSheets,
                 examIds,
                 new MarkSheetWorkbookOptions(
-                    IncludeInstructions: true,
-                    Language: _localization.CurrentLanguage == Library.Models.Language.French ? "fr" : "en",
-                    SchoolName: _schoolContext.CurrentSchoolCode ?? string.Empty,
-                    AcademicYearLabel: _schoolContext.CurrentAcademicYearName ?? string.Empty,
-                    SessionLabel: _sessionName));
+                    LanguageCode: _localization.CurrentLanguage == Library.Models.Language.French ? "fr" : "en",
+                    SchoolCode: _schoolContext.CurrentSchoolCode ?? string.Empty,
+                    AcademicYear: _schoolContext.CurrentAcademicYearName ?? string.Empty,
+                    SessionName: _sessionName));
 
             await File.WriteAllBytesAsync(dialog.FileName, buffer.ToArray());
 
@@ -470,7 +469,7 @@ public sealed class MarkSheetViewModel : ViewModelBase
             "MarkSheet_Refuse_Unreadable",
             "This file could not be read as a marksheet. Open the workbook you downloaded here, filled in."),
 
-        MarkSheetRefusal.Empty => _localization.Translate(
+        MarkSheetRefusal.NothingToApply => _localization.Translate(
             "MarkSheet_Refuse_Empty",
             "There are no marks in this file to save."),
 
@@ -478,14 +477,14 @@ public sealed class MarkSheetViewModel : ViewModelBase
             "MarkSheet_Refuse_OutOfReach",
             "This file contains marks for a class or subject you are not assigned to, so none of it was saved."),
 
-        MarkSheetRefusal.HasBlockedRows => string.Format(
+        MarkSheetRefusal.WouldUnapprove => string.Format(
             _localization.Translate(
                 "MarkSheet_Refuse_Approved",
                 "{0} mark(s) in this file have already been approved, and changing them would remove them from report cards. Nothing was saved: {1}"),
             result.BlockedStudents.Count,
             string.Join(", ", result.BlockedStudents.Take(5))),
 
-        MarkSheetRefusal.DeadlineExpired => string.Format(
+        MarkSheetRefusal.DeadlinePassed => string.Format(
             _localization.Translate(
                 "MarkSheet_Refuse_Deadline",
                 "{0} mark(s) were not saved: mark entry for that paper closed on {1}. {2} mark(s) from this file were saved. Ask an administrator if a mark still needs changing."),
@@ -493,7 +492,7 @@ public sealed class MarkSheetViewModel : ViewModelBase
             result.ClosedAt?.ToString("dd/MM/yyyy HH:mm") ?? string.Empty,
             result.Written),
 
-        MarkSheetRefusal.RowErrors => string.Format(
+        MarkSheetRefusal.BadRows => string.Format(
             _localization.Translate(
                 "MarkSheet_Refuse_BadRows",
                 "{0} row(s) could not be used, so nothing was saved. Fix them and try again: {1}"),

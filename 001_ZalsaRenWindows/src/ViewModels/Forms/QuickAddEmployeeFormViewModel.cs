@@ -234,15 +234,12 @@ public class QuickAddEmployeeFormViewModel : ViewModelBase
         try
         {
             // A blank last name gives "Ann " for a first name of "Ann", which Trim turns into
-            // "Ann"; the school and year names are passed as null.
+            // "Ann".
             await CredentialSlipReports.PreviewAsync(App.Services, [new CredentialSlipSource(
-                DisplayName: $"{firstName} {lastName}".Trim(),
+                FullName: $"{firstName} {lastName}".Trim(),
                 UserName: userName,
-                AccountKind: "Staff",
-                Password: password,
-                SchoolName: null,
-                AcademicYearName: null,
-                IsPlaintextAvailable: true)]);
+                RoleNames: "Staff",
+                TempPassword: password)]);
         }
         catch (Exception)
         {

@@ -245,13 +245,13 @@ public class StudentDetailsViewModel : ViewModelBase
     private Task PreviewCertificateAsync(StudentLetterKind kind)
     {
         var source = new StudentLetterSource(
-            Name: _dto.FullName,
+            FullName: _dto.FullName,
             StudentCode: _dto.StudentCode,
             ClassName: _dto.ClassName,
             OptionName: _dto.OptionName,
             DateOfBirth: _dto.DateOfBirth,
             PlaceOfBirth: _dto.PlaceOfBirth,
-            GovUniqueIdentifier: _dto.GovUniqueIdentifier,
+            GovUniqueId: _dto.GovUniqueIdentifier,
             Gender: _dto.Gender,
             PhotoPath: HasPhoto ? PhotoPath : null,
             StudentId: _dto.StudentId);
@@ -269,7 +269,7 @@ public class StudentDetailsViewModel : ViewModelBase
         StudentMarkReports.PreviewFormBAsync(App.Services, new SingleSourceQuery<FormBStudentSource>(new FormBStudentSource(
             StudentId: _dto.StudentId,
             ClassId: _dto.ClassId,
-            Name: _dto.FullName,
+            FullName: _dto.FullName,
             StudentCode: _dto.StudentCode,
             ClassName: _dto.ClassName,
             OptionName: _dto.OptionName)));
@@ -280,25 +280,25 @@ public class StudentDetailsViewModel : ViewModelBase
     /// </summary>
     private Task PreviewAccessCardAsync() =>
         StudentCardReports.PreviewAsync(App.Services, StudentCardReports.AccessCard, new SingleSourceQuery<StudentCardSource>(new StudentCardSource(
-            Name: _dto.FullName,
+            FullName: _dto.FullName,
             StudentCode: _dto.StudentCode,
             ClassName: _dto.ClassName,
             DateOfBirth: _dto.DateOfBirth,
             PlaceOfBirth: _dto.PlaceOfBirth,
             Gender: _dto.Gender,
             PhotoPath: HasPhoto ? PhotoPath : null,
-            GovUniqueIdentifier: _dto.GovUniqueIdentifier,
+            GovUniqueId: _dto.GovUniqueIdentifier,
             StudentId: _dto.StudentId)));
 
     private Task PreviewIdCardAsync() =>
         StudentCardReports.PreviewAsync(App.Services, StudentCardReports.IdCard, new SingleSourceQuery<StudentCardSource>(new StudentCardSource(
-            Name: _dto.FullName,
+            FullName: _dto.FullName,
             StudentCode: _dto.StudentCode,
             ClassName: _dto.ClassName,
             DateOfBirth: _dto.DateOfBirth,
             PlaceOfBirth: _dto.PlaceOfBirth,
             Gender: _dto.Gender,
             PhotoPath: HasPhoto ? PhotoPath : null,
-            GovUniqueIdentifier: _dto.GovUniqueIdentifier,
+            GovUniqueId: _dto.GovUniqueIdentifier,
             StudentId: _dto.StudentId)));
 }

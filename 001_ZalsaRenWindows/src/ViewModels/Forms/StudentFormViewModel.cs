@@ -731,7 +731,7 @@ public sealed class StudentFormViewModel : ViewModelBase
         // other non-cancel answer moves the pupil without them.
         await _classTransfer.MoveAsync(
             schoolId, _existing.RegistrationId, plan,
-            transferPaidFees: answer == ClassChangeAnswer.Transfer);
+            moveMoney: answer == ClassChangeAnswer.Transfer);
         return true;
     }
 

@@ -640,13 +640,13 @@ public sealed class TimetableGenerateViewModel : ViewModelBase
         RunHeadline = p.Phase switch
         {
             GenerationPhase.Preparing => "Reading the school…",
-            GenerationPhase.Building => "Building the timetable…",
+            GenerationPhase.Placing => "Building the timetable…",
             GenerationPhase.Improving => "Improving the timetable…",
             _ => "Finishing…",
         };
         // The counts are shown only while building with a known total. For example, Done 12 and
         // Total 40 append "  ·  12 of 40" to the message.
-        RunDetail = p.Phase == GenerationPhase.Building && p.Total > 0
+        RunDetail = p.Phase == GenerationPhase.Placing && p.Total > 0
             ? $"{p.Message}  ·  {p.Done} of {p.Total}"
             : p.Message;
         // The bar is indeterminate only while preparing, when there is no fraction yet to show.

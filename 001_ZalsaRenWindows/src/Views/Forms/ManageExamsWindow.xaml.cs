@@ -6,6 +6,7 @@
 using ZalsaRen.Library.Repositories.Interfaces;
 using ZalsaRen.Library.Services;
 using ZalsaRen.Windows.Services;
+using Microsoft.Extensions.DependencyInjection;
 using ZalsaRen.Windows.ViewModels.Controls;
 
 namespace ZalsaRen.Windows.Views.Forms;

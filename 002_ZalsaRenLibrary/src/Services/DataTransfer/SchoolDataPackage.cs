@@ -1,9 +1,9 @@
 /*
  * Packs a school's database and photo folders into one passphrase-encrypted SQLite file, and later
  * unpacks such a file into a staged database under this device's key. Export attaches the package
- * to the live database, copies everything across with sqlcipher_export, adds a table of photo
+ * to the live database after VACUUM INTO has copied everything across, adds a table of photo
  * blobs, then records a manifest. Import first opens the package and validates that manifest, then
- * attaches a fresh staged file and exports into it. It then removes the package's own tables,
+ * vacuums it into a fresh staged file and attaches that. It then removes the package's own tables,
  * trims the sync cursors, and writes the photos back to disk. Every database step runs through the
  * small Exec, Scalar and Count helpers at the end, over one connection per operation.
  */
@@ -19,7 +19,7 @@ namespace ZalsaRen.Library.Services.DataTransfer;
 /// with anyone's login. Inside it sit a manifest table and a table of the
 /// photo files. We never copy the live database file: the WAL journal can
 /// hold committed rows that are not in the main file yet, and shipping
-/// the file alone would silently drop them. sqlcipher_export() takes a
+/// the file alone would silently drop them. VACUUM INTO takes a
 /// consistent snapshot through the engine instead.
 /// </summary>
 public static class SchoolDataPackage
@@ -85,14 +85,14 @@ public static class SchoolDataPackage
         await ExecAsync(conn, "PRAGMA wal_checkpoint(TRUNCATE);", ct);
 
         progress?.Report(new SchoolDataProgress("database", 0, 1));
-        // The package is created by attaching it under the transfer passphrase, so everything
-        // exported to the alias "pkg" is encrypted with that passphrase rather than the live key.
-        await AttachAsync(conn, destinationPath, passphrase, "pkg", ct);
         try
         {
             // This must run before the two package tables are created; they are added afterwards
             // into "pkg" and so never exist in the live database.
-            await ExecAsync(conn, "SELECT sqlcipher_export('pkg');", ct);
+            await VacuumIntoAsync(conn, destinationPath, passphrase, ct);
+            // The package is then attached under the transfer passphrase, so everything written
+            // to the alias "pkg" is encrypted with that passphrase rather than the live key.
+            await AttachAsync(conn, destinationPath, passphrase, "pkg", ct);
             progress?.Report(new SchoolDataProgress("database", 1, 1));
 
             // The returned count covers only files actually written, so unreadable photos are left
@@ -347,21 +347,21 @@ public static class SchoolDataPackage
                 $"This file comes from a newer version of ZalsaRen (database version {manifest.SchemaVersion}; " +
                 $"this computer is on {currentSchemaVersion}). Update this computer, then import it.");
 
-        // Clears a leftover stage and its WAL sidecars, so sqlcipher_export writes into an empty
+        // Clears a leftover stage and its WAL sidecars, so VACUUM INTO writes into an empty
         // file.
         DeleteDatabaseFiles(stagedPath);
 
         await using var conn = new SqliteConnection(Connect(packagePath, passphrase));
         await conn.OpenAsync(ct);
-        // The staged file is attached under the device key, so the export re-encrypts the data
-        // with that key and the passphrase stays only on the package.
-        await AttachAsync(conn, stagedPath, liveKey, "staged", ct);
         try
         {
             progress?.Report(new SchoolDataProgress("database", 0, 1));
             // This copies everything in the package, including its two bookkeeping tables, which
-            // are removed just below.
-            await ExecAsync(conn, "SELECT sqlcipher_export('staged');", ct);
+            // are removed just below. The staged file is written and then attached under the
+            // device key, so the copy is re-encrypted with that key and the passphrase stays only
+            // on the package.
+            await VacuumIntoAsync(conn, stagedPath, liveKey, ct);
+            await AttachAsync(conn, stagedPath, liveKey, "staged", ct);
 
             // The package's own tables are this transfer's bookkeeping; they
             // must not ride along into the live database.
@@ -478,6 +478,13 @@ public static class SchoolDataPackage
         CancellationToken ct) =>
         ExecAsync(conn, $"ATTACH DATABASE $p AS {alias} KEY $k;", ct,
             ("$p", path), ("$k", key));
+
+    // VACUUM INTO writes a consistent copy of the connection's main database to a new file; the
+    // file URI's key parameter encrypts that copy with the given key.
+    private static Task VacuumIntoAsync(SqliteConnection conn, string path, string key,
+        CancellationToken ct) =>
+        ExecAsync(conn, "VACUUM INTO $p;", ct,
+            ("$p", new Uri(Path.GetFullPath(path)).AbsoluteUri + "?key=" + Uri.EscapeDataString(key)));
 
     private static async Task TryDetachAsync(SqliteConnection conn, string alias)
     {

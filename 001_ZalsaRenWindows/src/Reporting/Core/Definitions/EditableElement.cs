@@ -3,8 +3,6 @@
  * in (a fixed side, or a band of the flow), its kind, the properties a patch can set on it and a
  * short description. Elements are listed once per name, in the order the design draws them.
  */
-using ZalsaRen.Windows.Reporting.Core.Layout;
-
 namespace ZalsaRen.Windows.Reporting.Core.Definitions;
 
 /// <summary>One named element the designer offers, and what may be changed on it.</summary>
@@ -18,10 +16,9 @@ public sealed record EditableElement(
 
 public static class EditableElements
 {
-    /// <summary>Every named element of the compiled design, each name once.</summary>
-    public static IReadOnlyList<EditableElement> Of(CompiledTemplate compiled)
+    /// <summary>Every named element of the design, each name once.</summary>
+    public static IReadOnlyList<EditableElement> Of(ReportTemplate template)
     {
-        var template = compiled.Template;
         var sections = template.Sides.Select(s => (s.Name, s.Elements)).ToList();
         if (template.Flow is { } flow)
         {
