@@ -76,7 +76,7 @@ public partial class SyncStatusControl : UserControl
             // Every case sets the same four properties, so moving between states fully replaces
             // the previous look; a state with no case here keeps the colours and icon from the
             // last update.
-            case SyncStatusState.Synced:
+            case SyncStatusState.Idle:
                 StatusDot.Fill = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(0x4C, 0xAF, 0x50)); // green
                 StatusIcon.Kind = MaterialDesignThemes.Wpf.PackIconKind.CloudCheck;
@@ -96,10 +96,10 @@ public partial class SyncStatusControl : UserControl
                     System.Windows.Media.Color.FromRgb(0x61, 0x61, 0x61));
                 break;
 
-            case SyncStatusState.Pending:
+            case SyncStatusState.Disabled:
                 StatusDot.Fill = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(0xFF, 0xC1, 0x07)); // amber
-                // Pending uses a Wi-Fi-off icon, which keeps it visually distinct from the
+                // Disabled (basic mode, no sync) uses a Wi-Fi-off icon, which keeps it visually distinct from the
                 // CloudOff icon of the Offline state.
                 StatusIcon.Kind = MaterialDesignThemes.Wpf.PackIconKind.WifiOff;
                 ModeBadge.Background = new System.Windows.Media.SolidColorBrush(
@@ -108,7 +108,7 @@ public partial class SyncStatusControl : UserControl
                     System.Windows.Media.Color.FromRgb(0xF5, 0x7F, 0x17));
                 break;
 
-            case SyncStatusState.Active:
+            case SyncStatusState.Syncing:
                 StatusDot.Fill = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(0x21, 0x96, 0xF3)); // blue
                 StatusIcon.Kind = MaterialDesignThemes.Wpf.PackIconKind.CloudSync;

@@ -270,6 +270,13 @@ public static class SqliteServiceCollectionExtensions
             sp.GetRequiredService<IPayrollEntryRepository>(),
             sp.GetRequiredService<ISalaryAdvanceRepository>()));
 
+        // The finance report services read through the repositories registered here, so the
+        // container builds them by constructor selection.
+        services.AddSingleton<IFeeControlService, FeeControlService>();
+        services.AddSingleton<IFinanceAnalysisService, FinanceAnalysisService>();
+        services.AddSingleton<IStatementsService, StatementsService>();
+        services.AddSingleton<IPersonnelReportService, PersonnelReportService>();
+
         services.AddSingleton<IMarkCompletionService>(sp => new MarkCompletionService(
             sp.GetRequiredService<IDataAccess>()));
 
@@ -361,6 +368,15 @@ public static class SqliteServiceCollectionExtensions
         services.AddSingleton<IMarkWindowService>(sp => new MarkWindowService(
             sp.GetRequiredService<IMarkDeadlineRepository>(),
             sp.GetRequiredService<ISchoolClock>()));
+
+        // The deadline notifier reads the years, and the mark progress service above writes
+        // notifications; both repositories take data access and the id generator only.
+        services.AddSingleton<IAcademicYearRepository>(sp => new AcademicYearRepository(
+            sp.GetRequiredService<IDataAccess>(),
+            sp.GetRequiredService<IIdGenerator>()));
+        services.AddSingleton<INotificationRepository>(sp => new NotificationRepository(
+            sp.GetRequiredService<IDataAccess>(),
+            sp.GetRequiredService<IIdGenerator>()));
 
         services.AddSingleton<IMarkDeadlineNotifier>(sp => new MarkDeadlineNotifier(
             sp.GetRequiredService<IMarkDeadlineRepository>(),

@@ -1,6 +1,6 @@
 /*
- * Builds the standard exam schedule for an academic year: three terms splitting the year's dates
- * evenly, each with two sequences of 20 marks weighted one half. Terms and exams the school
+ * Builds the standard exam schedule of StandardExamTemplate for the school's level over an
+ * academic year, the sessions splitting the year's dates evenly. Sessions and exams the school
  * already has (same code) are carried with their ids. Applying inserts what is new and registers
  * every exam of the plan to the chosen classes that do not have it yet.
  */
@@ -11,8 +11,6 @@ namespace ZalsaRen.Windows.Services.StandardExams;
 
 public sealed class StandardExamsService : IStandardExamsService
 {
-    private const int Terms = 3, SequencesPerTerm = 2, SequenceTotal = 20;
-
     private readonly ISchoolRepository _schools;
     private readonly IClassRepository _classes;
     private readonly ISessionRepository _sessions;
@@ -39,37 +37,37 @@ public sealed class StandardExamsService : IStandardExamsService
     public async Task<List<StandardExamPlanSession>> BuildPlanAsync(
         long schoolId, long academicYearId, DateTime yearStart, DateTime yearEnd)
     {
+        var template = StandardExamTemplate.For(await GetSchoolLevelAsync(schoolId));
         var existing = await _sessions.GetSessionsByYearAsync(schoolId, academicYearId);
         var yearExams = await _exams.GetExaminationsByYearAsync(schoolId, academicYearId);
-        var termLength = (yearEnd.Date - yearStart.Date).TotalDays / Terms;
+        var length = (yearEnd.Date - yearStart.Date).TotalDays / template.Count;
 
         var plan = new List<StandardExamPlanSession>();
-        for (int t = 1; t <= Terms; t++)
+        for (int i = 0; i < template.Count; i++)
         {
-            var session = existing.FirstOrDefault(s => s.SessionCode.Equals($"T{t}", StringComparison.OrdinalIgnoreCase));
-            var exams = new List<StandardExamPlanExam>();
-            for (int n = t * SequencesPerTerm - SequencesPerTerm + 1; n <= t * SequencesPerTerm; n++)
-            {
-                var exam = session is null ? null : yearExams.FirstOrDefault(e =>
-                    e.SessionId == session.Id && e.ExamCode.Equals($"S{n}", StringComparison.OrdinalIgnoreCase));
-                exams.Add(new StandardExamPlanExam
-                {
-                    ExamCode = exam?.ExamCode ?? $"S{n}",
-                    ExamName = exam?.ExamName ?? $"Sequence {n}",
-                    ExamTotal = exam?.ExamTotal ?? SequenceTotal,
-                    ExamRatio = exam?.ExamRatio ?? 1.0 / SequencesPerTerm,
-                    ExistingExamId = exam?.Id,
-                });
-            }
+            var standard = template[i];
+            var session = existing.FirstOrDefault(s => s.SessionCode.Equals(standard.Code, StringComparison.OrdinalIgnoreCase));
             plan.Add(new StandardExamPlanSession
             {
-                SessionCode = session?.SessionCode ?? $"T{t}",
-                SessionName = session?.SessionName ?? $"Term {t}",
+                SessionCode = session?.SessionCode ?? standard.Code,
+                SessionName = session?.SessionName ?? standard.Name,
                 SessionRatio = session?.SessionRatio ?? 1,
-                SessionStart = session?.SessionStart ?? yearStart.Date.AddDays(Math.Round(termLength * (t - 1))),
-                SessionEnd = session?.SessionEnd ?? (t == Terms ? yearEnd.Date : yearStart.Date.AddDays(Math.Round(termLength * t) - 1)),
+                SessionStart = session?.SessionStart ?? yearStart.Date.AddDays(Math.Round(length * i)),
+                SessionEnd = session?.SessionEnd ?? (i == template.Count - 1 ? yearEnd.Date : yearStart.Date.AddDays(Math.Round(length * (i + 1)) - 1)),
                 ExistingSessionId = session?.Id,
-                Exams = exams,
+                Exams = standard.Exams.Select(e =>
+                {
+                    var exam = session is null ? null : yearExams.FirstOrDefault(x =>
+                        x.SessionId == session.Id && x.ExamCode.Equals(e.Code, StringComparison.OrdinalIgnoreCase));
+                    return new StandardExamPlanExam
+                    {
+                        ExamCode = exam?.ExamCode ?? e.Code,
+                        ExamName = exam?.ExamName ?? e.Name,
+                        ExamTotal = exam?.ExamTotal ?? StandardExamTemplate.ExamTotal,
+                        ExamRatio = exam?.ExamRatio ?? e.Ratio,
+                        ExistingExamId = exam?.Id,
+                    };
+                }).ToList(),
             });
         }
         return plan;

@@ -184,7 +184,7 @@ public sealed class AccountImportViewModel : ViewModelBase
     /// Captured when groups are built and again when an import starts; rows take their displayed
     /// name from NameFor with this flag.
     /// </summary>
-    private bool IsFrench => _localization.CurrentLanguage == Language.French;
+    private bool IsFrench => _localization.CurrentLanguage == Language.Francais;
 
     public async Task LoadAsync()
     {

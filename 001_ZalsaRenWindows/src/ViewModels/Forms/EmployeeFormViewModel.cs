@@ -955,7 +955,7 @@ public EmployeeFormViewModel (
         try
         {
             // The school id is narrowed from long to int for the sync service calls.
-            await _sync.SyncSchoolDataAsync((int)schoolId, SyncDirection.UploadOnly);
+            await _sync.SyncSchoolDataAsync((int)schoolId, SyncDirection.Push);
             return !await _sync.IsChangePendingAsync((int)schoolId, "users", userId);
         }
         catch (Exception)

@@ -944,8 +944,8 @@ public sealed class ExamSetupWizardViewModel : ViewModelBase
     {
         ExamSetupProblem.NameMissing => _localization.Translate("ExamSetup_Problem_NameMissing", "The paper needs a name."),
         ExamSetupProblem.CodeMissing => _localization.Translate("ExamSetup_Problem_CodeMissing", "The paper needs a short code."),
-        ExamSetupProblem.TotalInvalid => _localization.Translate("ExamSetup_Problem_Total", "The total must be more than zero - no mark can be out of nothing."),
-        ExamSetupProblem.RatioInvalid => _localization.Translate("ExamSetup_Problem_Ratio", "The weighting cannot be negative."),
+        ExamSetupProblem.TotalNotPositive => _localization.Translate("ExamSetup_Problem_Total", "The total must be more than zero - no mark can be out of nothing."),
+        ExamSetupProblem.RatioNegative => _localization.Translate("ExamSetup_Problem_Ratio", "The weighting cannot be negative."),
         ExamSetupProblem.DuplicateCode => string.Format(CultureInfo.CurrentCulture, _localization.Translate("ExamSetup_Problem_DupCode", "Another paper in this term already uses the code {0}."), _examCode),
         ExamSetupProblem.DuplicateName => string.Format(CultureInfo.CurrentCulture, _localization.Translate("ExamSetup_Problem_DupName", "Another paper in this term is already called {0}."), _examName),
         _ => _localization.Translate("ExamSetup_Problem_Unknown", "The paper could not be created."),

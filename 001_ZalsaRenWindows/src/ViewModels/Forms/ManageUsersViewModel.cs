@@ -737,7 +737,7 @@ public class ManageUsersViewModel : ViewModelBase
         {
             // Returns true only if the upload finishes and no change for this user is still queued
             // in "users". Any exception counts as false.
-            await _sync.SyncSchoolDataAsync((int)schoolId, SyncDirection.Upload);
+            await _sync.SyncSchoolDataAsync((int)schoolId, SyncDirection.Push);
             return !await _sync.IsChangePendingAsync((int)schoolId, "users", userId);
         }
         catch (Exception)

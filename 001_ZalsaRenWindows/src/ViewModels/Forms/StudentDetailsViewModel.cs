@@ -288,7 +288,7 @@ public class StudentDetailsViewModel : ViewModelBase
             Gender: _dto.Gender,
             PhotoPath: HasPhoto ? PhotoPath : null,
             GovUniqueId: _dto.GovUniqueIdentifier,
-            StudentId: _dto.StudentId)));
+            StudentId: _dto.StudentId)), batch: false);
 
     private Task PreviewIdCardAsync() =>
         StudentCardReports.PreviewAsync(App.Services, StudentCardReports.IdCard, new SingleSourceQuery<StudentCardSource>(new StudentCardSource(
@@ -300,5 +300,5 @@ public class StudentDetailsViewModel : ViewModelBase
             Gender: _dto.Gender,
             PhotoPath: HasPhoto ? PhotoPath : null,
             GovUniqueId: _dto.GovUniqueIdentifier,
-            StudentId: _dto.StudentId)));
+            StudentId: _dto.StudentId)), batch: false);
 }

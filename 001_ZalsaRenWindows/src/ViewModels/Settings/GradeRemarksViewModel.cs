@@ -320,9 +320,9 @@ public sealed partial class GradeRemarksViewModel : ViewModelBase
     /// </summary>
     private string Message(RemarkScaleIssue issue) => issue switch
     {
-        RemarkScaleIssue.BadStart => T("Settings_Remarks_BadStart",
+        RemarkScaleIssue.StartOutOfRange => T("Settings_Remarks_BadStart",
             "Band {0} from the top: the start must be a number from 0 to 20."),
-        RemarkScaleIssue.DuplicateStart => T("Settings_Remarks_SameStart",
+        RemarkScaleIssue.SameStart => T("Settings_Remarks_SameStart",
             "Band {0} from the top starts at the same average as another band."),
         RemarkScaleIssue.NoWording => T("Settings_Remarks_NoWording",
             "Band {0} from the top needs its remark in English or French."),

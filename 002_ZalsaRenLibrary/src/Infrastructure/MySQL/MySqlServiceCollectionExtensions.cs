@@ -488,6 +488,11 @@ public static class MySqlServiceCollectionExtensions
             sp.GetRequiredService<IPaymentRepository>(),
             sp.GetRequiredService<IPayrollEntryRepository>(),
             sp.GetRequiredService<ISalaryAdvanceRepository>()));
+        // Finance report services, built by constructor selection from the scoped repositories.
+        services.AddScoped<ZalsaRen.Library.Services.Finance.IFeeControlService, ZalsaRen.Library.Services.Finance.FeeControlService>();
+        services.AddScoped<ZalsaRen.Library.Services.Finance.IFinanceAnalysisService, ZalsaRen.Library.Services.Finance.FinanceAnalysisService>();
+        services.AddScoped<ZalsaRen.Library.Services.Finance.IStatementsService, ZalsaRen.Library.Services.Finance.StatementsService>();
+        services.AddScoped<ZalsaRen.Library.Services.Finance.IPersonnelReportService, ZalsaRen.Library.Services.Finance.PersonnelReportService>();
         // Mark completion reads through data access alone. The progress service below is built on
         // it, and the deadline notifier at the end is built on the progress service, so resolving
         // the notifier builds this whole chain.

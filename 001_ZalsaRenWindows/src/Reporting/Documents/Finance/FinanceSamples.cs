@@ -137,7 +137,7 @@ public static class FinanceSamples
                         // rounded to a multiple of 2,500, and 2 pays nothing. For i = 0, REG
                         // (length 3) is paid in full at 10,000, and TUI1 (length 4) gets half of
                         // 45,000, which is 22,500.
-                        var paid = (i + fee.Code.Length) % 3 switch { 0 => fee.Amount, 1 => Math.Round(fee.Amount / 2_500m) * 2_500m / 2m, _ => 0m };
+                        var paid = ((i + fee.Code.Length) % 3) switch { 0 => fee.Amount, 1 => Math.Round(fee.Amount / 2_500m) * 2_500m / 2m, _ => 0m };
                         line.Cells.Add(new FeeSummaryCell { Paid = paid });
                     }
                     // The line totals are stored from the cells here because the class totals read

@@ -549,7 +549,7 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.AcademicReport
                 // The class result and the picker entries are fetched one after the other, with
                 // the same token.
                 var result   = await _reportCardService.GetClassReportCardAsync(
-                    schoolId, yearId, classId, language: lang, ct);
+                    schoolId, yearId, classId, lang: lang, ct);
 
                 var sessions = await _reportCardService.GetSessionPickerItemsAsync(
                     schoolId, yearId, allLabel, ct);

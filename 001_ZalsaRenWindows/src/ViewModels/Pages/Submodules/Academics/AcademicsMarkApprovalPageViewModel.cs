@@ -107,11 +107,11 @@ public class AcademicsMarkApprovalPageViewModel : PlaceholderSubmoduleViewModel,
     /// <summary>Department filter for the pending query — <c>null</c> for
     /// school-wide approvers, the approver's own department for a head.</summary>
     private long? DepartmentFilter =>
-        _scope.Reach == TeachingReach.Departments ? _scope.DepartmentId : null;
+        _scope.Reach == TeachingReach.Department ? _scope.DepartmentId : null;
 
     /// <summary>True when the queue is limited to this reviewer's
     /// department (a HoD with MANAGE_MARKS).</summary>
-    public bool IsDepartmentScoped => _scope.Reach == TeachingReach.Departments;
+    public bool IsDepartmentScoped => _scope.Reach == TeachingReach.Department;
 
     public bool ShowNoAccess => !CanApprove;
     /// <summary>

@@ -497,7 +497,7 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
                 nearestExam = exam.ExamName;
                 // The extension wording follows only the exam finally chosen, not any other exam
                 // on the sheet.
-                extensionExpected = window.State == MarkWindowState.ExtendedByInspectorate;
+                extensionExpected = window.State == MarkWindowState.OpenOnExtension;
             }
 
             if (nearest == null) return string.Empty;
@@ -727,8 +727,8 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
                 // The writer scope is built the same way as in WriterForDeadlineAsync, with 0
                 // standing in for a missing user id.
                 var outcome = await _enrollmentRepo.BatchUpdateMarksAsync(
-                    _schoolContext.CurrentSchoolId, updates, writer: "desktop",
-                    writerScope: scope is null ? new MarkWriter(writer ?? 0, null, false) : MarkWriter.From(scope, writer ?? 0));
+                    _schoolContext.CurrentSchoolId, updates, source: "desktop",
+                    writer: scope is null ? new MarkWriter(writer ?? 0, null, false) : MarkWriter.From(scope, writer ?? 0));
 
                 // Keep every edit that did not land: dumping the sheet would discard
                 // the marks that saved too, and the teacher must not have to guess

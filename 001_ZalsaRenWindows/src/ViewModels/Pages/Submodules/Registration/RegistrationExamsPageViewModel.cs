@@ -486,13 +486,13 @@ public sealed class ExamRowViewModel : ViewModelBase
     {
         ExamSetupProblem.NameMissing => _localization.Translate("ExamSetup_Problem_NameMissing", "The paper needs a name."),
         ExamSetupProblem.CodeMissing => _localization.Translate("ExamSetup_Problem_CodeMissing", "The paper needs a short code."),
-        ExamSetupProblem.TotalMissing => _localization.Translate("ExamSetup_Problem_Total", "The total must be more than zero - no mark can be out of nothing."),
+        ExamSetupProblem.TotalNotPositive => _localization.Translate("ExamSetup_Problem_Total", "The total must be more than zero - no mark can be out of nothing."),
         ExamSetupProblem.RatioNegative => _localization.Translate("ExamSetup_Problem_Ratio", "The weighting cannot be negative."),
-        ExamSetupProblem.CodeTaken => string.Format(
+        ExamSetupProblem.DuplicateCode => string.Format(
             System.Globalization.CultureInfo.CurrentCulture,
             _localization.Translate("ExamSetup_Problem_DupCode", "Another paper in this term already uses the code {0}."),
             _examCode),
-        ExamSetupProblem.NameTaken => string.Format(
+        ExamSetupProblem.DuplicateName => string.Format(
             System.Globalization.CultureInfo.CurrentCulture,
             _localization.Translate("ExamSetup_Problem_DupName", "Another paper in this term is already called {0}."),
             _examName),

@@ -1,0 +1,64 @@
+/*
+ * Test support: a central (MySQL/MariaDB) database of its own for a test class, created by the
+ * library's initializer, with the services a server host registers (AddMySqlDataAccess). The server
+ * comes from ZALSAREN_TEST_MYSQL (default: the local MariaDB that .ci/run starts); the database is
+ * dropped on Dispose.
+ */
+using Dapper;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using MySqlConnector;
+using ZalsaRen.Library.Infrastructure.MySQL;
+
+namespace ZalsaRen.Tests.Support;
+
+public sealed class CentralDatabase : IDisposable
+{
+    public static string Server => Environment.GetEnvironmentVariable("ZALSAREN_TEST_MYSQL")
+        ?? "Server=127.0.0.1;Port=3306;User ID=zalsaren;Password=zalsaren";
+
+    public string ConnectionString { get; }
+    public ServiceProvider Services { get; }
+
+    public CentralDatabase(string name)
+    {
+        ConnectionString = new MySqlConnectionStringBuilder(Server) { Database = "zrtest_" + name }.ConnectionString;
+        Drop();
+        MySqlDatabaseInitializer.InitializeAsync(ConnectionString).GetAwaiter().GetResult();
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["ConnectionStrings:Default"] = ConnectionString,
+            ["School:UtcOffsetHours"] = "1",
+        }).Build();
+        Services = new ServiceCollection().AddLogging().AddMySqlDataAccess(configuration).BuildServiceProvider();
+    }
+
+    /// <summary>Straight SQL on the central database, to arrange data or read a result.</summary>
+    public T Scalar<T>(string sql, object? args = null)
+    {
+        using var connection = new MySqlConnection(ConnectionString);
+        return connection.ExecuteScalar<T>(sql, args)!;
+    }
+
+    public int Execute(string sql, object? args = null)
+    {
+        using var connection = new MySqlConnection(ConnectionString);
+        return connection.Execute(sql, args);
+    }
+
+    private void Drop()
+    {
+        var builder = new MySqlConnectionStringBuilder(ConnectionString);
+        var database = builder.Database;
+        builder.Database = "";
+        using var connection = new MySqlConnection(builder.ConnectionString);
+        connection.Execute($"DROP DATABASE IF EXISTS `{database}`");
+    }
+
+    public void Dispose()
+    {
+        Services.Dispose();
+        MySqlConnection.ClearAllPools();
+        Drop();
+    }
+}
