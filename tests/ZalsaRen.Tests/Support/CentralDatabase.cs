@@ -18,6 +18,7 @@ public sealed class CentralDatabase : IDisposable
         ?? "Server=127.0.0.1;Port=3306;User ID=zalsaren;Password=zalsaren";
 
     public string ConnectionString { get; }
+    public IConfiguration Configuration { get; }
     public ServiceProvider Services { get; }
 
     public CentralDatabase(string name)
@@ -25,12 +26,12 @@ public sealed class CentralDatabase : IDisposable
         ConnectionString = new MySqlConnectionStringBuilder(Server) { Database = "zrtest_" + name }.ConnectionString;
         Drop();
         MySqlDatabaseInitializer.InitializeAsync(ConnectionString).GetAwaiter().GetResult();
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        Configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["ConnectionStrings:Default"] = ConnectionString,
             ["School:UtcOffsetHours"] = "1",
         }).Build();
-        Services = new ServiceCollection().AddLogging().AddMySqlDataAccess(configuration).BuildServiceProvider();
+        Services = new ServiceCollection().AddLogging().AddMySqlDataAccess(Configuration).BuildServiceProvider();
     }
 
     /// <summary>Straight SQL on the central database, to arrange data or read a result.</summary>

@@ -1,0 +1,100 @@
+/*
+ * Library jobs L11, L12, L15-L17: sign-in and accounts, a school's self-registration, the clock
+ * heartbeat, the first-run super-admin links and staff credentials.
+ */
+using ZalsaRen.Library.Models;
+using ZalsaRen.Library.Services;
+using ZalsaRen.Library.Services.Licensing;
+using ZalsaRen.Library.Services.Provisioning;
+using Xunit;
+using ZalsaRen.Tests.Support;
+
+namespace ZalsaRen.Tests.Library;
+
+public class AuthTests
+{
+    [Fact] // L11
+    public async Task SignIn_SignUp_AndSchoolSwitch()
+    {
+        using var db = new LocalSchool();
+        var auth = db.Get<IAuthenticationService>();
+        Assert.Equal("Invalid username or password.", (await auth.LoginAsync("admin", "wrong")).ErrorMessage);
+        var session = await auth.LoginAsync(LocalSchool.AdminUserName, LocalSchool.AdminPassword);
+        Assert.Equal("School Administrator", Assert.Single(session.Roles).RoleName);
+        Assert.Contains(session.Permissions, p => p.PermissionCode == "MANAGE_STUDENTS");
+        Assert.Equal("You are not assigned to that school.", (await auth.SwitchSchoolAsync(2)).ErrorMessage);
+
+        var request = new SignUpRequest { UserName = "newbie", Password = "secret1", FirstName = "New", SchoolId = 1 };
+        var signUp = await auth.SignUpAsync(request);
+        Assert.Equal("New User", Assert.Single(signUp.Roles).RoleName);
+        Assert.Empty(signUp.Permissions);
+        Assert.Equal("Username 'newbie' is already taken.", (await auth.SignUpAsync(request)).ErrorMessage);
+        db.Execute("UPDATE users SET IsActive = 0 WHERE UserName = 'newbie'");
+        Assert.Equal("This account has been deactivated.", (await auth.LoginAsync("newbie", "secret1")).ErrorMessage);
+    }
+
+    [Fact] // L12 (a server host's entry: no caller in the tree)
+    public async Task RegisterSchool_LeavesItInactive_AndItsAdminPendingActivation()
+    {
+        using var db = new LocalSchool();
+        var auth = (AuthenticationService)db.Get<IAuthenticationService>();
+        var result = await auth.RegisterSchoolAsync(new SchoolSignUpRequest
+        {
+            SchoolName = "Green Valley College", Address = "Town", UserName = "gvc.admin", Password = "secret1", FirstName = "Grace",
+        });
+
+        Assert.True(result.IsPendingActivation);
+        var school = db.Query<(string SchoolCode, long IsActive)>("SELECT SchoolCode, IsActive FROM schools WHERE Id = @Id", new { Id = result.PendingSchoolId }).Single();
+        Assert.Equal(("GVC", 0L), school);
+        Assert.True((await auth.LoginAsync("gvc.admin", "secret1")).IsPendingActivation);
+    }
+
+    [Fact] // L15
+    public async Task ClockHeartbeat_IsSigned_AndATamperedOneIsIgnored()
+    {
+        using var db = new LocalSchool(school: false);
+        var clock = db.Get<ISystemTimeValidationService>();
+        Assert.False(await clock.IsBackdatedAsync());
+        await clock.RecordHeartbeatAsync();
+        Assert.False(await clock.IsBackdatedAsync());
+
+        var file = Path.Combine(Path.GetDirectoryName(ZalsaRen.Library.Infrastructure.DatabaseHelper.DatabasePath)!, "last-seen-utc.dat");
+        var parts = File.ReadAllText(file).Split('|');
+        Assert.InRange(DateTime.Parse(parts[0]).ToUniversalTime(), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+        File.WriteAllText(file, DateTime.UtcNow.AddYears(1).ToString("o") + "|" + parts[1]);
+        Assert.False(await clock.IsBackdatedAsync());
+    }
+
+    [Fact] // L16
+    public async Task SuperAdmin_IsLinkedToTheSchool_AndGetsAStaffRecord()
+    {
+        using var db = new LocalSchool();
+        var superAdmin = db.Get<ISuperAdminAuthenticationService>();
+        Assert.False((await superAdmin.VerifyAsync("admin", LocalSchool.AdminPassword)).Success);
+        var provisioning = db.Get<IUserProvisioningService>();
+
+        Assert.True(await provisioning.LinkSeededSuperAdminAsync(1, 3));
+        Assert.True((await superAdmin.VerifyAsync("admin", LocalSchool.AdminPassword)).Success);
+        Assert.True(await provisioning.CreateStaffEmployeeRecordAsync(1, 1, 3));
+        Assert.Equal(1, db.Scalar<long>("SELECT COUNT(*) FROM employees WHERE UserSchoolId = 1"));
+        var schools = db.Get<ISchoolInitializationService>();
+        Assert.True(await schools.AnySchoolExistsAsync());
+        Assert.Equal("Test School", (await schools.GetSchoolByIdAsync(1))!.SchoolName);
+    }
+
+    [Fact] // L17
+    public async Task StaffCredentials_AreUniqueNames_RandomPasswords_AndAWelcomeText()
+    {
+        using var db = new LocalSchool();
+        var users = db.Get<ZalsaRen.Library.Repositories.Interfaces.IUserRepository>();
+        Assert.Equal("admin2", await StaffUserName.ForAsync(null, "Admin", null, n => users.UserNameExistsAsync(n)));
+        Assert.Equal("jean.dupont", StaffUserName.For("Jean", "Du Pont", "not-an-email", _ => false));
+        Assert.Equal("j.d@school.cm", StaffUserName.For("Jean", "Dupont", " J.D@School.cm ", _ => false));
+
+        var password = TemporaryPassword.Generate(4);
+        Assert.Equal(6, password.Length);
+        Assert.True(password.Any(char.IsLetter) && password.Any(char.IsDigit));
+        var text = StaffWelcomeMessage.Compose(new("Welcome", "User", "Password", "Sign in at", "Change it", "Join"), "jean.dupont", password, "https://app");
+        Assert.Equal($"Welcome\n\nUser: jean.dupont\nPassword: {password}\n\nSign in at\nhttps://app\n\nChange it", text.ReplaceLineEndings("\n"));
+    }
+}
