@@ -30,7 +30,8 @@ public sealed class LocalSchool : IDisposable
 
     /// <param name="school">false leaves the file as a new installation has it (no school, no user).</param>
     /// <param name="settings">configuration keys added to or replacing the defaults.</param>
-    public LocalSchool(bool school = true, IDictionary<string, string?>? settings = null)
+    /// <param name="ordinal">the administrator's writer slot, which is also this device's (sync tests use several).</param>
+    public LocalSchool(bool school = true, IDictionary<string, string?>? settings = null, int ordinal = 1)
     {
         Folder = Directory.CreateTempSubdirectory("zalsaren-").FullName;
         Environment.SetEnvironmentVariable("HOME", Folder);
@@ -43,7 +44,7 @@ public sealed class LocalSchool : IDisposable
             ["ConnectionStrings:Default"] = ConnectionString,
             ["Database:Password"] = DatabasePassword,
             ["School:UtcOffsetHours"] = "1",
-            ["SyncSettings:DeviceId"] = "test-device",
+            ["SyncSettings:DeviceId"] = "test-device-" + ordinal,
             ["DocumentVerification:BaseUrl"] = "https://verify.zalsaren.test",
         };
         foreach (var (key, value) in settings ?? new Dictionary<string, string?>()) values[key] = value;
@@ -59,9 +60,9 @@ public sealed class LocalSchool : IDisposable
             INSERT INTO schoolregistration (Id, SchoolId, AcademicYearId, IsRegistered, IsActive) VALUES (1, 1, 3, 1, 1);
             INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, IsActive)
                 VALUES (1, 'admin', @hash, @salt, 'Ada', 'Admin', 1);
-            INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool, WriterOrdinal) VALUES (1, 1, 1, 3, 1, 1, 1);
+            INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool, WriterOrdinal) VALUES (1, 1, 1, 3, 1, 1, @ordinal);
             INSERT INTO userschoolroles (Id, UserSchoolId, RoleId) VALUES (1, 1, 2);
-            """, new { hash, salt });
+            """, new { hash, salt, ordinal });
         var signIn = Get<IAuthenticationService>().LoginAsync(AdminUserName, AdminPassword).GetAwaiter().GetResult();
         if (!signIn.IsSuccess) throw new InvalidOperationException("Test sign-in failed: " + signIn.ErrorMessage);
     }

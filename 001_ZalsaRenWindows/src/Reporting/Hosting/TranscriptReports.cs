@@ -14,7 +14,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
-using ZalsaRen.Library.Models.DTOs.PrintData;
 using ZalsaRen.Library.Models.DTOs.Transcript;
 using ZalsaRen.Library.Services.Verification;
 using ZalsaRen.Windows.Reporting.Core.Binding;
