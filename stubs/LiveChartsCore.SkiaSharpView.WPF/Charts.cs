@@ -74,11 +74,18 @@ public class CartesianChart : ChartBase
         set => SetValue(YAxesProperty, value);
     }
 
+    /// <summary>The plot area's inset; null lets the chart measure it.</summary>
+    public Margin? DrawMargin { get; set; }
+
+    /// <summary>Held for the callers; a still image has no animation to ease.</summary>
+    public Func<float, float>? EasingFunction { get; set; }
+
     protected override InMemorySkiaSharpChart CreateChart()
     {
         var chart = new SKCartesianChart { Series = Series!, LegendPosition = LegendPosition };
         if (XAxes is not null) chart.XAxes = XAxes;
         if (YAxes is not null) chart.YAxes = YAxes;
+        if (DrawMargin is not null) chart.DrawMargin = DrawMargin;
         return chart;
     }
 }

@@ -1,0 +1,16 @@
+/*
+ * Hosts the finance view and binds the view model passed to its constructor as the data context for
+ * the XAML bindings.
+ */
+using System.Windows.Controls;
+
+using ZalsaRen.Windows.ViewModels.Pages;
+
+namespace ZalsaRen.Windows.Views.Pages;
+
+public partial class FinancePage : UserControl {
+    public FinancePage(FinancePageViewModel vm) {
+        InitializeComponent();
+        DataContext = vm;
+    }
+}
