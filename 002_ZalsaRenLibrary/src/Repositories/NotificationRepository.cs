@@ -60,7 +60,7 @@ namespace ZalsaRen.Library.Repositories
         {
             // Mutates the passed notification: its Id and CreatedAt are replaced, so the caller
             // sees the stored values afterwards. IsRead is taken from the object as given.
-            notification.Id = await _idGenerator.NextIdAsync("notifications");
+            notification.Id = await _idGenerator.NextIdAsync("notifications", notification.SchoolId);
             notification.CreatedAt = DateTime.UtcNow;
             const string sql = @"
             INSERT INTO notifications (Id, UserId, SchoolId, Title, Message, IsRead, CreatedAt)
@@ -94,7 +94,7 @@ namespace ZalsaRen.Library.Repositories
             await using var scope = _dataAccess.BeginTransaction(ConnName);
             foreach (var userId in recipients)
             {
-                var id = await _idGenerator.NextIdAsync("notifications");
+                var id = await _idGenerator.NextIdAsync("notifications", schoolId);
                 // Each recipient gets its own row and id, always inserted unread.
                 await _dataAccess.SaveDataAsync(@"
             INSERT INTO notifications (Id, UserId, SchoolId, Title, Message, IsRead, CreatedAt)

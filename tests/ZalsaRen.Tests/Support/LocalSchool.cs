@@ -79,18 +79,7 @@ public sealed class LocalSchool : IDisposable
     /// </summary>
     public LocalSchool WithClass()
     {
-        Execute("""
-            INSERT INTO departments (Id, SchoolId, DepartmentCode, DepartmentName) VALUES (11, 1, 'SCI', 'Science');
-            INSERT INTO options (Id, SchoolId, DepartmentId, OptionCode, OptionName) VALUES (21, 1, 11, 'GEN', 'General');
-            INSERT INTO classes (Id, SchoolId, OptionId, ClassCode, ClassName) VALUES (31, 1, 21, 'F1', 'Form 1'), (32, 1, 21, 'F2', 'Form 2');
-            INSERT INTO subjects (Id, SchoolId, OptionId, SubjectCode, SubjectTitle, Coefficient, TotalMark) VALUES (41, 1, 21, 'MATH', 'Mathematics', 4, 20), (42, 1, 21, 'ENG', 'English', 2, 20);
-            INSERT INTO subjectregistration (Id, SchoolId, ClassId, SubjectId, Coefficient, TotalMark) VALUES (51, 1, 31, 41, 4, 20), (52, 1, 31, 42, 2, 20);
-            INSERT INTO students (Id, SchoolId, StudentCode, FirstName, LastName, Gender) VALUES (61, 1, 'S1', 'Alice', 'Abena', 'Female'), (62, 1, 'S2', 'Bob', 'Bello', 'Male');
-            INSERT INTO studentregistration (Id, SchoolId, AcademicYearId, ClassId, StudentId) VALUES (71, 1, 3, 31, 61), (72, 1, 3, 31, 62);
-            INSERT INTO sessions (Id, SchoolId, AcademicYearId, SessionName, SessionCode) VALUES (81, 1, 3, 'First Term', 'T1');
-            INSERT INTO examinations (Id, SchoolId, SessionId, ExamCode, ExamName, ExamTotal) VALUES (91, 1, 81, 'SEQ1', 'Sequence 1', 20);
-            INSERT INTO examregistration (Id, SchoolId, ClassId, ExamId) VALUES (101, 1, 31, 91);
-            """);
+        Execute(Seeded.ClassSql);
         return this;
     }
 
@@ -126,4 +115,18 @@ public static class Seeded
 {
     public const long Department = 11, Option = 21, Form1 = 31, Form2 = 32, Maths = 41, English = 42,
         MathsInForm1 = 51, EnglishInForm1 = 52, Alice = 61, Bob = 62, Term = 81, Exam = 91;
+
+    /// <summary>What <see cref="LocalSchool.WithClass"/> writes (plain SQL that MariaDB runs too).</summary>
+    public const string ClassSql = """
+        INSERT INTO departments (Id, SchoolId, DepartmentCode, DepartmentName) VALUES (11, 1, 'SCI', 'Science');
+        INSERT INTO options (Id, SchoolId, DepartmentId, OptionCode, OptionName) VALUES (21, 1, 11, 'GEN', 'General');
+        INSERT INTO classes (Id, SchoolId, OptionId, ClassCode, ClassName) VALUES (31, 1, 21, 'F1', 'Form 1'), (32, 1, 21, 'F2', 'Form 2');
+        INSERT INTO subjects (Id, SchoolId, OptionId, SubjectCode, SubjectTitle, Coefficient, TotalMark) VALUES (41, 1, 21, 'MATH', 'Mathematics', 4, 20), (42, 1, 21, 'ENG', 'English', 2, 20);
+        INSERT INTO subjectregistration (Id, SchoolId, ClassId, SubjectId, Coefficient, TotalMark) VALUES (51, 1, 31, 41, 4, 20), (52, 1, 31, 42, 2, 20);
+        INSERT INTO students (Id, SchoolId, StudentCode, FirstName, LastName, Gender) VALUES (61, 1, 'S1', 'Alice', 'Abena', 'Female'), (62, 1, 'S2', 'Bob', 'Bello', 'Male');
+        INSERT INTO studentregistration (Id, SchoolId, AcademicYearId, ClassId, StudentId) VALUES (71, 1, 3, 31, 61), (72, 1, 3, 31, 62);
+        INSERT INTO sessions (Id, SchoolId, AcademicYearId, SessionName, SessionCode) VALUES (81, 1, 3, 'First Term', 'T1');
+        INSERT INTO examinations (Id, SchoolId, SessionId, ExamCode, ExamName, ExamTotal) VALUES (91, 1, 81, 'SEQ1', 'Sequence 1', 20);
+        INSERT INTO examregistration (Id, SchoolId, ClassId, ExamId) VALUES (101, 1, 31, 91);
+        """;
 }
