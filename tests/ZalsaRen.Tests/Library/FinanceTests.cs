@@ -31,6 +31,12 @@ public class FinanceTests
         return db;
     }
 
+    private const string TeacherSql = """
+        INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, IsActive) VALUES (2, 'teach', 'x', 'y', 'Tom', 'Teacher', 1);
+        INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool) VALUES (2, 2, 1, 3, 1, 1);
+        INSERT INTO employees (Id, SchoolId, UserSchoolId, AcademicYearId, IsActive) VALUES (201, 1, 2, 3, 1);
+        """;
+
     private static Task<FeeCollectionSaveResult> CollectAsync(LocalSchool db, long amount, long cash = Cash) =>
         db.Get<IFeeCollectionService>().SaveAsync(1, new FeeCollectionRequest(3, Seeded.Form1, Seeded.Alice, cash, Day, [new(Tuition, amount)]));
 
@@ -76,7 +82,7 @@ public class FinanceTests
     public async Task CashPayments_AreNumbered_Checked_AndAnAdvanceIsKeptWithItsVoucher()
     {
         using var db = WithFees();
-        db.Execute("INSERT INTO employees (Id, SchoolId, AcademicYearId, IsActive) VALUES (201, 1, 3, 1)");
+        db.Execute(TeacherSql);
         var payments = db.Get<ICashPaymentService>();
         var request = new CashPaymentRequest { ExpenseAccountId = Salaries, CashAccountId = Cash, Amount = 3000, TransactionDate = Day, TransactionDetails = "Chalk" };
 
@@ -131,8 +137,7 @@ public class FinanceTests
     public async Task Payroll_IsGenerated_ApprovedByAnother_PaidAndShownOnThePayslip()
     {
         using var db = WithFees();
-        db.Execute("""
-            INSERT INTO employees (Id, SchoolId, AcademicYearId, IsActive) VALUES (201, 1, 3, 1);
+        db.Execute(TeacherSql + """
             INSERT INTO payrollgrades (Id, SchoolId, GradeCode, GradeName, BaseSalary) VALUES (601, 1, 'G1', 'Grade 1', 100000);
             INSERT INTO paycomponents (Id, SchoolId, ComponentCode, ComponentName, ComponentType, CalculationMethod, DefaultValue, SortOrder) VALUES
                 (611, 1, 'TRN', 'Transport', 'Earning', 'Fixed', 10000, 1), (612, 1, 'SS', 'Social security', 'Deduction', 'PercentOfBase', 5, 2);

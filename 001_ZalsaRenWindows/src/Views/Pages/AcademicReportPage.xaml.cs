@@ -1,6 +1,6 @@
 /*
- * Hosts the academic report view and binds the view model passed to its constructor as the data context for
- * the XAML bindings.
+ * Hosts the academic report view and binds the view model passed to its constructor as the data
+ * context for the XAML bindings.
  */
 using System.Windows.Controls;
 

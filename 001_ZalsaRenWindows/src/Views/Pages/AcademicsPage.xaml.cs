@@ -1,6 +1,6 @@
 /*
- * Hosts the academics view and binds the view model passed to its constructor as the data context for
- * the XAML bindings.
+ * Hosts the academics view and binds the view model passed to its constructor as the data
+ * context for the XAML bindings.
  */
 using System.Windows.Controls;
 
