@@ -617,15 +617,16 @@ namespace ZalsaRen.Windows.ViewModels
             var result = await _authService.SignUpAsync(request);
             if (result.IsSuccess)
             {
-                SuccessMessage = "Account created successfully! Please login.";
-                // ClearForm and the setters after it each clear messages. The user name is kept so
-                // the new account can sign in without retyping it.
+                // ClearForm and the setters after it each clear messages, so the success message
+                // is set last. The user name is kept so the new account can sign in without
+                // retyping it.
                 var savedUserName = UserName;
                 ClearForm();
                 UserName = savedUserName;
                 // Switching to login mode after the fields are cleared leaves a blank password for
                 // the new account.
                 IsLoginMode = true;
+                SuccessMessage = "Account created successfully! Please login.";
             }
             else
             {

@@ -48,7 +48,7 @@ INSERT INTO permissions (Id, PermissionCode, PermissionName, ModuleName, Descrip
   (34, 'VIEW_MARKS',                  'View Marks',                    'Academics',        'Open the marks without changing them'),
   (35, 'MANAGE_DISCIPLINE',           'Manage Discipline',             'Academics',        'Record discipline'),
   (36, 'VIEW_DISCIPLINE',             'View Discipline',               'Academics',        'Open discipline records without changing them'),
-  (40, 'VIEW_ACADEMIC_REPORTS',       'View Academic Reports',         'Academic Reports', 'Open results, report cards, timetables and transcripts'),
+  (40, 'VIEW_ACADEMIC_REPORTS',       'View Academic Reports',         'AcademicReport',   'Open results, report cards, timetables and transcripts'),
   (50, 'MANAGE_USERS',                'Manage Users',                  'Management',       'Create accounts and assign their roles'),
   (53, 'MANAGE_ROLES',                'Manage Roles',                  'Management',       'Create and edit roles'),
   (54, 'MANAGE_ROLES_PERMISSIONS',    'Manage Role Permissions',       'Management',       'Grant and revoke the permissions a role holds'),

@@ -1,13 +1,19 @@
 /*
- * Library jobs L11, L12, L15-L17: sign-in and accounts, a school's self-registration, the clock
- * heartbeat, the first-run super-admin links and staff credentials.
+ * Library jobs L06, L11-L13, L15-L17: sign-in and accounts, a school's self-registration, licensing
+ * (activation refused without the maker's key), the clock heartbeat, the first-run super-admin links
+ * and staff credentials.
  */
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using ZalsaRen.Library.Infrastructure;
+using ZalsaRen.Library.Infrastructure.Licensing;
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Services;
 using ZalsaRen.Library.Services.Licensing;
 using ZalsaRen.Library.Services.Provisioning;
 using Xunit;
 using ZalsaRen.Tests.Support;
+using ZalsaRen.Windows.Services.Setup;
 
 namespace ZalsaRen.Tests.Library;
 
@@ -47,6 +53,20 @@ public class AuthTests
         var school = db.Query<(string SchoolCode, long IsActive)>("SELECT SchoolCode, IsActive FROM schools WHERE Id = @Id", new { Id = result.PendingSchoolId }).Single();
         Assert.Equal(("GVC", 0L), school);
         Assert.True((await auth.LoginAsync("gvc.admin", "secret1")).IsPendingActivation);
+    }
+
+    [Fact] // L06, L13
+    public void Licensing_IsRegistered_ButActivationIsRefusedWithoutTheMakersKey()
+    {
+        using var db = new LocalSchool(school: false);
+        Assert.NotNull(db.Get<ISuperAdminAuthenticationService>());
+        Assert.NotNull(db.Get<IDatabaseInitializationService>());
+        var services = new ServiceCollection().AddSingleton(db.Get<IConfiguration>()).AddLogging()
+            .AddSqliteDataAccess(db.Get<IConfiguration>()).AddLicensingAndProvisioning()
+            .AddSingleton<IDigitalSignatureService>(_ => RsaDigitalSignatureService.FromPublicKeyXml(LicensePublicKeyProvider.LoadPublicKeyXml()))
+            .BuildServiceProvider(); // as the desktop registers the key
+        var refused = Assert.Throws<InvalidOperationException>(() => services.GetRequiredService<ISchoolRegistrationService>());
+        Assert.Contains("activation is refused", refused.Message);
     }
 
     [Fact] // L15

@@ -1,12 +1,13 @@
 /*
- * Library jobs L23, L25-L27: Direct sync between devices through the central database, the
- * background worker, the diagnostics of rejected and parked changes, and a new device's bootstrap
+ * Library jobs L23, L25-L28: sync between devices through the central database (Direct) and through
+ * the sync API stand-in (Api, with photos), the background worker, the diagnostics of rejected and parked changes, and a new device's bootstrap
  * from the server's snapshot.
  */
 using Microsoft.Extensions.DependencyInjection;
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Repositories.Interfaces;
 using ZalsaRen.Library.Services;
+using ZalsaRen.Library.Services.Photos;
 using Xunit;
 using ZalsaRen.Tests.Support;
 
@@ -59,6 +60,40 @@ public class SyncTests
         Assert.True(restored.Succeeded, restored.Error);
         Assert.Equal(new[] { "ART", "SCI" }, DepartmentCodes(c));
         Assert.Equal(manifest!.WatermarkSeq, restored.WatermarkSeq);
+    }
+
+    [Fact] // L23 (Api transport), L28
+    public async Task ApiSync_SignsIn_AndCarriesChangesAndPhotosThroughTheServer()
+    {
+        using var central = CentralWithSchool("sync_api");
+        var (hash, salt) = PasswordHasher.Hash(LocalSchool.AdminPassword);
+        central.Execute("""
+            UPDATE academicyears SET IsCurrent = 1, IsRegistered = 1 WHERE Id = 3;
+            INSERT INTO schoolregistration (Id, SchoolId, AcademicYearId, IsRegistered, IsActive) VALUES (10, 1, 3, 1, 1);
+            INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, IsActive) VALUES (1, 'admin', @hash, @salt, 1);
+            INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool, WriterOrdinal) VALUES (1, 1, 1, 3, 1, 1, 1);
+            """, new { hash, salt });
+        using var server = new StubServer("SyncApi", "--urls", "http://127.0.0.1:0", "--ConnectionStrings:Default", central.ConnectionString, "--Photos:Root", StubServer.NewFolder());
+        Dictionary<string, string?> Api() => new() { ["SyncSettings:Mode"] = "Api", ["SyncSettings:ApiBaseUrl"] = server.Url };
+
+        using var a = new LocalSchool(settings: Api());
+        var transport = (ApiSyncTransport)a.Get<ISyncTransport>();
+        Assert.False(await transport.IsAvailableAsync()); // not signed in yet
+        Assert.False(await transport.AuthenticateAsync("admin", "wrong", 1));
+        Assert.Equal("Invalid username or password.", transport.LastAuthError);
+        Assert.True(await transport.AuthenticateAsync("admin", LocalSchool.AdminPassword, 1));
+        await a.Get<IDepartmentRepository>().InsertDepartmentAsync(1, Department("SCI"));
+        await a.Get<PhotoFolder>().WriteAsync("StudentPhotos", "61.jpg", [1, 2, 3, 4]);
+        var sent = await a.Get<ISynchronizationService>().SyncSchoolDataAsync(1);
+        Assert.True(sent.IsSuccess, sent.ErrorMessage);
+        Assert.Equal(1, sent.RecordsPushed);
+
+        using var b = new LocalSchool(settings: Api(), ordinal: 2);
+        Assert.True(await ((ApiSyncTransport)b.Get<ISyncTransport>()).AuthenticateAsync("admin", LocalSchool.AdminPassword, 1));
+        var received = await b.Get<ISynchronizationService>().SyncSchoolDataAsync(1);
+        Assert.True(received.IsSuccess, received.ErrorMessage);
+        Assert.Equal(new[] { "SCI" }, DepartmentCodes(b));
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(b.Get<PhotoFolder>().PathFor("StudentPhotos", "61.jpg")));
     }
 
     [Fact] // L25

@@ -1,15 +1,19 @@
 /*
- * Library jobs L31-L33 and L35: a subject structure copied to another school, students and staff
- * imported from the Excel templates the program writes, and a mark sheet's round trip.
+ * Library jobs L02, L30-L35: a school data package exported and restored at the next start,
+ * a subject structure copied to another school, students and staff imported from the Excel
+ * templates the program writes, subjects from the built-in catalogue, and a mark sheet's round trip.
  */
 using ClosedXML.Excel;
+using ZalsaRen.Library.Infrastructure;
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Services;
 using ZalsaRen.Library.Services.Academics;
 using ZalsaRen.Library.Services.DataTransfer;
 using ZalsaRen.Library.Services.EmployeeImport;
 using ZalsaRen.Library.Services.MarkSheets;
+using ZalsaRen.Library.Services.Photos;
 using ZalsaRen.Library.Services.StudentImport;
+using ZalsaRen.Library.Services.SubjectImport;
 using Xunit;
 using ZalsaRen.Tests.Support;
 
@@ -139,5 +143,52 @@ public class TransferTests
         Assert.True(result.Applied);
         Assert.Equal(2, result.Written);
         Assert.Equal(new[] { 15.5, 9.0 }, db.Query<double>("SELECT StudentMark FROM courseenrollment ORDER BY Id"));
+    }
+
+    [Fact] // L30, L02
+    public async Task SchoolDataPackage_IsExported_ReadWithItsPassphrase_AndRestoredAtTheNextStart()
+    {
+        using var db = new LocalSchool().WithClass();
+        var photos = db.Get<PhotoFolder>();
+        Directory.CreateDirectory(photos.DirectoryFor("StudentPhotos"));
+        File.WriteAllBytes(Path.Combine(photos.DirectoryFor("StudentPhotos"), "61.jpg"), [1, 2, 3]);
+        var package = Path.Combine(db.Folder, "school package.smschool");
+
+        var exported = await SchoolDataPackage.ExportAsync(DatabaseHelper.DatabasePath, LocalSchool.DatabasePassword, photos.Root, package, "pass phrase&1", "1.0", "device-a");
+        Assert.Equal((1, 2, 1), (exported.SchoolCount, exported.StudentCount, exported.FileCount));
+        await Assert.ThrowsAsync<SchoolDataPackageException>(() => SchoolDataPackage.ReadManifestAsync(package, "wrong"));
+        Assert.Equal("Test School", (await SchoolDataPackage.ReadManifestAsync(package, "pass phrase&1")).SchoolName);
+
+        db.Execute("DELETE FROM studentregistration; DELETE FROM students");
+        File.Delete(Path.Combine(photos.DirectoryFor("StudentPhotos"), "61.jpg"));
+        await SchoolDataPackage.StageImportAsync(package, "pass phrase&1", DatabaseHelper.StagedImportPath, LocalSchool.DatabasePassword,
+            photos.Root, "device-b", DatabaseHelper.ExpectedSchemaVersion);
+        Assert.Equal(0, db.Scalar<long>("SELECT COUNT(*) FROM students")); // staged, not yet live
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+
+        Assert.True(DatabaseHelper.ApplyStagedImport());
+        Assert.Equal(2, db.Scalar<long>("SELECT COUNT(*) FROM students"));
+        Assert.True(File.Exists(DatabaseHelper.DatabasePath + ".replaced"));
+        Assert.True(File.Exists(Path.Combine(photos.DirectoryFor("StudentPhotos"), "61.jpg")));
+        Assert.False(DatabaseHelper.ApplyStagedImport());
+    }
+
+    [Fact] // L34
+    public async Task SubjectCatalogue_ForTheSchoolsLevel_IsImportedOnce()
+    {
+        using var db = new LocalSchool();
+        var import = db.Create<SubjectImportService>();
+        var sheet = (await import.LoadCatalogAsync(1)).First(s => s.Subjects.Count >= 2);
+        var chosen = sheet.Subjects.Take(2).Select(row => new SubjectImportSelection
+        {
+            DepartmentCode = sheet.DepartmentCode, DepartmentName = sheet.DepartmentName,
+            OptionCode = sheet.OptionCode, OptionName = sheet.OptionName, CategoryName = row.CategoryName, Row = row,
+        }).ToList();
+
+        Assert.Equal(2, (await import.ImportAsync(1, chosen)).ImportedCount);
+        Assert.Equal(2, (await import.ImportAsync(1, chosen)).SkippedCount);
+        Assert.Equal(chosen.Select(c => c.Row.SubjectCode).Order(), db.Query<string>("SELECT SubjectCode FROM subjects ORDER BY SubjectCode"));
+        Assert.Equal(sheet.OptionCode, db.Scalar<string>("SELECT o.OptionCode FROM subjects s JOIN options o ON o.Id = s.OptionId LIMIT 1"));
+        Assert.True((await import.GetExistingSubjectCodesAsync(1)).SetEquals(chosen.Select(c => c.Row.SubjectCode)));
     }
 }

@@ -24,6 +24,9 @@ public sealed class LocalSchool : IDisposable
     public const string AdminPassword = "Admin#2026";
     public const long SchoolId = 1, YearId = 3, AdminId = 1;
 
+    /// <summary>HOME and XDG_DATA_HOME as the test run started, before any LocalSchool pointed them at its folder.</summary>
+    public static Dictionary<string, string?>? OriginalEnvironment { get; private set; }
+
     public string Folder { get; }
     public string ConnectionString { get; }
     public ServiceProvider Services { get; }
@@ -33,6 +36,7 @@ public sealed class LocalSchool : IDisposable
     /// <param name="ordinal">the administrator's writer slot, which is also this device's (sync tests use several).</param>
     public LocalSchool(bool school = true, IDictionary<string, string?>? settings = null, int ordinal = 1)
     {
+        OriginalEnvironment ??= new[] { "HOME", "XDG_DATA_HOME" }.ToDictionary(name => name, Environment.GetEnvironmentVariable);
         Folder = Directory.CreateTempSubdirectory("zalsaren-").FullName;
         Environment.SetEnvironmentVariable("HOME", Folder);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Folder, "data")).FullName);
