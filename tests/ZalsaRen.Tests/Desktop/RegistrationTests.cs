@@ -1,8 +1,9 @@
 /*
- * Desktop jobs W18-W57, the Registration module: students (register, list, edit, re-register,
+ * Desktop jobs W18-W55, the Registration module: students (register, list, edit, re-register,
  * enrol, services, parents), classes (setup, details, fees, services, exams, terms), staff and
- * teachers, subjects and their registrations, and exam papers. The view models need WPF, so each job
- * runs the repository and service calls its view model makes, with the arguments it builds.
+ * teachers, subjects and their registrations. Where a view model's command runs without WPF (class
+ * and subject import, standard exams) the test runs it; elsewhere it runs the repository and service
+ * calls the view model makes, with the arguments it builds.
  */
 using SkiaSharp;
 using ZalsaRen.Library.Models;
@@ -301,7 +302,7 @@ public class RegistrationTests
         return (userName, password, employeeId);
     }
 
-    [Fact] // W41, W42, W43
+    [Fact] // W41, W42, W43, W44
     public async Task Staff_AreRegisteredWithALogin_Listed_Edited_AndDeactivatedKeepingTheLogin()
     {
         using var db = new LocalSchool().WithClass();
@@ -318,10 +319,13 @@ public class RegistrationTests
         Assert.True(PasswordHasher.Verify(password, login.Hash, login.Salt) && login.Role == 3); // the slip's password, a Teacher
 
         // UpdateAsync: the user's details, then the employee row; DeleteAsync deactivates the employee only.
-        await db.Get<IUserRepository>().UpdateUserAsync(new User { Id = paul.UserId, FirstName = "Paul", LastName = "Mbah", Gender = "Male", Telephone = "670000001", IsActive = true });
+        await db.Get<IUserRepository>().UpdateUserAsync(new User { Id = paul.UserId, FirstName = "Paul", LastName = "Mbah", Gender = "Male", Email = "Paul@School.cm", Telephone = "670000001", IsActive = true });
         await employees.UpdateAsync(1, new Employee { Id = employeeId, SchoolId = 1, UserSchoolId = paul.UserSchoolId, AcademicYearId = 3, DateOfRecruitment = new DateTime(2020, 9, 1), IsActive = true });
         paul = await employees.GetEmployeeWithUserByIdAsync(1, employeeId);
         Assert.Equal(("670000001", (long?)null, "paul.mbah"), (paul.Telephone, paul.DepartmentId, paul.Username));
+        var staffImport = db.Create<ZalsaRen.Library.Services.EmployeeImport.EmployeeImportService>(); // what ImportEmployeesViewModel flags
+        Assert.True((await staffImport.GetTakenEmailsAsync()).Contains("PAUL@school.cm"));
+        Assert.Contains(await staffImport.GetExistingStaffAsync(1, 3), e => e.FullName == "Paul Mbah");
         await employees.DeleteAsync(1, employeeId);
         Assert.Equal(1, (await employees.GetEmployeeSummaryStatsAsync(1, 3)).Total);
         Assert.Equal(1, db.Scalar<long>("SELECT IsActive FROM users WHERE UserName = @userName", new { userName }));
@@ -352,5 +356,91 @@ public class RegistrationTests
         Assert.False(await availability.IsAvailableAsync(1, teacher, 1, 701));
         Assert.True(await availability.ClearAsync(1, blocked));
         Assert.True(await availability.IsAvailableAsync(1, teacher, 1, 701));
+    }
+
+    [Fact] // W48, W49
+    public async Task SubjectCatalogue_KeepsCodesUnique_AndItsCategoriesAreManaged()
+    {
+        using var db = new LocalSchool().WithClass();
+        var categories = db.Get<ISubjectCategoryRepository>();
+        // SubjectCategoryFormViewModel: add, rename, and later remove a category.
+        var sciences = await categories.InsertCategoryAsync(1, new SubjectCategory { SchoolId = 1, CategoryName = "Sciences", CategoryOrder = 1 });
+        await categories.UpdateCategoryAsync(1, new SubjectCategory { Id = sciences, SchoolId = 1, CategoryName = "Science subjects", CategoryOrder = 2 });
+        Assert.Equal(("Science subjects", 2), (Assert.Single(await categories.GetCategoriesAsync(1)).CategoryName, (await categories.GetCategoriesAsync(1)).Single().CategoryOrder));
+
+        // SubjectFormViewModel: a code already taken is refused, a new subject saved in the category, edited, deleted.
+        var subjects = db.Get<ISubjectRepository>();
+        Assert.True(await subjects.SubjectCodeExistsAsync(1, "MATH"));
+        Assert.False(await subjects.SubjectCodeExistsAsync(1, "MATH", Seeded.Maths));
+        var physics = await subjects.InsertSubjectAsync(1, new Subject { SchoolId = 1, OptionId = Seeded.Option, CategoryId = sciences, SubjectCode = "PHY", SubjectTitle = "Physics", Coefficient = 3, TotalMark = 20, IsActive = true });
+        Assert.Equal("Physics", Assert.Single(await subjects.GetSubjectsByCategoryAsync(1, sciences)).SubjectTitle);
+        await subjects.UpdateSubjectAsync(1, new Subject { Id = physics, SchoolId = 1, OptionId = Seeded.Option, CategoryId = sciences, SubjectCode = "PHY", SubjectTitle = "Physics", Coefficient = 5, TotalMark = 40, IsActive = true });
+        Assert.Equal((5, (int?)40), ((await subjects.GetSubjectByIdAsync(1, physics))!.Coefficient, (await subjects.GetSubjectByIdAsync(1, physics))!.TotalMark));
+        await subjects.DeleteSubjectAsync(1, physics);
+        await categories.DeleteCategoryAsync(1, sciences);
+        Assert.Equal(new[] { "ENG", "MATH" }, (await subjects.GetSubjectsAsync(1)).Select(s => s.SubjectCode).Order());
+        Assert.Empty(await categories.GetCategoriesAsync(1));
+    }
+
+    [Fact] // W50
+    public async Task SubjectImport_CreatesTheTickedSampleSubjects_AndMarksThemAdded()
+    {
+        using var db = new LocalSchool();
+        var import = new ZalsaRen.Windows.ViewModels.Forms.SubjectImportViewModel(db.Create<ZalsaRen.Library.Services.SubjectImport.SubjectImportService>(), db.Get<ISchoolContext>());
+        await DesktopApp.Until(() => !import.IsBusy && import.SampleSubjects.Count > 0);
+        var ticked = import.SampleSubjects.Take(3).ToList();
+        ticked.ForEach(s => s.IsSelected = true);
+
+        await DesktopApp.Run(import, "ImportSelectedAsync");
+
+        Assert.Equal("3 subject(s) imported.", import.StatusMessage);
+        Assert.Equal(ticked.Select(s => s.SubjectCode).Order(), db.Query<string>("SELECT SubjectCode FROM subjects").Order());
+        Assert.Equal(3, import.SampleSubjects.Count(s => s.IsAlreadyAdded));
+    }
+
+    [Fact] // W51, W52, W53
+    public async Task Subjects_AreRegisteredToClasses_WithTheirTeacher_AndCopiedToAnotherClass()
+    {
+        using var db = new LocalSchool().WithClass();
+        var (_, _, teacher) = await AddStaffAsync(db, "Tom", "Teacher", "Male", Seeded.Department);
+        var registrations = db.Get<ISubjectRegistrationRepository>();
+        var links = db.Get<ISubjectTeacherRepository>();
+        // TeachingAssignmentWizardViewModel: a new subject registered to both classes, taught by one teacher.
+        var physics = await db.Get<ISubjectRepository>().InsertSubjectAsync(1, new Subject { SchoolId = 1, OptionId = Seeded.Option, SubjectCode = "PHY", SubjectTitle = "Physics", Coefficient = 3, TotalMark = 20, IsActive = true });
+        var added = await registrations.BatchInsertAsync(1, new[] { Seeded.Form1, Seeded.Form2 }.Select(c => new SubjectRegistration { SchoolId = 1, ClassId = c, SubjectId = physics, Coefficient = 3, TotalMark = 20, IsActive = true }).ToList());
+        foreach (var registration in added)
+            await links.InsertAsync(1, new SubjectTeacher { SchoolId = 1, AcademicYearId = 3, ClassId = registration.ClassId, SubjectRegistrationId = registration.Id, EmployeeId = teacher, IsMainTeacher = true });
+        Assert.Equal(2, (await links.GetRegistrationsWithAssignmentAsync(1, teacher)).Count(r => r.SubjectTeacherId.HasValue));
+
+        // SubjectRegistrationViewModel: one more in Form 2 (a second time is refused), then removed.
+        var english = await registrations.InsertAsync(1, new SubjectRegistration { SchoolId = 1, ClassId = Seeded.Form2, SubjectId = Seeded.English, Coefficient = 2, TotalMark = 20, IsActive = true });
+        Assert.True(await registrations.ExistsAsync(1, Seeded.Form2, Seeded.English));
+        Assert.Equal(new[] { "ENG", "PHY" }, (await registrations.GetByClassDetailAsync(1, Seeded.Form2)).Select(r => r.SubjectCode).Order());
+
+        // CloneSubjectsViewModel: Form 1's subjects into Form 2, those already there skipped.
+        var source = await registrations.GetByClassDetailAsync(1, Seeded.Form1);
+        var cloned = await registrations.BatchInsertAsync(1, source.Select(r => new SubjectRegistration { SchoolId = 1, ClassId = Seeded.Form2, SubjectId = r.SubjectId, CategoryId = r.CategoryId, Coefficient = r.Coefficient, TotalMark = r.TotalMark, IsActive = true }).ToList());
+        Assert.Equal(Seeded.Maths, Assert.Single(cloned).SubjectId);
+        Assert.Equal(new HashSet<long> { Seeded.Maths, Seeded.English, physics }, await registrations.GetRegisteredSubjectIdsByClassAsync(1, Seeded.Form2));
+        await registrations.DeleteAsync(1, english);
+        Assert.False(await registrations.ExistsAsync(1, Seeded.Form2, Seeded.English));
+    }
+
+    [Fact] // W55
+    public async Task Competences_AreKeptPerTermForAClassSubject()
+    {
+        using var db = new LocalSchool().WithClass();
+        var competences = db.Get<ISubjectCompetenceRepository>();
+        // SubjectCompetencesFormViewModel: one for the first term, one for every term ("All" is session 0, stored as none).
+        var term = await competences.InsertAsync(1, new SubjectCompetence { SchoolId = 1, SubjectRegistrationId = Seeded.MathsInForm1, SessionId = Seeded.Term, Competence = "Solve equations" });
+        var always = await competences.InsertAsync(1, new SubjectCompetence { SchoolId = 1, SubjectRegistrationId = Seeded.MathsInForm1, SessionId = null, Competence = "Reason" });
+        var edited = (await competences.GetByRegistrationIdAsync(1, Seeded.MathsInForm1)).Single(c => c.Id == always);
+        edited.Competence = "Reason clearly";
+        await competences.UpdateAsync(1, edited);
+
+        Assert.Equal(new[] { (term, (long?)Seeded.Term, "Solve equations"), (always, null, "Reason clearly") }, (await competences.GetByRegistrationIdAsync(1, Seeded.MathsInForm1)).Select(c => (c.Id, c.SessionId, c.Competence)).OrderBy(c => c.Id));
+        Assert.Equal("Solve equations", (await competences.GetCompetenceMapAsync(1, Seeded.Term, [Seeded.MathsInForm1]))[Seeded.MathsInForm1]);
+        await competences.DeleteAsync(1, term);
+        Assert.Equal(always, Assert.Single(await competences.GetByRegistrationIdAsync(1, Seeded.MathsInForm1)).Id);
     }
 }

@@ -37,6 +37,13 @@ public class EngineTests
     private static RenderedReport Render(ReportEngineHost host, CompiledTemplate template, int samples) =>
         ReportRenderer.Render(host, template, SampleDocuments.ForTemplate(template.Template.Key, template.Template.DataSchema, samples, Images), Context(host));
 
+    /// <summary>A staff list template of one text line.</summary>
+    private static string Template(string text, int version = 1) => $$"""
+        { "schemaVersion": {{version}}, "name": "t", "key": "t", "reportType": "StaffList", "dataSchema": "StaffListDocument",
+          "page": { "width": 150, "height": 20 },
+          "sides": [ { "name": "Front", "elements": [ { "type": "text", "x": 2, "y": 2, "width": 146, "height": 9, "text": "{{text}}" } ] } ] }
+        """;
+
     private static StaffDepartmentGroup Science => new() { DepartmentName = "Science", Staff = [new StaffLine { FullName = "Grace Tabi", Gender = "Female" }] };
 
     [Fact] // R01, R05, R08, R16, R37
@@ -126,11 +133,6 @@ public class EngineTests
         Directory.CreateSymbolicLink(Path.Combine(root, "Fonts"), Path.Combine(shipped, "Fonts"));
         Directory.CreateSymbolicLink(Path.Combine(root, "Strings"), Path.Combine(shipped, "Strings"));
         var templates = Directory.CreateDirectory(Path.Combine(root, "Templates")).FullName;
-        string Template(string text, int version = 1) => $$"""
-            { "schemaVersion": {{version}}, "name": "t", "key": "t", "reportType": "StaffList", "dataSchema": "StaffListDocument",
-              "page": { "width": 100, "height": 50 },
-              "sides": [ { "name": "Front", "elements": [ { "type": "text", "x": 1, "y": 1, "width": 90, "height": 9, "text": "{{text}}" } ] } ] }
-            """;
         File.WriteAllText(Path.Combine(templates, "good.smrt.json"), Template("{Title}"));
         File.WriteAllText(Path.Combine(templates, "unknown-field.smrt.json"), Template("{Nope}"));
         File.WriteAllText(Path.Combine(templates, "newer.smrt.json"), Template("{Title}", version: 2));
@@ -146,6 +148,26 @@ public class EngineTests
         Assert.Throws<FileNotFoundException>(() => host.LoadTemplate("missing.smrt.json"));
         Assert.Throws<ArgumentException>(() => host.LoadTemplate("../Strings/report-strings.json"));
         Directory.Delete(root, true);
+    }
+
+    [Theory] // R05: the expression rules every template rests on
+    [InlineData("{Departments[0].DepartmentName}: {Departments[0].Staff[0].FullName}", "Science: Grace Tabi")]
+    [InlineData("{count(Departments, d => d.Count > 0)} of {DepartmentCount}, {sum(Departments, d => d.Men)} men", "1 of 1, 0 men")]
+    [InlineData("{money(1500)} = {words(1500)}", "1 500 FCFA = One thousand five hundred francs CFA")]
+    [InlineData("[{Departments[3].DepartmentName}{StaffCount / 0}]", "[]")]
+    [InlineData("{StaffCount > 0 ? upper(Title) : 'none'} {Women > 0} {t('Footer_Page')}", "STAFF Yes Page")]
+    public void Expressions_ReadTheDocument_AndPrintMissingValuesBlank(string text, string printed)
+    {
+        using var host = ReportEngineHost.ForRendering();
+        var compiled = CompiledTemplate.Compile(TemplateSerializer.Deserialize(Template(text)), DocumentSchemas.Get("StaffListDocument"), host.Strings, host.Fonts);
+        using var rendered = ReportRenderer.Render(host, compiled, [new StaffListDocument { Title = "Staff", Departments = [Science] }], Context(host));
+        var path = Path.Combine(Directory.CreateTempSubdirectory("zalsaren-expr-").FullName, "e.pdf");
+
+        PdfExporter.Export(rendered.Documents, path, new PdfExportOptions());
+
+        Assert.False(compiled.HasErrors);
+        Assert.Equal(printed, ReportApp.PdfText(path).Trim());
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
 
     [Fact] // R02
@@ -211,7 +233,7 @@ public class EngineTests
     }
 
     [Fact] // R07
-    public async Task PdfExport_EncryptsWithThePassword_SplitsPerDocument_AndRefusesEncryptedPdfA()
+    public void PdfExport_EncryptsWithThePassword_SplitsPerDocument_AndRefusesEncryptedPdfA()
     {
         using var host = ReportEngineHost.ForRendering();
         using var rendered = Render(host, "StaffList/StaffList.Default.smrt.json", 2);
@@ -230,7 +252,6 @@ public class EngineTests
         Assert.Throws<ArgumentException>(() => PdfExporter.Export(rendered.Documents, locked,
             new PdfExportOptions { PdfA = true, Encryption = new PdfEncryption { UserPassword = "x" } }));
         Directory.Delete(folder, true);
-        await Task.CompletedTask;
     }
 
     [Fact] // R09

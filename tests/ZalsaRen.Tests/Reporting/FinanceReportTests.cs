@@ -116,11 +116,8 @@ public class FinanceReportTests
     [Fact] // R29
     public async Task Payslip_ListsTheRunsEarningsAndDeductions()
     {
-        using var app = new ReportApp();
-        app.School.Execute(FeesSql + """
-            INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, IsActive) VALUES (2, 'teach', 'x', 'y', 'Tom', 'Teacher', 1);
-            INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool) VALUES (2, 2, 1, 3, 1, 1);
-            INSERT INTO employees (Id, SchoolId, UserSchoolId, AcademicYearId, IsActive) VALUES (201, 1, 2, 3, 1);
+        using var app = new ReportApp().WithTeacher();
+        app.School.Execute("""
             INSERT INTO payrollgrades (Id, SchoolId, GradeCode, GradeName, BaseSalary) VALUES (601, 1, 'G1', 'Grade 1', 100000);
             INSERT INTO paycomponents (Id, SchoolId, ComponentCode, ComponentName, ComponentType, CalculationMethod, DefaultValue, SortOrder) VALUES
                 (611, 1, 'TRN', 'Transport', 'Earning', 'Fixed', 10000, 1), (612, 1, 'SS', 'Social security', 'Deduction', 'PercentOfBase', 5, 2);

@@ -11,14 +11,6 @@ namespace ZalsaRen.Tests.Reporting;
 
 public class ListReportTests
 {
-    /// <summary>Tom Teacher (employee 201, Science) teaching Form 1 Maths.</summary>
-    private const string TeacherSql = """
-        INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, IsActive) VALUES (2, 'teach', 'x', 'y', 'Tom', 'Teacher', 1);
-        INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool) VALUES (2, 2, 1, 3, 1, 1);
-        INSERT INTO employees (Id, SchoolId, UserSchoolId, DepartmentId, AcademicYearId, IsActive) VALUES (201, 1, 2, 11, 3, 1);
-        INSERT INTO subjectteachers (Id, SchoolId, AcademicYearId, ClassId, SubjectRegistrationId, EmployeeId, IsMainTeacher) VALUES (301, 1, 3, 31, 51, 201, 1);
-        """;
-
     [Fact] // R31
     public async Task ClassLists_PrintStudentsByName_AndSubjectsWithTheirTeachers()
     {
@@ -56,8 +48,7 @@ public class ListReportTests
     [Fact] // R32
     public async Task StaffDetails_PrintTheEmployeeAndWhatTheyTeach()
     {
-        using var app = new ReportApp();
-        app.School.Execute(TeacherSql);
+        using var app = new ReportApp().WithTeacher();
 
         Assert.True(await StaffDetailsReports.PreviewOneAsync(app.Services, 201, null));
         Assert.Equal(1, await StaffDetailsReports.PreviewAllAsync(app.Services, _ => null));

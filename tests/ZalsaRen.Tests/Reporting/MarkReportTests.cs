@@ -16,18 +16,14 @@ namespace ZalsaRen.Tests.Reporting;
 
 public class MarkReportTests
 {
-    /// <summary>Alice 16 in Maths and 10 in English, Bob 8 and 14, all approved; Tom Teacher (employee 201) teaches Form 1 Maths.</summary>
+    /// <summary>Alice 16 in Maths and 10 in English, Bob 8 and 14, all approved, and Form 1's Maths teacher.</summary>
     private static ReportApp WithMarks()
     {
-        var app = new ReportApp();
+        var app = new ReportApp().WithTeacher();
         app.School.Execute("""
             INSERT INTO courseenrollment (Id, SchoolId, AcademicYearId, ClassId, SubjectId, ExamId, StudentId, TotalMark, StudentMark, MarkStatus) VALUES
                 (1000, 1, 3, 31, 41, 91, 61, 20, 16, 'Approved'), (1001, 1, 3, 31, 42, 91, 61, 20, 10, 'Approved'),
                 (1002, 1, 3, 31, 41, 91, 62, 20, 8, 'Approved'), (1003, 1, 3, 31, 42, 91, 62, 20, 14, 'Approved');
-            INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, IsActive) VALUES (2, 'teach', 'x', 'y', 'Tom', 'Teacher', 1);
-            INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool) VALUES (2, 2, 1, 3, 1, 1);
-            INSERT INTO employees (Id, SchoolId, UserSchoolId, DepartmentId, AcademicYearId, IsActive) VALUES (201, 1, 2, 11, 3, 1);
-            INSERT INTO subjectteachers (Id, SchoolId, AcademicYearId, ClassId, SubjectRegistrationId, EmployeeId, IsMainTeacher) VALUES (301, 1, 3, 31, 51, 201, 1);
             """);
         return app;
     }

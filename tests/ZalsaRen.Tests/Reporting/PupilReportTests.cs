@@ -59,12 +59,8 @@ public class PupilReportTests
     [Fact] // R36
     public async Task Timetables_PlaceEachLessonInItsDayAndPeriod_ForTheClassAndForTheTeacher()
     {
-        using var app = new ReportApp();
+        using var app = new ReportApp().WithTeacher();
         app.School.Execute("""
-            INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, IsActive) VALUES (2, 'tom', 'x', 'y', 'Tom', 'Tabi', 1);
-            INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool) VALUES (2, 2, 1, 3, 1, 1);
-            INSERT INTO employees (Id, SchoolId, UserSchoolId, DepartmentId, AcademicYearId, IsActive) VALUES (201, 1, 2, 11, 3, 1);
-            INSERT INTO subjectteachers (Id, SchoolId, AcademicYearId, ClassId, SubjectRegistrationId, EmployeeId, IsMainTeacher) VALUES (301, 1, 3, 31, 51, 201, 1);
             INSERT INTO timeslots (Id, SchoolId, Name, StartTime, EndTime, SlotOrder, IsBreak) VALUES (711, 1, 'P1', '08:00', '09:00', 1, 0), (712, 1, 'P2', '09:00', '10:00', 2, 0);
             """);
         await app.Get<ITeachingGroupService>().GenerateFromSubjectRegistrationAsync(1, 3);
@@ -80,9 +76,9 @@ public class PupilReportTests
         Assert.Contains("F1-MATH", text);
         Assert.Contains("09:00", text);
 
-        await TimetableReports.PreviewTeacherAsync(app.Services, "Form 1", "Tom Tabi", entries.Where(e => e.TeacherId == 201));
+        await TimetableReports.PreviewTeacherAsync(app.Services, "Form 1", "Tom Teacher", entries.Where(e => e.TeacherId == 201));
         text = (await app.Pdf()).Text;
-        Assert.Contains("Tom Tabi", text);
+        Assert.Contains("Tom Teacher", text);
         Assert.Contains("Tuesday", text);
     }
 }

@@ -2,16 +2,16 @@
  * Test support for the report jobs: a LocalSchool (with its class) and the desktop's reporting pipeline
  * registered over it as AddApplicationServices registers it. That method names WPF windows and cannot
  * run without WPF, and LocalizationService reads WPF resources, so the pipeline is registered here by
- * hand with a plain English ILocalizationService. The viewer is WPF too: the runner hands each preview's
- * run to the real ReportRunner.ExportPdfAsync instead, and Pdf() gives the file's page count and text
- * (pdftotext, from poppler-utils, with no-break spaces read as spaces).
+ * hand, with DesktopApp.Untranslated for ILocalizationService. The viewer is WPF too: the runner keeps
+ * each preview's run, and Pdf() exports it through the real ReportRunner.ExportPdfAsync, as the
+ * viewer's PDF button does, giving the file's page count and text (pdftotext, from poppler-utils,
+ * with no-break spaces read as spaces).
  */
 using System.Diagnostics;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using ZalsaRen.Library.Infrastructure;
 using ZalsaRen.Library.Infrastructure.Licensing;
-using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Services;
 using ZalsaRen.Library.Services.Reports;
 using ZalsaRen.Library.Services.Verification;
@@ -37,7 +37,7 @@ public sealed class ReportApp : IDisposable
             .AddSqliteDataAccess(configuration).AddLicensingAndProvisioning()
             .AddSingleton(new DocumentVerificationOptions { BaseUrl = configuration["DocumentVerification:BaseUrl"]! });
         services.AddSingleton<IThemePersistenceService, FileThemePersistenceService>();
-        services.AddSingleton<ILocalizationService, English>();
+        services.AddSingleton<ILocalizationService, DesktopApp.Untranslated>();
         services.AddSingleton<IUserSessionService, UserSessionService>();
         services.AddSingleton<ILogoService, LogoService>();
         services.AddSingleton<ISchoolBrandingProvider, SchoolBrandingProvider>();
@@ -56,12 +56,24 @@ public sealed class ReportApp : IDisposable
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
-    /// <summary>Exports the last preview as the viewer's PDF button does; its page count and text.</summary>
-    public async Task<(int Pages, string Text)> Pdf(PdfExportOptions? options = null)
+    /// <summary>Adds Tom Teacher (user 2, employee 201 in Science), Form 1's Maths teacher.</summary>
+    public ReportApp WithTeacher()
+    {
+        School.Execute("""
+            INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, IsActive) VALUES (2, 'teach', 'x', 'y', 'Tom', 'Teacher', 1);
+            INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool) VALUES (2, 2, 1, 3, 1, 1);
+            INSERT INTO employees (Id, SchoolId, UserSchoolId, DepartmentId, AcademicYearId, IsActive) VALUES (201, 1, 2, 11, 3, 1);
+            INSERT INTO subjectteachers (Id, SchoolId, AcademicYearId, ClassId, SubjectRegistrationId, EmployeeId, IsMainTeacher) VALUES (301, 1, 3, 31, 51, 201, 1);
+            """);
+        return this;
+    }
+
+    /// <summary>Exports the last preview; its page count and text.</summary>
+    public async Task<(int Pages, string Text)> Pdf()
     {
         var (context, run) = Previews[^1];
         var path = Path.Combine(School.Folder, $"report{Previews.Count}.pdf");
-        var pages = await Get<IReportRunner>().ExportPdfAsync(context, run, path, options);
+        var pages = await Get<IReportRunner>().ExportPdfAsync(context, run, path);
         return (pages, PdfText(path));
     }
 
@@ -90,17 +102,5 @@ public sealed class ReportApp : IDisposable
         public void Preview(ReportRunContext context, ReportRun run) => previews.Add((context, run));
         public Task<int> ExportPdfAsync(ReportRunContext context, ReportRun run, string path, PdfExportOptions? options = null,
             IProgress<double>? progress = null, CancellationToken token = default) => runner.ExportPdfAsync(context, run, path, options, progress, token);
-    }
-
-    /// <summary>The translations live in WPF resource dictionaries: every key gives its English fallback.</summary>
-    private sealed class English : ILocalizationService
-    {
-        public Language CurrentLanguage => Language.En;
-        public IReadOnlyList<Language> AvailableLanguages => [Language.En];
-        public event EventHandler<Language>? LanguageChanged { add { } remove { } }
-        public Task SetLanguageAsync(Language language) => Task.CompletedTask;
-        public Task ToggleAsync() => Task.CompletedTask;
-        public Task<Language> LoadPersistedLanguageAsync() => Task.FromResult(Language.En);
-        public string Translate(string key, string? fallback = null) => fallback ?? key;
     }
 }
