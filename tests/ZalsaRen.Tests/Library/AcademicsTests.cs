@@ -36,15 +36,7 @@ public class AcademicsTests
             (1003, 1, 3, 31, 42, 91, 62, 20, @bobEnglish, CASE WHEN @bobEnglish IS NULL THEN 'Pending' ELSE 'Approved' END);
         """;
 
-    /// <summary>User 2 'teach', employee 201 in the Science department, teaching Maths in Form 1.</summary>
-    private const string MathsTeacherSql = """
-        INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, IsActive) VALUES (2, 'teach', 'x', 'y', 'Tom', 'Teacher', 1);
-        INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool) VALUES (2, 2, 1, 3, 1, 1);
-        INSERT INTO employees (Id, SchoolId, UserSchoolId, DepartmentId, AcademicYearId, IsActive) VALUES (201, 1, 2, 11, 3, 1);
-        INSERT INTO subjectteachers (Id, SchoolId, AcademicYearId, ClassId, SubjectRegistrationId, EmployeeId, IsMainTeacher) VALUES (301, 1, 3, 31, 51, 201, 1);
-        """;
-
-    private static void AddMathsTeacher(LocalSchool db) => db.Execute(MathsTeacherSql);
+    private static void AddMathsTeacher(LocalSchool db) => db.Execute(Seeded.MathsTeacherSql);
 
     private static Task<TeachingScope> ScopeAsync(LocalSchool db, long userId, params string[] permissions) =>
         db.Get<ITeachingScopeService>().GetScopeAsync(1, 3, userId, permissions.ToHashSet(), "MANAGE_MARKS");
@@ -145,7 +137,7 @@ public class AcademicsTests
         // The notices are the server's sweep (the desktop's notifier is built without the progress service).
         using var central = new CentralDatabase("deadlines");
         central.Execute("INSERT INTO schools (Id, SchoolCode, SchoolName) VALUES (1, 'TST01', 'Test School'); UPDATE academicyears SET IsCurrent = 1 WHERE Id = 3;"
-            + Seeded.ClassSql + MathsTeacherSql + MarksSql, new { aliceMaths = 12, aliceEnglish = (double?)null, bobMaths = (double?)null, bobEnglish = (double?)null });
+            + Seeded.ClassSql + Seeded.MathsTeacherSql + MarksSql, new { aliceMaths = 12, aliceEnglish = (double?)null, bobMaths = (double?)null, bobEnglish = (double?)null });
         using var scope = central.Services.CreateScope();
         await scope.ServiceProvider.GetRequiredService<IMarkDeadlineRepository>().SetDeadlineAsync(1, Seeded.Exam, now.AddDays(2), null, 1);
         var notifier = scope.ServiceProvider.GetRequiredService<IMarkDeadlineNotifier>();

@@ -59,12 +59,7 @@ public sealed class ReportApp : IDisposable
     /// <summary>Adds Tom Teacher (user 2, employee 201 in Science), Form 1's Maths teacher.</summary>
     public ReportApp WithTeacher()
     {
-        School.Execute("""
-            INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, IsActive) VALUES (2, 'teach', 'x', 'y', 'Tom', 'Teacher', 1);
-            INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool) VALUES (2, 2, 1, 3, 1, 1);
-            INSERT INTO employees (Id, SchoolId, UserSchoolId, DepartmentId, AcademicYearId, IsActive) VALUES (201, 1, 2, 11, 3, 1);
-            INSERT INTO subjectteachers (Id, SchoolId, AcademicYearId, ClassId, SubjectRegistrationId, EmployeeId, IsMainTeacher) VALUES (301, 1, 3, 31, 51, 201, 1);
-            """);
+        School.Execute(Seeded.MathsTeacherSql);
         return this;
     }
 

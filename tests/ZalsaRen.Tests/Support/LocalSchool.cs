@@ -133,4 +133,12 @@ public static class Seeded
         INSERT INTO examinations (Id, SchoolId, SessionId, ExamCode, ExamName, ExamTotal) VALUES (91, 1, 81, 'SEQ1', 'Sequence 1', 20);
         INSERT INTO examregistration (Id, SchoolId, ClassId, ExamId) VALUES (101, 1, 31, 91);
         """;
+
+    /// <summary>User 2 'teach', employee 201 in the Science department, teaching Maths in Form 1.</summary>
+    public const string MathsTeacherSql = """
+        INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, IsActive) VALUES (2, 'teach', 'x', 'y', 'Tom', 'Teacher', 1);
+        INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool) VALUES (2, 2, 1, 3, 1, 1);
+        INSERT INTO employees (Id, SchoolId, UserSchoolId, DepartmentId, AcademicYearId, IsActive) VALUES (201, 1, 2, 11, 3, 1);
+        INSERT INTO subjectteachers (Id, SchoolId, AcademicYearId, ClassId, SubjectRegistrationId, EmployeeId, IsMainTeacher) VALUES (301, 1, 3, 31, 51, 201, 1);
+        """;
 }
