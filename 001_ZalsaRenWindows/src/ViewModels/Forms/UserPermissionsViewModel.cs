@@ -735,10 +735,13 @@ namespace ZalsaRen.Windows.ViewModels.Forms
                 // group's role.
                 if (p.State == PermissionState.Granted)
                 {
-                    // Revoke
+                    // Revoke; the sync entry names the link row, found before it is deleted.
+                    var link = (await _roleRepo.GetAllRolePermissionsAsync())
+                        .FirstOrDefault(rp => rp.RoleId == owningRole.Id && rp.PermissionId == p.Id);
                     await _roleRepo.RemovePermissionFromRoleAsync(owningRole.Id, p.Id);
-                    await _syncTracker.LogChangeAsync(
-                        "rolepermissions", "DELETE", schoolId, p.Id, null);
+                    if (link is not null)
+                        await _syncTracker.LogChangeAsync(
+                            "rolepermissions", "DELETE", schoolId, link.Id, null);
 
                     // The cache is patched only after the repository call succeeds, so the rebuild
                     // below shows the new state without a reload.
