@@ -21,20 +21,6 @@ namespace ZalsaRen.Tests.Desktop;
 
 public class SyncUpdateTests
 {
-    private static CentralDatabase CentralWithSchool(string name)
-    {
-        var central = new CentralDatabase(name);
-        using var scope = central.Services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<ISchoolRepository>().InsertSchoolAsync(
-            new School { SchoolCode = "TST01", SchoolName = "Test School", Level = "Secondary", IsActive = true }).GetAwaiter().GetResult();
-        return central;
-    }
-
-    private static Dictionary<string, string?> Direct(CentralDatabase central, string maxRetries = "3") => new()
-    {
-        ["SyncSettings:Mode"] = "Direct", ["ConnectionStrings:Remote"] = central.ConnectionString, ["SyncSettings:MaxRetries"] = maxRetries,
-    };
-
     private sealed class Steps : IProgress<BootstrapProgress>
     {
         public List<BootstrapProgress> Seen { get; } = [];
@@ -44,14 +30,14 @@ public class SyncUpdateTests
     [Fact] // W127
     public async Task RestoreFromServer_SeedsTheIdCounters_CopiesTheSchool_AndIsNotOfferedAgain()
     {
-        using var central = CentralWithSchool("desk_restore");
-        using (var first = new LocalSchool(settings: Direct(central), ordinal: 1))
+        using var central = CentralDatabase.WithSchool("desk_restore");
+        using (var first = new LocalSchool(settings: central.Direct(), ordinal: 1))
         {
             await first.Get<IDepartmentRepository>().InsertDepartmentAsync(1, new Department { DepartmentCode = "SCI", DepartmentName = "Science" });
             await first.Get<ISynchronizationService>().SyncSchoolDataAsync(1);
         }
 
-        using var device = new LocalSchool(settings: Direct(central), ordinal: 2);
+        using var device = new LocalSchool(settings: central.Direct(), ordinal: 2);
         var bootstrap = device.Get<SyncBootstrapService>();
         // App.OfferRestoreFromServer: the id counters first, then what RestoreFromServerViewModel.PrepareAsync probes.
         await bootstrap.SeedIdSequenceFromServerAsync(1);
@@ -74,8 +60,8 @@ public class SyncUpdateTests
     [Fact] // W129
     public async Task SyncSection_ExplainsEachStuckChange_ResendsIt_AndRetriesTheStalled()
     {
-        using var central = CentralWithSchool("desk_problems");
-        using var device = new LocalSchool(settings: Direct(central, maxRetries: "1"));
+        using var central = CentralDatabase.WithSchool("desk_problems");
+        using var device = new LocalSchool(settings: central.Direct(maxRetries: "1"));
         const long badId = 1_010_000_500;
         await device.Get<ISyncTracker>().LogChangeAsync("departments", "INSERT", 1, badId,
             new { Id = badId, SchoolId = 1, DepartmentCode = "BAD", DepartmentName = "Bad", Bogus = 1 });

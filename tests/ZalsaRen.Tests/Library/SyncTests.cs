@@ -15,20 +15,6 @@ namespace ZalsaRen.Tests.Library;
 
 public class SyncTests
 {
-    private static CentralDatabase CentralWithSchool(string name)
-    {
-        var central = new CentralDatabase(name);
-        using var scope = central.Services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<ISchoolRepository>().InsertSchoolAsync(
-            new School { SchoolCode = "TST01", SchoolName = "Test School", Level = "Secondary", IsActive = true }).GetAwaiter().GetResult();
-        return central;
-    }
-
-    private static Dictionary<string, string?> Direct(CentralDatabase central, string maxRetries = "3") => new()
-    {
-        ["SyncSettings:Mode"] = "Direct", ["ConnectionStrings:Remote"] = central.ConnectionString, ["SyncSettings:MaxRetries"] = maxRetries,
-    };
-
     private static Department Department(string code) => new() { DepartmentCode = code, DepartmentName = code };
 
     private static IEnumerable<string> DepartmentCodes(LocalSchool device) =>
@@ -37,11 +23,11 @@ public class SyncTests
     [Fact] // L23, L27
     public async Task DirectSync_CarriesChangesBetweenDevices_AndANewDeviceBootstrapsFromTheServer()
     {
-        using var central = CentralWithSchool("sync_direct");
-        using var a = new LocalSchool(settings: Direct(central), ordinal: 1);
+        using var central = CentralDatabase.WithSchool("sync_direct");
+        using var a = new LocalSchool(settings: central.Direct(), ordinal: 1);
         await a.Get<IDepartmentRepository>().InsertDepartmentAsync(1, Department("SCI"));
         var firstA = await a.Get<ISynchronizationService>().SyncSchoolDataAsync(1);
-        using var b = new LocalSchool(settings: Direct(central), ordinal: 2);
+        using var b = new LocalSchool(settings: central.Direct(), ordinal: 2);
         await b.Get<IDepartmentRepository>().InsertDepartmentAsync(1, Department("ART"));
         var firstB = await b.Get<ISynchronizationService>().SyncSchoolDataAsync(1);
         var secondA = await a.Get<ISynchronizationService>().SyncSchoolDataAsync(1);
@@ -53,7 +39,7 @@ public class SyncTests
         Assert.Equal(new[] { "ART", "SCI" }, DepartmentCodes(b));
         Assert.Equal(2, central.Scalar<long>("SELECT COUNT(*) FROM deviceregistry WHERE SchoolId = 1"));
 
-        using var c = new LocalSchool(settings: Direct(central), ordinal: 3);
+        using var c = new LocalSchool(settings: central.Direct(), ordinal: 3);
         var bootstrap = c.Get<SyncBootstrapService>();
         var manifest = await bootstrap.ProbeAsync(1);
         var restored = await bootstrap.RestoreAsync(1, manifest!);
@@ -65,7 +51,7 @@ public class SyncTests
     [Fact] // L23 (Api transport), L28
     public async Task ApiSync_SignsIn_AndCarriesChangesAndPhotosThroughTheServer()
     {
-        using var central = CentralWithSchool("sync_api");
+        using var central = CentralDatabase.WithSchool("sync_api");
         var (hash, salt) = PasswordHasher.Hash(LocalSchool.AdminPassword);
         central.Execute("""
             UPDATE academicyears SET IsCurrent = 1, IsRegistered = 1 WHERE Id = 3;
@@ -99,13 +85,13 @@ public class SyncTests
     [Fact] // L25
     public async Task SyncWorker_PushesALoggedChange_AndBasicModeStaysOff()
     {
-        using var central = CentralWithSchool("sync_worker");
+        using var central = CentralDatabase.WithSchool("sync_worker");
         using (var basic = new LocalSchool())
         {
             basic.Get<ISyncWorker>().Start(1);
             Assert.Equal(SyncStatusState.Disabled, basic.Get<ISyncStatusService>().State);
         }
-        using var device = new LocalSchool(settings: Direct(central));
+        using var device = new LocalSchool(settings: central.Direct());
         var worker = device.Get<ISyncWorker>();
         worker.Start(1);
         await device.Get<IDepartmentRepository>().InsertDepartmentAsync(1, Department("SCI"));
@@ -119,8 +105,8 @@ public class SyncTests
     [Fact] // L26
     public async Task RejectedAndParkedChanges_AreExplained_RetriedAndResent()
     {
-        using var central = CentralWithSchool("sync_problems");
-        using var device = new LocalSchool(settings: Direct(central, maxRetries: "1"));
+        using var central = CentralDatabase.WithSchool("sync_problems");
+        using var device = new LocalSchool(settings: central.Direct(maxRetries: "1"));
         const long badId = 1_010_000_500;
         await device.Get<ISyncTracker>().LogChangeAsync("departments", "INSERT", 1, badId,
             new { Id = badId, SchoolId = 1, DepartmentCode = "BAD", DepartmentName = "Bad", Bogus = 1 });

@@ -9,6 +9,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
 using ZalsaRen.Library.Infrastructure.MySQL;
+using ZalsaRen.Library.Models;
+using ZalsaRen.Library.Repositories.Interfaces;
 
 namespace ZalsaRen.Tests.Support;
 
@@ -33,6 +35,22 @@ public sealed class CentralDatabase : IDisposable
         }).Build();
         Services = new ServiceCollection().AddLogging().AddMySqlDataAccess(Configuration).BuildServiceProvider();
     }
+
+    /// <summary>A central database holding one school, TST01 (id 1), as the devices' school.</summary>
+    public static CentralDatabase WithSchool(string name)
+    {
+        var central = new CentralDatabase(name);
+        using var scope = central.Services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<ISchoolRepository>().InsertSchoolAsync(
+            new School { SchoolCode = "TST01", SchoolName = "Test School", Level = "Secondary", IsActive = true }).GetAwaiter().GetResult();
+        return central;
+    }
+
+    /// <summary>A device's settings for Direct sync to this database.</summary>
+    public Dictionary<string, string?> Direct(string maxRetries = "3") => new()
+    {
+        ["SyncSettings:Mode"] = "Direct", ["ConnectionStrings:Remote"] = ConnectionString, ["SyncSettings:MaxRetries"] = maxRetries,
+    };
 
     /// <summary>Straight SQL on the central database, to arrange data or read a result.</summary>
     public T Scalar<T>(string sql, object? args = null)
