@@ -99,7 +99,7 @@ public partial class SyncStatusControl : UserControl
             case SyncStatusState.Disabled:
                 StatusDot.Fill = new System.Windows.Media.SolidColorBrush(
                     System.Windows.Media.Color.FromRgb(0xFF, 0xC1, 0x07)); // amber
-                // Disabled (basic mode, no sync) uses a Wi-Fi-off icon, which keeps it visually distinct from the
+                // Disabled uses a Wi-Fi-off icon, which keeps it visually distinct from the
                 // CloudOff icon of the Offline state.
                 StatusIcon.Kind = MaterialDesignThemes.Wpf.PackIconKind.WifiOff;
                 ModeBadge.Background = new System.Windows.Media.SolidColorBrush(

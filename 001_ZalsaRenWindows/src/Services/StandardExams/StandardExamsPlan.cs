@@ -10,7 +10,7 @@ public sealed class StandardExamPlanSession
 {
     public string SessionCode { get; init; } = string.Empty;
     public string SessionName { get; init; } = string.Empty;
-    public double SessionRatio { get; init; } = 1;
+    public double SessionRatio { get; init; }
     public DateTime SessionStart { get; init; }
     public DateTime SessionEnd { get; init; }
     public long? ExistingSessionId { get; init; }
@@ -22,8 +22,8 @@ public sealed class StandardExamPlanExam
 {
     public string ExamCode { get; init; } = string.Empty;
     public string ExamName { get; init; } = string.Empty;
-    public int ExamTotal { get; init; } = 20;
-    public double ExamRatio { get; init; } = 1;
+    public int ExamTotal { get; init; }
+    public double ExamRatio { get; init; }
     public long? ExistingExamId { get; init; }
 }
 

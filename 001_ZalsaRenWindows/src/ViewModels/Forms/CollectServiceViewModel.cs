@@ -224,7 +224,7 @@ public class CollectServiceViewModel : ViewModelBase
                 if (batch.FirstOrDefault(c => c.ServiceRegistrationId == service.ServiceRegistrationId) is { } existing)
                 {
                     line.AmountText = existing.AmountReceived.ToString();
-                    line.ExistingCollectionId = existing.Id;
+                    line.Existing = existing;
                 }
                 line.PropertyChanged += OnLinePropertyChanged;
                 ServiceLines.Add(line);
@@ -250,14 +250,13 @@ public class CollectServiceViewModel : ViewModelBase
             var narration = TransactionNarration.Build(lines.Select(l => l.ServiceName),
                 _localization.Translate("Transaction_Details_And", "and"),
                 _localization.Translate("Transaction_Details_Format", "Being {0} received"));
-            long receipt = lines.Any(l => l.ExistingCollectionId is null)
+            long receipt = lines.Any(l => l.Existing is null)
                 ? await _collectionRepo.GetNextReceiptNumberAsync(schoolId)
                 : _batchCollections?.FirstOrDefault()?.ReceiptNumber ?? 0;
 
             foreach (var line in lines)
             {
-                var existing = line.ExistingCollectionId is long id ? await _collectionRepo.GetCollectionByIdAsync(schoolId, id) : null;
-                if (existing != null)
+                if (line.Existing is { } existing)
                 {
                     existing.AmountReceived = line.ParsedAmount!.Value;
                     existing.TransactionDate = TransactionDate;
@@ -361,7 +360,8 @@ public class CollectServiceViewModel : ViewModelBase
         public string FormattedDue => $"{ServiceAmount:N0} FCFA";
         public string FormattedPaid => $"{PaidAmount:N0} FCFA";
         public string FormattedBalance => IsFullyPaid ? "Fully Paid" : $"{Balance:N0} FCFA";
-        public long? ExistingCollectionId { get; set; }
+        /// <summary>The receipt's own row for this service, in edit mode.</summary>
+        public Collection? Existing { get; set; }
 
         public string AmountText
         {

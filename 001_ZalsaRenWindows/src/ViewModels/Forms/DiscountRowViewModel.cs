@@ -28,11 +28,6 @@ public sealed class DiscountRowViewModel : ViewModelBase
         Action onAfterSave)
     {
         Id = id;
-        SchoolId = schoolId;
-        AcademicYearId = academicYearId;
-        ClassId = classId;
-        StudentId = studentId;
-        SchoolFeeId = schoolFeeId;
         DiscountAmount = discountAmount;
         StudentName = studentName;
         ClassName = className;
@@ -49,11 +44,6 @@ public sealed class DiscountRowViewModel : ViewModelBase
     }
 
     public long Id { get; }
-    public long SchoolId { get; }
-    public long AcademicYearId { get; }
-    public long ClassId { get; }
-    public long StudentId { get; }
-    public long SchoolFeeId { get; }
     public long DiscountAmount { get; }
     public string StudentName { get; }
     public string ClassName { get; }
