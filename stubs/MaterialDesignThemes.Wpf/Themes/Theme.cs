@@ -10,7 +10,7 @@ using MaterialDesignColors;
 
 namespace MaterialDesignThemes.Wpf;
 
-public enum BaseTheme { Inherit, Light, Dark }
+public enum BaseTheme { Light, Dark }
 
 public class Theme
 {
@@ -97,16 +97,10 @@ public class BundledTheme : ResourceDictionary
         Set("MaterialDesignDivider", dark ? "#1FFFFFFF" : "#1F000000");
         Set("MaterialDesignValidationErrorBrush", "#FFF44336");
 
-        SetHue("PrimaryHueLight", Blend(theme.PrimaryColor, Colors.White, 0.4));
-        SetHue("PrimaryHueMid", theme.PrimaryColor);
-        SetHue("PrimaryHueDark", Blend(theme.PrimaryColor, Colors.Black, 0.3));
-        SetHue("SecondaryHueMid", theme.SecondaryColor);
-    }
-
-    private void SetHue(string name, Color color)
-    {
-        Set(name + "Brush", color);
-        Set(name + "ForegroundBrush", Hue.ForegroundFor(color));
+        Set("PrimaryHueLightBrush", Blend(theme.PrimaryColor, Colors.White, 0.4));
+        Set("PrimaryHueMidBrush", theme.PrimaryColor);
+        Set("PrimaryHueMidForegroundBrush", Hue.ForegroundFor(theme.PrimaryColor));
+        Set("SecondaryHueMidBrush", theme.SecondaryColor);
     }
 
     private void Set(string key, string color) => Set(key, (Color)ColorConverter.ConvertFromString(color));

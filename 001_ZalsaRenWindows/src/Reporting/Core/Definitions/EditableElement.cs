@@ -10,8 +10,8 @@ public sealed record EditableElement(
     string Name, string Section, EditableKind Kind, EditableFields Fields, string Describe,
     bool Locked, string LockReason)
 {
-    /// <summary>Whether a patch may change anything on it.</summary>
-    public bool CanEdit => !Locked && Fields != EditableFields.None;
+    /// <summary>Whether a patch may change anything on it: every kind takes at least opacity and visibility.</summary>
+    public bool CanEdit => !Locked;
 }
 
 public static class EditableElements

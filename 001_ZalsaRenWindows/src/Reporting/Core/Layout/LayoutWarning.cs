@@ -5,7 +5,4 @@
 namespace ZalsaRen.Windows.Reporting.Core.Layout;
 
 /// <summary>A layout problem that left part of a page blank instead of failing the report.</summary>
-public sealed record LayoutWarning(string? Element, string Message)
-{
-    public override string ToString() => string.IsNullOrEmpty(Element) ? Message : $"{Element}: {Message}";
-}
+public sealed record LayoutWarning(string? Element, string Message);

@@ -22,8 +22,6 @@ public static class PdfExporter
     public static PdfExportResult Export(IReadOnlyList<LaidOutDocument> documents, string path, PdfExportOptions options,
         IProgress<int>? progress = null, CancellationToken token = default)
     {
-        ArgumentNullException.ThrowIfNull(documents);
-        ArgumentNullException.ThrowIfNull(options);
         options.Validate();
 
         var draft = Path.Combine(Path.GetTempPath(), "zalsaren-" + Guid.NewGuid().ToString("N") + ".pdf");
@@ -77,7 +75,6 @@ public static class PdfExporter
     public static SplitExportResult ExportSeparate(IReadOnlyList<LaidOutDocument> documents, string folder, PdfExportOptions options,
         IProgress<int>? progress = null, CancellationToken token = default)
     {
-        ArgumentNullException.ThrowIfNull(documents);
         options.Validate();
         Directory.CreateDirectory(folder);
 
@@ -88,9 +85,10 @@ public static class PdfExporter
             token.ThrowIfCancellationRequested();
             if (document.Pages.Count == 0)
                 continue;
-            var stem = string.Concat((document.FileName ?? document.Title ?? $"{files.Count + 1}")
-                .Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim();
-            var path = Path.Combine(folder, (stem.Length == 0 ? $"{files.Count + 1}" : stem) + ".pdf");
+            var stem = ExportFileNames.Clean(document.FileName ?? document.Title ?? "", ExportFileNames.MaxLength);
+            if (stem.Length == 0)
+                stem = $"{files.Count + 1}";
+            var path = Path.Combine(folder, stem + ".pdf");
             // A name already taken by an earlier document gets (2), (3) and so on.
             for (var n = 2; files.Contains(path, StringComparer.OrdinalIgnoreCase) || File.Exists(path); n++)
                 path = Path.Combine(folder, $"{stem} ({n}).pdf");
