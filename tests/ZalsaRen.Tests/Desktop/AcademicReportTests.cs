@@ -19,22 +19,10 @@ namespace ZalsaRen.Tests.Desktop;
 
 public class AcademicReportTests
 {
-    /// <summary>Alice and Bob enrolled in Maths and English for the exam, with these marks (approved where given).</summary>
-    private static LocalSchool WithMarks(double? aliceMaths, double? aliceEnglish, double? bobMaths, double? bobEnglish)
-    {
-        var db = new LocalSchool().WithClass();
-        db.Execute("""
-            INSERT INTO courseenrollment (Id, SchoolId, AcademicYearId, ClassId, SubjectId, ExamId, StudentId, TotalMark, StudentMark, MarkStatus) VALUES
-                (1000, 1, 3, 31, 41, 91, 61, 20, @aliceMaths, 'Approved'), (1001, 1, 3, 31, 42, 91, 61, 20, @aliceEnglish, 'Approved'),
-                (1002, 1, 3, 31, 41, 91, 62, 20, @bobMaths, 'Approved'), (1003, 1, 3, 31, 42, 91, 62, 20, @bobEnglish, 'Approved');
-            """, new { aliceMaths, aliceEnglish, bobMaths, bobEnglish });
-        return db;
-    }
-
     [Fact] // W79, W80
     public async Task ResultsPage_PicksTheTermAndExam_ShowsTheExamsBroadsheet_AndItsDeadline()
     {
-        using var db = WithMarks(16, 10, 8, 14);
+        using var db = new LocalSchool().WithClass().WithMarks(16, 10, 8, 14);
         // The page drops the "All" entry of the session picker and starts on the first term.
         var sessions = await db.Get<IReportCardService>().GetSessionPickerItemsAsync(1, 3, "All Sessions");
         var term = sessions.First(s => !s.IsAllSessions);
@@ -62,8 +50,8 @@ public class AcademicReportTests
         using var empty = new LocalSchool().WithClass();
         Assert.True((await empty.Get<IMarkCompletionService>().GetScopeAsync(1, 3, Seeded.Term)).HasNothingToReportOn); // NothingEnrolled
 
-        using var db = WithMarks(12, null, null, null);
-        db.Execute(AcademicsTests.MathsTeacherSql);
+        using var db = new LocalSchool().WithClass().WithMarks(12, null, null, null);
+        db.Execute(Seeded.MathsTeacherSql);
         var completion = db.Get<IMarkCompletionService>();
         var scope = await completion.GetScopeAsync(1, 3, Seeded.Term, Seeded.Exam);
         Assert.Equal((4, 1, false, true), (scope.Enrolments, scope.Entered, scope.NobodyHasStarted, scope.HasTeachers));
@@ -79,7 +67,7 @@ public class AcademicReportTests
     [Fact] // W82, W83
     public async Task ReportCards_RankTheWholeYear_AndPrintACardForEachPupilOrOne()
     {
-        using var db = WithMarks(16, 10, 8, 14);
+        using var db = new LocalSchool().WithClass().WithMarks(16, 10, 8, 14);
         var cards = db.Get<IReportCardService>();
         var year = await cards.GetClassReportCardAsync(1, 3, Seeded.Form1, "en");
         var alice = year.Rows.Single(r => r.StudentId == Seeded.Alice);
@@ -98,7 +86,7 @@ public class AcademicReportTests
         using var db = new LocalSchool().WithClass();
         var week = await AcademicsTests.TimetableAsync(db);
         var timetables = db.Get<ITimetableService>();
-        await timetables.SaveEntryAsync(1, new TimetableEntry { TimetableId = week.Form1Timetable, DayOfWeek = 3, TimeSlotId = week.P2, TeachingGroupId = week.MathsGroup, TeacherId = AcademicsTests.Teacher, EntryType = "Lesson" });
+        await timetables.SaveEntryAsync(1, new TimetableEntry { TimetableId = week.Form1Timetable, DayOfWeek = 3, TimeSlotId = week.P2, TeachingGroupId = week.MathsGroup, TeacherId = Seeded.Teacher, EntryType = "Lesson" });
         var type = (await db.Get<ITimetableRepository>().GetByIdAsync(1, week.Form1Timetable))!.TimetableTypeId;
         Assert.Contains(await db.Get<ITimetableTypeRepository>().GetAllAsync(1), t => t.Id == type);
 
@@ -112,7 +100,7 @@ public class AcademicReportTests
 
         Assert.Empty(await PublishedEntriesAsync());
         await timetables.PublishAsync(1, week.Form1Timetable);
-        var lesson = Assert.Single(await PublishedEntriesAsync(), e => e.TeacherId == AcademicsTests.Teacher && !e.IsBreak);
+        var lesson = Assert.Single(await PublishedEntriesAsync(), e => e.TeacherId == Seeded.Teacher && !e.IsBreak);
         Assert.Equal("Tom Teacher", lesson.TeacherName);
         var (_, rows) = TimetableReports.Grid(await db.Get<ITimeSlotRepository>().GetAllAsync(1), [lesson], forTeacher: true);
         Assert.Equal(("F1", string.Empty), (rows[1].Cells[2].Code, rows[1].Cells[2].Teacher));
@@ -121,7 +109,7 @@ public class AcademicReportTests
     [Fact] // W85
     public async Task Transcripts_CountEachPupilsYears_AndGatherTheTickedPupils()
     {
-        using var db = WithMarks(16, 10, 8, 14);
+        using var db = new LocalSchool().WithClass().WithMarks(16, 10, 8, 14);
         var transcripts = db.Get<ITranscriptService>();
         var cohort = (await db.Get<IStudentRepository>().GetStudentsByClassAsync(1, Seeded.Form1, 3)).Select(s => s.Id).ToList();
         Assert.Equal(new[] { Seeded.Alice, Seeded.Bob }, cohort.Order());

@@ -20,16 +20,6 @@ namespace ZalsaRen.Tests.Desktop;
 
 public class AcademicsTests
 {
-    internal const long Teacher = 201, TeacherUser = 2;
-
-    /// <summary>User 2 'teach', employee 201, Maths teacher in Form 1 (no approval right).</summary>
-    internal const string MathsTeacherSql = """
-        INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, IsActive) VALUES (2, 'teach', 'x', 'y', 'Tom', 'Teacher', 1);
-        INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool) VALUES (2, 2, 1, 3, 1, 1);
-        INSERT INTO employees (Id, SchoolId, UserSchoolId, DepartmentId, AcademicYearId, IsActive) VALUES (201, 1, 2, 11, 3, 1);
-        INSERT INTO subjectteachers (Id, SchoolId, AcademicYearId, ClassId, SubjectRegistrationId, EmployeeId, IsMainTeacher) VALUES (301, 1, 3, 31, 51, 201, 1);
-        """;
-
     /// <summary>The permissions the administrator's session holds after sign-in.</summary>
     private static async Task<HashSet<string>> AdminPermissionsAsync(LocalSchool db) =>
         (await db.Get<IAuthenticationService>().LoginAsync(LocalSchool.AdminUserName, LocalSchool.AdminPassword))
@@ -111,7 +101,7 @@ public class AcademicsTests
     public async Task MarkEntry_SavesApprovedForAnApprover_PendingForATeacher_AndRefusesAfterTheDeadline()
     {
         using var db = new LocalSchool().WithClass();
-        db.Execute(MathsTeacherSql);
+        db.Execute(Seeded.MathsTeacherSql);
         await EnrolAsync(db, [Seeded.Alice, Seeded.Bob], [Seeded.Maths]);
         var ids = db.Query<long>("SELECT Id FROM courseenrollment ORDER BY StudentId");
         var marks = db.Get<ICourseEnrollmentRepository>();
@@ -126,11 +116,11 @@ public class AcademicsTests
         }
 
         Assert.Equal(1, (await SaveAsync(1, await AdminPermissionsAsync(db), ids[0], 15)).Written);
-        Assert.Equal(1, (await SaveAsync(TeacherUser, new HashSet<string> { "MANAGE_MARKS" }, ids[1], 9)).Written);
+        Assert.Equal(1, (await SaveAsync(Seeded.TeacherUser, new HashSet<string> { "MANAGE_MARKS" }, ids[1], 9)).Written);
         Assert.Equal(new[] { "Approved", "Pending" }, db.Query<string>("SELECT MarkStatus FROM courseenrollment ORDER BY StudentId"));
 
         await db.Get<IMarkDeadlineRepository>().SetDeadlineAsync(1, Seeded.Exam, db.Get<ISchoolClock>().Now.AddHours(-1), null, 1);
-        var late = await SaveAsync(TeacherUser, new HashSet<string> { "MANAGE_MARKS" }, ids[1], 10);
+        var late = await SaveAsync(Seeded.TeacherUser, new HashSet<string> { "MANAGE_MARKS" }, ids[1], 10);
         Assert.Equal((1, false), (late.RefusedMarks, late.EverythingLanded));
         Assert.Equal(1, (await SaveAsync(1, await AdminPermissionsAsync(db), ids[1], 10)).Written); // an administrator may write late
 
@@ -196,7 +186,7 @@ public class AcademicsTests
     public async Task Deadlines_AreSetPerExam_AClassExtensionReopensOnlyThatClass_AndBothCanBeWithdrawn()
     {
         using var db = new LocalSchool().WithClass();
-        db.Execute(MathsTeacherSql + "INSERT INTO examregistration (Id, SchoolId, ClassId, ExamId) VALUES (102, 1, 32, 91);");
+        db.Execute(Seeded.MathsTeacherSql + "INSERT INTO examregistration (Id, SchoolId, ClassId, ExamId) VALUES (102, 1, 32, 91);");
         var deadlines = db.Get<IMarkDeadlineRepository>();
         var now = db.Get<ISchoolClock>().Now;
         await deadlines.SetDeadlineAsync(1, Seeded.Exam, now.AddDays(-1), "Hand in", 1);
@@ -207,7 +197,7 @@ public class AcademicsTests
         Assert.Equal("Hand in", Assert.Single(await deadlines.GetAllDeadlinesAsync(1)).Note);
         var extension = Assert.Single(await deadlines.GetExtensionsAsync(1, [Seeded.Exam]));
         var windows = db.Get<IMarkWindowService>();
-        var teacher = new MarkWriter(TeacherUser, Teacher, false);
+        var teacher = new MarkWriter(Seeded.TeacherUser, Seeded.Teacher, false);
         Assert.True((await windows.ForExamsAsync(1, [Seeded.Exam], teacher, Seeded.Form1))[Seeded.Exam].IsOpen);
         Assert.False((await windows.ForExamsAsync(1, [Seeded.Exam], teacher, Seeded.Form2))[Seeded.Exam].IsOpen);
 
@@ -226,7 +216,7 @@ public class AcademicsTests
     /// </summary>
     internal static async Task<Week> TimetableAsync(LocalSchool db)
     {
-        db.Execute(MathsTeacherSql);
+        db.Execute(Seeded.MathsTeacherSql);
         var slots = db.Get<ITimeSlotRepository>();
         var p1 = await slots.InsertAsync(1, new TimeSlot { Name = "P1", StartTime = "08:00", EndTime = "09:00", SlotOrder = 1 });
         var p2 = await slots.InsertAsync(1, new TimeSlot { Name = "P2", StartTime = "09:00", EndTime = "10:00", SlotOrder = 2 });
@@ -245,7 +235,7 @@ public class AcademicsTests
         using var db = new LocalSchool().WithClass();
         var week = await TimetableAsync(db);
         var groups = db.Get<ITeachingGroupService>();
-        Assert.Equal(Teacher, Assert.Single(await groups.GetTeachersAsync(1, week.MathsGroup)).TeacherId);
+        Assert.Equal(Seeded.Teacher, Assert.Single(await groups.GetTeachersAsync(1, week.MathsGroup)).TeacherId);
         Assert.Empty(await groups.GetTeachersAsync(1, week.EnglishGroup));
         Assert.Equal(new long[] { Seeded.Form1 }, await groups.ResolveClassesAsync(1, week.MathsGroup));
 
@@ -332,24 +322,24 @@ public class AcademicsTests
         using var db = new LocalSchool().WithClass();
         var week = await TimetableAsync(db);
         var availability = db.Get<ITeacherAvailabilityService>();
-        await availability.SetAsync(1, Teacher, 2, week.P1, false);
-        Assert.False(await availability.IsAvailableAsync(1, Teacher, 2, week.P1));
-        Assert.True(await availability.IsAvailableAsync(1, Teacher, 2, week.P2));
-        var busy = await db.Get<ITimetableService>().SaveEntryAsync(1, new TimetableEntry { TimetableId = week.Form1Timetable, DayOfWeek = 2, TimeSlotId = week.P1, TeachingGroupId = week.MathsGroup, TeacherId = Teacher, EntryType = "Lesson" });
+        await availability.SetAsync(1, Seeded.Teacher, 2, week.P1, false);
+        Assert.False(await availability.IsAvailableAsync(1, Seeded.Teacher, 2, week.P1));
+        Assert.True(await availability.IsAvailableAsync(1, Seeded.Teacher, 2, week.P2));
+        var busy = await db.Get<ITimetableService>().SaveEntryAsync(1, new TimetableEntry { TimetableId = week.Form1Timetable, DayOfWeek = 2, TimeSlotId = week.P1, TeachingGroupId = week.MathsGroup, TeacherId = Seeded.Teacher, EntryType = "Lesson" });
         Assert.False(busy.Success);
         Assert.Equal(ConflictKind.TeacherUnavailable, Assert.Single(busy.Conflicts).Kind);
-        await availability.SetAsync(1, Teacher, 2, week.P1, true);
-        Assert.True(await availability.IsAvailableAsync(1, Teacher, 2, week.P1));
+        await availability.SetAsync(1, Seeded.Teacher, 2, week.P1, true);
+        Assert.True(await availability.IsAvailableAsync(1, Seeded.Teacher, 2, week.P1));
 
         // SubjectTeacherManagerViewModel.ToggleAsync: assign English in Form 1, then take it back.
         var assignments = db.Get<ISubjectTeacherRepository>();
-        var english = (await assignments.GetRegistrationsWithAssignmentAsync(1, Teacher)).Single(r => r.RegistrationId == Seeded.EnglishInForm1);
+        var english = (await assignments.GetRegistrationsWithAssignmentAsync(1, Seeded.Teacher)).Single(r => r.RegistrationId == Seeded.EnglishInForm1);
         Assert.Null(english.SubjectTeacherId);
-        var id = await assignments.InsertAsync(1, new SubjectTeacher { SchoolId = 1, AcademicYearId = 3, ClassId = english.ClassId, SubjectRegistrationId = english.RegistrationId, EmployeeId = Teacher });
-        Assert.Equal(id, (await assignments.GetRegistrationsWithAssignmentAsync(1, Teacher)).Single(r => r.RegistrationId == Seeded.EnglishInForm1).SubjectTeacherId);
-        Assert.Equal(Teacher, Assert.Single((await db.Get<ITeachingGroupService>().GetQualifiedTeachersAsync(1, 3, week.EnglishGroup)).Candidates).EmployeeId);
+        var id = await assignments.InsertAsync(1, new SubjectTeacher { SchoolId = 1, AcademicYearId = 3, ClassId = english.ClassId, SubjectRegistrationId = english.RegistrationId, EmployeeId = Seeded.Teacher });
+        Assert.Equal(id, (await assignments.GetRegistrationsWithAssignmentAsync(1, Seeded.Teacher)).Single(r => r.RegistrationId == Seeded.EnglishInForm1).SubjectTeacherId);
+        Assert.Equal(Seeded.Teacher, Assert.Single((await db.Get<ITeachingGroupService>().GetQualifiedTeachersAsync(1, 3, week.EnglishGroup)).Candidates).EmployeeId);
         Assert.True(await assignments.DeleteAsync(1, id));
-        Assert.Null((await assignments.GetRegistrationsWithAssignmentAsync(1, Teacher)).Single(r => r.RegistrationId == Seeded.EnglishInForm1).SubjectTeacherId);
+        Assert.Null((await assignments.GetRegistrationsWithAssignmentAsync(1, Seeded.Teacher)).Single(r => r.RegistrationId == Seeded.EnglishInForm1).SubjectTeacherId);
     }
 
     [Fact] // W72

@@ -1,15 +1,14 @@
 /*
  * Desktop jobs W97-W101 (Finance reports). The pages hold a WPF dispatcher, so each test reads what
  * the page's view model reads, with its arguments, and checks that the figures it joins on line up
- * and come out as the page shows them; the printed reports are the report jobs' part.
+ * and come out as the page shows them; the printed reports are the report jobs' part. W100 (the
+ * statements) reads what W97 reads and groups it as Reporting's R28 test does.
  */
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Models.Payroll;
 using ZalsaRen.Library.Repositories.Interfaces;
 using ZalsaRen.Library.Services.Finance;
 using ZalsaRen.Library.Services.Payroll;
-using ZalsaRen.Windows.Reporting.Documents.Finance;
-using ZalsaRen.Windows.Reporting.Hosting;
 using Xunit;
 using ZalsaRen.Tests.Support;
 
@@ -22,11 +21,11 @@ public class FinanceReportTests
     /// <summary>Alice pays 20,000 of Form 1's tuition; 8,000 of other income; 3,000 spent on chalk.</summary>
     private static async Task<LocalSchool> WithMoneyAsync()
     {
-        var db = FinanceTests.WithFees();
-        await db.Get<IFeeCollectionService>().SaveAsync(1, new FeeCollectionRequest(3, Seeded.Form1, Seeded.Alice, FinanceTests.Cash, Day, [new FeeCollectionEntry(FinanceTests.Tuition, 20000)]));
+        var db = new LocalSchool().WithClass().WithFees();
+        await db.Get<IFeeCollectionService>().SaveAsync(1, new FeeCollectionRequest(3, Seeded.Form1, Seeded.Alice, Seeded.Cash, Day, [new FeeCollectionEntry(Seeded.Tuition, 20000)]));
         var collections = db.Get<ICollectionRepository>();
-        await collections.InsertCollectionAsync(1, new Collection { SchoolId = 1, AcademicYearId = 3, CollectionType = "Other", CashAccount = FinanceTests.Cash, IncomeAccount = FinanceTests.TuitionAccount, TransactionDate = Day.AddDays(30), ReceiptNumber = await collections.GetNextOtherIncomeReceiptNumberAsync(1), AmountReceived = 8000, PayerName = "PTA" });
-        await db.Get<ICashPaymentService>().SaveAsync(1, 3, new CashPaymentRequest { ExpenseAccountId = FinanceTests.Salaries, CashAccountId = FinanceTests.Cash, Amount = 3000, TransactionDate = Day, TransactionDetails = "Chalk" });
+        await collections.InsertCollectionAsync(1, new Collection { SchoolId = 1, AcademicYearId = 3, CollectionType = "Other", CashAccount = Seeded.Cash, IncomeAccount = Seeded.TuitionAccount, TransactionDate = Day.AddDays(30), ReceiptNumber = await collections.GetNextOtherIncomeReceiptNumberAsync(1), AmountReceived = 8000, PayerName = "PTA" });
+        await db.Get<ICashPaymentService>().SaveAsync(1, 3, new CashPaymentRequest { ExpenseAccountId = Seeded.Salaries, CashAccountId = Seeded.Cash, Amount = 3000, TransactionDate = Day, TransactionDetails = "Chalk" });
         return db;
     }
 
@@ -64,26 +63,10 @@ public class FinanceReportTests
         Assert.Equal("Tuition", (await db.Get<IFeeRepository>().GetFeesBySchoolAsync(1)).Single(f => f.Id == classFee.FeeId).FeeName);
     }
 
-    [Fact] // W100
-    public async Task Statements_GroupTheYearsLinesByMonth_AndTheSummaryAddsThemPerDayAndHead()
-    {
-        using var db = await WithMoneyAsync();
-        var income = (await db.Get<ICollectionRepository>().GetCollectionsBySchoolAsync(1, 3))
-            .Select(c => new StatementLine { Date = c.TransactionDate, Head = c.IsOtherIncome ? "Other" : "Fees", Amount = c.AmountReceived }).ToList();
-        income.Add(new StatementLine { Date = Day, Head = "Fees", Amount = 1000 });
-
-        var months = StatementReports.ByMonth(income, System.Globalization.CultureInfo.InvariantCulture);
-        Assert.Equal(new[] { "October 2026", "November 2026" }, months.Select(m => m.MonthLabel));
-        Assert.Equal(21000m, months[0].Total);
-        var summary = Assert.Single(StatementReports.Summarise(months[0].Rows));
-        Assert.Equal((21000m, 2), (summary.Amount, summary.Count));
-        Assert.Equal("Chalk", Assert.Single(await db.Get<IPaymentRepository>().GetPaymentsBySchoolAsync(1, 3)).TransactionDetails);
-    }
-
     [Fact] // W101
     public async Task PersonnelReport_SpansTheSchoolsPeriods_AndListsPayAndWhatIsStillUnpaid()
     {
-        using var db = ManagementTests.WithPayroll();
+        using var db = new LocalSchool().WithClass().WithFees().WithPayroll();
         await ManagementTests.ApprovedEntryAsync(db);
         var periods = await db.Get<IPayrollPeriodRepository>().GetBySchoolAsync(1);
         var from = periods.Min(p => p.PeriodYear * 100 + p.PeriodMonth);
@@ -96,7 +79,7 @@ public class FinanceReportTests
         var exceptions = await entries.GetExceptionsAsync(1, from, to);
         Assert.Equal((1, 105000, 1), (exceptions.UnpaidEntryCount, exceptions.UnpaidNetTotal, exceptions.EmployeesWithoutBankDetails));
 
-        await db.Get<IPayrollRunService>().PayPeriodAsync(1, 3, ManagementTests.Period, new PayrollPayoutRequest(FinanceTests.Cash, FinanceTests.Salaries, new(2026, 10, 31)), PayrollActor.Desktop(1));
+        await db.Get<IPayrollRunService>().PayPeriodAsync(1, 3, Seeded.Period, new PayrollPayoutRequest(Seeded.Cash, Seeded.Salaries, new(2026, 10, 31)), PayrollActor.Desktop(1));
         Assert.Equal(0, (await entries.GetExceptionsAsync(1, from, to)).UnpaidEntryCount);
         Assert.Empty(await entries.GetPersonnelRowsAsync(1, 202611, 202612));
     }

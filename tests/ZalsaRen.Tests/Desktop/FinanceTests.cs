@@ -17,31 +17,17 @@ namespace ZalsaRen.Tests.Desktop;
 
 public class FinanceTests
 {
-    internal const long Cash = 501, Salaries = 502, TuitionAccount = 503, Tuition = 521;
     private static readonly DateTime Day = new(2026, 10, 5);
-
-    /// <summary>Cash, expense and revenue accounts (the types the forms list), a 50,000 tuition fee in Form 1 and a 5,000 discount for Alice.</summary>
-    internal static LocalSchool WithFees()
-    {
-        var db = new LocalSchool().WithClass();
-        db.Execute("""
-            INSERT INTO accounts (Id, SchoolId, AccountType, AccountCode, AccountName) VALUES (501, 1, 'Cash', 5710, 'Cash box'), (502, 1, 'Expense', 6610, 'Salaries'), (503, 1, 'Revenue', 7010, 'Tuition income');
-            INSERT INTO fees (Id, SchoolId, AccountId, FeeCode, FeeName) VALUES (511, 1, 503, 'TUI', 'Tuition');
-            INSERT INTO schoolfees (Id, SchoolId, AcademicYearId, ClassId, FeeId, FeeAmount) VALUES (521, 1, 3, 31, 511, 50000);
-            INSERT INTO discounts (Id, SchoolId, AcademicYearId, ClassId, StudentId, SchoolFeeId, DiscountAmount) VALUES (531, 1, 3, 31, 61, 521, 5000);
-            """);
-        return db;
-    }
 
     /// <summary>CollectFeesViewModel.SaveAsync: one line per fee with an amount, under the cash account chosen.</summary>
     private static Task<FeeCollectionSaveResult> CollectAsync(LocalSchool db, long student, long amount, long? existing = null) =>
-        db.Get<IFeeCollectionService>().SaveAsync(1, new FeeCollectionRequest(3, Seeded.Form1, student, Cash, Day,
-            [new FeeCollectionEntry(Tuition, amount, existing)], "and", "Being {0} received"));
+        db.Get<IFeeCollectionService>().SaveAsync(1, new FeeCollectionRequest(3, Seeded.Form1, student, Seeded.Cash, Day,
+            [new FeeCollectionEntry(Seeded.Tuition, amount, existing)], "and", "Being {0} received"));
 
     [Fact] // W86, W88
     public async Task FeePages_ListEachPaymentUnderItsFee_AndAStudentsDueDiscountPaidAndBalance()
     {
-        using var db = WithFees();
+        using var db = new LocalSchool().WithClass().WithFees();
         await CollectAsync(db, Seeded.Alice, 20000);
         await CollectAsync(db, Seeded.Bob, 10000);
 
@@ -61,7 +47,7 @@ public class FinanceTests
     [Fact] // W87
     public async Task CollectFees_RefusesWithoutAFeeOfTheClass_CorrectsALineInPlace_AndTheReceiptShowsTheBalance()
     {
-        using var db = WithFees();
+        using var db = new LocalSchool().WithClass().WithFees();
         var collections = db.Get<ICollectionRepository>();
         Assert.Equal(FeeCollectionRefusal.NothingEntered, (await CollectAsync(db, Seeded.Alice, 0)).Refusal);
         var first = await CollectAsync(db, Seeded.Alice, 10000);
@@ -90,12 +76,12 @@ public class FinanceTests
     [Fact] // W89
     public async Task DiscountForm_OffersOnlyFeesWithoutADiscount_AndTheDiscountLowersWhatIsOwed()
     {
-        using var db = WithFees();
+        using var db = new LocalSchool().WithClass().WithFees();
         var discounts = db.Get<IDiscountRepository>();
-        Assert.Contains(await discounts.GetByStudentAsync(1, Seeded.Alice, 3), d => d.SchoolFeeId == Tuition); // Alice's tuition is taken
+        Assert.Contains(await discounts.GetByStudentAsync(1, Seeded.Alice, 3), d => d.SchoolFeeId == Seeded.Tuition); // Alice's tuition is taken
         Assert.Empty(await discounts.GetByStudentAsync(1, Seeded.Bob, 3));
 
-        await discounts.InsertAsync(1, new Discount { SchoolId = 1, AcademicYearId = 3, ClassId = Seeded.Form1, StudentId = Seeded.Bob, SchoolFeeId = Tuition, DiscountAmount = 7500 });
+        await discounts.InsertAsync(1, new Discount { SchoolId = 1, AcademicYearId = 3, ClassId = Seeded.Form1, StudentId = Seeded.Bob, SchoolFeeId = Seeded.Tuition, DiscountAmount = 7500 });
         Assert.Equal(2, (await discounts.GetBySchoolAsync(1, 3)).Count);
         var sheet = await db.Get<IFeeCollectionService>().GetSheetAsync(1, 3, Seeded.Form1, Seeded.Bob);
         Assert.Equal(7500, Assert.Single(sheet.Lines).Discount);
@@ -104,7 +90,7 @@ public class FinanceTests
     [Fact] // W90
     public async Task CollectService_ShowsThePupilsServicesWithWhatIsPaid_AndListsPaymentsUnderTheService()
     {
-        using var db = WithFees();
+        using var db = new LocalSchool().WithClass().WithFees();
         db.Execute("""
             INSERT INTO services (Id, SchoolId, AccountId, ServiceName) VALUES (541, 1, 503, 'Transport');
             INSERT INTO serviceregistration (Id, SchoolId, AcademicYearId, ClassId, ServiceId, ServiceAmount) VALUES (551, 1, 3, 31, 541, 12000);
@@ -119,7 +105,7 @@ public class FinanceTests
         await collections.InsertCollectionAsync(1, new Collection
         {
             SchoolId = 1, AcademicYearId = 3, ClassId = Seeded.Form1, StudentId = Seeded.Bob, ServiceRegistrationId = service.ServiceRegistrationId,
-            CashAccount = Cash, TransactionDate = Day, ReceiptNumber = receipt, AmountReceived = 5000, TransactionDetails = "Being Transport received", CollectionType = "Service",
+            CashAccount = Seeded.Cash, TransactionDate = Day, ReceiptNumber = receipt, AmountReceived = 5000, TransactionDetails = "Being Transport received", CollectionType = "Service",
         });
         Assert.Equal(receipt + 1, await collections.GetNextReceiptNumberAsync(1));
         var row = Assert.Single(await collections.GetServiceCollectionsBySchoolAsync(1, 3));
@@ -132,38 +118,38 @@ public class FinanceTests
     [Fact] // W91
     public async Task CashPayment_PaysAnApprovedSalaryInPart_AndIsListedUnderItsExpenseAccount()
     {
-        using var db = ManagementTests.WithPayroll();
+        using var db = new LocalSchool().WithClass().WithFees().WithPayroll();
         var entry = await ManagementTests.ApprovedEntryAsync(db);
         var entries = db.Get<IPayrollEntryRepository>();
         // RecordPaymentViewModel: the employee's payable entries, then a salary payment against one.
-        var payable = Assert.Single(await entries.GetPayableForEmployeeAsync(1, ManagementTests.Teacher));
+        var payable = Assert.Single(await entries.GetPayableForEmployeeAsync(1, Seeded.Teacher));
         Assert.Equal((entry, 105000), (payable.EntryId, payable.Outstanding));
         var payments = db.Get<ICashPaymentService>();
         var saved = await payments.SaveAsync(1, 3, new CashPaymentRequest
         {
-            ExpenseAccountId = Salaries, CashAccountId = Cash, Amount = 40000, TransactionDate = Day, TransactionDetails = "October salary",
-            PaymentType = "Salary", EmployeeId = ManagementTests.Teacher, PayrollEntryId = entry,
+            ExpenseAccountId = Seeded.Salaries, CashAccountId = Seeded.Cash, Amount = 40000, TransactionDate = Day, TransactionDetails = "October salary",
+            PaymentType = "Salary", EmployeeId = Seeded.Teacher, PayrollEntryId = entry,
         });
         Assert.True(saved.Saved);
-        Assert.Equal(65000, Assert.Single(await entries.GetPayableForEmployeeAsync(1, ManagementTests.Teacher)).Outstanding);
+        Assert.Equal(65000, Assert.Single(await entries.GetPayableForEmployeeAsync(1, Seeded.Teacher)).Outstanding);
 
         // FinanceCashPaymentPageViewModel: the list and its total per expense account.
         var listed = Assert.Single(await db.Get<IPaymentRepository>().GetPaymentsBySchoolAsync(1, 3));
-        Assert.Equal((Salaries, 40000), (listed.ExpenseAccount, listed.AmountPaid));
+        Assert.Equal((Seeded.Salaries, 40000), (listed.ExpenseAccount, listed.AmountPaid));
         Assert.True((await payments.DeleteAsync(1, saved.PaymentId)).Deleted);
-        Assert.Equal(105000, Assert.Single(await entries.GetPayableForEmployeeAsync(1, ManagementTests.Teacher)).Outstanding);
+        Assert.Equal(105000, Assert.Single(await entries.GetPayableForEmployeeAsync(1, Seeded.Teacher)).Outstanding);
     }
 
     [Fact] // W92
     public async Task OtherIncome_HasItsOwnReceiptNumbers_IsListedApart_AndItsReceiptNamesTheAccounts()
     {
-        using var db = WithFees();
+        using var db = new LocalSchool().WithClass().WithFees();
         var fee = await CollectAsync(db, Seeded.Alice, 1000);
         var collections = db.Get<ICollectionRepository>();
         // RecordOtherIncomeViewModel.SaveAsync
         var receipt = await collections.GetNextOtherIncomeReceiptNumberAsync(1);
         Assert.NotEqual(fee.ReceiptNumber + 1, receipt);
-        var income = new Collection { SchoolId = 1, AcademicYearId = 3, CollectionType = "Other", CashAccount = Cash, IncomeAccount = TuitionAccount, TransactionDate = Day, ReceiptNumber = receipt, AmountReceived = 8000, PayerName = "PTA", TransactionDetails = "Hall rental" };
+        var income = new Collection { SchoolId = 1, AcademicYearId = 3, CollectionType = "Other", CashAccount = Seeded.Cash, IncomeAccount = Seeded.TuitionAccount, TransactionDate = Day, ReceiptNumber = receipt, AmountReceived = 8000, PayerName = "PTA", TransactionDetails = "Hall rental" };
         await collections.InsertCollectionAsync(1, income);
         Assert.Equal(receipt + 1, await collections.GetNextOtherIncomeReceiptNumberAsync(1));
         Assert.Equal(fee.ReceiptNumber + 1, await collections.GetNextReceiptNumberAsync(1));
@@ -183,7 +169,7 @@ public class FinanceTests
     [Fact] // W93, W95, W96
     public async Task Catalogues_AccountsFeesAndServices_AreKeptAndAnAccountInUseCannotBeDeleted()
     {
-        using var db = WithFees();
+        using var db = new LocalSchool().WithClass().WithFees();
         var accounts = db.Get<IAccountRepository>();
         var bank = await accounts.InsertAccountAsync(1, new Account { SchoolId = 1, AccountType = "Cash", AccountCode = 5210, AccountName = "Bank" });
         var canteen = await accounts.InsertAccountAsync(1, new Account { SchoolId = 1, AccountType = "Revenue", AccountCode = 7020, AccountName = "Canteen" });
@@ -192,7 +178,7 @@ public class FinanceTests
         await accounts.UpdateAccountAsync(1, account);
         Assert.Equal(new[] { "Canteen", "Tuition income" }, (await accounts.GetRevenueAccountsAsync(1)).Select(a => a.AccountName).Order());
         Assert.True(await accounts.DeleteAccountAsync(1, bank));
-        var inUse = await Assert.ThrowsAnyAsync<Exception>(() => accounts.DeleteAccountAsync(1, TuitionAccount));
+        var inUse = await Assert.ThrowsAnyAsync<Exception>(() => accounts.DeleteAccountAsync(1, Seeded.TuitionAccount));
         Assert.Contains("constraint", inUse.Message, StringComparison.OrdinalIgnoreCase); // the page's "referenced by existing records"
 
         // FeeFormViewModel: codes upper-cased, tied to a revenue account; deleting a fee takes it off every class.
@@ -221,7 +207,7 @@ public class FinanceTests
     [Fact] // W94
     public async Task AccountImport_ReadsTheStandardChart_AndCreatesOnlyAccountsWhoseCodeAndNameAreFree()
     {
-        using var db = WithFees();
+        using var db = new LocalSchool().WithClass().WithFees();
         var import = new AccountImportService(db.Get<IAccountRepository>());
         var sheets = import.LoadCatalog();
         Assert.NotEmpty(sheets);

@@ -1,7 +1,8 @@
 /*
  * Desktop jobs W18-W55, the Registration module: students (register, list, edit, re-register,
  * enrol, services, parents), classes (setup, details, fees, services, exams, terms), staff and
- * teachers, subjects and their registrations. Where a view model's command runs without WPF (class
+ * teachers, subjects and their registrations. W54 (a teacher's blocked periods in the setup wizard)
+ * makes L57's calls and is tested there. Where a view model's command runs without WPF (class
  * and subject import, standard exams) the test runs it; elsewhere it runs the repository and service
  * calls the view model makes, with the arguments it builds.
  */
@@ -31,9 +32,7 @@ public class RegistrationTests
             FirstName = "Cara", LastName = "Chi", Gender = "Female", IsActive = true,
         };
         var source = Path.Combine(db.Folder, "photo.png");
-        using (var bitmap = new SKBitmap(1600, 1200))
-        using (var png = bitmap.Encode(SKEncodedImageFormat.Png, 100))
-            File.WriteAllBytes(source, png.ToArray());
+        File.WriteAllBytes(source, Images.Png(1600, 1200, SKColors.Gray));
         var photo = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalsaRen", "StudentPhotos", student.StudentCode + ".jpg");
         new ImageProcessor().ProcessPhoto(source, photo);
         student.ImageUrl = Path.GetFileName(photo);
@@ -331,8 +330,8 @@ public class RegistrationTests
         Assert.Equal(1, db.Scalar<long>("SELECT IsActive FROM users WHERE UserName = @userName", new { userName }));
     }
 
-    [Fact] // W45, W46, W54
-    public async Task Teachers_AreAssignedToClassSubjects_FromEitherSide_AndTheirBlockedPeriodsKept()
+    [Fact] // W45, W46
+    public async Task Teachers_AreAssignedToClassSubjects_FromEitherSide()
     {
         using var db = new LocalSchool().WithClass();
         var (_, _, teacher) = await AddStaffAsync(db, "Tom", "Teacher", "Male", Seeded.Department);
@@ -348,14 +347,6 @@ public class RegistrationTests
         Assert.Equal(("Tom Teacher", true), (Assert.Single(await links.GetByRegistrationIdAsync(1, Seeded.MathsInForm1)).FullName, (await links.GetByRegistrationIdAsync(1, Seeded.MathsInForm1))[0].IsMainTeacher));
         await links.DeleteAsync(1, maths);
         Assert.Empty(await links.GetByRegistrationIdAsync(1, Seeded.MathsInForm1));
-
-        // The wizard's week grid: a blocked period, then freed.
-        db.Execute("INSERT INTO timeslots (Id, SchoolId, Name, StartTime, EndTime, SlotOrder, IsBreak) VALUES (701, 1, 'P1', '08:00', '08:55', 1, 0)");
-        var availability = db.Get<ZalsaRen.Library.Services.Timetable.ITeacherAvailabilityService>();
-        var blocked = await availability.SetAsync(1, teacher, 1, 701, false, null);
-        Assert.False(await availability.IsAvailableAsync(1, teacher, 1, 701));
-        Assert.True(await availability.ClearAsync(1, blocked));
-        Assert.True(await availability.IsAvailableAsync(1, teacher, 1, 701));
     }
 
     [Fact] // W48, W49

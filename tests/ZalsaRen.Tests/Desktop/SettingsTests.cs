@@ -16,21 +16,12 @@ using ZalsaRen.Windows.Services;
 using ZalsaRen.Windows.Services.StructureTransfer;
 using ZalsaRen.Windows.ViewModels.Settings;
 using Xunit;
-using ZalsaRen.Tests.Reporting;
 using ZalsaRen.Tests.Support;
 
 namespace ZalsaRen.Tests.Desktop;
 
 public class SettingsTests
 {
-    private static byte[] Png(int width, int height, SKColor colour)
-    {
-        using var bitmap = new SKBitmap(width, height);
-        bitmap.Erase(colour);
-        using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
-        return png.ToArray();
-    }
-
     [Fact] // W117, W120
     public async Task SchoolCard_LogoAndBranding_AreSaved_AndTheNextReportTakesThem()
     {
@@ -46,7 +37,7 @@ public class SettingsTests
 
         var logos = db.Create<LogoService>();
         var file = Path.Combine(db.Folder, "logo.png");
-        File.WriteAllBytes(file, Png(300, 300, SKColors.Navy));
+        File.WriteAllBytes(file, Images.Png(300, 300, SKColors.Navy));
         Assert.NotNull(await logos.ImportAsync(file, 1));
 
         // ReportBrandingViewModel.SaveAsync / SaveSignatoryAsync.
@@ -57,7 +48,7 @@ public class SettingsTests
         await profiles.UpdateAsync(1, profile);
         var signatories = db.Get<ISchoolSignatoryRepository>();
         var stamp = new SchoolSignatory { Kind = "Stamp", Name = "School stamp" };
-        db.Create<SignatureImageProtector>().Protect(stamp, Png(40, 40, SKColors.Blue), 40, 40);
+        db.Create<SignatureImageProtector>().Protect(stamp, Images.Png(40, 40, SKColors.Blue), 40, 40);
         var stampId = await signatories.SaveAsync(1, stamp);
         Assert.Equal(stampId, (await signatories.GetStampAsync(1))!.Id);
 

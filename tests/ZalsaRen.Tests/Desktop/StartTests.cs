@@ -58,9 +58,7 @@ public class StartTests
         using var db = new LocalSchool();
         var legacy = Directory.CreateDirectory(Path.Combine(LogoMigration.DefaultAppFolder, "school_images")).FullName;
         var file = Path.Combine(legacy, "school_1_logo.png");
-        using (var bitmap = new SKBitmap(800, 400))
-        using (var png = bitmap.Encode(SKEncodedImageFormat.Png, 100))
-            File.WriteAllBytes(file, png.ToArray());
+        File.WriteAllBytes(file, Images.Png(800, 400, SKColors.Transparent));
         var logos = db.Create<LogoService>();
 
         var result = await ActivatorUtilities.CreateInstance<LogoMigration>(db.Services, (ILogoService)logos).RunAsync();

@@ -18,26 +18,6 @@ namespace ZalsaRen.Tests.Library;
 
 public class AcademicsTests
 {
-    private const long Teacher = 201, TeacherUser = 2;
-
-    /// <summary>Enrols Alice and Bob in both subjects for the exam, with approved marks where given.</summary>
-    private static LocalSchool WithMarks(double? aliceMaths, double? aliceEnglish, double? bobMaths, double? bobEnglish)
-    {
-        var db = new LocalSchool().WithClass();
-        db.Execute(MarksSql, new { aliceMaths, aliceEnglish, bobMaths, bobEnglish });
-        return db;
-    }
-
-    private const string MarksSql = """
-        INSERT INTO courseenrollment (Id, SchoolId, AcademicYearId, ClassId, SubjectId, ExamId, StudentId, TotalMark, StudentMark, MarkStatus) VALUES
-            (1000, 1, 3, 31, 41, 91, 61, 20, @aliceMaths, CASE WHEN @aliceMaths IS NULL THEN 'Pending' ELSE 'Approved' END),
-            (1001, 1, 3, 31, 42, 91, 61, 20, @aliceEnglish, CASE WHEN @aliceEnglish IS NULL THEN 'Pending' ELSE 'Approved' END),
-            (1002, 1, 3, 31, 41, 91, 62, 20, @bobMaths, CASE WHEN @bobMaths IS NULL THEN 'Pending' ELSE 'Approved' END),
-            (1003, 1, 3, 31, 42, 91, 62, 20, @bobEnglish, CASE WHEN @bobEnglish IS NULL THEN 'Pending' ELSE 'Approved' END);
-        """;
-
-    private static void AddMathsTeacher(LocalSchool db) => db.Execute(Seeded.MathsTeacherSql);
-
     private static Task<TeachingScope> ScopeAsync(LocalSchool db, long userId, params string[] permissions) =>
         db.Get<ITeachingScopeService>().GetScopeAsync(1, 3, userId, permissions.ToHashSet(), "MANAGE_MARKS");
 
@@ -92,21 +72,21 @@ public class AcademicsTests
     [Fact] // L39
     public async Task TeacherScope_FollowsApprovedTeachingRequests()
     {
-        using var db = WithMarks(null, null, null, null);
+        using var db = new LocalSchool().WithClass().WithMarks(null, null, null, null);
         db.Execute("""
             INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, IsActive) VALUES (2, 'teach', 'x', 'y', 'Tom', 1);
             INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool) VALUES (2, 2, 1, 3, 1, 1);
             INSERT INTO employees (Id, SchoolId, UserSchoolId, DepartmentId, AcademicYearId, IsActive) VALUES (201, 1, 2, 11, 3, 1);
             """);
         var scopes = db.Get<ITeachingScopeService>();
-        var scope = await ScopeAsync(db, TeacherUser, "MANAGE_MARKS");
-        Assert.Equal((TeachingReach.AssignedSubjects, (long?)Teacher), (scope.Reach, scope.EmployeeId));
-        Assert.Equal(TeachingReach.None, (await ScopeAsync(db, TeacherUser, "VIEW_STUDENTS")).Reach);
+        var scope = await ScopeAsync(db, Seeded.TeacherUser, "MANAGE_MARKS");
+        Assert.Equal((TeachingReach.AssignedSubjects, (long?)Seeded.Teacher), (scope.Reach, scope.EmployeeId));
+        Assert.Equal(TeachingReach.None, (await ScopeAsync(db, Seeded.TeacherUser, "VIEW_STUDENTS")).Reach);
         Assert.Empty((await scopes.GetAllowedClassIdsAsync(scope, 1, 3))!);
 
         var requests = db.Get<ITeachingRequestService>();
-        Assert.Equal(new TeachingRequestSubmission(2, 0), await requests.SubmitAsync(1, 3, Teacher, [new(Seeded.Form1, Seeded.English), new(Seeded.Form1, null, "Robotics")]));
-        Assert.Equal(new TeachingRequestSubmission(0, 1), await requests.SubmitAsync(1, 3, Teacher, [new(Seeded.Form1, null, "robotics ")]));
+        Assert.Equal(new TeachingRequestSubmission(2, 0), await requests.SubmitAsync(1, 3, Seeded.Teacher, [new(Seeded.Form1, Seeded.English), new(Seeded.Form1, null, "Robotics")]));
+        Assert.Equal(new TeachingRequestSubmission(0, 1), await requests.SubmitAsync(1, 3, Seeded.Teacher, [new(Seeded.Form1, null, "robotics ")]));
         var pending = (await requests.PendingAsync(1, 3)).Single(r => r.SubjectId == Seeded.English);
         var outcome = await requests.ApproveAsync(1, 3, pending.Id, 1, [Seeded.Alice, Seeded.Bob]);
 
@@ -121,23 +101,23 @@ public class AcademicsTests
     [Fact] // L40
     public async Task MarkWindow_ClosesAtTheDeadline_OpensOnExtension_AndTeachersAreNotified()
     {
-        using var db = WithMarks(12, null, null, null);
-        AddMathsTeacher(db);
+        using var db = new LocalSchool().WithClass().WithMarks(12, null, null, null);
+        db.Execute(Seeded.MathsTeacherSql);
         var deadlines = db.Get<IMarkDeadlineRepository>();
         var now = db.Get<ISchoolClock>().Now;
         await deadlines.SetDeadlineAsync(1, Seeded.Exam, now.AddDays(-1), "Hand in", 1);
         var windows = db.Get<IMarkWindowService>();
         async Task<MarkWindowState> StateAsync(MarkWriter writer) => (await windows.ForExamsAsync(1, [Seeded.Exam], writer, Seeded.Form1))[Seeded.Exam].State;
 
-        Assert.Equal(MarkWindowState.Closed, await StateAsync(new MarkWriter(TeacherUser, Teacher, false)));
+        Assert.Equal(MarkWindowState.Closed, await StateAsync(new MarkWriter(Seeded.TeacherUser, Seeded.Teacher, false)));
         Assert.Equal(MarkWindowState.OpenAsAdministrator, await StateAsync(new MarkWriter(1, null, true)));
-        await deadlines.GrantExtensionAsync(1, Seeded.Exam, Teacher, null, now.AddDays(1), "Sick", 1);
-        Assert.Equal(MarkWindowState.OpenOnExtension, await StateAsync(new MarkWriter(TeacherUser, Teacher, false)));
+        await deadlines.GrantExtensionAsync(1, Seeded.Exam, Seeded.Teacher, null, now.AddDays(1), "Sick", 1);
+        Assert.Equal(MarkWindowState.OpenOnExtension, await StateAsync(new MarkWriter(Seeded.TeacherUser, Seeded.Teacher, false)));
 
         // The notices are the server's sweep (the desktop's notifier is built without the progress service).
         using var central = new CentralDatabase("deadlines");
         central.Execute("INSERT INTO schools (Id, SchoolCode, SchoolName) VALUES (1, 'TST01', 'Test School'); UPDATE academicyears SET IsCurrent = 1 WHERE Id = 3;"
-            + Seeded.ClassSql + Seeded.MathsTeacherSql + MarksSql, new { aliceMaths = 12, aliceEnglish = (double?)null, bobMaths = (double?)null, bobEnglish = (double?)null });
+            + Seeded.ClassSql + Seeded.MathsTeacherSql + Seeded.MarksSql, new { aliceMaths = 12, aliceEnglish = (double?)null, bobMaths = (double?)null, bobEnglish = (double?)null });
         using var scope = central.Services.CreateScope();
         await scope.ServiceProvider.GetRequiredService<IMarkDeadlineRepository>().SetDeadlineAsync(1, Seeded.Exam, now.AddDays(2), null, 1);
         var notifier = scope.ServiceProvider.GetRequiredService<IMarkDeadlineNotifier>();
@@ -174,8 +154,8 @@ public class AcademicsTests
     [Fact] // L42
     public async Task MarkCompletion_CountsWhatIsEntered_FlagsOddMarks_AndChasesTheTeacher()
     {
-        using var db = WithMarks(25, null, 8, null);
-        AddMathsTeacher(db);
+        using var db = new LocalSchool().WithClass().WithMarks(25, null, 8, null);
+        db.Execute(Seeded.MathsTeacherSql);
         var completion = db.Get<IMarkCompletionService>();
         var rows = await completion.GetCompletionAsync(1, 3, Seeded.Term);
         var maths = rows.Single(r => r.SubjectId == Seeded.Maths);
@@ -183,13 +163,13 @@ public class AcademicsTests
         Assert.Equal(2, rows.Single(r => r.SubjectId == Seeded.English).Missing);
         var odd = Assert.Single(await completion.GetSuspiciousMarksAsync(1, 3, Seeded.Term));
         Assert.Equal(("AboveTotal", 1, 25.0), (odd.Finding, odd.Affected, odd.Value!.Value));
-        Assert.Equal(Teacher, Assert.Single(await completion.GetTeachersAsync(1, 3)).EmployeeId);
+        Assert.Equal(Seeded.Teacher, Assert.Single(await completion.GetTeachersAsync(1, 3)).EmployeeId);
 
         var progress = db.Get<IMarkProgressService>();
         var view = await progress.GetProgressAsync(1, 3, Seeded.Term, await ScopeAsync(db, 1, "MANAGE_MARKS", "MANAGE_ALL_ACADEMICS"));
-        Assert.Equal(Teacher, Assert.Single(view.ByTeacher).EmployeeId);
+        Assert.Equal(Seeded.Teacher, Assert.Single(view.ByTeacher).EmployeeId);
         Assert.Equal(Seeded.English, Assert.Single(view.Unassigned).SubjectId);
-        var chase = await progress.ChaseAsync(1, 3, [new MarkChaseRequest(Teacher, "Marks", "Please"), new MarkChaseRequest(999, "Marks", "Nobody")]);
+        var chase = await progress.ChaseAsync(1, 3, [new MarkChaseRequest(Seeded.Teacher, "Marks", "Please"), new MarkChaseRequest(999, "Marks", "Nobody")]);
         Assert.Equal(1, chase.Sent);
         Assert.Equal(999, Assert.Single(chase.Unreachable));
         Assert.Equal("Please", db.Scalar<string>("SELECT Message FROM notifications WHERE UserId = 2"));
@@ -198,7 +178,7 @@ public class AcademicsTests
     [Fact] // L43
     public async Task ReportCards_RankTheClass_FromApprovedMarksOnly()
     {
-        using var db = WithMarks(16, 10, 8, 14);
+        using var db = new LocalSchool().WithClass().WithMarks(16, 10, 8, 14);
         db.Execute("UPDATE courseenrollment SET MarkStatus = 'Pending' WHERE StudentId = 62 AND SubjectId = 42"); // Bob's English is not approved
         var cards = db.Get<IReportCardService>();
         var result = await cards.GetClassReportCardAsync(1, 3, Seeded.Form1, "en");
@@ -215,7 +195,7 @@ public class AcademicsTests
     [Fact] // L44
     public async Task Broadsheet_ListsMarksPerSubject_WithRanksAndPassRate()
     {
-        using var db = WithMarks(16, 10, 8, null);
+        using var db = new LocalSchool().WithClass().WithMarks(16, 10, 8, null);
         var broadsheet = await db.Get<IBroadsheetService>().GetBroadsheetAsync(1, 3, Seeded.Form1, Seeded.Term, null);
         Assert.Equal(new[] { "MATH", "ENG" }, broadsheet.Subjects.Select(s => s.SubjectCode).OrderByDescending(c => c.Length));
         var top = broadsheet.Rows.Single(r => r.Position == 1);
@@ -231,7 +211,7 @@ public class AcademicsTests
     [Fact] // L45
     public async Task Transcript_GathersEachYearsSubjectsAndAverages()
     {
-        using var db = WithMarks(16, 10, 8, 14);
+        using var db = new LocalSchool().WithClass().WithMarks(16, 10, 8, 14);
         var transcripts = db.Get<ITranscriptService>();
         Assert.Contains(await transcripts.GetAcademicYearsAsync(1), y => y.Id == 3);
         Assert.Equal(Seeded.Form1, Assert.Single(await transcripts.GetEnrolmentsAsync(1, [Seeded.Alice], [3])).ClassId);

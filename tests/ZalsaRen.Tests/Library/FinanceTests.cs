@@ -15,35 +15,16 @@ namespace ZalsaRen.Tests.Library;
 
 public class FinanceTests
 {
-    private const long Cash = 501, Salaries = 502, Tuition = 521, TuitionForm2 = 522, Teacher = 201, Period = 631;
     private static readonly DateTime Day = new(2026, 10, 5);
 
-    /// <summary>Accounts, a 50,000 tuition fee in Form 1 (60,000 in Form 2) and a 5,000 discount for Alice.</summary>
-    private static LocalSchool WithFees()
-    {
-        var db = new LocalSchool().WithClass();
-        db.Execute("""
-            INSERT INTO accounts (Id, SchoolId, AccountType, AccountCode, AccountName) VALUES (501, 1, 'Asset', 5710, 'Cash'), (502, 1, 'Expense', 6610, 'Salaries'), (503, 1, 'Revenue', 7010, 'Tuition');
-            INSERT INTO fees (Id, SchoolId, AccountId, FeeCode, FeeName) VALUES (511, 1, 503, 'TUI', 'Tuition');
-            INSERT INTO schoolfees (Id, SchoolId, AcademicYearId, ClassId, FeeId, FeeAmount) VALUES (521, 1, 3, 31, 511, 50000), (522, 1, 3, 32, 511, 60000);
-            INSERT INTO discounts (Id, SchoolId, AcademicYearId, ClassId, StudentId, SchoolFeeId, DiscountAmount) VALUES (531, 1, 3, 31, 61, 521, 5000);
-            """);
-        return db;
-    }
-
-    private const string TeacherSql = """
-        INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, IsActive) VALUES (2, 'teach', 'x', 'y', 'Tom', 'Teacher', 1);
-        INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool) VALUES (2, 2, 1, 3, 1, 1);
-        INSERT INTO employees (Id, SchoolId, UserSchoolId, AcademicYearId, IsActive) VALUES (201, 1, 2, 3, 1);
-        """;
-
-    private static Task<FeeCollectionSaveResult> CollectAsync(LocalSchool db, long amount, long cash = Cash) =>
-        db.Get<IFeeCollectionService>().SaveAsync(1, new FeeCollectionRequest(3, Seeded.Form1, Seeded.Alice, cash, Day, [new(Tuition, amount)]));
+    private static Task<FeeCollectionSaveResult> CollectAsync(LocalSchool db, long amount, long cash = Seeded.Cash) =>
+        db.Get<IFeeCollectionService>().SaveAsync(1, new FeeCollectionRequest(3, Seeded.Form1, Seeded.Alice, cash, Day, [new(Seeded.Tuition, amount)]));
 
     [Fact] // L46
     public async Task ClassMove_TakesTheStudentsFeesAndDiscountToTheNewClass()
     {
-        using var db = WithFees();
+        using var db = new LocalSchool().WithClass().WithFees();
+        db.Execute("INSERT INTO schoolfees (Id, SchoolId, AcademicYearId, ClassId, FeeId, FeeAmount) VALUES (522, 1, 3, 32, 511, 60000)"); // Form 2's tuition
         await CollectAsync(db, 20000);
         var transfers = db.Get<IClassTransferService>();
         var plan = await transfers.PlanAsync(1, 3, Seeded.Alice, Seeded.Form1, Seeded.Form2);
@@ -60,7 +41,7 @@ public class FinanceTests
     [Fact] // L47
     public async Task FeeCollection_WritesOneReceipt_ReportsOverpayment_AndDeletesIt()
     {
-        using var db = WithFees();
+        using var db = new LocalSchool().WithClass().WithFees();
         var fees = db.Get<IFeeCollectionService>();
         var line = Assert.Single((await fees.GetSheetAsync(1, 3, Seeded.Form1, Seeded.Alice)).Lines);
         Assert.Equal((50000, 0, 5000), (line.Due, line.Paid, line.Discount));
@@ -81,16 +62,16 @@ public class FinanceTests
     [Fact] // L48
     public async Task CashPayments_AreNumbered_Checked_AndAnAdvanceIsKeptWithItsVoucher()
     {
-        using var db = WithFees();
-        db.Execute(TeacherSql);
+        using var db = new LocalSchool().WithClass().WithFees();
+        db.Execute(Seeded.MathsTeacherSql);
         var payments = db.Get<ICashPaymentService>();
-        var request = new CashPaymentRequest { ExpenseAccountId = Salaries, CashAccountId = Cash, Amount = 3000, TransactionDate = Day, TransactionDetails = "Chalk" };
+        var request = new CashPaymentRequest { ExpenseAccountId = Seeded.Salaries, CashAccountId = Seeded.Cash, Amount = 3000, TransactionDate = Day, TransactionDetails = "Chalk" };
 
         Assert.Equal(1, (await payments.SaveAsync(1, 3, request)).VoucherNumber);
         Assert.Equal(CashPaymentRefusal.AmountInvalid, (await payments.SaveAsync(1, 3, request with { Amount = 0 })).Refusal);
         Assert.Equal(CashPaymentRefusal.EmployeeRequired, (await payments.SaveAsync(1, 3, request with { PaymentType = "advance" })).Refusal);
-        Assert.Equal(CashPaymentRefusal.PayrollEntryRequired, (await payments.SaveAsync(1, 3, request with { PaymentType = "Salary", EmployeeId = Teacher })).Refusal);
-        var advance = await payments.SaveAsync(1, 3, request with { PaymentType = "Advance", EmployeeId = Teacher, Amount = 20000, Instalments = 2 });
+        Assert.Equal(CashPaymentRefusal.PayrollEntryRequired, (await payments.SaveAsync(1, 3, request with { PaymentType = "Salary", EmployeeId = Seeded.Teacher })).Refusal);
+        var advance = await payments.SaveAsync(1, 3, request with { PaymentType = "Advance", EmployeeId = Seeded.Teacher, Amount = 20000, Instalments = 2 });
         Assert.Equal(2, advance.VoucherNumber);
         Assert.Equal(3, await payments.NextVoucherNumberAsync(1, 3));
         Assert.Equal(20000, db.Scalar<long>("SELECT AmountGranted FROM salaryadvances WHERE PaymentId = @PaymentId", new { advance.PaymentId }));
@@ -105,7 +86,7 @@ public class FinanceTests
     [Fact] // L49
     public async Task FeeControl_GivesEachStudentsDueParDiscountAndBalance()
     {
-        using var db = WithFees();
+        using var db = new LocalSchool().WithClass().WithFees();
         await CollectAsync(db, 20000);
         var control = db.Get<IFeeControlService>();
         var rows = (await control.GetAsync(1, 3)).Rows;
@@ -120,9 +101,9 @@ public class FinanceTests
     [Fact] // L50
     public async Task Statements_AndAnalysis_SumWhatCameInAndWentOut()
     {
-        using var db = WithFees();
+        using var db = new LocalSchool().WithClass().WithFees();
         await CollectAsync(db, 20000);
-        await db.Get<ICashPaymentService>().SaveAsync(1, 3, new CashPaymentRequest { ExpenseAccountId = Salaries, CashAccountId = Cash, Amount = 3000, TransactionDate = Day, TransactionDetails = "Chalk" });
+        await db.Get<ICashPaymentService>().SaveAsync(1, 3, new CashPaymentRequest { ExpenseAccountId = Seeded.Salaries, CashAccountId = Seeded.Cash, Amount = 3000, TransactionDate = Day, TransactionDetails = "Chalk" });
 
         var statements = await db.Get<IStatementsService>().GetAsync(1, 3);
         Assert.Equal(20000, Assert.Single(statements.Income).Amount);
@@ -136,28 +117,21 @@ public class FinanceTests
     [Fact] // L51, L52
     public async Task Payroll_IsGenerated_ApprovedByAnother_PaidAndShownOnThePayslip()
     {
-        using var db = WithFees();
-        db.Execute(TeacherSql + """
-            INSERT INTO payrollgrades (Id, SchoolId, GradeCode, GradeName, BaseSalary) VALUES (601, 1, 'G1', 'Grade 1', 100000);
-            INSERT INTO paycomponents (Id, SchoolId, ComponentCode, ComponentName, ComponentType, CalculationMethod, DefaultValue, SortOrder) VALUES
-                (611, 1, 'TRN', 'Transport', 'Earning', 'Fixed', 10000, 1), (612, 1, 'SS', 'Social security', 'Deduction', 'PercentOfBase', 5, 2);
-            INSERT INTO employeepayprofile (Id, SchoolId, EmployeeId, GradeId, EffectiveFrom) VALUES (621, 1, 201, 601, '2026-09-01');
-            INSERT INTO payrollperiods (Id, SchoolId, PeriodYear, PeriodMonth, PeriodName, StartDate, EndDate) VALUES (631, 1, 2026, 10, 'October 2026', '2026-10-01', '2026-10-31');
-            """);
+        using var db = new LocalSchool().WithClass().WithFees().WithPayroll();
         await db.Get<ICashPaymentService>().SaveAsync(1, 3, new CashPaymentRequest
         {
-            ExpenseAccountId = Salaries, CashAccountId = Cash, Amount = 20000, TransactionDate = new(2026, 9, 20), PaymentType = "Advance", EmployeeId = Teacher, Instalments = 2,
+            ExpenseAccountId = Seeded.Salaries, CashAccountId = Seeded.Cash, Amount = 20000, TransactionDate = new(2026, 9, 20), PaymentType = "Advance", EmployeeId = Seeded.Teacher, Instalments = 2,
         });
         var payroll = db.Get<IPayrollRunService>();
 
-        Assert.Equal(new PayrollRunResult(1, 0, 0), await payroll.GenerateAsync(1, Period, PayrollActor.Desktop(1)));
+        Assert.Equal(new PayrollRunResult(1, 0, 0), await payroll.GenerateAsync(1, Seeded.Period, PayrollActor.Desktop(1)));
         var entry = db.Query<(long Id, long Gross, long Deductions, long Net)>("SELECT Id, GrossEarnings, TotalDeductions, NetSalary FROM payrollentries").Single();
         Assert.Equal((110000, 15000, 95000), (entry.Gross, entry.Deductions, entry.Net)); // 5% of base and half the advance
-        Assert.Equal(1, (await payroll.SetEntryStatusAsync(1, Period, [entry.Id], "Approved", PayrollActor.Desktop(1))).RefusedSelfApproval);
-        Assert.Equal(1, (await payroll.SetEntryStatusAsync(1, Period, [entry.Id], "Approved", PayrollActor.Desktop(2))).Moved);
-        var payout = await payroll.PayPeriodAsync(1, 3, Period, new PayrollPayoutRequest(Cash, Salaries, new(2026, 10, 31)), PayrollActor.Desktop(2));
+        Assert.Equal(1, (await payroll.SetEntryStatusAsync(1, Seeded.Period, [entry.Id], "Approved", PayrollActor.Desktop(1))).RefusedSelfApproval);
+        Assert.Equal(1, (await payroll.SetEntryStatusAsync(1, Seeded.Period, [entry.Id], "Approved", PayrollActor.Desktop(2))).Moved);
+        var payout = await payroll.PayPeriodAsync(1, 3, Seeded.Period, new PayrollPayoutRequest(Seeded.Cash, Seeded.Salaries, new(2026, 10, 31)), PayrollActor.Desktop(2));
         Assert.Equal((1, 95000), (payout.Paid, payout.Total));
-        Assert.True((await payroll.MarkPeriodPaidAsync(1, Period)).Settled);
+        Assert.True((await payroll.MarkPeriodPaidAsync(1, Seeded.Period)).Settled);
         Assert.Equal(10000, db.Scalar<long>("SELECT AmountRecovered FROM salaryadvances"));
 
         var report = db.Get<IPersonnelReportService>();

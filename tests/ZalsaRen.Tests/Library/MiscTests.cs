@@ -3,9 +3,6 @@
  * signature images, the update check against the feed stand-in, school posts, phone numbers and the
  * hide-amounts preference.
  */
-using System.Net.Security;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Models.Updates;
 using ZalsaRen.Library.Repositories.Interfaces;
@@ -152,44 +149,26 @@ public class MiscTests
     [Fact] // L61
     public async Task Update_IsFoundOnTheFeed_CheckedAgainstItsChecksum_AndHandedToTheInstaller()
     {
-        using var db = new LocalSchool(school: false);
-        var feed = Directory.CreateDirectory(Path.Combine(db.Folder, "feed")).FullName;
-        var setup = RandomNumberGenerator.GetBytes(4096);
-        File.WriteAllBytes(Path.Combine(feed, "ZalsaRenSetup-9.1.0.exe"), setup);
-        foreach (var (name, sha) in new[] { ("manifest.json", Convert.ToHexString(SHA256.HashData(setup))), ("bad.json", new string('0', 64)) })
-            File.WriteAllText(Path.Combine(feed, name), $$"""{ "version": "9.1.0", "url": "ZalsaRenSetup-9.1.0.exe", "sha256": "{{sha.ToLowerInvariant()}}", "sizeBytes": 4096 }""");
-        var certificate = Path.Combine(db.Folder, "feed.cer");
-        using var server = new StubServer("UpdateFeed", "--Feed:Folder", feed, "--Feed:CertificateFile", certificate, "--urls", "https://127.0.0.1:0");
-        var trusted = X509CertificateLoader.LoadCertificateFromFile(certificate);
-        using var http = new HttpClient(new HttpClientHandler
+        using var feed = new UpdateFeed();
+        var downloads = Path.Combine(StubServer.NewFolder(), "updates");
+        var host = new HostInstaller();
+        UpdateCoordinator Coordinator(string manifest, HttpClient client)
         {
-            ServerCertificateCustomValidationCallback = (_, cert, chain, errors) =>
-            {
-                if (cert is null || chain is null || (errors & ~SslPolicyErrors.RemoteCertificateChainErrors) != SslPolicyErrors.None) return false;
-                chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust; // the feed's own certificate is the root
-                chain.ChainPolicy.CustomTrustStore.Add(trusted);
-                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                return chain.Build(cert);
-            },
-        });
-        UpdateCoordinator Coordinator(string manifest, HttpClient client, IUpdateInstaller installer)
-        {
-            var settings = new UpdateSettings { Enabled = true, FeedUrl = server.Url + "/" + manifest, DownloadDirectory = Path.Combine(db.Folder, "updates"), MaxKilobytesPerSecond = 0 };
-            return new UpdateCoordinator(new UpdateService(client, settings, () => new ReleaseVersion(9, 0, 0, 0)), new UpdateDownloader(client, settings), installer);
+            var settings = new UpdateSettings { Enabled = true, FeedUrl = feed.Url + "/" + manifest, DownloadDirectory = downloads, MaxKilobytesPerSecond = 0 };
+            return new UpdateCoordinator(new UpdateService(client, settings, () => new ReleaseVersion(9, 0, 0, 0)), new UpdateDownloader(client, settings), host);
         }
 
-        var host = new HostInstaller();
-        var coordinator = Coordinator("manifest.json", http, host);
+        var coordinator = Coordinator("manifest.json", feed.Trusting);
         var ready = await coordinator.CheckAndFetchAsync();
         Assert.Equal(UpdateStage.ReadyToInstall, ready.Stage);
-        Assert.Equal(setup, File.ReadAllBytes(ready.InstallerPath!));
+        Assert.Equal(feed.Setup, File.ReadAllBytes(ready.InstallerPath!));
         Assert.True(coordinator.Install().Started);
         Assert.Equal(ready.InstallerPath, host.Applied);
 
-        Assert.Equal(UpdateStage.Failed, (await Coordinator("bad.json", http, host).CheckAndFetchAsync()).Stage);
+        Assert.Equal(UpdateStage.Failed, (await Coordinator("bad.json", feed.Trusting).CheckAndFetchAsync()).Stage);
         using var untrusting = new HttpClient();
-        Assert.Equal(UpdateStage.Failed, (await Coordinator("manifest.json", untrusting, host).CheckAndFetchAsync()).Stage);
-        var service = new UpdateService(http, new UpdateSettings(), () => new ReleaseVersion(9, 0, 0, 0));
+        Assert.Equal(UpdateStage.Failed, (await Coordinator("manifest.json", untrusting).CheckAndFetchAsync()).Stage);
+        var service = new UpdateService(feed.Trusting, new UpdateSettings(), () => new ReleaseVersion(9, 0, 0, 0));
         var listed = new UpdateManifest { Version = "9.1.0", Url = "x.exe", Sha256 = "ab", MinimumSupported = "9.0.5" };
         Assert.Equal(UpdateAction.Required, service.Decide(listed, new ReleaseVersion(9, 0, 0, 0)).Action);
         listed.Paused = true;

@@ -1,13 +1,15 @@
 /*
  * Library jobs L23, L25-L28: sync between devices through the central database (Direct) and through
  * the sync API stand-in (Api, with photos), the background worker, the diagnostics of rejected and parked changes, and a new device's bootstrap
- * from the server's snapshot.
+ * from the server's snapshot. The desktop's W127 (restore from the server) and W129 (the Settings sync
+ * section's problems, resend and retry) make the calls of L27 and L26.
  */
 using Microsoft.Extensions.DependencyInjection;
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Repositories.Interfaces;
 using ZalsaRen.Library.Services;
 using ZalsaRen.Library.Services.Photos;
+using ZalsaRen.Windows.ViewModels.Forms;
 using Xunit;
 using ZalsaRen.Tests.Support;
 
@@ -20,7 +22,13 @@ public class SyncTests
     private static IEnumerable<string> DepartmentCodes(LocalSchool device) =>
         device.Query<string>("SELECT DepartmentCode FROM departments ORDER BY DepartmentCode");
 
-    [Fact] // L23, L27
+    private sealed class Steps : IProgress<BootstrapProgress>
+    {
+        public List<BootstrapProgress> Seen { get; } = [];
+        public void Report(BootstrapProgress value) => Seen.Add(value);
+    }
+
+    [Fact] // L23, L27, W127
     public async Task DirectSync_CarriesChangesBetweenDevices_AndANewDeviceBootstrapsFromTheServer()
     {
         using var central = CentralDatabase.WithSchool("sync_direct");
@@ -39,13 +47,18 @@ public class SyncTests
         Assert.Equal(new[] { "ART", "SCI" }, DepartmentCodes(b));
         Assert.Equal(2, central.Scalar<long>("SELECT COUNT(*) FROM deviceregistry WHERE SchoolId = 1"));
 
+        // App.OfferRestoreFromServer: the id counters first, then what RestoreFromServerViewModel probes and copies.
         using var c = new LocalSchool(settings: central.Direct(), ordinal: 3);
         var bootstrap = c.Get<SyncBootstrapService>();
-        var manifest = await bootstrap.ProbeAsync(1);
-        var restored = await bootstrap.RestoreAsync(1, manifest!);
+        await bootstrap.SeedIdSequenceFromServerAsync(1);
+        var manifest = (await bootstrap.ProbeAsync(1))!;
+        var steps = new Steps();
+        var restored = await bootstrap.RestoreAsync(1, manifest, steps, CancellationToken.None);
         Assert.True(restored.Succeeded, restored.Error);
         Assert.Equal(new[] { "ART", "SCI" }, DepartmentCodes(c));
-        Assert.Equal(manifest!.WatermarkSeq, restored.WatermarkSeq);
+        Assert.Equal((manifest.TotalRows, manifest.WatermarkSeq), (restored.RowsCopied, restored.WatermarkSeq));
+        Assert.Contains(steps.Seen, s => s.TableName == "departments");
+        Assert.False(await new RestoreFromServerViewModel(bootstrap, c.Get<ISchoolContext>()).PrepareAsync()); // nothing left to copy
     }
 
     [Fact] // L23 (Api transport), L28
@@ -102,7 +115,7 @@ public class SyncTests
         Assert.Equal("Sync", device.Get<ISyncStatusService>().ModeName);
     }
 
-    [Fact] // L26
+    [Fact] // L26, W129
     public async Task RejectedAndParkedChanges_AreExplained_RetriedAndResent()
     {
         using var central = CentralDatabase.WithSchool("sync_problems");

@@ -113,7 +113,7 @@ public class TimetableTests
         Assert.Equal(form1, db.Scalar<long>("SELECT TimetableId FROM timetableentries WHERE Id = 900"));
     }
 
-    [Fact] // L57
+    [Fact] // L57, W54 (the teacher setup wizard's blocked periods)
     public async Task Groups_TakeTheSubjectsTeachers_AndAnAbsentTeacherCannotBeTimetabled()
     {
         var (db, form1, _, maths, _) = await ArrangeAsync();

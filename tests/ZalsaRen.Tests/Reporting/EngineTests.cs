@@ -24,8 +24,13 @@ using ZalsaRen.Windows.Services;
 
 namespace ZalsaRen.Tests.Reporting;
 
-public class EngineTests
+public class EngineTests : IDisposable
 {
+    /// <summary>The test's own folder for what it writes, removed after it whether it passed or not.</summary>
+    private readonly string _folder = Directory.CreateTempSubdirectory("zalsaren-engine-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
     private static readonly string Images = Path.Combine(AppContext.BaseDirectory, "Assets", "AppImages");
 
     private static ReportContext Context(IReportEngineHost host, CompiledTemplate? letterhead = null) =>
@@ -53,7 +58,6 @@ public class EngineTests
         var letterheads = LetterheadCatalog.All.Select(l => host.LoadTemplate(l.TemplatePath)).ToList();
         var paths = ReportCatalog.All.SelectMany(d => new[] { d.TemplatePath, d.AlternateTemplatePath, d.PrimaryTemplatePath })
             .Concat(LetterheadCatalog.All.Select(l => l.TemplatePath)).OfType<string>().Distinct().ToList();
-        var folder = Directory.CreateTempSubdirectory("zalsaren-catalogue-").FullName;
         var failures = new List<string>();
         for (var i = 0; i < paths.Count; i++)
         {
@@ -62,7 +66,7 @@ public class EngineTests
                 var template = host.LoadTemplate(paths[i]);
                 var documents = SampleDocuments.ForTemplate(template.Template.Key, template.Template.DataSchema, 2, Images);
                 using var rendered = ReportRenderer.Render(host, template, documents, Context(host, letterheads[i % letterheads.Count]));
-                var pdf = PdfExporter.Export(rendered.Documents, Path.Combine(folder, i + ".pdf"), new PdfExportOptions());
+                var pdf = PdfExporter.Export(rendered.Documents, Path.Combine(_folder, i + ".pdf"), new PdfExportOptions());
                 if (documents.Count == 0 || rendered.Engine.Warnings.Count > 0 || pdf.PageCount != rendered.PageCount || pdf.PageCount < documents.Count)
                     failures.Add($"{paths[i]}: {documents.Count} samples, {pdf.PageCount} pages, {string.Join("; ", rendered.Engine.Warnings)}");
             }
@@ -71,7 +75,6 @@ public class EngineTests
                 failures.Add($"{paths[i]}: {ex.Message}");
             }
         }
-        Directory.Delete(folder, true);
         Assert.Equal(124, paths.Count);
         Assert.Empty(failures);
     }
@@ -128,15 +131,14 @@ public class EngineTests
     [Fact] // R01
     public void LoadTemplate_RefusesBrokenOrForeignFiles_AndRecompilesAnEditedOne()
     {
-        var root = Directory.CreateTempSubdirectory("zalsaren-assets-").FullName;
         var shipped = Path.Combine(AppContext.BaseDirectory, "Reporting");
-        Directory.CreateSymbolicLink(Path.Combine(root, "Fonts"), Path.Combine(shipped, "Fonts"));
-        Directory.CreateSymbolicLink(Path.Combine(root, "Strings"), Path.Combine(shipped, "Strings"));
-        var templates = Directory.CreateDirectory(Path.Combine(root, "Templates")).FullName;
+        Directory.CreateSymbolicLink(Path.Combine(_folder, "Fonts"), Path.Combine(shipped, "Fonts"));
+        Directory.CreateSymbolicLink(Path.Combine(_folder, "Strings"), Path.Combine(shipped, "Strings"));
+        var templates = Directory.CreateDirectory(Path.Combine(_folder, "Templates")).FullName;
         File.WriteAllText(Path.Combine(templates, "good.smrt.json"), Template("{Title}"));
         File.WriteAllText(Path.Combine(templates, "unknown-field.smrt.json"), Template("{Nope}"));
         File.WriteAllText(Path.Combine(templates, "newer.smrt.json"), Template("{Title}", version: 2));
-        using var host = ReportEngineHost.ForRendering(root);
+        using var host = ReportEngineHost.ForRendering(_folder);
 
         var first = host.LoadTemplate("good.smrt.json");
         Assert.Same(first, host.LoadTemplate("good.smrt.json"));
@@ -147,7 +149,6 @@ public class EngineTests
         Assert.Throws<TemplateFormatException>(() => host.LoadTemplate("newer.smrt.json"));
         Assert.Throws<FileNotFoundException>(() => host.LoadTemplate("missing.smrt.json"));
         Assert.Throws<ArgumentException>(() => host.LoadTemplate("../Strings/report-strings.json"));
-        Directory.Delete(root, true);
     }
 
     [Theory] // R05: the expression rules every template rests on
@@ -161,13 +162,12 @@ public class EngineTests
         using var host = ReportEngineHost.ForRendering();
         var compiled = CompiledTemplate.Compile(TemplateSerializer.Deserialize(Template(text)), DocumentSchemas.Get("StaffListDocument"), host.Strings, host.Fonts);
         using var rendered = ReportRenderer.Render(host, compiled, [new StaffListDocument { Title = "Staff", Departments = [Science] }], Context(host));
-        var path = Path.Combine(Directory.CreateTempSubdirectory("zalsaren-expr-").FullName, "e.pdf");
+        var path = Path.Combine(_folder, "e.pdf");
 
         PdfExporter.Export(rendered.Documents, path, new PdfExportOptions());
 
         Assert.False(compiled.HasErrors);
         Assert.Equal(printed, ReportApp.PdfText(path).Trim());
-        Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
 
     [Fact] // R02
@@ -218,7 +218,7 @@ public class EngineTests
         profile.MinistryEn = "MINISTRY OF TESTING";
         await profiles.UpdateAsync(LocalSchool.SchoolId, profile);
         var signatory = new SchoolSignatory { Kind = "Signature", Name = "Paul Principal", TitleEn = "The Head" };
-        app.Get<ISignatureImageProtector>().Protect(signatory, Png(40, 20, SKColors.Black), 40, 20);
+        app.Get<ISignatureImageProtector>().Protect(signatory, Support.Images.Png(40, 20, SKColors.Black), 40, 20);
         var id = await app.Get<ISchoolSignatoryRepository>().SaveAsync(LocalSchool.SchoolId, signatory);
         await app.Get<IReportDesignService>().SetSigningAsync("StaffList", id, showStamp: false);
 
@@ -237,21 +237,19 @@ public class EngineTests
     {
         using var host = ReportEngineHost.ForRendering();
         using var rendered = Render(host, "StaffList/StaffList.Default.smrt.json", 2);
-        var folder = Directory.CreateTempSubdirectory("zalsaren-pdf-").FullName;
-        var locked = Path.Combine(folder, "locked.pdf");
+        var locked = Path.Combine(_folder, "locked.pdf");
 
         PdfExporter.Export(rendered.Documents, locked, new PdfExportOptions { Encryption = new PdfEncryption { UserPassword = "s3cret" } });
         Assert.Empty(ReportApp.PdfText(locked));
         Assert.NotEmpty(ReportApp.PdfText(locked, "s3cret"));
 
         var named = rendered.Documents.Select(d => d with { FileName = "Staff" }).ToList();
-        var split = PdfExporter.ExportSeparate(named, Path.Combine(folder, "split"), new PdfExportOptions());
+        var split = PdfExporter.ExportSeparate(named, Path.Combine(_folder, "split"), new PdfExportOptions());
         Assert.Equal(["Staff.pdf", "Staff (2).pdf"], split.Files.Select(Path.GetFileName));
         Assert.Equal(rendered.PageCount, split.PageCount);
 
         Assert.Throws<ArgumentException>(() => PdfExporter.Export(rendered.Documents, locked,
             new PdfExportOptions { PdfA = true, Encryption = new PdfEncryption { UserPassword = "x" } }));
-        Directory.Delete(folder, true);
     }
 
     [Fact] // R09
@@ -272,7 +270,7 @@ public class EngineTests
     {
         using var host = ReportEngineHost.ForRendering();
         var list = host.LoadTemplate("StaffList/StaffList.Default.smrt.json");
-        var path = Path.Combine(Directory.CreateTempSubdirectory("zalsaren-xlsx-").FullName, "staff.xlsx");
+        var path = Path.Combine(_folder, "staff.xlsx");
         var documents = new object[]
         {
             new StaffListDocument { Title = "Staff", Departments = [Science] },
@@ -286,7 +284,6 @@ public class EngineTests
         Assert.Contains(workbook.Worksheet(1).CellsUsed(), c => c.GetString() == "Grace Tabi");
         Assert.Contains(workbook.Worksheet(2).CellsUsed(), c => c.GetString() == "Ben Okoro");
         Assert.False(ExcelExporter.CanExport(host.LoadTemplate("StudentIdCard/StudentIdCard.Default.smrt.json")));
-        Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
 
     [Fact] // R13
@@ -323,13 +320,6 @@ public class EngineTests
         Assert.InRange(clean.Height, 20, 30);
         Assert.Equal(0, clean.GetPixel(clean.Width - 1, clean.Height - 1).Alpha);
         Assert.Equal(255, clean.GetPixel(clean.Width / 2, clean.Height / 2 - 6).Alpha);
-        Assert.True(SignatureImageCleaner.Clean(Png(20, 20, SKColors.White)).IsEmpty);
-    }
-
-    private static byte[] Png(int width, int height, SKColor colour)
-    {
-        using var bitmap = new SKBitmap(width, height);
-        bitmap.Erase(colour);
-        return SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Png, 100).ToArray();
+        Assert.True(SignatureImageCleaner.Clean(Support.Images.Png(20, 20, SKColors.White)).IsEmpty);
     }
 }

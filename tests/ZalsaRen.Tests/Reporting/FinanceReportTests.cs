@@ -21,18 +21,11 @@ namespace ZalsaRen.Tests.Reporting;
 
 public class FinanceReportTests
 {
-    /// <summary>Cash and salary accounts and a 50,000 tuition fee in Form 1.</summary>
-    private const string FeesSql = """
-        INSERT INTO accounts (Id, SchoolId, AccountType, AccountCode, AccountName) VALUES (501, 1, 'Asset', 5710, 'Cash'), (502, 1, 'Expense', 6610, 'Salaries'), (503, 1, 'Revenue', 7010, 'Tuition');
-        INSERT INTO fees (Id, SchoolId, AccountId, FeeCode, FeeName) VALUES (511, 1, 503, 'TUI', 'Tuition');
-        INSERT INTO schoolfees (Id, SchoolId, AcademicYearId, ClassId, FeeId, FeeAmount) VALUES (521, 1, 3, 31, 511, 50000);
-        """;
-
     [Fact] // R25, R15
     public async Task FeeReceipt_PrintsThePaymentAndBalance_WithAVerifiableCode()
     {
         using var app = new ReportApp();
-        app.School.Execute(FeesSql);
+        app.School.WithFees();
         var saved = await app.Get<IFeeCollectionService>().SaveAsync(1, new FeeCollectionRequest(3, Seeded.Form1, Seeded.Alice, 501, new DateTime(2026, 10, 5), [new(521, 20000)]));
 
         await ActivatorUtilities.CreateInstance<ReceiptReportViewModel>(app.Services).PrintAsync(saved.ReceiptNumber);
@@ -41,7 +34,7 @@ public class FinanceReportTests
         Assert.Contains("Alice", text);
         Assert.Contains("Tuition", text);
         Assert.Contains("20 000", text);
-        Assert.Contains("30 000", text);
+        Assert.Contains("25 000", text); // 50,000 less 5,000 off and 20,000 paid
         var receipt = Assert.IsType<FeeReceiptDocument>(app.Previews[0].Run.Documents[0]);
         Assert.Equal(VerificationOutcome.Confirmed, (await app.Get<IDocumentVerificationService>().VerifyAsync(receipt.QrContent!)).Outcome);
     }
@@ -89,7 +82,7 @@ public class FinanceReportTests
         Assert.Contains("Alice Abena", text);
     }
 
-    [Fact] // R28
+    [Fact] // R28, W100 (the statements page groups the lines W97 reads)
     public async Task Statements_GroupByMonth_SummariseByDayAndHead_AndBalanceIncomeAgainstSpending()
     {
         using var app = new ReportApp();
@@ -116,14 +109,8 @@ public class FinanceReportTests
     [Fact] // R29
     public async Task Payslip_ListsTheRunsEarningsAndDeductions()
     {
-        using var app = new ReportApp().WithTeacher();
-        app.School.Execute("""
-            INSERT INTO payrollgrades (Id, SchoolId, GradeCode, GradeName, BaseSalary) VALUES (601, 1, 'G1', 'Grade 1', 100000);
-            INSERT INTO paycomponents (Id, SchoolId, ComponentCode, ComponentName, ComponentType, CalculationMethod, DefaultValue, SortOrder) VALUES
-                (611, 1, 'TRN', 'Transport', 'Earning', 'Fixed', 10000, 1), (612, 1, 'SS', 'Social security', 'Deduction', 'PercentOfBase', 5, 2);
-            INSERT INTO employeepayprofile (Id, SchoolId, EmployeeId, GradeId, EffectiveFrom, BankName, BankAccountNumber) VALUES (621, 1, 201, 601, '2026-09-01', 'Afriland', '0042');
-            INSERT INTO payrollperiods (Id, SchoolId, PeriodYear, PeriodMonth, PeriodName, StartDate, EndDate) VALUES (631, 1, 2026, 10, 'October 2026', '2026-10-01', '2026-10-31');
-            """);
+        using var app = new ReportApp();
+        app.School.WithPayroll().Execute("UPDATE employeepayprofile SET BankName = 'Afriland', BankAccountNumber = '0042'");
         await app.Get<IPayrollRunService>().GenerateAsync(1, 631, PayrollActor.Desktop(1));
         var entry = app.School.Query<(long Id, long Gross, long Deductions, long Net)>("SELECT Id, GrossEarnings, TotalDeductions, NetSalary FROM payrollentries").Single();
         var runner = app.Get<IReportRunner>();

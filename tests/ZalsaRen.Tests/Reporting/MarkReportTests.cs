@@ -20,11 +20,7 @@ public class MarkReportTests
     private static ReportApp WithMarks()
     {
         var app = new ReportApp().WithTeacher();
-        app.School.Execute("""
-            INSERT INTO courseenrollment (Id, SchoolId, AcademicYearId, ClassId, SubjectId, ExamId, StudentId, TotalMark, StudentMark, MarkStatus) VALUES
-                (1000, 1, 3, 31, 41, 91, 61, 20, 16, 'Approved'), (1001, 1, 3, 31, 42, 91, 61, 20, 10, 'Approved'),
-                (1002, 1, 3, 31, 41, 91, 62, 20, 8, 'Approved'), (1003, 1, 3, 31, 42, 91, 62, 20, 14, 'Approved');
-            """);
+        app.School.WithMarks(16, 10, 8, 14);
         return app;
     }
 

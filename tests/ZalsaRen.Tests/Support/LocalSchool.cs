@@ -87,6 +87,27 @@ public sealed class LocalSchool : IDisposable
         return this;
     }
 
+    /// <summary>Form 1's fee and the accounts behind it (<see cref="Seeded.FeesSql"/>), after <see cref="WithClass"/>.</summary>
+    public LocalSchool WithFees()
+    {
+        Execute(Seeded.FeesSql);
+        return this;
+    }
+
+    /// <summary>Tom Teacher on the payroll (<see cref="Seeded.MathsTeacherSql"/>, <see cref="Seeded.PayrollSql"/>), after <see cref="WithClass"/>.</summary>
+    public LocalSchool WithPayroll()
+    {
+        Execute(Seeded.MathsTeacherSql + Seeded.PayrollSql);
+        return this;
+    }
+
+    /// <summary>Alice's and Bob's marks in both subjects for the exam (<see cref="Seeded.MarksSql"/>), after <see cref="WithClass"/>.</summary>
+    public LocalSchool WithMarks(double? aliceMaths, double? aliceEnglish, double? bobMaths, double? bobEnglish)
+    {
+        Execute(Seeded.MarksSql, new { aliceMaths, aliceEnglish, bobMaths, bobEnglish });
+        return this;
+    }
+
     /// <summary>Straight SQL on the school's file, to arrange data or read a result.</summary>
     public int Execute(string sql, object? args = null)
     {
@@ -114,13 +135,14 @@ public sealed class LocalSchool : IDisposable
     }
 }
 
-/// <summary>The ids <see cref="LocalSchool.WithClass"/> writes.</summary>
+/// <summary>The rows LocalSchool's With... methods write (plain SQL that MariaDB runs too), and their ids.</summary>
 public static class Seeded
 {
     public const long Department = 11, Option = 21, Form1 = 31, Form2 = 32, Maths = 41, English = 42,
-        MathsInForm1 = 51, EnglishInForm1 = 52, Alice = 61, Bob = 62, Term = 81, Exam = 91;
+        MathsInForm1 = 51, EnglishInForm1 = 52, Alice = 61, Bob = 62, Term = 81, Exam = 91,
+        TeacherUser = 2, Teacher = 201, Cash = 501, Salaries = 502, TuitionAccount = 503, Tuition = 521, Period = 631;
 
-    /// <summary>What <see cref="LocalSchool.WithClass"/> writes (plain SQL that MariaDB runs too).</summary>
+    /// <summary>What <see cref="LocalSchool.WithClass"/> writes.</summary>
     public const string ClassSql = """
         INSERT INTO departments (Id, SchoolId, DepartmentCode, DepartmentName) VALUES (11, 1, 'SCI', 'Science');
         INSERT INTO options (Id, SchoolId, DepartmentId, OptionCode, OptionName) VALUES (21, 1, 11, 'GEN', 'General');
@@ -134,11 +156,40 @@ public static class Seeded
         INSERT INTO examregistration (Id, SchoolId, ClassId, ExamId) VALUES (101, 1, 31, 91);
         """;
 
-    /// <summary>User 2 'teach', employee 201 in the Science department, teaching Maths in Form 1.</summary>
+    /// <summary>User 2 'teach' (Tom Teacher, male), employee 201 in the Science department, teaching Maths in Form 1.</summary>
     public const string MathsTeacherSql = """
-        INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, IsActive) VALUES (2, 'teach', 'x', 'y', 'Tom', 'Teacher', 1);
+        INSERT INTO users (Id, UserName, PasswordHash, PasswordSalt, FirstName, LastName, Gender, IsActive) VALUES (2, 'teach', 'x', 'y', 'Tom', 'Teacher', 'Male', 1);
         INSERT INTO userschools (Id, UserId, SchoolId, AcademicYearId, IsActive, IsDefaultSchool) VALUES (2, 2, 1, 3, 1, 1);
         INSERT INTO employees (Id, SchoolId, UserSchoolId, DepartmentId, AcademicYearId, IsActive) VALUES (201, 1, 2, 11, 3, 1);
         INSERT INTO subjectteachers (Id, SchoolId, AcademicYearId, ClassId, SubjectRegistrationId, EmployeeId, IsMainTeacher) VALUES (301, 1, 3, 31, 51, 201, 1);
+        """;
+
+    /// <summary>
+    /// A Cash account 'Cash box', an Expense account 'Salaries' and a Revenue account 'Tuition income'
+    /// (the types the desktop's forms list), the Tuition fee at 50,000 in Form 1 and 5,000 off it for Alice.
+    /// </summary>
+    public const string FeesSql = """
+        INSERT INTO accounts (Id, SchoolId, AccountType, AccountCode, AccountName) VALUES (501, 1, 'Cash', 5710, 'Cash box'), (502, 1, 'Expense', 6610, 'Salaries'), (503, 1, 'Revenue', 7010, 'Tuition income');
+        INSERT INTO fees (Id, SchoolId, AccountId, FeeCode, FeeName) VALUES (511, 1, 503, 'TUI', 'Tuition');
+        INSERT INTO schoolfees (Id, SchoolId, AcademicYearId, ClassId, FeeId, FeeAmount) VALUES (521, 1, 3, 31, 511, 50000);
+        INSERT INTO discounts (Id, SchoolId, AcademicYearId, ClassId, StudentId, SchoolFeeId, DiscountAmount) VALUES (531, 1, 3, 31, 61, 521, 5000);
+        """;
+
+    /// <summary>Grade G1 (100,000), a 10,000 transport allowance and 5% social security, employee 201 on G1, and October 2026's period.</summary>
+    public const string PayrollSql = """
+        INSERT INTO payrollgrades (Id, SchoolId, GradeCode, GradeName, BaseSalary) VALUES (601, 1, 'G1', 'Grade 1', 100000);
+        INSERT INTO paycomponents (Id, SchoolId, ComponentCode, ComponentName, ComponentType, CalculationMethod, DefaultValue, SortOrder) VALUES
+            (611, 1, 'TRN', 'Transport', 'Earning', 'Fixed', 10000, 1), (612, 1, 'SS', 'Social security', 'Deduction', 'PercentOfBase', 5, 2);
+        INSERT INTO employeepayprofile (Id, SchoolId, EmployeeId, GradeId, EffectiveFrom) VALUES (621, 1, 201, 601, '2026-09-01');
+        INSERT INTO payrollperiods (Id, SchoolId, PeriodYear, PeriodMonth, PeriodName, StartDate, EndDate) VALUES (631, 1, 2026, 10, 'October 2026', '2026-10-01', '2026-10-31');
+        """;
+
+    /// <summary>Alice and Bob enrolled in both subjects for the exam; a mark given (@aliceMaths ...) is approved, a missing one pending.</summary>
+    public const string MarksSql = """
+        INSERT INTO courseenrollment (Id, SchoolId, AcademicYearId, ClassId, SubjectId, ExamId, StudentId, TotalMark, StudentMark, MarkStatus) VALUES
+            (1000, 1, 3, 31, 41, 91, 61, 20, @aliceMaths, CASE WHEN @aliceMaths IS NULL THEN 'Pending' ELSE 'Approved' END),
+            (1001, 1, 3, 31, 42, 91, 61, 20, @aliceEnglish, CASE WHEN @aliceEnglish IS NULL THEN 'Pending' ELSE 'Approved' END),
+            (1002, 1, 3, 31, 41, 91, 62, 20, @bobMaths, CASE WHEN @bobMaths IS NULL THEN 'Pending' ELSE 'Approved' END),
+            (1003, 1, 3, 31, 42, 91, 62, 20, @bobEnglish, CASE WHEN @bobEnglish IS NULL THEN 'Pending' ELSE 'Approved' END);
         """;
 }

@@ -15,12 +15,11 @@ using ZalsaRen.Library.Infrastructure.Licensing;
 using ZalsaRen.Library.Services;
 using ZalsaRen.Library.Services.Reports;
 using ZalsaRen.Library.Services.Verification;
-using ZalsaRen.Tests.Support;
 using ZalsaRen.Windows.Reporting.Hosting;
 using ZalsaRen.Windows.Reporting.Renderers.Pdf;
 using ZalsaRen.Windows.Services;
 
-namespace ZalsaRen.Tests.Reporting;
+namespace ZalsaRen.Tests.Support;
 
 public sealed class ReportApp : IDisposable
 {
