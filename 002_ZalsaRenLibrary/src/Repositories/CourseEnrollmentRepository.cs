@@ -7,8 +7,6 @@
  * flips a group's pending marks to Approved. Every write is then reported to the sync tracker,
  * whose failures are logged and otherwise ignored.
  */
-using System.Data;
-using Dapper;
 using Microsoft.Extensions.Logging;
 using ZalsaRen.Library.Infrastructure;
 using ZalsaRen.Library.Models;
@@ -146,14 +144,15 @@ public class CourseEnrollmentRepository : ICourseEnrollmentRepository
         const string sql = "INSERT INTO courseenrollment (" + Columns + @")
             VALUES (@Id, @SchoolId, @AcademicYearId, @ClassId, @SubjectId, @ExamId, @StudentId,
                     @TotalMark, @StudentMark, @MarkStatus, @EnteredBy, @EnteredAt, @ApprovedBy, @ApprovedAt);";
-        await InTransactionAsync(async (connection, transaction) =>
+        await using (var transaction = _dataAccess.BeginTransaction(ConnName))
         {
             for (int i = 0; i < toInsert.Count; i++)
             {
-                await connection.ExecuteAsync(sql, toInsert[i], transaction);
+                await _dataAccess.SaveDataAsync(sql, toInsert[i], ConnName);
                 progress?.Report(i + 1);
             }
-        });
+            await transaction.CommitAsync();
+        }
 
         await TrackAsync(() => _syncTracker.LogBatchChangeAsync(Table, "INSERT", schoolId, toInsert));
         return toInsert.Count;
@@ -166,8 +165,7 @@ public class CourseEnrollmentRepository : ICourseEnrollmentRepository
         int deleted = await _dataAccess.SaveDataAsync(
             "DELETE FROM courseenrollment WHERE SchoolId = @SchoolId AND Id IN @Ids;",
             new { SchoolId = schoolId, Ids = ids }, ConnName);
-        foreach (var id in ids)
-            await TrackAsync(() => _syncTracker.LogChangeAsync(Table, "DELETE", schoolId, id, null));
+        await TrackAsync(() => _syncTracker.LogBatchChangeAsync(Table, "DELETE", schoolId, ids));
         return deleted;
     }
 
@@ -292,25 +290,24 @@ public class CourseEnrollmentRepository : ICourseEnrollmentRepository
             row.ApprovedAt = entry.ApprovedAt;
         }
 
-        await InTransactionAsync(async (connection, transaction) =>
+        await using (var transaction = _dataAccess.BeginTransaction(ConnName))
         {
             foreach (var (_, row) in changed)
-                await connection.ExecuteAsync(@"UPDATE courseenrollment
+                await _dataAccess.SaveDataAsync(@"UPDATE courseenrollment
                        SET StudentMark = @StudentMark, MarkStatus = @MarkStatus, EnteredBy = @EnteredBy, EnteredAt = @EnteredAt,
                            ApprovedBy = @ApprovedBy, ApprovedAt = @ApprovedAt
-                     WHERE Id = @Id AND SchoolId = @SchoolId;", row, transaction);
+                     WHERE Id = @Id AND SchoolId = @SchoolId;", row, ConnName);
             foreach (var h in history)
-                await connection.ExecuteAsync(@"INSERT INTO markhistory
+                await _dataAccess.SaveDataAsync(@"INSERT INTO markhistory
                        (Id, SchoolId, EnrollmentId, AcademicYearId, ClassId, SubjectId, ExamId, StudentId,
                         OldMark, NewMark, OldStatus, NewStatus, ChangedBy, ChangedAt, Source, BatchId)
                      VALUES (@Id, @SchoolId, @EnrollmentId, @AcademicYearId, @ClassId, @SubjectId, @ExamId, @StudentId,
-                        @OldMark, @NewMark, @OldStatus, @NewStatus, @ChangedBy, @ChangedAt, @Source, @BatchId);", h, transaction);
-        });
+                        @OldMark, @NewMark, @OldStatus, @NewStatus, @ChangedBy, @ChangedAt, @Source, @BatchId);", h, ConnName);
+            await transaction.CommitAsync();
+        }
 
-        foreach (var (_, row) in changed)
-            await TrackAsync(() => _syncTracker.LogChangeAsync(Table, "UPDATE", schoolId, row.Id, row));
-        foreach (var h in history)
-            await TrackAsync(() => _syncTracker.LogChangeAsync(HistoryTable, "INSERT", schoolId, h.Id, h));
+        await TrackAsync(() => _syncTracker.LogBatchChangeAsync(Table, "UPDATE", schoolId, changed.Select(c => c.Row).ToList()));
+        await TrackAsync(() => _syncTracker.LogBatchChangeAsync(HistoryTable, "INSERT", schoolId, history));
         return outcome;
     }
 
@@ -379,8 +376,8 @@ public class CourseEnrollmentRepository : ICourseEnrollmentRepository
                 ApprovedBy = approvedByUserId, ApprovedAt = DateTime.UtcNow
             }, ConnName);
 
-        foreach (var row in await LoadAsync(schoolId, ids))
-            await TrackAsync(() => _syncTracker.LogChangeAsync(Table, "UPDATE", schoolId, row.Id, row));
+        var approvedRows = await LoadAsync(schoolId, ids);
+        await TrackAsync(() => _syncTracker.LogBatchChangeAsync(Table, "UPDATE", schoolId, approvedRows));
         return approved;
     }
 
@@ -390,22 +387,6 @@ public class CourseEnrollmentRepository : ICourseEnrollmentRepository
         return await _dataAccess.LoadDataAsync<CourseEnrollment, object>(
             "SELECT " + Columns + " FROM courseenrollment WHERE SchoolId = @SchoolId AND Id IN @Ids;",
             new { SchoolId = schoolId, Ids = ids.Distinct().ToList() }, ConnName);
-    }
-
-    private async Task InTransactionAsync(Func<IDbConnection, IDbTransaction, Task> work)
-    {
-        using IDbConnection connection = await _dataAccess.OpenConnectionAsync(ConnName);
-        using IDbTransaction transaction = connection.BeginTransaction();
-        try
-        {
-            await work(connection, transaction);
-            transaction.Commit();
-        }
-        catch
-        {
-            try { transaction.Rollback(); } catch { }
-            throw;
-        }
     }
 
     /// <summary>Sync tracking must never fail the write it reports.</summary>

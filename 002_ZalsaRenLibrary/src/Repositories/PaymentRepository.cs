@@ -108,7 +108,7 @@ public class PaymentRepository : IPaymentRepository
         // key.
         const string sql = "DELETE FROM payments WHERE Id = @Id AND SchoolId = @SchoolId;";
         await _dataAccess.SaveDataAsync(sql, new { Id = id, SchoolId = schoolId }, ConnName);
-        try { await _syncTracker.LogChangeAsync("payments", "DELETE", schoolId, id, null); } catch { }
+        try { await _syncTracker.LogChangeAsync("payments", "DELETE", schoolId, id); } catch { }
         return true;
     }
 }

@@ -106,7 +106,7 @@ public class SubjectCategoryRepository : ISubjectCategoryRepository
             new { Id = categoryId, SchoolId = schoolId },
             ConnName);
         // Deletes log only the key and no payload, because no row is read before deleting.
-        try { await _syncTracker.LogChangeAsync("subjectcategories", "DELETE", schoolId, categoryId, null); }
+        try { await _syncTracker.LogChangeAsync("subjectcategories", "DELETE", schoolId, categoryId); }
         catch { /* sync tracking must never fail the main operation */ }
         return true;
     }

@@ -100,7 +100,7 @@ public class SubjectCompetenceRepository : ISubjectCompetenceRepository
     {
         var sql = "DELETE FROM subjectcompetences WHERE Id = @Id AND SchoolId = @SchoolId;";
         await _dataAccess.SaveDataAsync(sql, new { Id = id, SchoolId = schoolId }, ConnName);
-        try { await _syncTracker.LogChangeAsync("subjectcompetences", "DELETE", schoolId, id, null); }
+        try { await _syncTracker.LogChangeAsync("subjectcompetences", "DELETE", schoolId, id); }
         catch { /* sync tracking must never fail the main operation */ }
         return true;
     }

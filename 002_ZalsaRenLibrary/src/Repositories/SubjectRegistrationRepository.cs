@@ -285,7 +285,7 @@ public class SubjectRegistrationRepository : ISubjectRegistrationRepository
             isStoredProcedure: false);
 
         // The DELETE sync entry carries only the id and no row data.
-        try { await _syncTracker.LogChangeAsync("subjectregistration", "DELETE", schoolId, id, null); } catch { }
+        try { await _syncTracker.LogChangeAsync("subjectregistration", "DELETE", schoolId, id); } catch { }
 
         return true;
     }

@@ -221,7 +221,7 @@ public class SubjectRepository : ISubjectRepository
             isStoredProcedure: false);
 
         // As with the other deletes, the sync entry carries only the id.
-        try { await _syncTracker.LogChangeAsync("subjects", "DELETE", schoolId, subjectId, null); } catch { }
+        try { await _syncTracker.LogChangeAsync("subjects", "DELETE", schoolId, subjectId); } catch { }
 
         return true;
     }

@@ -28,11 +28,10 @@ public class EmployeeWithUserDto
     public string? GradeName { get; set; }
 
     /// <summary>First and last name; the first name alone when there is no last name.</summary>
-    public string FullName => string.IsNullOrWhiteSpace(LastName) ? FirstName : FirstName + " " + LastName;
+    public string FullName => PersonName.Full(FirstName, LastName);
 
     /// <summary>The first letters of the first and last names, upper-cased.</summary>
-    public string Initials => string.Concat(new[] { FirstName, LastName }
-        .Where(n => !string.IsNullOrWhiteSpace(n)).Select(n => char.ToUpperInvariant(n!.Trim()[0])));
+    public string Initials => PersonName.Initials(FirstName, LastName);
 }
 
 public class EmployeeSummaryStatsDto

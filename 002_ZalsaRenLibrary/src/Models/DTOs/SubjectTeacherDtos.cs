@@ -83,25 +83,9 @@ public class TeachingAssignmentDto
     public bool IsMainTeacher { get; set; }
 }
 
-public class TeacherSubjectOverviewDto
+public class TeacherSubjectOverviewDto : TeachingAssignmentDto
 {
     public long EmployeeId { get; set; }
 
     public string TeacherName { get; set; } = string.Empty;
-
-    public long ClassId { get; set; }
-
-    public string ClassCode { get; set; } = string.Empty;
-
-    public string ClassName { get; set; } = string.Empty;
-
-    public long SubjectId { get; set; }
-
-    public string SubjectCode { get; set; } = string.Empty;
-
-    public string SubjectTitle { get; set; } = string.Empty;
-
-    public int Coefficient { get; set; }
-
-    public bool IsMainTeacher { get; set; }
 }
