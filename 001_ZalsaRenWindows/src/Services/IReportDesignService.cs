@@ -12,10 +12,13 @@ namespace ZalsaRen.Windows.Services;
 /// Orchestrates the report-designer UI: which report types and designs exist,
 /// which design is effective for the current school, and the per-school
 /// design preference.
+/// Reads and writes what the user saved on the Settings page. Repository
+/// access needs the UI thread.
 /// </summary>
 public interface IReportDesignService
 {
     /// <summary>All report types.</summary>
+    /// <summary>Every printable report, in the page's own order.</summary>
     Task<IReadOnlyList<ReportTypeInfo>> GetReportTypesAsync();
 
     /// <summary>All designs for a report type (by catalog Code); empty when none.</summary>
@@ -25,9 +28,13 @@ public interface IReportDesignService
     /// Effective design: the current school's preference if one is stored,
     /// else the type's default design, else its first; throws if no designs exist.
     /// </summary>
+    /// <summary>The selected design.</summary>
     Task<ReportDesignInfo> GetSelectedDesignAsync(string reportTypeCode);
 
     /// <summary>Persist the current school's preferred design for a report type.</summary>
+    /// <remarks>
+    /// Selects a design by its numeric id, whereas reads go by report type code.
+    /// </remarks>
     Task SetSelectedDesignAsync(string reportTypeCode, long designId);
 
     /// <summary>
@@ -36,18 +43,21 @@ public interface IReportDesignService
     /// whether the electronic stamp is shown. An absent preference yields
     /// (null, false) — default signer, no stamp.
     /// </summary>
+    /// <summary>The persisted signing choice, defaults for no row.</summary>
     Task<ReportSigningChoice> GetSigningAsync(string reportTypeCode);
 
     /// <summary>
     /// Persist the signing choice for a report type. Preserves the
     /// currently effective design; signatoryId null means the school's
     /// report principal.
+    /// The signatory is optional, and showStamp is stored with it as one choice.
     /// </summary>
     Task SetSigningAsync(string reportTypeCode, long? signatoryId, bool showStamp);
 
     /// <summary>
     /// The current school's letterhead for a report type: its stored
     /// choice, or the catalogued default when none is stored.
+    /// The letterhead chosen for this report.
     /// </summary>
     Task<LetterheadDesign> GetLetterheadAsync(string reportTypeCode);
 
@@ -55,6 +65,7 @@ public interface IReportDesignService
     /// Persist the letterhead choice for a report type. Preserves the
     /// currently effective design; the code stored is the one the catalogue
     /// resolves the given code to.
+    /// Stores the letterhead by its code for this report type.
     /// </summary>
     Task SetLetterheadAsync(string reportTypeCode, string letterheadCode);
 }

@@ -69,6 +69,12 @@ public class FinanceTests
         Assert.Equal(("Tuition", 15000, 20000), (printed.FeeName, printed.AmountPaid, printed.Balance)); // 50,000 less 10,000 before, 5,000 off
         Assert.Equal(first.ReceiptNumber, Assert.Single(document.EarlierPayments).ReceiptNumber);
 
+        // After an overpayment the next receipt shows nothing still due, not a negative figure.
+        Assert.True((await CollectAsync(db, Seeded.Bob, 999999)).HasOverpayment);
+        var after = await CollectAsync(db, Seeded.Bob, 10000);
+        var owed = Assert.Single(await collections.GetReceiptLinesAsync(1, after.ReceiptNumber, 3));
+        Assert.Equal((0, 0), (owed.AmountDue, owed.Balance));
+
         Assert.True(await collections.DeleteCollectionAsync(1, line.Id));
         Assert.Single(await collections.GetCollectionsByStudentAsync(1, Seeded.Alice, 3));
     }

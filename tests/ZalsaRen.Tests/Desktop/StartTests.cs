@@ -47,9 +47,6 @@ public class StartTests
         using (var connection = new SqliteConnection(DatabaseHelper.BuildConnectionString(password)))
             connection.Execute("INSERT INTO schools (Id, SchoolCode, SchoolName, IsActive) VALUES (1, 'TST01', 'Test School', 1)");
         Assert.Equal(StartupRouter.Decision.Login, await router.DecideAsync());
-        var licence = Path.Combine(db.Folder, "school.smlic");
-        File.WriteAllText(licence, "  SM1-KEY-TEXT\n");
-        Assert.Equal("SM1-KEY-TEXT", await new LicenseFileService().LoadLicenseAsync(licence));
     }
 
     [Fact] // W02

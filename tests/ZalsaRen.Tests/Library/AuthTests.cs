@@ -70,18 +70,23 @@ public class AuthTests
     }
 
     [Fact] // L15
-    public async Task ClockHeartbeat_IsSigned_AndATamperedOneIsIgnored()
+    public async Task ClockHeartbeat_IsReadBack_AClockBehindItIsBackdated_AndATamperedOneIsIgnored()
     {
         using var db = new LocalSchool(school: false);
         var clock = db.Get<ISystemTimeValidationService>();
         Assert.False(await clock.IsBackdatedAsync());
         await clock.RecordHeartbeatAsync();
+        Assert.InRange((await ((SystemTimeValidationService)clock).GetLastSeenUtcAsync())!.Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
         Assert.False(await clock.IsBackdatedAsync());
 
+        // A heartbeat signed three days ahead: the clock now reads behind it.
         var file = Path.Combine(Path.GetDirectoryName(ZalsaRen.Library.Infrastructure.DatabaseHelper.DatabasePath)!, "last-seen-utc.dat");
-        var parts = File.ReadAllText(file).Split('|');
-        Assert.InRange(DateTime.Parse(parts[0]).ToUniversalTime(), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
-        File.WriteAllText(file, DateTime.UtcNow.AddYears(1).ToString("o") + "|" + parts[1]);
+        var sign = typeof(SystemTimeValidationService).GetMethod("ComputeHmac", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+        var ahead = DateTime.UtcNow.AddDays(3).ToString("o");
+        File.WriteAllText(file, ahead + "|" + sign.Invoke(null, [ahead]));
+        Assert.True(await clock.IsBackdatedAsync());
+
+        File.WriteAllText(file, DateTime.UtcNow.AddYears(1).ToString("o") + "|" + File.ReadAllText(file).Split('|')[1]);
         Assert.False(await clock.IsBackdatedAsync());
     }
 

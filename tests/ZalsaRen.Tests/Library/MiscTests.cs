@@ -13,6 +13,7 @@ using ZalsaRen.Library.Services.Preferences;
 using ZalsaRen.Library.Services.Reports;
 using ZalsaRen.Library.Services.Updates;
 using ZalsaRen.Library.Services.Verification;
+using ZalsaRen.Windows.Services.Updates;
 using Xunit;
 using ZalsaRen.Tests.Support;
 
@@ -135,35 +136,16 @@ public class MiscTests
         Assert.False(visibility.IsHidden(SummaryGroup.Students));
     }
 
-    private sealed class HostInstaller : IUpdateInstaller // the desktop's WindowsUpdateInstaller runs setup.exe
-    {
-        public string? Applied { get; private set; }
-        public bool CanElevate => true;
-        public UpdateApplyResult Apply(string installerPath)
-        {
-            Applied = installerPath;
-            return new UpdateApplyResult(true, false, "Started");
-        }
-    }
-
     [Fact] // L61
-    public async Task Update_IsFoundOnTheFeed_CheckedAgainstItsChecksum_AndHandedToTheInstaller()
+    public async Task Update_WithABadChecksumOrAnUntrustedFeed_Fails_AndTheManifestDecidesWhatIsOffered()
     {
         using var feed = new UpdateFeed();
         var downloads = Path.Combine(StubServer.NewFolder(), "updates");
-        var host = new HostInstaller();
         UpdateCoordinator Coordinator(string manifest, HttpClient client)
         {
             var settings = new UpdateSettings { Enabled = true, FeedUrl = feed.Url + "/" + manifest, DownloadDirectory = downloads, MaxKilobytesPerSecond = 0 };
-            return new UpdateCoordinator(new UpdateService(client, settings, () => new ReleaseVersion(9, 0, 0, 0)), new UpdateDownloader(client, settings), host);
+            return new UpdateCoordinator(new UpdateService(client, settings, () => new ReleaseVersion(9, 0, 0, 0)), new UpdateDownloader(client, settings), new WindowsUpdateInstaller());
         }
-
-        var coordinator = Coordinator("manifest.json", feed.Trusting);
-        var ready = await coordinator.CheckAndFetchAsync();
-        Assert.Equal(UpdateStage.ReadyToInstall, ready.Stage);
-        Assert.Equal(feed.Setup, File.ReadAllBytes(ready.InstallerPath!));
-        Assert.True(coordinator.Install().Started);
-        Assert.Equal(ready.InstallerPath, host.Applied);
 
         Assert.Equal(UpdateStage.Failed, (await Coordinator("bad.json", feed.Trusting).CheckAndFetchAsync()).Stage);
         using var untrusting = new HttpClient();

@@ -6,6 +6,7 @@
  * panel. AssignedCount feeds the cap flag, the label and whether assigning is allowed. LoadAsync
  * must be awaited after construction, and it does nothing until the school context is initialized.
  */
+using Microsoft.Extensions.DependencyInjection;
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Models.DTOs;
 using ZalsaRen.Library.Repositories.Interfaces;
@@ -13,11 +14,13 @@ using ZalsaRen.Library.Services;
 using ZalsaRen.Windows.Infrastructure;
 using ZalsaRen.Windows.Services;
 using ZalsaRen.Windows.ViewModels.Forms;
+using ZalsaRen.Windows.Views.Forms;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 
@@ -78,6 +81,20 @@ namespace ZalsaRen.Windows.ViewModels.Controls
 
             AddNewParentCommand = new RelayCommand(_ =>
             {
+                // Accounts are created in the staff-account window, which is modal. After it
+                // closes LoadAsync reruns, so a new account can be linked at once.
+                var services = App.Services;
+                var roleRepo = services.GetRequiredService<IRoleRepository>();
+                var session = services.GetRequiredService<IUserSessionService>();
+                var vm = new ManageUsersViewModel(
+                    _userRepo, roleRepo, services.GetRequiredService<IRoleApplicationRepository>(),
+                    _schoolContext, session, _localization,
+                    services.GetRequiredService<IReportOverlayService>(),
+                    services.GetRequiredService<ISynchronizationService>(),
+                    new UserPermissionsViewModel(_userRepo, roleRepo, _schoolContext,
+                        services.GetRequiredService<ISyncTracker>(), session, _localization));
+                new ManageUsersWindow(vm, services.GetService<IReportOverlayService>()) { Owner = Application.Current?.MainWindow }.ShowDialog();
+                _ = LoadAsync();
             });
 
             StatusMessage = _localization.Translate("SDP_Status_Ready", "Ready.");

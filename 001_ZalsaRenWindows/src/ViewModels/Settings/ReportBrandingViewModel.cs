@@ -27,7 +27,7 @@ namespace ZalsaRen.Windows.ViewModels.Settings;
 
 public sealed class ReportBrandingViewModel : ViewModelBase
 {
-    public const string Permission = "MANAGE_SCHOOL_SETTINGS";
+    public const string Permission = "MANAGE_REPORT_BRANDING";
 
     private static readonly string[] BrandPalette =
         ["#0D47A1", "#1565C0", "#00838F", "#00897B", "#2E7D32", "#6A1B9A", "#AD1457", "#B71C1C", "#E65100", "#37474F"];

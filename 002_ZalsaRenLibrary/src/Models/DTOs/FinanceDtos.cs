@@ -48,8 +48,8 @@ public class ReceiptLineDto
     public long AmountPaidBefore { get; set; }
     public long AmountPaid { get; set; }
 
-    /// <summary>What was still due on the fee when this receipt was written.</summary>
-    public long AmountDue => FeeAmount - AmountPaidBefore;
+    /// <summary>What was still due on the fee when this receipt was written, never below zero.</summary>
+    public long AmountDue => Math.Max(0L, FeeAmount - AmountPaidBefore);
 
     /// <summary>What is left after the discount and this payment, never below zero.</summary>
     public long Balance => Math.Max(0L, AmountDue - Discount - AmountPaid);

@@ -114,7 +114,7 @@ public sealed class SystemTimeValidationService : ISystemTimeValidationService
             // unparsable time gives null even when the HMAC matched.
             return DateTime.TryParse(iso,
                 System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.RoundtripKind,
+                System.Globalization.DateTimeStyles.RoundtripKind,
                 out var dt)
                 ? DateTime.SpecifyKind(dt, DateTimeKind.Utc)
                 : null;
