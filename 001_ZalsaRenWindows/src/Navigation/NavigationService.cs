@@ -3,7 +3,8 @@
  * names, resolved from the service provider on every navigation and set as the host's content. A
  * navigation requested before SetContentHost is held and replayed once the host arrives. On each
  * navigation, INavigable on the old and new page's DataContext, or else on the page itself, is
- * called on thread-pool tasks that are not awaited and whose exceptions are discarded.
+ * called on tasks that are not awaited and whose exceptions are discarded; a page's own hooks run
+ * on the page's dispatcher, the others on the thread pool.
  */
 using System.Windows.Controls;
 using ZalsaRen.Windows.Views.Pages;
@@ -165,7 +166,15 @@ public class NavigationService : INavigationService
             if (_currentPage is not null)
             {
                 var prevTarget = _currentPage.DataContext as INavigable ?? _currentPage as INavigable;
-                if (prevTarget is not null)
+                if (prevTarget is not null && ReferenceEquals(prevTarget, _currentPage))
+                {
+                    // A page's own hook may touch its elements, so it runs on the page's dispatcher.
+                    _ = _currentPage.Dispatcher.InvokeAsync(new Func<Task>(async () =>
+                    {
+                        try { await prevTarget.OnNavigatedFromAsync(); } catch { }
+                    }));
+                }
+                else if (prevTarget is not null)
                 {
                     // The leave hook runs on a thread-pool thread with ConfigureAwait(false). It
                     // can overlap the new page's enter hook, and it runs even when navigating to
@@ -190,7 +199,15 @@ public class NavigationService : INavigationService
         try
         {
             var target = page.DataContext as INavigable ?? page as INavigable;
-            if (target is not null)
+            if (target is not null && ReferenceEquals(target, page))
+            {
+                // A page's own hook may touch its elements, so it runs on the page's dispatcher.
+                _ = page.Dispatcher.InvokeAsync(new Func<Task>(async () =>
+                {
+                    try { await target.OnNavigatedToAsync(parameter); } catch { }
+                }));
+            }
+            else if (target is not null)
             {
                 _ = Task.Run(async () =>
                 {

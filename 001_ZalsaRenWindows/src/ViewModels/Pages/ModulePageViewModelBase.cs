@@ -196,7 +196,15 @@ public abstract class ModulePageViewModelBase : ViewModelBase, INavigable
             // The page's DataContext is tried first, then the page itself. A page offering neither
             // gets no navigation call.
             var target = page?.DataContext as INavigable ?? page as INavigable;
-            if (target != null)
+            if (target != null && ReferenceEquals(target, page))
+            {
+                // A page's own hook may touch its elements, so it runs on the page's dispatcher.
+                _ = page!.Dispatcher.InvokeAsync(new Func<Task>(async () =>
+                {
+                    try { await target.OnNavigatedToAsync(null); } catch (Exception) { }
+                }));
+            }
+            else if (target != null)
             {
                 // The hook runs on the thread pool and is not awaited, so the page is shown before
                 // its own loading finishes, and errors from the hook are swallowed.
