@@ -170,6 +170,7 @@ public sealed class FontRegistry : IDisposable
             // every cached resolution is dropped. This also drops the system fallbacks stored
             // there.
             _resolved.Clear();
+            _fallbacks.Clear();
         }
         return font;
     }
