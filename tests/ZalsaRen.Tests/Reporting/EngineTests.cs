@@ -157,6 +157,7 @@ public class EngineTests : IDisposable
     [InlineData("{money(1500)} = {words(1500)}", "1 500 FCFA = One thousand five hundred francs CFA")]
     [InlineData("[{Departments[3].DepartmentName}{StaffCount / 0}]", "[]")]
     [InlineData("{StaffCount > 0 ? upper(Title) : 'none'} {Women > 0} {t('Footer_Page')}", "STAFF Yes Page")]
+    [InlineData("[{(Women > 5 ? Departments[0] : Departments).DepartmentName}]", "")]
     public void Expressions_ReadTheDocument_AndPrintMissingValuesBlank(string text, string printed)
     {
         using var host = ReportEngineHost.ForRendering();

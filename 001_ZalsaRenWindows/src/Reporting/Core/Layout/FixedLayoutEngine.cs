@@ -439,7 +439,15 @@ public sealed class FixedLayoutEngine : IDisposable
             // depend on the group item.
             var groupScope = GroupScope(PageScope(documentScope, string.Empty, 1, 1), flow, groups[g], g, groups.Count, false);
             var rows = ListOf(tableBindings.Expression, groupScope, evaluator, flow.Table.Name);
-            perGroup.Add(Keep(rows, tableBindings.SkipRow, flow, groupScope, evaluator));
+            try
+            {
+                perGroup.Add(Keep(rows, tableBindings.SkipRow, flow, groupScope, evaluator));
+            }
+            catch (ExpressionException ex)
+            {
+                _warnings.Add(new LayoutWarning(flow.Table.Name, ex.Message));
+                perGroup.Add(rows);
+            }
         }
 
         // A group with no rows still takes one row when the table has an empty text to show there.
@@ -925,7 +933,16 @@ public sealed class FixedLayoutEngine : IDisposable
         void EmitText(RenderPage page, TextElement element, CompiledTemplate.Bindings bindings, SKRect box)
         {
             var style = ResolveStyle(element);
-            var text = bindings.Text?.Render(scope, evaluator) ?? string.Empty;
+            string text;
+            try
+            {
+                text = bindings.Text?.Render(scope, evaluator) ?? string.Empty;
+            }
+            catch (ExpressionException ex)
+            {
+                Warn(element, ex.Message);
+                return;
+            }
             if (style.Uppercase == true)
                 text = text.ToUpper(evaluator.Context.Formatter.Culture);
             if (text.Length == 0)
@@ -1452,8 +1469,8 @@ public sealed class FixedLayoutEngine : IDisposable
             var rules = page.Own(new SKPath());
             var shortened = false;
             // Rows and bands whose cells reach across the column rules: their top, their bottom, and
-            // the boundary after which the rules give way to them.
-            var spans = new List<(float Top, float Bottom, int Span)>();
+            // the boundary after which the rules give way to them, and the last boundary they reach.
+            var spans = new List<(float Top, float Bottom, int Span, int End)>();
 
             // The group band sits with the column headings, above them, and repeats with them on
             // every page a split table reaches.
@@ -1507,7 +1524,7 @@ public sealed class FixedLayoutEngine : IDisposable
                         }
                         // A group of more than one column breaks the rules that cross its band.
                         if (end > i)
-                            spans.Add((y, y + groupHeight, i + 1));
+                            spans.Add((y, y + groupHeight, i, end));
                         i = end + 1;
                     }
                     // The headings below take what is left of the heading height.
@@ -1531,7 +1548,7 @@ public sealed class FixedLayoutEngine : IDisposable
             if (items.Count == 0 && bindings.Text is not null)
             {
                 Cell(bindings.Text.Render(scope, evaluator), Merge(table.CellStyle, null), HorizontalAlign.Center, left, tableRight, y, rowHeight);
-                spans.Add((y, y + rowHeight, 0));
+                spans.Add((y, y + rowHeight, 0, columns.Count));
                 y += rowHeight;
                 if (table.RowRule is not null)
                 {
@@ -1590,7 +1607,7 @@ public sealed class FixedLayoutEngine : IDisposable
                 // column 0 draws as usual and column 1 reaches the table's right edge.
                 var span = emphasis?.Span is { } s && s < columns.Count ? s : -1;
                 if (span >= 0)
-                    spans.Add((y, y + rowHeight, span));
+                    spans.Add((y, y + rowHeight, span, columns.Count));
                 for (var c = 0; c < columns.Count; c++)
                 {
                     if (span >= 0 && c > span)
@@ -1651,11 +1668,11 @@ public sealed class FixedLayoutEngine : IDisposable
                 for (var i = 1; i < columns.Count; i++)
                 {
                     // Each vertical rule runs from the table top and gives way over every recorded
-                    // span whose Span value is below its boundary index, taking the spans from top
-                    // to bottom.
+                    // span whose Span value is below its boundary index and whose End is not,
+                    // taking the spans from top to bottom.
                     var from = top;
                     // The rule breaks where a cell or band reaches across it.
-                    foreach (var range in spans.Where(s => i > s.Span).OrderBy(s => s.Top))
+                    foreach (var range in spans.Where(s => i > s.Span && i <= s.End).OrderBy(s => s.Top))
                     {
                         if (range.Top > from)
                         {
