@@ -304,6 +304,8 @@ public class EngineTests : IDisposable
         Assert.True(FirstCardX(backs[0]) > FirstCardX(sheets[0]) + 200);
         using var receipt = Render(host, "FeeReceipt/FeeReceipt.Default.smrt.json", 1);
         Assert.Throws<ArgumentException>(() => Imposition.NUp(receipt.Documents[0].Pages, layout, adoptPages: false));
+        Assert.Null(SheetLayout.For(90, 60));
+        Assert.Same(SheetLayout.LandscapeCardsOnA4Landscape, SheetLayout.For(90, 60, SheetOrientation.Landscape));
     }
 
     [Fact] // R14

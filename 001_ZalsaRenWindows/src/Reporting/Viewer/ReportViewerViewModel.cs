@@ -133,9 +133,11 @@ public sealed class ReportViewerViewModel : ViewModelBase, IDisposable
         // The page size of the template handed in decides whether sheets are possible and which
         // card shape the saved orientation belongs to.
         var page = template.Template.Page;
-        // Probed in portrait only; a null layout means this page size cannot be ganged, and the
-        // orientation actually used for cards comes later from _sheetOrientation.
-        var layout = SheetLayout.For(page.Width, page.Height, SheetOrientation.Portrait);
+        // Probed in portrait, then in landscape; a null layout means this page size cannot be
+        // ganged either way, and the orientation actually used for cards comes later from
+        // _sheetOrientation.
+        var layout = SheetLayout.For(page.Width, page.Height, SheetOrientation.Portrait)
+                     ?? SheetLayout.For(page.Width, page.Height, SheetOrientation.Landscape);
         CanUseSheets = layout is not null;
         // With no layout, Cards is only a placeholder; CanUseSheets being false keeps it from ever
         // being used for ganging.

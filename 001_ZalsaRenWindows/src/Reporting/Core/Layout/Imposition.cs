@@ -164,7 +164,7 @@ public sealed record SheetLayout
     };
 
     /// <summary>The layout that fits a page's trimmed area, or <c>null</c> when none does:
-    /// receipts and slips by their size, anything up to 110 mm as cards.</summary>
+    /// receipts and slips by their size, anything up to 110 mm as cards when a card grid holds it.</summary>
     public static SheetLayout? For(float trimWidthMm, float trimHeightMm, SheetOrientation orientation = SheetOrientation.Portrait)
     {
         // Receipts pick their sheet by their own shape and ignore orientation, with under 1 mm
@@ -181,8 +181,16 @@ public sealed record SheetLayout
         if (Math.Abs(trimWidthMm - SlipWidthMm) < 1f && Math.Abs(trimHeightMm - SlipHeightMm) < 1f)
             return orientation == SheetOrientation.Portrait ? SlipsOnA4 : SlipsOnA4Landscape;
 
-        return Math.Max(trimWidthMm, trimHeightMm) <= 110 ? ForCards(trimWidthMm, trimHeightMm, orientation) : null;
+        if (Math.Max(trimWidthMm, trimHeightMm) > 110)
+            return null;
+
+        var cards = ForCards(trimWidthMm, trimHeightMm, orientation);
+        return cards is not null && cards.Fits(trimWidthMm, trimHeightMm) ? cards : null;
     }
+
+    private bool Fits(float trimWidthMm, float trimHeightMm) =>
+        (Columns * trimWidthMm) + ((Columns - 1) * Gutter) <= SheetWidth
+        && (Rows * trimHeightMm) + ((Rows - 1) * Gutter) <= SheetHeight;
 
     public static SheetLayout? ForCards(float trimWidthMm, float trimHeightMm, SheetOrientation orientation = SheetOrientation.Portrait)
     {
