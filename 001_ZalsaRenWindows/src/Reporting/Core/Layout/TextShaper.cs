@@ -31,10 +31,12 @@ public sealed class TextShaper : IDisposable
     {
         //    read through SkiaSharp, the engine the drawing itself uses, so the measure and the drawing
         //    work from the same font data
-        using var asset = font.Typeface.OpenStream(out int faceIndex)
+        var asset = font.Typeface.OpenStream(out int faceIndex)
             ?? throw new InvalidOperationException($"The font '{font.Id}' cannot be read for shaping.");
 
         using var blob = asset.ToHarfBuzzBlob();
+        // A memory-backed stream is released by the blob; any other stream was copied and is done with.
+        if (asset.GetMemoryBase() == IntPtr.Zero) asset.Dispose();
         using var face = new Face(blob, faceIndex) { Index = faceIndex, UnitsPerEm = font.Typeface.UnitsPerEm };
 
         _font = new Font(face);
