@@ -53,6 +53,7 @@ public sealed class PrintSettingsViewModel : ViewModelBase
     private bool _compatibilityMode;
     private int _toPage;
     private bool _isLoading;
+    private int _describeVersion;
     private string? _notice;
 
     private bool _allPages = true;
@@ -441,9 +442,11 @@ public sealed class PrintSettingsViewModel : ViewModelBase
     {
         // The printer is captured before the await, so the query and Fill both work from the
         // printer that was selected when the query started.
+        var version = ++_describeVersion;
         var printer = SelectedPrinter;
         if (printer == null)
         {
+            IsLoading = false;
             return;
         }
 
@@ -454,13 +457,19 @@ public sealed class PrintSettingsViewModel : ViewModelBase
             // collection changes run on the context that made the call, when that thread has one.
             var capabilities = await Task.Run(() => _catalog.Capabilities(printer.Name));
 
-            Fill(capabilities);
+            if (version == _describeVersion)
+            {
+                Fill(capabilities);
+            }
         }
         finally
         {
-            // Clears the flag even if Capabilities throws, so a failed query does not leave
-            // CanPrint false for good.
-            IsLoading = false;
+            // The latest query clears the flag even if Capabilities throws, so a failed query
+            // does not leave CanPrint false for good.
+            if (version == _describeVersion)
+            {
+                IsLoading = false;
+            }
         }
     }
 
