@@ -15,6 +15,7 @@ using ZalsaRen.Windows.Reporting.Core.Definitions;
 using ZalsaRen.Windows.Reporting.Core.Expressions;
 using ZalsaRen.Windows.Reporting.Core.Layout;
 using ZalsaRen.Windows.Reporting.Documents;
+using ZalsaRen.Windows.Reporting.Documents.Finance;
 using ZalsaRen.Windows.Reporting.Documents.Lists;
 using ZalsaRen.Windows.Reporting.Hosting;
 using ZalsaRen.Windows.Reporting.Renderers.Excel;
@@ -285,6 +286,16 @@ public class EngineTests : IDisposable
         Assert.Contains(workbook.Worksheet(1).CellsUsed(), c => c.GetString() == "Grace Tabi");
         Assert.Contains(workbook.Worksheet(2).CellsUsed(), c => c.GetString() == "Ben Okoro");
         Assert.False(ExcelExporter.CanExport(host.LoadTemplate("StudentIdCard/StudentIdCard.Default.smrt.json")));
+
+        // A fee summary's dynamic columns, one per fee, each take the student's cell for their own fee.
+        var fees = new FeeSummaryDocument { Title = "Fees", Classes = [new() { ClassName = "Form 1", Fees = [new() { Code = "T1" }, new() { Code = "T2" }],
+            Students = [new() { FullName = "Ada Ngu", Cells = [new() { Paid = 1500 }, new() { Paid = 2500 }] }] }] };
+        var feesPath = Path.Combine(_folder, "fees.xlsx");
+        ExcelExporter.Export(host.LoadTemplate("FeeSummary/FeeSummary.Default.smrt.json"), [fees], Context(host), feesPath);
+        using var summary = new XLWorkbook(feesPath);
+        var row = summary.Worksheet(1).CellsUsed().Single(c => c.GetString() == "Ada Ngu").WorksheetRow().CellsUsed().Select(c => c.GetString()).ToList();
+        Assert.Contains("1500", row);
+        Assert.Contains("2500", row);
     }
 
     [Fact] // R13

@@ -297,6 +297,7 @@ public static class ExcelExporter
         for (var index = 0; index < dynamicItems.Count; index++)
         {
             var item = dynamicItems[index];
+            var cellIndex = index;
             // Cell adds the current dynamic item to a scope. Metric also evaluates the cells list
             // again for every row and binds one entry under the cell name, or null when the list
             // is too short.
@@ -305,7 +306,7 @@ public static class ExcelExporter
             {
                 var cells = List(dynamic.Cells, rowScope, evaluator);
                 return Cell(rowScope).Define(definition.CellName,
-                    index < cells.Count ? cells[index] : null);
+                    cellIndex < cells.Count ? cells[cellIndex] : null);
             }
             dynamicColumns.Add(new SheetColumn(
                 Render(dynamic.Header, Cell(groupScope), evaluator),
