@@ -225,13 +225,15 @@ public static class WpfPagePainter
     {
         // An empty or inverted destination draws nothing and converts nothing.
         if (op.Destination.Width <= 0 || op.Destination.Height <= 0) return;
-        // The cache is keyed by SKImage alone. A failed conversion is not stored and is tried
-        // again on the next op.
-        if (!cache.TryGetValue(op.Image, out var bmp))
+        // The cache is keyed by SKImage alone, so only draws of the whole image use it. A failed
+        // conversion is not stored and is tried again on the next op.
+        bool whole = op.Source.Left == 0 && op.Source.Top == 0
+            && op.Source.Right >= op.Image.Width && op.Source.Bottom >= op.Image.Height;
+        if (!whole || !cache.TryGetValue(op.Image, out var bmp))
         {
             bmp = ToBitmap(op.Image, op.Source);
             if (bmp is null) return;
-            cache[op.Image] = bmp;
+            if (whole) cache[op.Image] = bmp;
         }
         dc.DrawImage(bmp, new Rect(op.Destination.Left, op.Destination.Top,
             op.Destination.Width, op.Destination.Height));
