@@ -459,10 +459,12 @@ public sealed class ReportViewerViewModel : ViewModelBase, IDisposable
             // instead of installed.
             if (_disposed) { rendered.Dispose(); return; }
 
-            // The old sheets and the old rendered report are disposed before the new one is
-            // installed, since the sheets were built from the old pages.
-            DisposeSheets();
-            _rendered?.Dispose();
+            // The old sheets and the old rendered report are released before the new one is
+            // installed and freed once the render gate is free, the sheets first, since they were
+            // built from the old pages.
+            var oldSheets = _sheets;
+            _sheets = null;
+            _ = DisposeSheetsGatedAsync(oldSheets, _rendered);
             Warnings.Clear();
             _rendered = rendered;
             var engine = rendered.Engine;
@@ -510,8 +512,10 @@ public sealed class ReportViewerViewModel : ViewModelBase, IDisposable
         // before the first build becomes 0 after clamping.
         var previous = CurrentIndex;
         // Only sheets are freed here; document pages belong to _rendered and are not disposed by a
-        // rebuild.
-        DisposeSheets();
+        // rebuild. They are freed once the render gate is free, so no drawing or export uses them.
+        var oldSheets = _sheets;
+        _sheets = null;
+        _ = DisposeSheetsGatedAsync(oldSheets);
         Pages.Clear();
 
         // The first page of each document that has pages; with none, neither sheet branch runs and
@@ -1076,6 +1080,21 @@ public sealed class ReportViewerViewModel : ViewModelBase, IDisposable
         if (_sheets is null) return;
         foreach (var sheet in _sheets) sheet.Dispose();
         _sheets = null;
+    }
+
+    /// <summary>Frees sheets, and the report they were built from, that are no longer listed once
+    /// the render gate is free.</summary>
+    private async Task DisposeSheetsGatedAsync(List<RenderPage>? sheets, RenderedReport? rendered = null)
+    {
+        if (sheets is null && rendered is null) return;
+        await _renderGate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            if (sheets is not null)
+                foreach (var sheet in sheets) sheet.Dispose();
+            rendered?.Dispose();
+        }
+        finally { _renderGate.Release(); }
     }
 
     /// <summary>Cancels background work; safe to call more than once.</summary>
