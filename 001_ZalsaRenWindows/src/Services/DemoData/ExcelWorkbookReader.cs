@@ -53,11 +53,12 @@ public sealed class ExcelWorkbookReader
             if (range is null)
                 continue;
 
-            var headers = range.FirstRow()
+            var headerCells = range.FirstRow()
                 .Cells()
-                .Select(c => c.GetString().Trim())
-                .Where(h => !string.IsNullOrWhiteSpace(h))
+                .Select((c, idx) => (Name: c.GetString().Trim(), Column: idx + 1))
+                .Where(h => !string.IsNullOrWhiteSpace(h.Name))
                 .ToList();
+            var headers = headerCells.Select(h => h.Name).ToList();
 
             if (headers.Count == 0)
                 continue;
@@ -70,8 +71,8 @@ public sealed class ExcelWorkbookReader
                 for (int i = 0; i < headers.Count; i++)
                 {
                     // Cell positions are relative to the used range. If the data starts in column
-                    // B, header 0 reads column B.
-                    var cell = row.Cell(i + 1);
+                    // B, range column 1 is column B.
+                    var cell = row.Cell(headerCells[i].Column);
                     var value = ExtractCellValue(cell);
                     if (value is not null) any = true;
                     // When two headers share a name, ignoring case, the later column's value
