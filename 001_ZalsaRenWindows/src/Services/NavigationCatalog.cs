@@ -39,8 +39,8 @@ public class NavigationCatalog : INavigationCatalog
     private Dictionary<string, IReadOnlyList<SubmoduleNavItem>> _submodulesByModulePageRaw = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// The reload started by the most recent session change, checked under _reloadGate so session
-    /// events never run two reloads at once.
+    /// The reload started last, by the constructor or a session change, checked under _reloadGate
+    /// so session events never run two reloads at once.
     /// </summary>
     private Task? _activeReload;
     private readonly object _reloadGate = new();
@@ -55,7 +55,7 @@ public class NavigationCatalog : INavigationCatalog
         _localization.LanguageChanged += OnLanguageChanged;
 
         // If the session is already loaded by the time we subscribe, kick off the initial load.
-        if (_session.IsInitialized) _ = ReloadAsync();
+        if (_session.IsInitialized) _activeReload = ReloadAsync();
     }
 
     /// <summary>
@@ -78,12 +78,19 @@ public class NavigationCatalog : INavigationCatalog
 
     private void OnSessionChanged(object? sender, EventArgs e)
     {
-        // While a reload is still unfinished, another session change returns without starting one.
+        // While a reload is still unfinished, another session change queues its reload after it.
         lock (_reloadGate)
         {
-            if (_activeReload is { IsCompleted: false }) return;
-            _activeReload = ReloadAsync();
+            _activeReload = _activeReload is { IsCompleted: false }
+                ? ReloadAfterAsync(_activeReload)
+                : ReloadAsync();
         }
+    }
+
+    private async Task ReloadAfterAsync(Task previous)
+    {
+        await previous;
+        await ReloadAsync();
     }
 
     private void OnLanguageChanged(object? sender, Language e)
