@@ -64,7 +64,10 @@ public sealed class WindowsUpdateInstaller : IUpdateInstaller
 				var administrators = new System.Security.Principal.SecurityIdentifier(
 					System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null);
 				// Groups can be null, and the == true comparison turns that null into false.
-				return identity.Groups?.Any(group => group == administrators) == true;
+				return identity.Groups?.Any(group => group == administrators) == true
+					|| identity.Claims.Any(claim =>
+						claim.Type == System.Security.Claims.ClaimTypes.DenyOnlySid
+						&& claim.Value == administrators.Value);
 			}
 			catch (Exception exception)
 			{
