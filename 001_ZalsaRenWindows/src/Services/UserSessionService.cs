@@ -23,6 +23,7 @@ namespace ZalsaRen.Windows.Services
         /// </summary>
         private HashSet<string> _permissions = new(StringComparer.OrdinalIgnoreCase);
         private HashSet<string> _modules     = new(StringComparer.OrdinalIgnoreCase);
+        private int _generation;
 
         public UserSessionService(IRoleRepository roleRepo)
         {
@@ -59,6 +60,7 @@ namespace ZalsaRen.Windows.Services
         {
             if (user == null) throw new ArgumentNullException(nameof(user));
 
+            _generation++;
             CurrentUser      = user;
             CurrentSchoolId  = schoolId;
             CurrentSchoolName = schoolName ?? string.Empty;
@@ -74,8 +76,10 @@ namespace ZalsaRen.Windows.Services
             try
             {
                 // The IsInitialized check above guarantees CurrentUser is set at this point.
+                var generation = _generation;
                 var perms = await _roleRepo.GetUserPermissionsForSchoolAsync(
                     CurrentUser!.Id, CurrentSchoolId);
+                if (generation != _generation) return;
                 ReplacePermissions(perms);
                 RaiseChanged();
             }
@@ -90,6 +94,7 @@ namespace ZalsaRen.Windows.Services
         /// </summary>
         public void Clear()
         {
+            _generation++;
             CurrentUser = null;
             CurrentSchoolId = 0;
             CurrentSchoolName = string.Empty;
