@@ -98,7 +98,7 @@ public class EmployeeDetailsPayrollViewModel : ViewModelBase
         get => _isBusy;
         // Every command's CanExecute depends on IsBusy, so all of them are re-evaluated whenever
         // it flips.
-        private set { SetField(ref _isBusy, value); System.Windows.Input.CommandManager.InvalidateRequerySuggested(); } }
+        private set { SetField(ref _isBusy, value); System.Windows.Input.CommandManager.InvalidateRequerySuggested(); OnPropertyChanged(nameof(IsComponentsEmpty)); OnPropertyChanged(nameof(IsHistoryEmpty)); OnPropertyChanged(nameof(IsPayChangesEmpty)); } }
 
     public string? StatusMessage
     {
@@ -181,8 +181,8 @@ public class EmployeeDetailsPayrollViewModel : ViewModelBase
     public ObservableRangeCollection<PayChangeRowVm> PayChanges { get; }
 
     /// <summary>
-    /// These are computed and re-announced only by LoadAsync, right after it replaces the matching
-    /// collection.
+    /// These are computed and re-announced by LoadAsync, right after it replaces the matching
+    /// collection, and whenever IsBusy changes.
     /// </summary>
     public bool IsComponentsEmpty => !IsBusy && Components.Count == 0;
     public bool IsHistoryEmpty    => !IsBusy && RecentEntries.Count == 0;
