@@ -254,10 +254,11 @@ public sealed class ClassImportViewModel : ViewModelBase
 
         SampleClasses.Clear();
 
-        // The sheet is found by option code alone, taking the first match in catalog order.
+        // The sheet is found by department and option code, taking the first match in catalog order.
         var selected = SelectedOption is null
             ? null
-            : _catalog.FirstOrDefault(s => string.Equals(s.OptionCode, SelectedOption.Code, StringComparison.OrdinalIgnoreCase));
+            : _catalog.FirstOrDefault(s => string.Equals(s.DepartmentCode, SelectedDepartment?.Code, StringComparison.OrdinalIgnoreCase)
+                                        && string.Equals(s.OptionCode, SelectedOption.Code, StringComparison.OrdinalIgnoreCase));
 
         if (selected is not null)
         {
