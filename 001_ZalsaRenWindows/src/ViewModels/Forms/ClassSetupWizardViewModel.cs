@@ -468,6 +468,11 @@ public sealed class ClassSetupWizardViewModel : ViewModelBase
 
     public bool HasError => !string.IsNullOrEmpty(_errorMessage);
 
+    // What earlier apply attempts already wrote, so a retry after a failure continues from there.
+    private long? _createdClassId;
+    private int? _registeredCount;
+    private readonly HashSet<long> _writtenFeeIds = new();
+
     private string _statusMessage;
 
     public string StatusMessage
@@ -627,7 +632,7 @@ public sealed class ClassSetupWizardViewModel : ViewModelBase
 
             // The class goes in first because its new id is written into every registration and
             // fee. The code and name are trimmed exactly as HasClass judged them.
-            var classId = await _classes.InsertClassAsync(schoolId, new Class
+            var classId = _createdClassId ??= await _classes.InsertClassAsync(schoolId, new Class
             {
                 SchoolId = schoolId,
                 OptionId = _selectedOption.Id,
@@ -637,29 +642,34 @@ public sealed class ClassSetupWizardViewModel : ViewModelBase
                 IsActive = true
             });
 
-            var registrations = RegistrationsFor(schoolId, classId, Subjects);
-            // An empty selection skips the batch call. The reported subject count comes from the
-            // list the batch insert returns, not from the number requested.
-            var registered = registrations.Count == 0
-                ? new List<SubjectRegistration>()
-                : await _registrations.BatchInsertAsync(schoolId, registrations);
+            if (_registeredCount is null)
+            {
+                var registrations = RegistrationsFor(schoolId, classId, Subjects);
+                // An empty selection skips the batch call. The reported subject count comes from the
+                // list the batch insert returns, not from the number requested.
+                var registered = registrations.Count == 0
+                    ? new List<SubjectRegistration>()
+                    : await _registrations.BatchInsertAsync(schoolId, registrations);
+                _registeredCount = registered.Count;
+            }
 
             var fees = SchoolFeesFor(schoolId, yearId, classId, Fees);
-            var written = 0;
 
             // Fees are written one call at a time and counted as each succeeds. If a call throws,
             // the remaining fees are not written and the catch shows the error.
             foreach (var fee in fees)
             {
+                if (_writtenFeeIds.Contains(fee.FeeId)) continue;
                 await _schoolFees.InsertSchoolFeeAsync(schoolId, fee);
-                written++;
+                _writtenFeeIds.Add(fee.FeeId);
             }
+            var written = _writtenFeeIds.Count;
 
             // Uses ClassSummary, which still describes the inserted class because the class fields
             // have not changed during the apply.
             StatusMessage = string.Format(
                 _localization.Translate("ClassWizard_Result", "{0} created with {1} subject(s) and {2} fee(s)."),
-                ClassSummary, registered.Count, written);
+                ClassSummary, _registeredCount, written);
 
             ClassCreated?.Invoke(this, EventArgs.Empty);
             // Passing true tells the host that the wizard is closing after a successful apply.
