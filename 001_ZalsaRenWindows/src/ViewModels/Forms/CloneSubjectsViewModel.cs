@@ -238,6 +238,7 @@ public sealed class CloneSubjectsViewModel : ViewModelBase
             // The target's registered subject ids are fetched once and then checked per row with
             // Contains.
             var registered = await _regRepo.GetRegisteredSubjectIdsByClassAsync(_schoolContext.CurrentSchoolId, target.ClassId);
+            if (!ReferenceEquals(target, _selectedTargetClass)) return;
             foreach (var row in Subjects)
             {
                 row.IsForeignOption = row.OptionId != target.OptionId;
