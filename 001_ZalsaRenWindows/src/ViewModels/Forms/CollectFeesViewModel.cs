@@ -50,6 +50,8 @@ public class CollectFeesViewModel : ViewModelBase
     /// as the edit-mode id.
     /// </summary>
     private long? _pendingStudentId;
+    private int _classLoadVersion;
+    private int _studentLoadVersion;
 
     // ── Collections ──────────────────────────────────────────────────────────
 
@@ -313,6 +315,7 @@ public class CollectFeesViewModel : ViewModelBase
 
     private async Task OnClassChangedAsync()
     {
+        var loadVersion = ++_classLoadVersion;
         Students.Clear();
         FeeLines.Clear();
 
@@ -342,6 +345,8 @@ public class CollectFeesViewModel : ViewModelBase
             var feesTask = _feeRepo.GetFeesBySchoolAsync(schoolId);
 
             await Task.WhenAll(studentsTask, schoolFeesTask, feesTask);
+            if (loadVersion != _classLoadVersion)
+                return;
 
             // A duplicate fee Id would make ToDictionary throw, which is reported through the
             // catch below.
@@ -403,6 +408,7 @@ public class CollectFeesViewModel : ViewModelBase
 
     private async Task OnStudentChangedAsync()
     {
+        var loadVersion = ++_studentLoadVersion;
         // Clear amounts on each new selection so we don't carry a previous
         // student's entries into the next receipt.
         foreach (var line in FeeLines)
@@ -430,6 +436,8 @@ public class CollectFeesViewModel : ViewModelBase
             var collectionsTask = _collectionRepo.GetCollectionsByStudentAsync(schoolId, studentId, ayId);
             var discountsTask = _discountRepo.GetByStudentAsync(schoolId, studentId, ayId);
             await Task.WhenAll(collectionsTask, discountsTask);
+            if (loadVersion != _studentLoadVersion)
+                return;
 
             var collections = collectionsTask.Result;
             // Discounts are totalled per fee. For example, discounts of 5,000 and 2,000 on the
