@@ -40,6 +40,7 @@ public class DepartmentOptionFormViewModel : ViewModelBase
     public ObservableCollection<EditableOption> Options { get; } = new();
 
     private EditableDepartment? _selectedDepartment;
+    private int _optionsLoadVersion;
     public EditableDepartment? SelectedDepartment
     {
         get => _selectedDepartment;
@@ -226,6 +227,7 @@ public class DepartmentOptionFormViewModel : ViewModelBase
         // The list is cleared before the null check and the fetch. Switching departments therefore
         // never leaves the previous department's options on screen, and a null selection leaves an
         // empty list with a count of 0.
+        int version = ++_optionsLoadVersion;
         Options.Clear();
         OptionCount = 0;
         if (_selectedDepartment is null) return;
@@ -234,6 +236,7 @@ public class DepartmentOptionFormViewModel : ViewModelBase
         {
             long schoolId = _schoolContext.CurrentSchoolId;
             var opts = await _optRepo.GetOptionsByDepartmentAsync(schoolId, _selectedDepartment.Model.Id);
+            if (version != _optionsLoadVersion) return;
             foreach (var o in opts)
                 Options.Add(new EditableOption(o));
             OptionCount = Options.Count;
