@@ -47,6 +47,10 @@ namespace ZalsaRen.Windows.ViewModels.Forms
         /// into FilteredRows, which is what the view shows.
         /// </summary>
         private readonly List<DiscountRowViewModel> _allRows = new();
+        // Every fee of the selected class, before any are taken out for the selected student.
+        private readonly List<SchoolFeePickerItem> _classSchoolFees = new();
+        // Raised on each class change; a load applies its results only while it is the latest.
+        private int _classLoadVersion;
 
         private Class? _selectedClass;
         public Class? SelectedClass
@@ -299,8 +303,10 @@ namespace ZalsaRen.Windows.ViewModels.Forms
             // Clears the pickers before nulling the selections, so the bound lists are empty while
             // the new class loads. Nulling SelectedStudent makes OnStudentChangedAsync return at
             // once, and nulling SelectedSchoolFee re-evaluates CanSave.
+            var version = ++_classLoadVersion;
             Students.Clear();
             SchoolFees.Clear();
+            _classSchoolFees.Clear();
             SelectedStudent   = null;
             SelectedSchoolFee = null;
             ErrorMessage      = null;
@@ -327,6 +333,7 @@ namespace ZalsaRen.Windows.ViewModels.Forms
 
                 await _dispatcher.InvokeAsync(() =>
                 {
+                    if (version != _classLoadVersion) return;
                     foreach (var s in studentsTask.Result)
                         Students.Add(new StudentPickerItem(s.Id, (s.FirstName + " " + s.LastName).Trim()));
 
@@ -335,7 +342,9 @@ namespace ZalsaRen.Windows.ViewModels.Forms
                         var feeName = feeById.TryGetValue(sf.FeeId, out var fn) ? fn : "—";
                         // FeeAmount is carried into the picker item because AmountValidationError
                         // uses it as the discount's upper limit.
-                        SchoolFees.Add(new SchoolFeePickerItem(sf.Id, feeName, sf.FeeAmount));
+                        var item = new SchoolFeePickerItem(sf.Id, feeName, sf.FeeAmount);
+                        _classSchoolFees.Add(item);
+                        SchoolFees.Add(item);
                     }
                 });
             }
@@ -368,8 +377,12 @@ namespace ZalsaRen.Windows.ViewModels.Forms
                 var usedSfIds = existing.Select(d => d.SchoolFeeId).ToHashSet();
 
                 // Remove already-used fees from the picker (can't have 2 discounts on same fee)
-                foreach (var sf in SchoolFees.Where(sf => usedSfIds.Contains(sf.Id)).ToList())
+                var keep = _classSchoolFees.Where(sf => !usedSfIds.Contains(sf.Id)).ToList();
+                foreach (var sf in SchoolFees.Where(sf => !keep.Contains(sf)).ToList())
                     SchoolFees.Remove(sf);
+                // Put back, in class order, fees taken out for a previously selected student.
+                for (var i = 0; i < keep.Count; i++)
+                    if (!SchoolFees.Contains(keep[i])) SchoolFees.Insert(i, keep[i]);
 
                 // Clearing the selection stops Save from going through on a fee that was just
                 // removed.
