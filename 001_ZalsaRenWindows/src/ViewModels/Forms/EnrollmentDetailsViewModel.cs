@@ -496,7 +496,8 @@ public class EnrollmentDetailsViewModel : ViewModelBase
         {
             var schoolId = _schoolContext.CurrentSchoolId;
             var yearId   = _schoolContext.CurrentAcademicYearId;
-            var classId  = SelectedClass.ClassId;
+            var cls      = SelectedClass;
+            var classId  = cls.ClassId;
 
             // 1. Students enrolled to class + also registered for this academic year
             var students = (await _studentRepo.GetStudentsByClassAsync(schoolId, classId, yearId)).ToList();
@@ -507,8 +508,10 @@ public class EnrollmentDetailsViewModel : ViewModelBase
             // 3. Subjects registered for this class
             var subjects = await _subjectRegRepo.GetByClassDetailAsync(schoolId, classId);
 
+            var current = true;
             await _dispatcher.InvokeAsync(() =>
             {
+                if (!ReferenceEquals(SelectedClass, cls)) { current = false; return; }
                 _allStudents.Clear();
                 foreach (var s in students.OrderBy(s => s.FullName, StringComparer.CurrentCultureIgnoreCase))
                 {
@@ -553,7 +556,7 @@ public class EnrollmentDetailsViewModel : ViewModelBase
 
             // Teacher names are fetched after the lists are shown and are not awaited, so the
             // subject list appears first and names fill in as they arrive.
-            _ = LoadTeachersAsync(schoolId, subjects);
+            if (current) _ = LoadTeachersAsync(schoolId, subjects);
         }
         catch (Exception ex) { SetError(ex.Message); }
         finally
