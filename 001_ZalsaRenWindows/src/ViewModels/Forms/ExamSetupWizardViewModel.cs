@@ -742,6 +742,9 @@ public sealed class ExamSetupWizardViewModel : ViewModelBase
                         return;
 
                     LoadExamsForChosenSession();
+                    // A paper id that does not belong to the chosen term is dropped.
+                    if (ExistingExams.All(e => e.Id != _examId))
+                        ExamId = 0;
                     // A term with no papers opens in new-paper mode; otherwise the registrar
                     // starts by picking.
                     NewExam = ExistingExams.Count == 0;
