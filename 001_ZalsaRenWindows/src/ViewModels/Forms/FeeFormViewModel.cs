@@ -198,6 +198,7 @@ namespace ZalsaRen.Windows.ViewModels.Forms
             }
 
             ErrorMessage = null;
+            var (oldCode, oldName, oldAccountId) = (item.Fee.FeeCode, item.Fee.FeeName, item.Fee.AccountId);
             try
             {
                 // The edited values are written onto the wrapped Fee before the update call,
@@ -213,6 +214,9 @@ namespace ZalsaRen.Windows.ViewModels.Forms
             }
             catch (Exception ex)
             {
+                item.Fee.FeeCode   = oldCode;
+                item.Fee.FeeName   = oldName;
+                item.Fee.AccountId = oldAccountId;
                 ErrorMessage = $"Failed to save: {ex.Message}";
             }
         }
