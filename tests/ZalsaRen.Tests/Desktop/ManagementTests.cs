@@ -135,6 +135,8 @@ public class ManagementTests
         Assert.Equal((Seeded.Cash, Seeded.Salaries), (pay.CashAccount!.Id, pay.ExpenseAccount!.Id));
         pay.TransactionDate = DateTime.Today.AddDays(1);
         Assert.True(pay.HasError);
+        pay.Confirm();
+        Assert.False(pay.Confirmed);
         pay.TransactionDate = new DateTime(2026, 10, 31);
         pay.Confirm();
         Assert.True(pay.Confirmed);

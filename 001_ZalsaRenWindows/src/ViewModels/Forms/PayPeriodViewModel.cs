@@ -133,7 +133,7 @@ public sealed class PayPeriodViewModel(
     /// <summary>
     /// whether the payment can be made
     /// </summary>
-    public bool CanPay => CashAccount is not null && ExpenseAccount is not null && !IsLoading;
+    public bool CanPay => CashAccount is not null && ExpenseAccount is not null && !IsLoading && !HasError;
 
     public bool IsLoading
     {
