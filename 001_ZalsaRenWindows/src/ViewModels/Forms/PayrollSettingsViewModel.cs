@@ -92,7 +92,13 @@ namespace ZalsaRen.Windows.ViewModels.Forms
 
             // The constructor does not wait for the load. The lists fill when it completes, and
             // IsBusy is true until then.
-            _ = LoadAsync();
+            _ = InitialLoadAsync();
+        }
+
+        private async Task InitialLoadAsync()
+        {
+            try { await LoadAsync(); }
+            catch (Exception ex) { StatusMessage = $"Load failed: {ex.Message}"; }
         }
 
         public ObservableCollection<GradeEditVm>     Grades     { get; }
