@@ -30,7 +30,7 @@ public sealed class PostEditorViewModel : ViewModelBase
     private readonly ILocalizationService _localization;
     private readonly ISchoolContext _schoolContext;
     private readonly IUserSessionService _session;
-    private readonly Post? _existing;
+    private Post? _existing;
     private string? _pendingImagePath;
 
     public PostEditorViewModel(
@@ -339,6 +339,8 @@ public sealed class PostEditorViewModel : ViewModelBase
                 // The post must exist before its id is known, and the picture's file name is built
                 // from that id.
                 var postId = await _service.CreateAsync(post, Body, author);
+                post.Id = postId;
+                _existing = post;
                 var fileName = SaveImageIfChosen(postId);
                 // For a new post a name results only from a successful copy, and only then is the
                 // post updated a second time with its id and picture.
@@ -346,6 +348,7 @@ public sealed class PostEditorViewModel : ViewModelBase
                 {
                     post.Id = postId;
                     post.ImageUrl = fileName;
+                    ImageFile = fileName;
                     await _service.UpdateAsync(post, Body);
                 }
             }
