@@ -44,6 +44,11 @@ public class RecordPaymentViewModel : ViewModelBase
     /// amount.
     /// </summary>
     private bool _suppressReload;
+    /// <summary>
+    /// Counts reloads of the payable months; a reload whose number is no longer the latest stops
+    /// without touching the list.
+    /// </summary>
+    private int _reloadGeneration;
 
     public RecordPaymentViewModel(
         IPaymentRepository paymentRepo,
@@ -438,6 +443,7 @@ public class RecordPaymentViewModel : ViewModelBase
     {
         // Every reload starts empty. A non-salary type, or no employee chosen, ends with an empty
         // list and no notice.
+        var generation = ++_reloadGeneration;
         PayableEntries.Clear();
         SelectedPayableEntry = null;
         PayableNotice = null;
@@ -449,7 +455,9 @@ public class RecordPaymentViewModel : ViewModelBase
             var schoolId = _schoolContext.CurrentSchoolId;
 
             // Only the months the repository reports as payable for this employee are listed here.
-            foreach (var r in await _entryRepo.GetPayableForEmployeeAsync(schoolId, SelectedEmployee.EmployeeId))
+            var payable = await _entryRepo.GetPayableForEmployeeAsync(schoolId, SelectedEmployee.EmployeeId);
+            if (generation != _reloadGeneration) return;
+            foreach (var r in payable)
             {
                 PayableEntries.Add(new PayableEntryOption(
                     r.EntryId, r.PeriodId, r.PeriodName ?? string.Empty, r.NetSalary, r.AmountPaid));
@@ -468,6 +476,7 @@ public class RecordPaymentViewModel : ViewModelBase
                     // full — it is still the right one to show.
                     var past = await _entryRepo.GetRecentByEmployeeAsync(
                         schoolId, entry.EmployeeId, 24);
+                    if (generation != _reloadGeneration) return;
 
                     // The period name is looked up only among the entries GetRecentByEmployeeAsync
                     // returns with a limit of 24. A month not among them is shown with an empty
