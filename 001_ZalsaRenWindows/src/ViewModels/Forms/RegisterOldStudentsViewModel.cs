@@ -504,10 +504,11 @@ public sealed class RegisterOldStudentsViewModel : ViewModelBase
             // Reloads the left grid from the repository for the same source class.
             await LoadOldStudentsAsync();
 
-            // Assigning the filter through its setter starts the right-grid reload. Only when the
-            // target is not among the filter classes is the grid reloaded directly.
+            // Assigning the filter through its setter starts the right-grid reload. When the
+            // target is not among the filter classes, or is already the filter, the grid is
+            // reloaded directly.
             var filterTarget = RightFilterClasses.FirstOrDefault(c => c.Id == targetId);
-            if (filterTarget != null)
+            if (filterTarget != null && !Equals(_selectedRightFilterClass, filterTarget))
             {
                 SelectedRightFilterClass = filterTarget;
             }
