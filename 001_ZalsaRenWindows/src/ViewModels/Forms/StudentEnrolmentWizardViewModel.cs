@@ -46,6 +46,8 @@ namespace ZalsaRen.Windows.ViewModels.Forms
         private bool _isBusy;
         private string? _errorMessage;
         private string? _statusMessage;
+        private Student? _savedStudent;
+        private long _savedClassId;
 
         /// <summary>
         /// Raised only after the student and any mark rows have been saved.
@@ -406,6 +408,19 @@ namespace ZalsaRen.Windows.ViewModels.Forms
             catch (Exception ex)
             {
                 ErrorMessage = string.Format(_localization.Translate("StudentWizard_Error_LoadClass", "Could not read that class: {0}"), ex.Message);
+                if (ReferenceEquals(_selectedClass, chosen))
+                {
+                    _classSubjects = new();
+                    Exams.Clear();
+                    Charges.Clear();
+                    OnPropertyChanged(nameof(ClassSubjectCount));
+                    OnPropertyChanged(nameof(HasExams));
+                    OnPropertyChanged(nameof(ClassHasNoSubjects));
+                    OnPropertyChanged(nameof(ClassHasNoFees));
+                    OnPropertyChanged(nameof(CompulsoryTotal));
+                    OnPropertyChanged(nameof(OptionalTotal));
+                    RaiseExamsChanged();
+                }
             }
             finally { IsBusy = false; }
         }
@@ -435,12 +450,12 @@ namespace ZalsaRen.Windows.ViewModels.Forms
                 var yearId = _schoolContext.CurrentAcademicYearId;
                 // The class id is read once so the registration, the mark rows and the fee request
                 // all use the same class.
-                var classId = _selectedClass!.ClassId;
+                var classId = _savedStudent != null ? _savedClassId : _selectedClass!.ClassId;
 
                 // The id and code are awaited before the insert. A blank last name and blank
                 // optional fields become null, a null result from `Genders.Store` falls back to
                 // "Male", and the time is stripped from the birth date.
-                var student = new Student
+                var student = _savedStudent ?? new Student
                 {
                     Id = await _ids.NextIdAsync("students", schoolId),
                     SchoolId = schoolId,
@@ -457,7 +472,12 @@ namespace ZalsaRen.Windows.ViewModels.Forms
 
                 // Student and registration together, so nobody is left on the roll without
                 // a registration against it (or registered without a student record).
-                await _students.InsertStudentWithRegistrationAsync(schoolId, yearId, classId, student);
+                if (_savedStudent is null)
+                {
+                    await _students.InsertStudentWithRegistrationAsync(schoolId, yearId, classId, student);
+                    _savedStudent = student;
+                    _savedClassId = classId;
+                }
 
                 // Rows are built only from the active subjects and the assessments still selected.
                 var enrolments = EnrolmentsFor(schoolId, yearId, classId, student, _classSubjects, Exams);
