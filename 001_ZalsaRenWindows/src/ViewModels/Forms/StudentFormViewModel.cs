@@ -654,12 +654,9 @@ public sealed class StudentFormViewModel : ViewModelBase
             string? imageUrl = _originalImageUrl;
             if (_pendingPhotoPath is not null)
             {
-                // Delete old photo if it existed
-                if (_originalImageUrl is not null)
-                    DeletePhotoFile(_originalImageUrl);
                 // The new file is named after the student code and may have the same path as the
-                // old one, so the old file is deleted before writing; the other order would delete
-                // the new photo.
+                // old one, in which case it is overwritten in place; an old file under another name
+                // is deleted only after the record update succeeds.
                 imageUrl = ProcessAndSavePhoto(_pendingPhotoPath, _existing!.StudentCode);
             }
 
@@ -681,6 +678,11 @@ public sealed class StudentFormViewModel : ViewModelBase
             // The pupil record is written before the class prompt, so cancelling the class change
             // leaves the field edits saved and keeps the form open without raising StudentSaved.
             await _studentRepo.UpdateStudentAsync(schoolId, student);
+            // Delete old photo if it existed under another name
+            if (_originalImageUrl is not null &&
+                !string.Equals(_originalImageUrl, imageUrl, StringComparison.OrdinalIgnoreCase))
+                DeletePhotoFile(_originalImageUrl);
+            _originalImageUrl = imageUrl;
             // On cancel the method returns through finally, which still clears IsBusy.
             if (!await SaveClassAsync(schoolId))
                 return;
@@ -864,7 +866,6 @@ public sealed class StudentFormViewModel : ViewModelBase
     {
         try
         {
-            _pendingPhotoPath = path;
             var img = new BitmapImage();
             img.BeginInit();
             img.UriSource = new Uri(path, UriKind.Absolute);
@@ -877,6 +878,7 @@ public sealed class StudentFormViewModel : ViewModelBase
             img.EndInit();
             // Freezing makes the bitmap read-only so the view can use it without further changes.
             img.Freeze();
+            _pendingPhotoPath = path;
             DisplayPhoto = img;
         }
         catch (Exception ex)
@@ -977,8 +979,8 @@ public sealed class StudentFormViewModel : ViewModelBase
             var fullPath = Path.Combine(photoDir, dto.ImageUrl);
             if (File.Exists(fullPath))
                 ApplyPendingPhoto(fullPath);
-            // Without this reset UpdateAsync would treat the stored photo as newly staged, delete
-            // it and then process the deleted path.
+            // Without this reset UpdateAsync would treat the stored photo as newly staged and
+            // process it again.
             _pendingPhotoPath = null; // Not a pending (new) photo
         }
     }
