@@ -337,6 +337,9 @@ public class SubjectRegistrationViewModel : ViewModelBase
 
             await _dispatcher.InvokeAsync(() =>
             {
+                // A load for a class that is no longer selected leaves the lists untouched.
+                if (SelectedClass is null || SelectedClass.ClassId != classId) return;
+
                 _allSubjectsRaw.Clear();
                 // Only active subjects are cached, so inactive ones can never be registered from
                 // this form.
