@@ -66,8 +66,14 @@ namespace ZalsaRen.Windows.ViewModels.Forms
                 OnPropertyChanged(nameof(HasSelectedTeacher));
                 // The reload is started without awaiting it, and it also runs when the same
                 // teacher is set again. A null teacher makes the load clear every list.
-                _ = LoadAssignmentsAsync();
+                _ = ReloadForSelectionAsync();
             }
+        }
+
+        private async Task ReloadForSelectionAsync()
+        {
+            try { await LoadAssignmentsAsync(); }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
         }
 
         public bool HasSelectedTeacher => _selectedTeacher is not null;
@@ -217,6 +223,17 @@ namespace ZalsaRen.Windows.ViewModels.Forms
                 // The class filter is rebuilt only after AvailableRows is replaced, because it is
                 // derived from those rows.
                 RebuildAvailableClasses();
+            }
+            catch
+            {
+                // Rows from an earlier teacher must not stay shown for the current one.
+                if (_selectedTeacher == teacher)
+                {
+                    AssignedRows.ReplaceAllWithNothing();
+                    AvailableRows.ReplaceAllWithNothing();
+                    RebuildAvailableClasses();
+                }
+                throw;
             }
             finally
             {
