@@ -45,6 +45,7 @@ public class TeacherAvailabilityViewModel : ViewModelBase
     private EmployeeWithUserDto? _selectedTeacher;
     private string _statusMessage = string.Empty;
     private bool _isBusy;
+    private int _gridVersion;
 
     public ObservableCollection<EmployeeWithUserDto> Teachers { get; } = [];
     public ObservableCollection<SlotColumnVm> SlotColumns { get; } = [];
@@ -158,6 +159,7 @@ public class TeacherAvailabilityViewModel : ViewModelBase
     {
         // Columns outlive a teacher change while rows are rebuilt, so their Cells must be emptied
         // too; otherwise the previous teacher's cells would stay in the column figures.
+        var version = ++_gridVersion;
         DayRows.Clear();
         foreach (var column in SlotColumns)
             column.Cells.Clear();
@@ -176,6 +178,7 @@ public class TeacherAvailabilityViewModel : ViewModelBase
         // same pair.
         var records = (await _service.GetForTeacherAsync(schoolId, SelectedTeacher.EmployeeId))
             .ToDictionary(a => (a.DayOfWeek, a.TimeSlotId));
+        if (version != _gridVersion) return;
 
         foreach (var day in _workdays)
         {
@@ -278,8 +281,9 @@ public class TeacherAvailabilityViewModel : ViewModelBase
         try
         {
             var schoolId = _schoolContext.CurrentSchoolId;
+            var teacherId = SelectedTeacher.EmployeeId;
             foreach (var c in changed)
-                await _service.SetAsync(schoolId, SelectedTeacher.EmployeeId, c.DayOfWeek, c.TimeSlotId, SetTo);
+                await _service.SetAsync(schoolId, teacherId, c.DayOfWeek, c.TimeSlotId, SetTo);
         }
         catch (Exception ex)
         {
