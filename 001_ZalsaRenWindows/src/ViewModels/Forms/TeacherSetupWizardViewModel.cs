@@ -533,6 +533,16 @@ public sealed class TeacherSetupWizardViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
+            // A failed load for the teacher still shown clears both steps, so nothing from the
+            // previous teacher can be applied to this one.
+            if (ReferenceEquals(_selectedTeacher, teacher))
+            {
+                _allSubjects = new List<TeachableRow>();
+                Subjects.ReplaceAllWithNothing();
+                Days.ReplaceAllWithNothing();
+                RaiseSubjectsChanged();
+                RaisePeriodsChanged();
+            }
             ErrorMessage = string.Format(_localization.Translate("TeacherWizard_Error_LoadTeacher", "Could not load that teacher: {0}"), ex.Message);
         }
         finally
