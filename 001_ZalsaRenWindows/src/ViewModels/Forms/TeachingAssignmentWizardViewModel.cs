@@ -161,10 +161,10 @@ public sealed partial class TeachingAssignmentWizardViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Counts rows whose AlreadyHasTeacher is set across all classes, whether ticked or not, and is
+    /// Counts ticked rows that will receive a teacher, either their own or the default one, and is
     /// worked out again on every read.
     /// </summary>
-    public int AssignedCount => Classes.Count(c => c.AlreadyHasTeacher);
+    public int AssignedCount => Classes.Count(c => c.IsSelected && (c.TeacherId ?? _defaultTeacherId) is not null);
 
     public ICommand NextCommand { get; }
     public ICommand BackCommand { get; }
