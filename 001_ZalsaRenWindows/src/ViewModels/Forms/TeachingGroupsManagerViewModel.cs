@@ -4,7 +4,8 @@
  * Selecting a group fills the editor fields at once and then loads its members, teachers and
  * qualified-teacher result in the background. That background load runs in a fixed order: the
  * subject list comes from the member classes, and the teacher dropdown comes from the subject.
- * Every write goes through ITeachingGroupService and is followed by a reload. A full reload
+ * Every write goes through ITeachingGroupService and is followed by a reload, except that deleting
+ * a group other than the one being edited only drops its row from the list. A full reload
  * (LoadAsync) rebuilds all shared caches and ends with a group selected or a blank new-group
  * editor. A selection reload (LoadSelectionAsync) refreshes only the editor tabs.
  */
@@ -692,13 +693,19 @@ public partial class TeachingGroupsManagerViewModel : ViewModelBase
         OnPropertyChanged(nameof(SelectedFilterClass));
     }
 
+    // Bumped by each selection load so an older, overlapping load stops filling the tabs.
+    private int _selectionLoadVersion;
+
     private async Task LoadSelectionAsync()
     {
         // Order matters. Members load first, and the subject list and selected subject are derived
         // from them. The subject reconciliation can change EditSubjectId, which the candidate
         // query that runs last depends on.
+        var version = ++_selectionLoadVersion;
         await LoadMembersAsync();
+        if (version != _selectionLoadVersion) return;
         await LoadTeachersAsync();
+        if (version != _selectionLoadVersion) return;
         await RefreshTeacherCandidatesAsync();
     }
 
@@ -708,7 +715,9 @@ public partial class TeachingGroupsManagerViewModel : ViewModelBase
         if (Selected is null) return;
 
         // The members of one group are read by the selected group's id.
+        var version = _selectionLoadVersion;
         var members = await _service.GetMembersAsync(_schoolContext.CurrentSchoolId, Selected.Id);
+        if (version != _selectionLoadVersion) return;
         foreach (var m in members)
             Members.Add(new MemberRowVm(m, DescribeClass(m.ClassId)));
 
@@ -722,7 +731,9 @@ public partial class TeachingGroupsManagerViewModel : ViewModelBase
         Teachers.Clear();
         if (Selected is null) return;
 
+        var version = _selectionLoadVersion;
         var teachers = await _service.GetTeachersAsync(_schoolContext.CurrentSchoolId, Selected.Id);
+        if (version != _selectionLoadVersion) return;
         foreach (var t in teachers)
             Teachers.Add(new GroupTeacherRowVm(t));
     }
@@ -1013,9 +1024,17 @@ public partial class TeachingGroupsManagerViewModel : ViewModelBase
         // Only a deletion of the group being edited resets the editor; a row deleted from the list
         // leaves the current edit alone.
         if (Selected?.Id == target.Id)
+        {
             StartNew();
-
-        await LoadAsync();
+            await LoadAsync();
+        }
+        else
+        {
+            Groups.Remove(target);
+            _classIdsByGroup.Remove(target.Id);
+            BuildClassFilter(_classById.Values);
+            ApplyFilters(keepPage: true);
+        }
         StatusMessage = string.Format(Localize("TeachingGroups_Delete_Done", "Deleted teaching group '{0}'."), label);
     }
 
