@@ -331,6 +331,8 @@ public class TimeSlotWizardViewModel : ViewModelBase
         if (!CanGenerate || Preview.Count == 0)
             return;
 
+        // Copies the validated rows now, since input edits during the awaits below rebuild Preview.
+        var rows = Preview.ToList();
         long schoolId = _schoolContext.CurrentSchoolId;
         // Re-reads the slots so the count in the confirmation and the slots deleted match the
         // repository now.
@@ -341,7 +343,7 @@ public class TimeSlotWizardViewModel : ViewModelBase
             var confirm = MessageBox.Show(
                 string.Format(CultureInfo.CurrentCulture,
                     Translate("TimeSlotWizard_Confirm_Replace", "This will delete the {0} period(s) you already have and replace them with the {1} shown here.\n\nAny lesson already placed on the old periods will be lost.\n\nContinue?"),
-                    existing.Count, Preview.Count),
+                    existing.Count, rows.Count),
                 Translate("TimeSlotWizard_Title", "Generate Periods"),
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Warning);
@@ -354,7 +356,7 @@ public class TimeSlotWizardViewModel : ViewModelBase
                 await _slots.DeleteAsync(schoolId, slot.Id);
         }
 
-        foreach (var row in Preview)
+        foreach (var row in rows)
         {
             // SlotOrder takes the preview Order, so generated slots are numbered 1 to N
             // consecutively, with breaks interleaved.
