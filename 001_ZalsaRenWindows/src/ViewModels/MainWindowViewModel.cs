@@ -121,10 +121,10 @@ namespace ZalsaRen.Windows.ViewModels
             get => _selectedItem;
             set
             {
-                // SetFieldValue raises no PropertyChanged, so this setter notifies no binding
-                // itself. Selecting the already-selected item returns false and does not navigate
-                // again. A null value is stored but never navigated to.
-                if (SetFieldValue(ref _selectedItem, value) && value != null && !_suppressNavigation)
+                // SetFieldChanged raises PropertyChanged on a real change, so bindings follow
+                // selections made from code. Selecting the already-selected item returns false and
+                // does not navigate again. A null value is stored but never navigated to.
+                if (SetFieldChanged(ref _selectedItem, value) && value != null && !_suppressNavigation)
                     _navigationService.NavigateTo(value.PageName);
             }
         }
