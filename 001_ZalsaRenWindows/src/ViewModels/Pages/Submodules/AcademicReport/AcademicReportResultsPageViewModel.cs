@@ -117,9 +117,9 @@ public bool DeadlineIsReal
 public bool DeadlineIsTypedIn => !DeadlineIsReal;
 
 /// <summary>
-/// Runs without awaiting from the `SelectedExam` setter. When there is no specific exam, no
-/// recorded deadline, or the lookup throws, only `DeadlineIsReal` is cleared and `MarkDeadline`
-/// keeps whatever value it had before.
+/// Runs without awaiting from the `SelectedExam` setter and after `LoadExamsAndBroadsheetAsync`
+/// picks the first exam. When there is no specific exam, no recorded deadline, or the lookup
+/// throws, only `DeadlineIsReal` is cleared and `MarkDeadline` keeps whatever value it had before.
 /// </summary>
 private async Task LoadMarkDeadlineAsync()
 {
@@ -583,6 +583,7 @@ private async Task LoadSessionsAndBroadsheetAsync()
             // own load does not start; this method loads the exams itself just after.
             _selectedSession = Sessions.Count > 0 ? Sessions[0] : default;
             if (prev != _selectedSession) OnPropertyChanged(nameof(SelectedSession));
+            if (_selectedSession == default) ClearBroadsheet();
         });
         // `LoadExamsAndBroadsheetAsync` cancels and replaces `_cts` again, so the token created
         // above no longer controls what follows.
@@ -595,7 +596,7 @@ private async Task LoadSessionsAndBroadsheetAsync()
 /// <summary>
 /// Loads the exam list for the selected session, including an "All Exams" entry with the given
 /// label. It selects the first exam through the field, without calling the setter, and then loads
-/// the broadsheet itself.
+/// that exam's deadline and the broadsheet itself.
 /// </summary>
 private async Task LoadExamsAndBroadsheetAsync()
 {
@@ -617,10 +618,14 @@ private async Task LoadExamsAndBroadsheetAsync()
             _selectedExam = Exams.Count > 0 ? Exams[0] : default;
             if (prev != _selectedExam) OnPropertyChanged(nameof(SelectedExam));
         });
+        _ = LoadMarkDeadlineAsync();
         await LoadBroadsheetAsync();
     }
     catch (OperationCanceledException) { }
-    catch (Exception) { /* ignore */ }
+    catch (Exception)
+    {
+        if (!ct.IsCancellationRequested) _dispatcher.Invoke(ShowBroadsheetFailed);
+    }
 }
 
 /// <summary>
@@ -669,10 +674,14 @@ private async Task LoadBroadsheetAsync()
             OnPropertyChanged(nameof(HasData));
             RebuildDisplayRows();
             ApplyFilter();
+            if (_broadsheetFailed) { _broadsheetFailed = false; ReportStatus = string.Empty; }
         });
     }
     catch (OperationCanceledException) { }
-    catch (Exception) { }
+    catch (Exception)
+    {
+        if (!ct.IsCancellationRequested) _dispatcher.Invoke(ShowBroadsheetFailed);
+    }
     finally { IsBusy = false; }
 }
 
@@ -685,6 +694,36 @@ private void RebuildDisplayRows()
     _allDisplayRows = _allRows
         .Select((r, i) => BuildDisplayRow(r, i))
         .ToList();
+}
+
+private void ClearBroadsheet()
+{
+    _result   = null;
+    _subjects = new();
+    _allRows  = new();
+    SubjectHeaders = new ObservableCollection<BroadsheetSubjectHeaderViewModel>();
+    TotalStudentsText = "—";
+    ClassAverageText  = "—";
+    PassRateValue     = 0;
+    PassRateText      = "—";
+    TopScoreText      = "—";
+    OnPropertyChanged(nameof(IsEmpty));
+    OnPropertyChanged(nameof(HasData));
+    RebuildDisplayRows();
+    ApplyFilter();
+}
+
+/// <summary>
+/// True while `ReportStatus` says the broadsheet failed to load, so the next load that succeeds
+/// takes the note back.
+/// </summary>
+private bool _broadsheetFailed;
+
+private void ShowBroadsheetFailed()
+{
+    ClearBroadsheet();
+    _broadsheetFailed = true;
+    ReportStatus = _localization.Translate("Results_Broadsheet_Failed", "The broadsheet could not be loaded for this selection.");
 }
 
 private static readonly string[] _palette =
