@@ -360,6 +360,14 @@ public class AcademicReportTimeTablePageViewModel : ViewModelBase, INavigable
         catch (Exception)
         {
             // Surface a friendly state — the empty-state UI shows when IsEmpty is true.
+            if (ct.IsCancellationRequested) return;
+            _dispatcher.Invoke(() =>
+            {
+                _entries = [];
+                _allRows = [];
+                UpdateKpis(_entries);
+                ApplyFilter();
+            });
         }
         finally
         {
