@@ -54,6 +54,8 @@ public class AcademicReportTranscriptsPageViewModel : ViewModelBase, INavigable
     private bool _isBusy;
     private string? _statusMessage;
     private Class? _selectedClass;
+    private int _reloadVersion;
+    private int _activeReloads;
 
     public AcademicReportTranscriptsPageViewModel(
         ITranscriptService transcripts,
@@ -368,7 +370,12 @@ public class AcademicReportTranscriptsPageViewModel : ViewModelBase, INavigable
         }
         finally
         {
-            IsBusy = false;
+            // A reload started by a tick meanwhile keeps the page busy until it ends.
+            if (_activeReloads == 0)
+            {
+                IsBusy = false;
+            }
+
             // HasNoYears and HasNoStudents depend on IsBusy, but the IsBusy setter does not raise
             // them, so they are raised here once idle.
             OnPropertyChanged(nameof(HasNoYears));
@@ -384,6 +391,7 @@ public class AcademicReportTranscriptsPageViewModel : ViewModelBase, INavigable
     {
         // Read once, so the same year drives the student query even if ticks change during the
         // awaits.
+        var version = ++_reloadVersion;
         var yearForClass = LatestSelectedYear;
         if (yearForClass is null || SelectedClass is null)
         {
@@ -394,6 +402,7 @@ public class AcademicReportTranscriptsPageViewModel : ViewModelBase, INavigable
         }
 
         IsBusy = true;
+        _activeReloads++;
 
         try
         {
@@ -417,6 +426,11 @@ public class AcademicReportTranscriptsPageViewModel : ViewModelBase, INavigable
 
             await _dispatcher.InvokeAsync(() =>
             {
+                if (version != _reloadVersion)
+                {
+                    return;
+                }
+
                 ClearStudents();
 
                 // Rows are ordered by FullName ignoring case under the current culture; the shown
@@ -461,11 +475,17 @@ public class AcademicReportTranscriptsPageViewModel : ViewModelBase, INavigable
         }
         catch (Exception ex)
         {
-            StatusMessage = ex.Message;
+            if (version == _reloadVersion)
+            {
+                StatusMessage = ex.Message;
+            }
         }
         finally
         {
-            IsBusy = false;
+            if (--_activeReloads == 0)
+            {
+                IsBusy = false;
+            }
         }
     }
 
