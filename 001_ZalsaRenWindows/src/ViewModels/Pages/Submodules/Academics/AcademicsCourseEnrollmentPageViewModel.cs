@@ -330,9 +330,9 @@ public class AcademicsCourseEnrollmentPageViewModel
     // ── Core loading path ──────────────────────────────────────────────
     private async Task LoadAsync()
     {
-        // A load requested while another is running is dropped, not queued. This includes reload
-        // requests coming from the child windows.
-        if (IsBusy) return;
+        // A load requested while another is running is dropped, not queued, unless the running
+        // load was cancelled. This includes reload requests coming from the child windows.
+        if (IsBusy && _loadCts is { IsCancellationRequested: false }) return;
         _loadCts?.Cancel();
         _loadCts = new CancellationTokenSource();
         var ct = _loadCts.Token;
@@ -405,7 +405,7 @@ public class AcademicsCourseEnrollmentPageViewModel
         {
             // Both the cancelled and the failed paths fall through to the gap scan below. Only the
             // early return for an uninitialised context skips it.
-            IsBusy = false;
+            if (_loadCts?.Token == ct) IsBusy = false;
         }
 
         // Gap scan is best-effort context, not a blocker for the class list —
