@@ -84,7 +84,11 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
             _schoolContext = schoolContext ?? throw new ArgumentNullException(nameof(schoolContext));
             _session = session ?? throw new ArgumentNullException(nameof(session));
 
-            RefreshCommand = new AsyncRelayCommand(_ => LoadAsync(), _ => !IsBusy);
+            RefreshCommand = new AsyncRelayCommand(_ =>
+            {
+                StatusMessage = string.Empty;
+                return LoadAsync();
+            }, _ => !IsBusy);
             // Setting a deadline needs a chosen moment on the row; a row with no moment picked is
             // refused here and again inside `SetDeadlineAsync`.
             SetDeadlineCommand = new AsyncRelayCommand(
@@ -174,6 +178,7 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
         /// </summary>
         public async Task OnNavigatedToAsync(object parameter)
         {
+            StatusMessage = string.Empty;
             await LoadAsync();
         }
 
@@ -217,7 +222,6 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
             }
 
             IsBusy = true;
-            StatusMessage = string.Empty;
             try
             {
                 // The clock is read once so that every row is built against the same moment.
