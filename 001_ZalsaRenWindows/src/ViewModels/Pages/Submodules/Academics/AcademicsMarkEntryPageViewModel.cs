@@ -86,6 +86,7 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
         private int _totalPages = 1;
         private string _statusMessage = string.Empty;
         private string _lastSavedLabel = string.Empty;
+        private bool _settingAllExams;
 
         // Entry-form lines, kept in reading order.
         private readonly List<MarkEntryRowViewModel> _allRows = new List<MarkEntryRowViewModel>();
@@ -541,9 +542,10 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
                     foreach (var c in classes.Where(c => c.IsActive).OrderBy(c => c.ClassCode, StringComparer.OrdinalIgnoreCase))
                         AvailableClasses.Add(c);
                 });
+                StatusMessage = _localization.Translate("MarkEntry_Status_Ready", "Ready.");
             }
             catch (Exception ex) { StatusMessage = ex.Message; }
-            finally { IsBusy = false; UpdateEmptyStates(); StatusMessage = _localization.Translate("MarkEntry_Status_Ready", "Ready."); }
+            finally { IsBusy = false; UpdateEmptyStates(); }
         }
 
         /// <summary>
@@ -645,9 +647,13 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
                     AvailableExams.Clear();
                     foreach (var vm in examVms)
                     {
-                        // The handler runs on any property change of the item, not only
-                        // IsSelected, and each run starts a row reload.
-                        vm.PropertyChanged += (_, _) => OnExamSelectionChanged();
+                        // The handler runs only on IsSelected changes outside a bulk toggle, and
+                        // each run starts a row reload.
+                        vm.PropertyChanged += (_, e) =>
+                        {
+                            if (e.PropertyName == nameof(ExamSelectorItemViewModel.IsSelected) && !_settingAllExams)
+                                OnExamSelectionChanged();
+                        };
                         AvailableExams.Add(vm);
                     }
                     // Raised inside the callback, after all exams are added, so the label and
@@ -759,18 +765,18 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
                     ApplyFilterAndPage();
                     NotifyExamSelection();
                 });
+                StatusMessage = _localization.Translate("MarkEntry_Status_Ready", "Ready.");
             }
             catch (Exception ex) { StatusMessage = ex.Message; }
             finally
             {
                 IsBusy = false;
-                StatusMessage = _localization.Translate("MarkEntry_Status_Ready", "Ready.");
                 UpdateEmptyStates();
             }
         }
 
         /// <summary>
-        /// Runs on any exam item property change. It refreshes the labels at once and starts a row
+        /// Runs when an exam item's IsSelected flag changes. It refreshes the labels at once and starts a row
         /// reload without awaiting it.
         /// </summary>
         private void OnExamSelectionChanged()
@@ -864,7 +870,9 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
         {
             // Sets every exam item's IsSelected flag to the given value, then refreshes the labels
             // and reloads the rows.
-            foreach (var e in AvailableExams) e.IsSelected = selected;
+            _settingAllExams = true;
+            try { foreach (var e in AvailableExams) e.IsSelected = selected; }
+            finally { _settingAllExams = false; }
             NotifyExamSelection();
             _ = LoadMarkRowsAsync();
         }
