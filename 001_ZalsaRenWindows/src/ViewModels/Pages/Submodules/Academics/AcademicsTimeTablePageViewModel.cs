@@ -595,6 +595,9 @@ public class AcademicsTimeTablePageViewModel : PlaceholderSubmoduleViewModel, IN
                 }).ToList();
                 return (vms, conflicts, overloadedGroupIds.Count, snapshot);
             });
+            // A newer selection owns the grid now; this older result is dropped.
+            if (CurrentTimetable?.Id != timetableId)
+                return;
             // The new snapshot is cached for ComputeAvailableSlotsAsync and for later selection
             // changes.
             _snapshot = snapshot;
