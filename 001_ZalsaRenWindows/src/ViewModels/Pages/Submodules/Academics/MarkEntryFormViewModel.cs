@@ -322,7 +322,7 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
             SaveMarksCommand = new AsyncRelayCommand(_ => SaveMarksAsync(),
                 _ => !IsBusy && (HasDirtyRows || HasOfferingChanges));
             ToggleOfferingCommand = new RelayCommand(param => ToggleOffering(param),
-                _ => !IsBusy);
+                _ => !IsBusy && _offeringLoaded);
             CloseCommand = new RelayCommand(_ => RequestClose());
 
             // The three loads are fire-and-forget and may finish in any order. Each first lets the
@@ -339,6 +339,11 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
         // ------------------------------------------------------------------
 
         public bool CanSetOffering => true;
+
+        /// <summary>
+        /// True once the exemptions have been read, so the full list sent on save starts from them.
+        /// </summary>
+        private bool _offeringLoaded;
 
         /// <summary>
         /// Reads the exemptions for this school, year, class and subject, then marks each row. Both
@@ -362,7 +367,10 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
                     {
                         row.DidNotOfferOnOpen = ids.Contains(row.StudentId);
                         row.DoesNotOffer = row.DidNotOfferOnOpen;
+                        foreach (var c in row.ExamMarks)
+                            c.IsReadOnly = row.DoesNotOffer || IsExamShut(c.ExamId);
                     }
+                    _offeringLoaded = true;
                     NotifyDirtyChanged();
                 });
             }
@@ -378,6 +386,7 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
         void ToggleOffering(object parameter)
         {
             if (!(parameter is MarkEntryRowViewModel row)) return;
+            if (!_offeringLoaded) return;
             row.DoesNotOffer = !row.DoesNotOffer;
             // A row that does not offer the subject has nothing to write on any CA/exam;
             // lock the cells so the user sees where an entry cannot go.
@@ -443,9 +452,10 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Academics
                 {
                     foreach (var cell in row.ExamMarks)
                     {
-                        // This pass sets each cell's lock from its exam window alone; the pupil's
-                        // exemption is folded in by ToggleOffering.
-                        cell.IsReadOnly = _windows.TryGetValue(cell.ExamId, out var w) && !w.IsOpen;
+                        // This pass sets each cell's lock from its exam window and the pupil's
+                        // exemption.
+                        cell.IsReadOnly = row.DoesNotOffer
+                            || (_windows.TryGetValue(cell.ExamId, out var w) && !w.IsOpen);
                     }
                 }
 
