@@ -296,13 +296,12 @@ public class FinanceAccountManagementPageViewModel
     /// </summary>
     private async Task LoadAsync()
     {
-        // A load already in progress makes any further call return at once, so overlapping
-        // refreshes are dropped rather than queued.
-        if (IsBusy) return;
-
+        // A load already in progress is cancelled and superseded by this one, so the newest
+        // request is the one that applies its rows.
         _loadCts?.Cancel();
-        _loadCts = new CancellationTokenSource();
-        var ct = _loadCts.Token;
+        var cts = new CancellationTokenSource();
+        _loadCts = cts;
+        var ct = cts.Token;
 
         IsBusy = true;
         StatusMessage = _localization.Translate("AccountManagement_Status_Loading", "Loading accounts…");
@@ -332,6 +331,7 @@ public class FinanceAccountManagementPageViewModel
             // ignore the search and the type filter.
             await _dispatcher.InvokeAsync(() =>
             {
+                if (ct.IsCancellationRequested) return;
                 _allRows.Clear();
                 _allRows.AddRange(rows);
                 BuildSummaryCards();
@@ -349,8 +349,9 @@ public class FinanceAccountManagementPageViewModel
         finally
         {
             // Runs on every path, including the early return for an uninitialized school, so the
-            // busy flag never stays set.
-            IsBusy = false;
+            // busy flag never stays set. A superseded load leaves the flag to the newer one.
+            if (ReferenceEquals(_loadCts, cts))
+                IsBusy = false;
         }
     }
 
