@@ -311,12 +311,12 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Finance
 
         private async Task LoadAsync()
         {
-            // A load already running is left alone and not restarted. That means the Cancel on the
-            // next line only touches a source from a load that has finished.
-            if (IsBusy) return;
+            // A load already running is left alone and not restarted, unless it was cancelled by
+            // navigating away; then a fresh load replaces it.
+            if (IsBusy && _loadCts?.IsCancellationRequested != true) return;
             _loadCts?.Cancel();
-            _loadCts = new CancellationTokenSource();
-            var ct = _loadCts.Token;
+            var cts = _loadCts = new CancellationTokenSource();
+            var ct = cts.Token;
 
             IsBusy = true;
             StatusMessage = _localization.Translate("CashPayment_Status_Loading", "Loading payments...");
@@ -424,8 +424,8 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Finance
             finally
             {
                 // Runs on success, cancellation, error and the early return alike, so the page
-                // never stays busy.
-                IsBusy = false;
+                // never stays busy. A replaced load leaves the busy state to the newer one.
+                if (ReferenceEquals(_loadCts, cts)) IsBusy = false;
             }
         }
 

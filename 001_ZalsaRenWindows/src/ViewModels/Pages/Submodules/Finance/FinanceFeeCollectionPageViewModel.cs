@@ -354,9 +354,9 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Finance
 
         private async Task LoadAsync()
         {
-            // A second refresh while loading is ignored, not queued; this also drops a save
-            // callback that arrives during a load.
-            if (IsBusy) return;
+            // A second refresh while an uncancelled load runs is ignored, not queued; this also
+            // drops a save callback that arrives during a load.
+            if (IsBusy && _loadCts is { IsCancellationRequested: false }) return;
 
             // Cancels the previous token source before replacing it, so a load still holding the
             // old token discards its results.
@@ -507,8 +507,8 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Finance
             finally
             {
                 // Runs on every path, including the early no-year return, and through the IsBusy
-                // setter re-raises the empty-state properties.
-                IsBusy = false;
+                // setter re-raises the empty-state properties. Only the latest load clears it.
+                if (_loadCts?.Token == ct) IsBusy = false;
             }
         }
 

@@ -326,9 +326,9 @@ public class FinanceServiceCollectionPageViewModel : PlaceholderSubmoduleViewMod
     // ── Data ───────────────────────────────────────────────────────────────
     private async Task LoadAsync()
     {
-        // A request that arrives while a load is running is dropped, including reloads fired by
-        // dialog saves.
-        if (IsBusy) return;
+        // A request that arrives while an uncancelled load is running is dropped, including
+        // reloads fired by dialog saves.
+        if (IsBusy && _loadCts is { IsCancellationRequested: false }) return;
         _loadCts?.Cancel();
         _loadCts = new CancellationTokenSource();
         var ct = _loadCts.Token;
@@ -393,7 +393,7 @@ public class FinanceServiceCollectionPageViewModel : PlaceholderSubmoduleViewMod
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) { StatusMessage = $"Error loading service collections: {ex.Message}"; }
-        finally { IsBusy = false; }
+        finally { if (_loadCts?.Token == ct) IsBusy = false; }
     }
 
     // ── Filter helpers ─────────────────────────────────────────────────────
