@@ -360,8 +360,8 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Finance
         private async Task LoadAsync()
         {
             // A load already in progress wins, so Refresh, or the reload after an edit or delete,
-            // does nothing while IsBusy is true.
-            if (IsBusy) return;
+            // does nothing while IsBusy is true, unless that load has been cancelled.
+            if (IsBusy && !(_loadCts?.IsCancellationRequested ?? false)) return;
 
             _loadCts?.Cancel();
             _loadCts = new CancellationTokenSource();
@@ -456,7 +456,7 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Finance
             }
             finally
             {
-                IsBusy = false;
+                if (_loadCts?.Token == ct) IsBusy = false;
             }
         }
 
