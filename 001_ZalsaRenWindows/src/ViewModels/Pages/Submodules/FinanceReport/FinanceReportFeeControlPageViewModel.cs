@@ -256,7 +256,7 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.FinanceReport
         private async Task LoadAsync()
         {
             // Stops repeated navigation from starting a second load while one is running.
-            if (IsBusy) return;
+            if (IsBusy && _loadCts != null && !_loadCts.IsCancellationRequested) return;
             _loadCts?.Cancel();
             _loadCts = new CancellationTokenSource();
             var ct = _loadCts.Token;
@@ -346,8 +346,12 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.FinanceReport
                 });
             }
             catch (OperationCanceledException) { }
-            catch (Exception) { }
-            finally { IsBusy = false; }
+            catch (Exception ex)
+            {
+                if (!ct.IsCancellationRequested)
+                    MessageBox.Show(ex.Message, "Load Failed", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            finally { if (_loadCts?.Token == ct) IsBusy = false; }
         }
 
         /// <summary>

@@ -492,9 +492,10 @@ public class FinanceReportPersonnelPageViewModel : PlaceholderSubmoduleViewModel
 
     private async Task LoadAsync()
     {
-        // A second call while a load is running returns at once without starting another. The
-        // repository calls run without a token, so cancellation is only seen between awaits.
-        if (IsBusy) return;
+        // A second call while an uncancelled load is running returns at once without starting
+        // another. The repository calls run without a token, so cancellation is only seen between
+        // awaits.
+        if (IsBusy && _loadCts is { IsCancellationRequested: false }) return;
 
         if (!_schoolContext.IsInitialized)
         {
@@ -598,8 +599,8 @@ public class FinanceReportPersonnelPageViewModel : PlaceholderSubmoduleViewModel
         finally
         {
             // Runs on every path, including the early return when there are no periods and after
-            // cancellation, so the loading state always ends.
-            IsBusy = false;
+            // cancellation, so the loading state always ends; only the latest load clears it.
+            if (_loadCts?.Token == ct) IsBusy = false;
         }
     }
 
