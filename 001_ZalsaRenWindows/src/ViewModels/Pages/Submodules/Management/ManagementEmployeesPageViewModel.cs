@@ -441,6 +441,7 @@ public class ManagementEmployeesPageViewModel : PlaceholderSubmoduleViewModel, I
         // Every filter change returns to the first page, because the old page number may exceed
         // the new page count.
         CurrentPage = 1;
+        NotifyPager();
         RefreshPage();
         RaiseEmptyState();
         OnPropertyChanged(nameof(HasData));
