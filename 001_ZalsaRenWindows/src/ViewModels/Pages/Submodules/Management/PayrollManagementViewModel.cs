@@ -300,6 +300,8 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Management
 
                 await _dispatcher.InvokeAsync(() =>
                 {
+                    // A later selection supersedes this load, so its rows are dropped.
+                    if (SelectedPeriod?.Id != periodId) return;
                     _allEntries.Clear();
                     _allEntries.AddRange(rows);
                     Entries.ReplaceAll(rows);
