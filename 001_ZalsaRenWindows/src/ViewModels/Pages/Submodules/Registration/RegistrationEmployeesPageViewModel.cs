@@ -476,14 +476,15 @@ public class RegistrationEmployeesPageViewModel : PlaceholderSubmoduleViewModel,
     /// </summary>
     private async Task LoadAsync()
     {
-        // A load already in progress wins. This call returns without queuing another, so a reload
-        // requested mid-load does not run.
-        if (IsBusy) return;
+        // A load already in progress and not cancelled wins. This call returns without queuing
+        // another, so a reload requested mid-load does not run.
+        if (IsBusy && _loadCts is { IsCancellationRequested: false }) return;
 
         // The previous source is cancelled before being replaced, so any load still holding its
         // token treats itself as stale.
         _loadCts?.Cancel();
         _loadCts = new CancellationTokenSource();
+        var loadCts = _loadCts;
         var ct = _loadCts.Token;
 
         IsBusy = true;
@@ -556,7 +557,8 @@ public class RegistrationEmployeesPageViewModel : PlaceholderSubmoduleViewModel,
         }
         finally
         {
-            IsBusy = false;
+            if (ReferenceEquals(_loadCts, loadCts))
+                IsBusy = false;
         }
     }
 
