@@ -521,11 +521,12 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Registration
         private CancellationTokenSource? _loadCts;
 
         /// <summary>
-        /// Returns at once when IsBusy is already set, so the caller's await ends without a reload.
+        /// Returns at once when IsBusy is already set by a load that is not cancelled, so the
+        /// caller's await ends without a reload.
         /// </summary>
         private async Task LoadAsync()
         {
-            if (IsBusy) return;
+            if (IsBusy && _loadCts is { IsCancellationRequested: false }) return;
             _loadCts?.Cancel();
             _loadCts = new CancellationTokenSource();
             var ct = _loadCts.Token;
@@ -611,8 +612,8 @@ namespace ZalsaRen.Windows.ViewModels.Pages.Submodules.Registration
             finally
             {
                 // Cleared on every path, including the early return and cancellation, and this
-                // also raises the empty-state properties.
-                IsBusy = false;
+                // also raises the empty-state properties; only the latest load clears it.
+                if (_loadCts?.Token == ct) IsBusy = false;
             }
         }
 

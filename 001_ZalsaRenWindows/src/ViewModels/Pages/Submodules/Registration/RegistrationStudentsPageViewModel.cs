@@ -623,9 +623,9 @@ public class RegistrationStudentsPageViewModel : PlaceholderSubmoduleViewModel, 
 
     private async Task LoadAsync()
     {
-        // A load requested while another is running is dropped, not queued, which also absorbs
-        // repeated reload events from the dialogs.
-        if (IsBusy) return;
+        // A load requested while another uncancelled one is running is dropped, not queued, which
+        // also absorbs repeated reload events from the dialogs.
+        if (IsBusy && _loadCts is { IsCancellationRequested: false }) return;
 
         // Cancels any older token still held, then gives this run a fresh one.
         _loadCts?.Cancel();
@@ -701,9 +701,9 @@ public class RegistrationStudentsPageViewModel : PlaceholderSubmoduleViewModel, 
         }
         finally
         {
-            // Runs on success, cancellation, error and the early return alike, so the page never
-            // stays busy.
-            IsBusy = false;
+            // Runs on success, cancellation, error and the early return alike; only the latest
+            // load clears the flag, so the page never stays busy.
+            if (_loadCts?.Token == ct) IsBusy = false;
         }
     }
 
