@@ -299,7 +299,7 @@ public sealed partial class GradeRemarksViewModel : ViewModelBase
             // leaves it with no scale of its own.
             await repository.ReplaceScaleAsync(schoolId, scope.ClassId, remarks);
             // Reloads what the repository stored, so the editor shows the saved order and values.
-            SetBands(await repository.GetScaleAsync(schoolId, scope.ClassId));
+            SetBands((await repository.GetScaleAsync(schoolId, scope.ClassId)).Where(r => r.IsActive));
             Status = remarks.Count == 0 && scope.ClassId is not null
                 ? T("Settings_Remarks_ClassRemoved", "This class now uses the school's scale.")
                 : T("Settings_Remarks_Saved", "Saved. Report cards printed from now on use this scale.");
