@@ -455,7 +455,8 @@ public partial class MarkEntryFormWindow : Window
         // The character is saved before BeginEdit. BeginEdit creates the editing template, whose
         // Loaded handler puts the character into the box and clears the field.
         _pendingInput = e.Text;
-        MarksGrid.BeginEdit();
+        if (!MarksGrid.BeginEdit())
+            _pendingInput = string.Empty;
         // Handled stops the grid from also processing the character, so it is only entered once,
         // through _pendingInput.
         e.Handled = true;
@@ -554,6 +555,9 @@ public partial class MarkEntryFormWindow : Window
         int rowCount   = grid.Items.Count - 1;
         int firstExam  = StaticColCount;                // index of first mark column
         int lastExam   = GradeColIndex - 1;             // index of last mark column
+
+        // With no exam columns there is no mark cell to move to.
+        if (lastExam < firstExam) return;
 
         // Advance by row / column deltas
         int newRow = currentRow + rowDelta;
