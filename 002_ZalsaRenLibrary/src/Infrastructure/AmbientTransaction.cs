@@ -128,9 +128,9 @@ public sealed class AmbientTransaction : IDataTransaction
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         // Opening lazily means a scope nobody enlists never checks out a connection.
-        if (_connection is null)
+        if (_transaction is null)
         {
-            _connection  = await _connect(ct);
+            _connection ??= await _connect(ct);
             // If this throws, _connection is already set while _transaction stays null;
             // DisposeAsync still disposes the connection.
             _transaction = await _connection.BeginTransactionAsync(ct);
@@ -154,14 +154,18 @@ public sealed class AmbientTransaction : IDataTransaction
         _committed = true;
     }
 
-    public async ValueTask DisposeAsync()
+    public ValueTask DisposeAsync()
     {
-        if (_disposed) return;
+        if (_disposed) return ValueTask.CompletedTask;
         _disposed     = true;
         // Restored before any awaited cleanup, so the ambient state is already back to the outer
         // scope even if rollback or disposal throws.
         Ambient.Value = _previous;   // restore the outer scope
+        return DisposeCoreAsync();
+    }
 
+    private async ValueTask DisposeCoreAsync()
+    {
         try
         {
             // Rollback and disposal run without a cancellation token.

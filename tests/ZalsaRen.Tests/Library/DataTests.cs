@@ -84,6 +84,8 @@ public class DataTests
             await data.SaveDataAsync(insert, new { Id = 11, Code = "KEPT" });
             await tx.CommitAsync();
         }
+        await using (data.BeginTransaction()) // a later scope in the same method is a transaction too
+            await data.SaveDataAsync(insert, new { Id = 12, Code = "LATER" });
 
         var codes = await data.LoadDataAsync<string, object>("SELECT DepartmentCode FROM departments", new { });
         Assert.Equal(new[] { "KEPT" }, codes);
