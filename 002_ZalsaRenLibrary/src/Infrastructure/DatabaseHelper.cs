@@ -91,6 +91,7 @@ public static class DatabaseHelper
         // carry on with whatever file is live.
         if (!File.Exists(StagedImportPath)) return false;
 
+        var movedAside = false;
         try
         {
             // Both paths are read once into locals so every step below works on the same names.
@@ -105,6 +106,7 @@ public static class DatabaseHelper
                 var replacedPath = databasePath + ".replaced";
                 if (File.Exists(replacedPath)) File.Delete(replacedPath);
                 File.Move(databasePath, replacedPath);
+                movedAside = true;
             }
 
             // A leftover WAL/SHM from the replaced database must not be replayed
@@ -121,6 +123,18 @@ public static class DatabaseHelper
         catch
         {
             // Best effort: if the swap fails the app keeps the existing database.
+            if (movedAside)
+            {
+                try
+                {
+                    var replacedPath = DatabasePath + ".replaced";
+                    if (!File.Exists(DatabasePath) && File.Exists(replacedPath))
+                        File.Move(replacedPath, DatabasePath);
+                }
+                catch
+                {
+                }
+            }
             return false;
         }
     }
