@@ -67,6 +67,7 @@ public class AccountRepository : IAccountRepository
         const string sql = @"UPDATE accounts
                     SET AccountType = @AccountType, AccountCode = @AccountCode, AccountName = @AccountName
                     WHERE Id = @Id AND SchoolId = @SchoolId;";
+        account.SchoolId = schoolId;
         await _dataAccess.SaveDataAsync(sql, account, ConnName);
         try { await _syncTracker.LogChangeAsync("accounts", "UPDATE", schoolId, account.Id, account); } catch { }
         return true;
