@@ -264,8 +264,9 @@ public class CollectionRepository : ICollectionRepository
     /// </summary>
     public async Task<bool> UpdateCollectionAsync(long schoolId, Collection collection)
     {
-        // The WHERE clause reads Id and SchoolId from the collection object itself; the schoolId
-        // argument is used only for the sync log entry.
+        // As on insert, SchoolId is forced to the argument, so the WHERE clause and the sync log
+        // entry both use the school the caller named.
+        collection.SchoolId = schoolId;
         var sql = @"UPDATE collections SET
                         AcademicYearId = @AcademicYearId, ClassId = @ClassId, StudentId = @StudentId,
                         SchoolFeeId = @SchoolFeeId, ServiceRegistrationId = @ServiceRegistrationId, CashAccount = @CashAccount,

@@ -87,8 +87,9 @@ public class PaymentRepository : IPaymentRepository
     public async Task<bool> UpdatePaymentAsync(long schoolId, Payment payment)
     {
         // SchoolId is absent from the SET list, so an update never moves a payment between
-        // schools. The WHERE clause binds Id and SchoolId from the payment object, so the schoolId
-        // argument only reaches the sync log and payment.SchoolId must already be correct.
+        // schools. The WHERE clause binds Id and SchoolId from the payment object, whose SchoolId
+        // is set from the schoolId argument first.
+        payment.SchoolId = schoolId;
         const string sql = @"UPDATE payments SET
                         AcademicYearId = @AcademicYearId,
                         CashAccount = @CashAccount, ExpenseAccount = @ExpenseAccount,

@@ -75,6 +75,7 @@ public class ServiceRegistrationRepository : IServiceRegistrationRepository
     {
         // Only the amount and compulsory flag can change; year, class and service stay as
         // inserted.
+        reg.SchoolId = schoolId;
         const string sql = @"UPDATE serviceregistration SET ServiceAmount = @ServiceAmount, IsCompulsory = @IsCompulsory
                     WHERE Id = @Id AND SchoolId = @SchoolId;";
         

@@ -67,6 +67,7 @@ public class ServiceRepository : IServiceRepository
     {
         // Only name and description change; AccountId and IsActive keep their stored values, and
         // true is returned whatever the UPDATE matched.
+        service.SchoolId = schoolId;
         const string sql = @"UPDATE services SET ServiceName = @ServiceName, Description = @Description WHERE Id = @Id AND SchoolId = @SchoolId;";
         await _dataAccess.SaveDataAsync(sql, service, ConnName);
         
