@@ -303,8 +303,10 @@ public class EmployeeRepository : IEmployeeRepository
     {
         if (employee == null) throw new ArgumentNullException(nameof(employee));
 
-        // The WHERE clause binds SchoolId from the employee object itself. The schoolId argument
-        // is used only for the sync log entry.
+        // The school argument overwrites whatever SchoolId the caller set on the object, so only
+        // a row of that school is updated.
+        employee.SchoolId = schoolId; // enforce context
+
         const string sql = @"
             UPDATE employees
             SET UserSchoolId = @UserSchoolId, DepartmentId = @DepartmentId,
