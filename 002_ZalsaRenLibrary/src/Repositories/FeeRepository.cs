@@ -59,8 +59,9 @@ public class FeeRepository : IFeeRepository
 
     public async Task<bool> UpdateFeeAsync(long schoolId, Fee fee)
     {
-        // AccountId is left as stored, and only code and name change. The WHERE binds
-        // fee.SchoolId, while the schoolId argument goes only to the change log.
+        // AccountId is left as stored, and only code and name change. The schoolId argument is
+        // set on the fee, so the WHERE and the change log use the same school.
+        fee.SchoolId = schoolId;
         const string sql = "UPDATE fees SET FeeCode = @FeeCode, FeeName = @FeeName WHERE Id = @Id AND SchoolId = @SchoolId;";
         await _dataAccess.SaveDataAsync(sql, fee, ConnName);
         try { await _syncTracker.LogChangeAsync("fees", "UPDATE", schoolId, fee.Id, fee); } catch { }
