@@ -87,8 +87,9 @@ public class ExamRegistrationRepository : IExamRegistrationRepository
 
     public async Task<bool> UpdateExamRegistrationAsync(long schoolId, ExamRegistration reg)
     {
-        // Only GradingSystem and IsActive change, so ClassId and ExamId stay as stored. The WHERE
-        // binds reg.SchoolId and reg.Id rather than the schoolId argument.
+        // Only GradingSystem and IsActive change, so ClassId and ExamId stay as stored. The schoolId
+        // argument is set on reg, so the WHERE binds it with reg.Id.
+        reg.SchoolId = schoolId;
         const string sql = @"UPDATE examregistration SET GradingSystem = @GradingSystem, IsActive = @IsActive
                     WHERE Id = @Id AND SchoolId = @SchoolId;";
         await _dataAccess.SaveDataAsync(sql, reg, ConnName);

@@ -82,9 +82,10 @@ public class ExaminationRepository : IExaminationRepository
 
     public async Task<bool> UpdateExaminationAsync(long schoolId, Examination exam)
     {
-        // Parameters are bound from exam itself, so the WHERE uses exam.SchoolId and exam.Id, and
-        // the schoolId argument only reaches the change log. SessionId is not in the SET list, so
-        // an exam keeps its term here.
+        // Parameters are bound from exam itself, after the schoolId argument is set on it, so the
+        // WHERE and the change log use the same school. SessionId is not in the SET list, so an
+        // exam keeps its term here.
+        exam.SchoolId = schoolId;
         const string sql = @"UPDATE examinations SET ExamCode = @ExamCode, ExamName = @ExamName, ExamRatio = @ExamRatio,
                            ExamTotal = @ExamTotal, IsActive = @IsActive
                     WHERE Id = @Id AND SchoolId = @SchoolId;";

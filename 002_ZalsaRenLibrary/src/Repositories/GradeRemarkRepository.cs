@@ -140,8 +140,9 @@ public class GradeRemarkRepository : IGradeRemarkRepository
     {
         if (remark == null) throw new ArgumentNullException(nameof(remark));
 
+        remark.SchoolId = schoolId;
         // ClassId is in the SET list, so an update can move a band between a class scale and the
-        // school-wide scale. The WHERE binds remark.SchoolId.
+        // school-wide scale. The WHERE binds the schoolId argument through remark.SchoolId.
         const string sql = @"UPDATE graderemarks
                     SET ClassId    = @ClassId,
                         MinAverage = @MinAverage,

@@ -65,6 +65,7 @@ public class SessionRepository : ISessionRepository
     {
         // Every field except AcademicYearId and SchoolId is rewritten, so the caller must pass the
         // full session, not only the changed fields; true is returned whatever the UPDATE matched.
+        session.SchoolId = schoolId;
         const string sql = @"UPDATE sessions SET SessionName = @SessionName, SessionCode = @SessionCode,
                            SessionRatio = @SessionRatio, SessionStart = @SessionStart,
                            SessionEnd = @SessionEnd, IsActive = @IsActive, IsRegular = @IsRegular

@@ -257,7 +257,8 @@ public class SubjectRegistrationRepository : ISubjectRegistrationRepository
             throw new ArgumentNullException(nameof(reg));
 
         // Only the editable columns are set, so any ClassId or SubjectId change in reg is ignored.
-        // Every parameter, SchoolId included, is read from reg's properties.
+        // Every parameter is read from reg's properties, SchoolId after it is set from schoolId.
+        reg.SchoolId = schoolId;
         const string sql = @"UPDATE subjectregistration
                     SET CategoryId  = @CategoryId,
                         Coefficient = @Coefficient,
