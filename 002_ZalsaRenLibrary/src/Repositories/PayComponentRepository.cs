@@ -84,8 +84,9 @@ public class PayComponentRepository : IPayComponentRepository
     {
         if (component == null) throw new ArgumentNullException(nameof(component));
 
-        // Id and SchoolId in the WHERE clause are read from the component object, so the schoolId
-        // argument only reaches the sync log and component.SchoolId must already be set.
+        // Id and SchoolId in the WHERE clause are read from the component object, whose SchoolId
+        // is set from the schoolId argument first.
+        component.SchoolId = schoolId;
         const string sql = @"
             UPDATE paycomponents
             SET ComponentCode = @ComponentCode, ComponentName = @ComponentName,

@@ -89,6 +89,8 @@ public class PayrollGradeRepository : IPayrollGradeRepository
     {
         if (grade == null) throw new ArgumentNullException(nameof(grade));
 
+        grade.SchoolId = schoolId;
+
         const string sql = @"
             UPDATE payrollgrades
             SET GradeCode = @GradeCode, GradeName = @GradeName,
