@@ -118,9 +118,10 @@ namespace ZalsaRen.Library.Repositories
         public async Task<bool> UpdateAsync(long schoolId, PayrollPeriod period)
         {
             if (period == null) throw new ArgumentNullException(nameof(period));
-            // Only UpdatedAt is stamped here. SchoolId and CreatedAt are not in the SET list, so
-            // they never change, and the WHERE filter takes SchoolId from the period object while
-            // the schoolId argument is used only for the sync log.
+            // UpdatedAt is stamped here. SchoolId and CreatedAt are not in the SET list, so they
+            // never change, and the schoolId argument replaces the object's SchoolId so the WHERE
+            // filter is scoped to the caller's school.
+            period.SchoolId = schoolId;
             period.UpdatedAt = DateTime.UtcNow;
             const string sql = @"
             UPDATE payrollperiods
