@@ -120,6 +120,7 @@ public class PlatformSchoolRepository : IPlatformSchoolRepository
             LEFT JOIN userschools us ON us.SchoolId = dr.SchoolId AND us.WriterOrdinal = dr.Ordinal
             LEFT JOIN users       u  ON u.Id        = us.UserId
             LEFT JOIN syncstate   ss ON ss.DeviceId = dr.DeviceId COLLATE utf8mb4_0900_ai_ci
+                                    AND ss.SchoolId = dr.SchoolId
             WHERE dr.SchoolId = @SchoolId
             ORDER BY dr.Ordinal;
             """;
