@@ -89,7 +89,7 @@ namespace ZalsaRen.Library.Repositories.Platform
                    OR u.Email LIKE @Like
                    OR u.Telephone LIKE @Like
                    OR uc.Phone LIKE @Like)
-              AND (@SchoolId IS NULL OR us.SchoolId = @SchoolId)
+              AND (@SchoolId IS NULL OR EXISTS (SELECT 1 FROM userschools xs WHERE xs.UserId = u.Id AND xs.SchoolId = @SchoolId))
               AND (@BlockedOnly IS NULL OR u.IsActive = IF(@BlockedOnly, 0, 1))
               AND (@WhatsAppOnly = 0 OR (uc.IsWhatsApp = 1 AND uc.Phone IS NOT NULL))
             GROUP BY u.Id, rev.ValidFromUtc, uc.Phone, uc.IsWhatsApp, uc.ConfirmedAt
