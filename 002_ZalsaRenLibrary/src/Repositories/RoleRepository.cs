@@ -157,7 +157,8 @@ public class RoleRepository : IRoleRepository
             INNER JOIN rolepermissions rp ON p.Id = rp.PermissionId
             INNER JOIN userschoolroles usr ON rp.RoleId = usr.RoleId
             INNER JOIN userschools us ON usr.UserSchoolId = us.Id
-            WHERE us.UserId = @UserId AND us.SchoolId = @SchoolId AND us.IsActive = 1
+            INNER JOIN roles r ON rp.RoleId = r.Id
+            WHERE us.UserId = @UserId AND us.SchoolId = @SchoolId AND us.IsActive = 1 AND r.IsActive = 1
             ORDER BY p.ModuleName, p.PermissionName;";
         return await _dataAccess.LoadDataAsync<Permission, dynamic>(sql, new { UserId = userId, SchoolId = schoolId }, ConnName);
     }
@@ -206,7 +207,9 @@ public class RoleRepository : IRoleRepository
             INNER JOIN permissions p ON rp.PermissionId = p.Id
             INNER JOIN userschoolroles usr ON rp.RoleId = usr.RoleId
             INNER JOIN userschools us ON usr.UserSchoolId = us.Id
+            INNER JOIN roles r ON rp.RoleId = r.Id
             WHERE us.SchoolId = @SchoolId AND us.UserId = @UserId AND us.IsActive = 1
+              AND r.IsActive = 1
               AND p.PermissionCode = @PermissionCode;";
         // COUNT(1) can exceed 1 when several roles grant the code, but any positive count gives
         // true.

@@ -115,6 +115,10 @@ public class ManagementTests
         await roles.AssignPermissionToRoleAsync(new RolePermission { RoleId = 2, PermissionId = permission.Id });
         await session.RefreshAsync();
         Assert.True(session.HasPermission(permission.PermissionCode));
+        await roles.DeleteRoleAsync(2); // a deactivated role grants nothing
+        await session.RefreshAsync();
+        Assert.False(session.HasPermission(permission.PermissionCode));
+        Assert.False(await roles.UserHasPermissionAsync(1, signIn.User!.Id, permission.PermissionCode));
     }
 
     [Fact] // W108, W109, W110, W111
