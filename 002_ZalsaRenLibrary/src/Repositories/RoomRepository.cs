@@ -3,7 +3,8 @@
  * id from the id generator and stamp the caller's entity with timestamps and RowVersion 1 before
  * writing. Updates refresh UpdatedAt and add one to RowVersion, while deletes set DeletedAt. Each
  * write is followed by a sync log call whose exceptions are discarded, so a logging failure never
- * changes the method's result. Listing hides soft-deleted rows, but fetching by id does not.
+ * changes the method's result; an update whose RowVersion is stale writes and logs nothing.
+ * Listing hides soft-deleted rows, but fetching by id does not.
  */
 using ZalsaRen.Library.Infrastructure;
 using ZalsaRen.Library.Models;
@@ -82,16 +83,21 @@ public class RoomRepository : IRoomRepository
         entity.SchoolId = schoolId;
         entity.UpdatedAt = DateTime.UtcNow;
         // RowVersion is raised from the caller's copy, so an entity loaded at 3 is written as 4.
-        // The WHERE matches only Id and SchoolId.
+        // The WHERE also requires the stored RowVersion to still equal the caller's loaded value.
         entity.RowVersion += 1;
 
-        // The SchoolId condition stops an Id from another school from being changed, while the
-        // method still returns true.
-        await _dataAccess.SaveDataAsync(
+        // The SchoolId condition stops an Id from another school from being changed. When no row
+        // matches, the caller's RowVersion is put back and false is returned without a sync entry.
+        var rows = await _dataAccess.SaveDataAsync(
             @"UPDATE rooms
             SET Name = @Name, Capacity = @Capacity, RoomType = @RoomType, IsActive = @IsActive,
                 UpdatedAt = @UpdatedAt, RowVersion = @RowVersion
-            WHERE Id = @Id AND SchoolId = @SchoolId;", entity, ConnName);
+            WHERE Id = @Id AND SchoolId = @SchoolId AND RowVersion = @RowVersion - 1;", entity, ConnName);
+        if (rows == 0)
+        {
+            entity.RowVersion -= 1;
+            return false;
+        }
         try { await _syncTracker.LogChangeAsync(Table, "UPDATE", schoolId, entity.Id, entity); } catch { }
         return true;
     }

@@ -266,9 +266,12 @@ public class AcademicsTests
         Assert.Equal(0b0011111, (await schedule.GetOrCreateAsync(1)).WorkdaysMask);
         var rooms = new RoomsManagerViewModel(db.Get<IRoomRepository>(), db.Get<ISchoolContext>());
         await rooms.InitializeAsync();
+        var stale = Assert.Single(await db.Get<IRoomRepository>().GetAllAsync(1));
         rooms.Selected = Assert.Single(rooms.Rooms);
         rooms.EditCapacity = 30;
         await DesktopApp.Run(rooms, "SaveAsync");
+        stale.Capacity = 12; // loaded before that save: refused, not written over it
+        Assert.False(await db.Get<IRoomRepository>().UpdateAsync(1, stale));
         rooms.EditName = "Hall A";
         rooms.EditType = "Hall";
         await DesktopApp.Run(rooms, "SaveAsync");
