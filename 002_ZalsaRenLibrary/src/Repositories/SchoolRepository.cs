@@ -263,7 +263,11 @@ public class SchoolRepository : ISchoolRepository
         // finds it.
         const string sql = @"UPDATE schools SET IsActive = 0 WHERE Id = @Id;";
 
-        await _dataAccess.SaveDataAsync(sql, new { Id = schoolId }, ConnName, false);
+        var snapshot = new { Id = schoolId, IsActive = false };
+
+        await _dataAccess.SaveDataAsync(sql, snapshot, ConnName, false);
+
+        await _syncTracker.LogChangeAsync("schools", "UPDATE", schoolId, schoolId, snapshot);
 
         return true;
     }
