@@ -88,9 +88,12 @@ public class TeacherAvailabilityRepository : ITeacherAvailabilityRepository
         if (existingId > 0)
         {
             entity.Id = existingId;
-            // RowVersion is raised from the value the caller sent, not the stored one: an entity
-            // sent with 3 writes 4 whatever the row held. The update changes only IsAvailable,
-            // Reason, UpdatedAt and RowVersion, leaving CreatedAt as stored.
+            // RowVersion is raised from the stored value, not the one the caller sent. The update
+            // changes only IsAvailable, Reason, UpdatedAt and RowVersion, leaving CreatedAt as stored.
+            var stored = await _dataAccess.LoadDataAsync<TeacherAvailability, dynamic>(
+                "SELECT RowVersion FROM teacheravailability WHERE Id = @Id AND SchoolId = @SchoolId;",
+                new { Id = existingId, SchoolId = schoolId }, ConnName, false);
+            entity.RowVersion = stored.First().RowVersion;
             entity.RowVersion += 1;
             const string updSql = @"
                 UPDATE teacheravailability
