@@ -469,8 +469,13 @@ namespace ZalsaRen.Library.Repositories
         /// by this path.</summary>
         public async Task<bool> PruneAutoTeacherAsync(long schoolId, long teacherGroupTeacherId)
         {
-            // When the row is manual or the Id does not match, the update touches nothing, yet the
-            // DELETE entry below is still written and true is returned.
+            // When the row is manual or the Id does not match, nothing is updated or logged and
+            // false is returned.
+            const string check = @"SELECT COUNT(1) FROM teachinggroupteachers
+                             WHERE Id = @Id AND SchoolId = @SchoolId AND IsAutoAssigned = 1;";
+            var counts = await _dataAccess.LoadDataAsync<int, object>(
+                check, new { Id = teacherGroupTeacherId, SchoolId = schoolId }, ConnName);
+            if (counts.FirstOrDefault() == 0) return false;
             const string sql = @"UPDATE teachinggroupteachers
                              SET DeletedAt = @Now, UpdatedAt = @Now, RowVersion = RowVersion + 1
                              WHERE Id = @Id AND SchoolId = @SchoolId AND IsAutoAssigned = 1;";
