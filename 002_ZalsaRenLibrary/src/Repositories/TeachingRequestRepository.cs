@@ -102,7 +102,12 @@ public class TeachingRequestRepository : ITeachingRequestRepository
                 request.TotalMark,
                 Status = "Pending",
                 request.Note,
-                RequestedAt = DateTime.UtcNow
+                ReviewNote = (string?)null,
+                RequestedAt = DateTime.UtcNow,
+                ReviewedBy = (long?)null,
+                ReviewedAt = (DateTime?)null,
+                SubjectRegistrationId = (long?)null,
+                EnrolledCount = 0
             };
             await _dataAccess.SaveDataAsync(
                 "UPDATE teachingrequests SET ProposedTitle = @ProposedTitle, ProposedCode = @ProposedCode, " +
