@@ -34,7 +34,8 @@ public sealed class QuickEnrolmentService : IQuickEnrolmentService
     /// <summary>One row per enrolment slot the register holds: an active subject registration, joined
     /// with the class's registered assessments and its active student registrations for the year.</summary>
     private const string OwedSlots = """
-        SELECT sr.ClassId    AS ClassId,
+        SELECT DISTINCT
+               sr.ClassId    AS ClassId,
                sr.SubjectId  AS SubjectId,
                er.ExamId     AS ExamId,
                st.StudentId  AS StudentId,
