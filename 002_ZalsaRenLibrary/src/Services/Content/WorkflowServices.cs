@@ -99,6 +99,7 @@ public sealed class PostService : IPostService
         if (post.Status == PostStatuses.Published && post.PublishedAtUtc is null)
             post.PublishedAtUtc = DateTime.UtcNow;
 
+        post.UpdatedAtUtc = DateTime.UtcNow;
         await _posts.UpdatePostAsync(post);
     }
 
