@@ -168,12 +168,16 @@ public sealed class FeeCollectionService : IFeeCollectionService {
             // went over.
             var line = sheet.Lines.FirstOrDefault(l => l.SchoolFeeId == entry.SchoolFeeId);
             // The sheet is built without an edit batch, so Balance comes from the sheet's view of
-            // the student's full paid history; a fee with no sheet line is never flagged.
-            if (line is not null && entry.Amount > line.Balance)
+            // the student's full paid history; an edited row's old amount is added back to it, and
+            // a fee with no sheet line is never flagged.
+            var existing = entry.ExistingCollectionId is > 0
+                ? await _collections.GetCollectionByIdAsync(schoolId, entry.ExistingCollectionId.Value)
+                : null;
+            var priorAmount = existing is not null && existing.SchoolFeeId == entry.SchoolFeeId ? existing.AmountReceived : 0;
+            if (line is not null && entry.Amount > line.Balance + priorAmount)
                 overpaid.Add(nameOf.GetValueOrDefault(entry.SchoolFeeId) ?? string.Empty);
 
             if (entry.ExistingCollectionId is > 0) {
-                var existing = await _collections.GetCollectionByIdAsync(schoolId, entry.ExistingCollectionId.Value);
                 // If an edited row no longer exists, it is skipped silently rather than refusing
                 // the whole save.
                 if (existing is null) continue;
