@@ -145,14 +145,14 @@ public static class StatementsCalculator
         IEnumerable<StatementEntry> entries, StatementWording? wording = null)
     {
         var unattributed = (wording ?? StatementWording.English).Unattributed;
-        // Blank and null accounts all fold into one Unattributed group; each Total sums Amount as
-        // stored, adding income and expenditure rows alike whatever their IsIncome, and equal
+        // Blank and null accounts all fold into one Unattributed group; each Total adds income
+        // rows and subtracts expenditure rows, and equal
         // totals are ordered by name ignoring case in the current culture.
         return (entries ?? Array.Empty<StatementEntry>())
             .GroupBy(e => string.IsNullOrWhiteSpace(e.Account) ? unattributed : e.Account!)
             .Select(g => new StatementAccountTotal(
                 g.Key,
-                g.Sum(e => e.Amount),
+                g.Sum(e => e.IsIncome ? e.Amount : -e.Amount),
                 g.Count()))
             .OrderByDescending(a => a.Total)
             .ThenBy(a => a.Account, StringComparer.CurrentCultureIgnoreCase)
