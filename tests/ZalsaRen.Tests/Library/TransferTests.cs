@@ -133,6 +133,11 @@ public class TransferTests
         Assert.False(refused.IsUsable); // Bob's 25 is above the exam's 20
         using (var workbook = new XLWorkbook(new MemoryStream(file.ToArray())))
         {
+            // Typed with a decimal comma, 1,5 is never read as 15.
+            workbook.Worksheets.First().RowsUsed().Single(r => r.Cell(MarkSheetLayout.ColStudentCode).GetString() == "S2").Cell(MarkSheetLayout.FirstExamCol).Value = "1,5";
+            var typed = new MemoryStream();
+            workbook.SaveAs(typed);
+            Assert.DoesNotContain(sheets.Read(new MemoryStream(typed.ToArray())).Marks, m => m.Mark == 15);
             workbook.Worksheets.First().RowsUsed().Single(r => r.Cell(MarkSheetLayout.ColStudentCode).GetString() == "S2").Cell(MarkSheetLayout.FirstExamCol).Value = 9;
             file = new MemoryStream();
             workbook.SaveAs(file);

@@ -267,9 +267,9 @@ public static class MarkSheetWorkbook
                     // this app downloaded uses `.`, a teacher's Excel may write `55,5`, and
                     // accepting both is kinder than silently saving the wrong number.
                     var isNumber = double.TryParse(
-                                       markText, NumberStyles.Any, CultureInfo.InvariantCulture, out var mark)
+                                       markText, NumberStyles.Float, CultureInfo.InvariantCulture, out var mark)
                                    || double.TryParse(
-                                          markText, NumberStyles.Any, CultureInfo.CurrentCulture, out mark);
+                                          markText, NumberStyles.Float, CultureInfo.CurrentCulture, out mark);
                     if (!isNumber)
                     {
                         errors.Add(new MarkSheetRowError(
