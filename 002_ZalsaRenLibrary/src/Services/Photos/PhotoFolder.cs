@@ -70,7 +70,7 @@ public sealed class PhotoFolder
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
         // The temp file sits beside the target, so the move below stays within one folder.
-        string temp = target + ".part";
+        string temp = $"{target}.{Guid.NewGuid():N}.part";
         try
         {
             await File.WriteAllBytesAsync(temp, content, ct);
