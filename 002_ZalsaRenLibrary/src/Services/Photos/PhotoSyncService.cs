@@ -346,10 +346,18 @@ public sealed class PhotoSyncService
                 // cursor is the highest seq actually seen.
                 cursor = Math.Max(cursor, entry.Seq);
             }
-            catch (Exception)
+            catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
             {
+                // The server has lost this file, so a retry would meet the same answer: the entry
+                // is passed over and the cursor moves past it.
                 failed++;
                 cursor = Math.Max(cursor, entry.Seq);
+            }
+            catch (Exception)
+            {
+                // Stop here so the cursor stays before this entry and the next pass retries it.
+                failed++;
+                break;
             }
 
             // Checked after the entry, so the entry that reaches the cap is counted and its seq is
@@ -499,7 +507,8 @@ public sealed class PhotoSyncService
             new { SchoolId = schoolId }, LocalConn);
 
 
-        return rows.ToDictionary(r => Key(r.Category, r.FileName), r => r);
+        return rows.GroupBy(r => Key(r.Category, r.FileName))
+                   .ToDictionary(g => g.Key, g => g.OrderBy(r => r.IsDeleted).First());
     }
 
     private async Task RecordLocalAsync(long schoolId, string category, string fileName,
