@@ -70,9 +70,9 @@ public sealed class SyncBootstrapService
 
     /// <summary>
     /// The snapshot manifest when this school should be seeded rather than
-    /// incrementally synced from 0 — a genuinely empty local database; null
-    /// otherwise. Anything already holding rows is left alone, so opening a
-    /// long-lived install is a no-op.
+    /// incrementally synced from 0 — a genuinely empty local database, or one
+    /// whose earlier seed was left unfinished; null otherwise. Anything else
+    /// already holding rows is left alone, so opening a long-lived install is a no-op.
     /// </summary>
     public async Task<SnapshotManifest?> ProbeAsync(long schoolId)
     {
@@ -83,12 +83,17 @@ public sealed class SyncBootstrapService
             return null;
         }
 
-        if (await GetStatusAsync(schoolId) == BootstrapStatus.Complete)
+        var status = await GetStatusAsync(schoolId);
+
+        if (status == BootstrapStatus.Complete)
         {
             return null;
         }
 
-        if (!await IsLocalEmptyAsync(schoolId))
+        // An unfinished seed holds rows of its own, so it is offered for resume without the scan.
+        var unfinished = status == BootstrapStatus.InProgress || status == BootstrapStatus.Failed;
+
+        if (!unfinished && !await IsLocalEmptyAsync(schoolId))
         {
             return null;
         }

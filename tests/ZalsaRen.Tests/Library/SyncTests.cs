@@ -59,6 +59,8 @@ public class SyncTests
         Assert.Equal((manifest.TotalRows, manifest.WatermarkSeq), (restored.RowsCopied, restored.WatermarkSeq));
         Assert.Contains(steps.Seen, s => s.TableName == "departments");
         Assert.False(await new RestoreFromServerViewModel(bootstrap, c.Get<ISchoolContext>()).PrepareAsync()); // nothing left to copy
+        c.Execute("UPDATE syncbootstrap SET Status = 'Failed' WHERE SchoolId = 1"); // a seed that stopped part-way is offered again
+        Assert.NotNull(await bootstrap.ProbeAsync(1));
     }
 
     [Fact] // L23 (Api transport), L28
