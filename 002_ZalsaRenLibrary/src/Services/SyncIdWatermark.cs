@@ -71,6 +71,7 @@ public static class SyncIdWatermark
                 // anything else is skipped. For example, [5, {"Id": 9}, "x"] gives 9.
                 if (row.ValueKind == JsonValueKind.Number && row.TryGetInt64(out var id)) max = Math.Max(max, id);
                 else if (row.ValueKind == JsonValueKind.Object && row.TryGetProperty("Id", out var id2)
+                         && id2.ValueKind == JsonValueKind.Number
                          && id2.TryGetInt64(out var rowId)) max = Math.Max(max, rowId);
             }
             // Because max starts at 0, negative ids never win, and an empty array or one with no
