@@ -156,7 +156,7 @@ public class SyncWorker : ISyncWorker, IDisposable
 
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 // Cancellation during the wait ends the loop without changing the status.
                 break;
