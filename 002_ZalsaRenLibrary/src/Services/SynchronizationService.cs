@@ -311,7 +311,7 @@ LIMIT 1;", new { SchoolId = schoolId });
                 revived += await _local.SaveDataAsync(
                     @"UPDATE synchronizationlogs
 SET Status = 'Pending', RetryCount = 0, NextAttemptAt = NULL
-WHERE SchoolId = @SchoolId AND (Status = 'Failed' OR NextAttemptAt IS NOT NULL);",
+WHERE SchoolId = @SchoolId AND (Status = 'Failed' OR (Status = 'Pending' AND NextAttemptAt IS NOT NULL));",
                     new { SchoolId = schoolId });
             }
             catch (Exception)
@@ -739,6 +739,9 @@ WHERE SchoolId = @SchoolId
                     continue;
                 }
 
+                // Suspended so that a released change from another computer is not recorded here
+                // as a local edit and sent straight back.
+                _syncTracker.Suspend();
                 try
                 {
                     // Each entry gets its own connection and transaction, so an entry that still
@@ -767,6 +770,10 @@ WHERE SchoolId = @SchoolId
                 {
                     // Still blocked — leave it parked and try again on a later cycle.
                     await ParkQuietlyAsync(log, ex.Message);
+                }
+                finally
+                {
+                    _syncTracker.Resume();
                 }
             }
         }
