@@ -2,8 +2,9 @@
  * Finds lessons whose timetable belongs to a class outside the lesson's teaching group, and moves
  * the movable ones to a timetable of the group's class. FindAsync loads a scheduling snapshot,
  * every entry and every timetable, then takes all misplaced lessons out of the snapshot. For each
- * lesson it picks a target and checks it with ScheduleRules. Each accepted placement is added back
- * to the snapshot so that later checks see it. PreviewAsync returns that list unchanged.
+ * lesson it picks a target and checks it with ScheduleRules. Each accepted placement, and each
+ * blocked lesson where it stays, is added back to the snapshot so that later checks see it.
+ * PreviewAsync returns that list unchanged.
  * RepairAsync rebuilds the list and rewrites only the TimetableId of each movable entry inside a
  * single transaction.
  */
@@ -171,6 +172,7 @@ public sealed class TimetableRepairService : ITimetableRepairService
                 {
                     Blocker = "Taught to several classes — move or remove it by hand."
                 });
+                snapshot.Add(new ScheduledLesson(entry.Id, entry.TimetableId, entry.TeachingGroupId, entry.DayOfWeek, entry.TimeSlotId, entry.TeacherId, entry.RoomId, IsMovable: true));
                 continue;
             }
 
@@ -195,6 +197,7 @@ public sealed class TimetableRepairService : ITimetableRepairService
                 {
                     Blocker = "That class has no timetable of this kind to move it to."
                 });
+                snapshot.Add(new ScheduledLesson(entry.Id, entry.TimetableId, entry.TeachingGroupId, entry.DayOfWeek, entry.TimeSlotId, entry.TeacherId, entry.RoomId, IsMovable: true));
                 continue;
             }
 
@@ -222,11 +225,11 @@ public sealed class TimetableRepairService : ITimetableRepairService
                 Blocker           = destinationCheck?.Message
             });
 
-            // This lesson is now spoken for too, so the next one's check sees it.
-            if (destinationCheck is null)
-                snapshot.Add(new ScheduledLesson(
+            // This lesson is now spoken for too, in its new or its old timetable, so the next one's
+            // check sees it.
+            snapshot.Add(new ScheduledLesson(
                     entry.Id,
-                    homeTimetable.Id,
+                    destinationCheck is null ? homeTimetable.Id : entry.TimetableId,
                     entry.TeachingGroupId,
                     entry.DayOfWeek,
                     entry.TimeSlotId,
