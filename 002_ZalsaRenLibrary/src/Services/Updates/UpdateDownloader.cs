@@ -182,7 +182,7 @@
                 await WriteAsync(response, partial, resumeFrom, manifest, progress, ct);
                 return Finish(partial, manifest, progress);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 // Rethrown so the caller sees cancellation rather than a failure; the partial file
                 // stays for a later resume.

@@ -75,7 +75,7 @@ public sealed class UpdateService : IUpdateService
             // Decide itself handles a null manifest, so there is no null check here.
             return Decide(UpdateManifest.FromJson(body), installed);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             // Rethrown so that cancellation reaches the caller instead of being reported as an
             // unreachable server.
