@@ -3,8 +3,8 @@
  */
 namespace ZalsaRen.Library.Models;
 
-/// Discriminator for a Timetable row (see #32).
-/// Lesson is the historical default — every existing row before #32 is a
+/// Discriminator for a Timetable row.
+/// Lesson is the historical default — every row from before this discriminator is a
 /// Lesson, so the column's default-zero is the safe value.
 ///
 /// The enum lives in its own file because it's referenced across the timetable

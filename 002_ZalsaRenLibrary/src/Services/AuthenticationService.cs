@@ -56,7 +56,7 @@ public class AuthenticationService : IAuthenticationService
     }
 
     /// <summary>
-    /// Whether a school is registered but not yet activated (issue #29).
+    /// Whether a school is registered but not yet activated.
     /// Lets sign-in tell a pending applicant to wait rather than report a
     /// generic failure. Swallows a lookup failure so a sign-in
     /// is never blocked by it.
@@ -135,7 +135,7 @@ public class AuthenticationService : IAuthenticationService
         }
         catch (InvalidOperationException ex)
         {
-            // Membership is what grants access to a school (issue #19).
+            // Membership is what grants access to a school.
             return AuthenticationResult.Failure(ex.Message);
         }
         user.Id = userId;
@@ -164,7 +164,7 @@ public class AuthenticationService : IAuthenticationService
             await _userRepo.InsertUserSchoolRoleAsync(userSchoolRole, request.SchoolId);
         }
 
-        // ID-scoped reload (issue #31): no whole-table scan.
+        // ID-scoped reload: no whole-table scan.
         var userSchools = await _userRepo.GetUserSchoolsAsync(userId);
         var roles = await _roleRepo.GetUserRolesForSchoolAsync(userId, request.SchoolId);
         var permissions = await _roleRepo.GetUserPermissionsForSchoolAsync(userId, request.SchoolId);
@@ -175,7 +175,7 @@ public class AuthenticationService : IAuthenticationService
 
     #endregion
 
-    #region Register School (issue #29)
+    #region Register School
 
     /// <summary>
     /// Registers a new school together with its own administrator account.
@@ -345,7 +345,7 @@ public class AuthenticationService : IAuthenticationService
 
         var user = await _userRepo.GetUserByUserNameAsync(userName);
 
-        // Email is its own lookup, used when no username matches (issue #30).
+        // Email is its own lookup, used when no username matches.
         if (user == null && StaffUserName.IsEmail(userName))
         {
             var byEmail = await _userRepo.GetUsersByEmailAsync(userName);
@@ -371,11 +371,11 @@ public class AuthenticationService : IAuthenticationService
             return AuthenticationResult.Failure("Invalid username or password.");
 
         // Record the successful sign-in. Tracked, not required: a failure here
-        // must not stop anyone from working (issue #32).
+        // must not stop anyone from working.
         try { await _userRepo.TouchLastLoginAsync(user.Id); }
         catch (Exception) { /* Never let tracking block a login. */ }
 
-        // ID-scoped reload (issue #31).
+        // ID-scoped reload.
         var userSchools = (await _userRepo.GetUserSchoolsAsync(user.Id)).ToList();
 
         if (userSchools.Count == 0)
@@ -391,7 +391,7 @@ public class AuthenticationService : IAuthenticationService
         catch (InvalidOperationException ex)
         {
             // A school awaiting activation is reported as pending rather
-            // than as a failure (issue #29).
+            // than as a failure.
             if (await IsAwaitingActivationAsync(defaultSchool.SchoolId))
                 return AuthenticationResult.PendingActivation(user, defaultSchool.SchoolId, ex.Message);
 
@@ -435,7 +435,7 @@ public class AuthenticationService : IAuthenticationService
         if (request == null)
             throw new ArgumentNullException(nameof(request));
 
-        // The id comes from the caller, not from CurrentUser (issue #25).
+        // The id comes from the caller, not from CurrentUser.
         if (request.UserId <= 0)
             throw new ArgumentException("Invalid user ID.");
 

@@ -26,7 +26,7 @@ namespace ZalsaRen.Library.Services;
 /// M27 — seeds a client once from the document-shaped snapshot the server
 /// assembles, then leaves replay to repair it.
 ///
-/// The #95 driver populated every dependent first, so a full outage queued
+/// The earlier driver populated every dependent first, so a full outage queued
 /// nothing and left the client empty rather than merely stale. This copies the
 /// tenant's tables in dependency order, honouring the recorded watermark, so no
 /// change that landed while the stream ran is lost and a lost connection resumes

@@ -17,7 +17,7 @@ using ZalsaRen.Windows.Services;
 namespace ZalsaRen.Windows.Reporting.Hosting;
 
 /// <summary>
-/// Ties the outstanding-marks data (issue #375) to the <c>MarkReminderLetter</c> report type (#372): groups
+/// Ties the outstanding-marks data to the <c>MarkReminderLetter</c> report type: groups
 /// the rows by teacher into one letter each, then hands the set to the engine for preview or printing.
 /// </summary>
 public static class MarkReminderReports
@@ -104,8 +104,8 @@ public static class MarkReminderReports
     }
 
     /// <summary>
-    /// Opens a report type's design with a letter or two of sample data in the engine's preview
-    /// (issue #377), so an administrator can judge a design before making it the school's default. Nothing is
+    /// Opens a report type's design with a letter or two of sample data in the engine's preview,
+    /// so an administrator can judge a design before making it the school's default. Nothing is
     /// saved; the names are obviously fictitious.
     /// </summary>
     public static async Task PreviewSampleAsync(System.IServiceProvider services, string templatePath, string designName)

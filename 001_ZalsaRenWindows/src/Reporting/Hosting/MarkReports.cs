@@ -19,7 +19,7 @@ using ZalsaRen.Windows.Services;
 namespace ZalsaRen.Windows.Reporting.Hosting;
 
 /// <summary>
-/// Ties the three mark reports to the report engine (25.4.0, issue #389): groups the data for the page,
+/// Ties the three mark reports to the report engine (25.4.0): groups the data for the page,
 /// then hands it to the engine for preview or printing.
 /// </summary>
 public static class MarkReports
@@ -41,7 +41,7 @@ public static class MarkReports
 
     /// <summary>
     /// Maps each class and subject to the teacher(s) who teach it, so the reports can name who is
-    /// responsible (issue #255).
+    /// responsible.
     /// </summary>
     private static Dictionary<(long ClassId, long SubjectId), List<MarkCompletionTeacher>> IndexTeachers(
         IEnumerable<MarkCompletionTeacher> teachers)
@@ -165,7 +165,7 @@ public static class MarkReports
     }
 
     // Localized time: UI.Localize (the XAML extension) cannot run in code, but the shared
-    // ILocalizationService carries the same resources (issue #394), so the title is translated here.
+    // ILocalizationService carries the same resources, so the title is translated here.
 
     /// <summary>
     /// Composes the completion report in the shared print preview. Returns the number of rows printed,
@@ -237,7 +237,7 @@ public static class MarkReports
     }
 
     /// <summary>
-    /// Opens a report type's design with its document model stubbed in the engine's preview (issue #377), so an
+    /// Opens a report type's design with its document model stubbed in the engine's preview, so an
     /// administrator can judge a design before making it the school's default. Nothing is saved; the names are
     /// obviously fictitious.
     /// </summary>

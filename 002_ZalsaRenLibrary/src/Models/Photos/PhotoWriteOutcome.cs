@@ -4,7 +4,7 @@
 namespace ZalsaRen.Library.Models.Photos;
 
 /// <summary>
-/// What happened when a photo was cached (see #31). Callers use this to
+/// What happened when a photo was cached. Callers use this to
 /// decide whether anything observable changed, so that a no-op rescan
 /// doesn't reopen the startup banner every restart and spuriously
 /// invalidate the crop cache.

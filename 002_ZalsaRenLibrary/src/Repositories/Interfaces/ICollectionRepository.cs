@@ -13,10 +13,10 @@ public interface ICollectionRepository
 {
     Task<List<Models.Collection>> GetCollectionsBySchoolAsync(long schoolId, long academicYearId);
 
-    /// <summary>The Student Collection List (see #25).</summary>
+    /// <summary>The Student Collection List.</summary>
     Task<List<Models.Collection>> GetStudentCollectionsBySchoolAsync(long schoolId, long academicYearId);
 
-    // Receipt assembly (see #23).
+    // Receipt assembly.
     Task<Models.DTOs.ReceiptHeaderDto> GetReceiptHeaderAsync(long schoolId, long receiptNumber, long academicYearId);
     Task<List<Models.DTOs.ReceiptLineDto>> GetReceiptLinesAsync(long schoolId, long receiptNumber, long academicYearId);
     /// <summary>

@@ -22,7 +22,7 @@ public interface ICourseEnrollmentRepository
     /// <summary>
     /// Mark-book ledger summaries for every student with at least one
     /// CourseEnrollment in the year, across all classes. Backs the
-    /// "course-entered students by class" view — see #21.
+    /// "course-entered students by class" view.
     /// </summary>
     Task<List<Models.DTOs.EnrolledStudentSummaryDto>> GetEnrolledStudentSummariesAsync(long schoolId, long academicYearId);
 
@@ -48,11 +48,11 @@ public interface ICourseEnrollmentRepository
     Task<int> BatchDeleteAsync(long schoolId, List<long> enrollmentIds);
 
     /// <summary>Students + their existing marks for one class/subject across the
-    /// requested exams (see #20).</summary>
+    /// requested exams.</summary>
     Task<List<Models.DTOs.MarkEntryStudentRowDto>> GetMarkEntryRowsAsync(
         long schoolId, long academicYearId, long classId, long subjectId, IReadOnlyList<long> examIds);
 
-    /// <summary>Mark-sheet tallies for the review screen (see #23).</summary>
+    /// <summary>Mark-sheet tallies for the review screen.</summary>
     Task<List<Models.DTOs.MarkSheetTallyDto>> GetMarkSheetTalliesAsync(long schoolId, long academicYearId);
 
     /// <summary>

@@ -16,7 +16,7 @@ public interface IExamRegistrationRepository
 
     /// <summary>A class's exam registrations for the picker on the Exam Access
     /// form — joined with the supervisor's display info (title + name)
-    /// rather than returning bare FK ids the combo couldn't display. See #23.</summary>
+    /// rather than returning bare FK ids the combo couldn't display.</summary>
     Task<List<Models.DTOs.ExamPickerItem>> GetExamPickerItemsAsync(long schoolId, long classId);
     Task<long> InsertExamRegistrationAsync(long schoolId, Models.ExamRegistration reg);
     Task<bool> UpdateExamRegistrationAsync(long schoolId, Models.ExamRegistration reg);

@@ -41,10 +41,10 @@ public sealed record PersonnelSummary(
 #pragma warning restore MA0048
 
 /// <summary>
-/// The pure, platform-neutral logic behind a payroll module's personnel report
-/// (#808): the portfolio filter, the summary arithmetic, and the privacy mask.
+/// The pure, platform-neutral logic behind a payroll module's personnel report:
+/// the portfolio filter, the summary arithmetic, and the privacy mask.
 /// No framework types cross the boundary, so the kernel is unit-testable
-/// without a database (#217).
+/// without a database.
 /// </summary>
 /// <remarks>
 /// The report reads a <em>set</em> of payroll periods — one period shows one
@@ -61,7 +61,7 @@ public static class PersonnelReportCalculator
     /// largest outstanding balance, then name — the staff who most need
     /// attention surface first.
     /// </summary>
-    /// <param name="periodId">When given, keep only that period's entries (account scoping, #694).</param>
+    /// <param name="periodId">When given, keep only that period's entries (account scoping).</param>
     /// <param name="search">A case-insensitive substring over name, department, grade and bank.</param>
     /// <param name="state">The payment-state band the planner is isolating.</param>
     public static List<PayrollPersonnelRowDto> Filter(
@@ -142,7 +142,7 @@ public static class PersonnelReportCalculator
     }
 
     /// <summary>
-    /// Mask a bank account for display (#693 privacy discipline) — the last
+    /// Mask a bank account for display (privacy discipline) — the last
     /// four digits only, so a produced report never spills a full account
     /// number. Empty when there is no account to mask.
     /// </summary>

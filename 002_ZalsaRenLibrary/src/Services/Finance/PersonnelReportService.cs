@@ -11,10 +11,10 @@ using ZalsaRen.Library.Models.Payroll;
 namespace ZalsaRen.Library.Services.Finance;
 
 /// <summary>
-/// Read-only assembly of the payroll module's personnel report and payslips
-/// (#808). The repositories only expose single-period and single-entry reads,
+/// Read-only assembly of the payroll module's personnel report and payslips.
+/// The repositories only expose single-period and single-entry reads,
 /// so the report gathers across the discovered period set concurrently over
-/// the materialised per-call connections (#203).
+/// the materialised per-call connections.
 /// </summary>
 public sealed class PersonnelReportService : IPersonnelReportService
 {
@@ -45,7 +45,7 @@ public sealed class PersonnelReportService : IPersonnelReportService
         }
 
         // The estate spans every period the school has run; the range query
-        // gathers it in one materialised connection per table (#203) rather
+        // gathers it in one materialised connection per table rather
         // than one connection per period.
         var first = periods.Min(p => Key(p));
         var last = periods.Max(p => Key(p));

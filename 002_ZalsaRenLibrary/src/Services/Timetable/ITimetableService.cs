@@ -14,10 +14,10 @@ namespace ZalsaRen.Library.Services.Timetable;
 /// The class-driven generation step
 /// is covered by <see cref="ClassTimetableGenerationResult"/> /
 /// <c>GenerateClassTimetablesAsync</c>; duplicate filtering is PER OWNER (class ids or
-/// teacher ids — never one conflated reference), as review finding 8 requires.
+/// teacher ids — never one conflated reference).
 ///
 /// <para><c>CreatedBy</c> (stored audit attribution) — every timetable-creating entry point
-/// accepts it (finding #142): <see cref="CloneAsync"/> passes <c>createdBy</c>
+/// accepts it: <see cref="CloneAsync"/> passes <c>createdBy</c>
 /// explicitly and <see cref="GenerateClassTimetablesAsync"/> reads <c>CurrentUserService.UserId</c>
 /// at flow start.</para>
 /// </summary>
