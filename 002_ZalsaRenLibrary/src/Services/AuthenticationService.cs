@@ -9,7 +9,7 @@ namespace ZalsaRen.Library.Services;
 /// <summary>
 /// Authentication and session management.
 ///
-/// Phase 7 made this the single place that knows about the tenant: a
+/// This is the single place that knows about the tenant: a
 /// successful sign-in initialises the <see cref="ISchoolContext"/> from the
 /// user's default school, and every permission question is asked against
 /// that school.
@@ -533,7 +533,7 @@ public class AuthenticationService : IAuthenticationService
 
     #endregion
 
-    #region Tenant resolution (Phase 7)
+    #region Tenant resolution
 
     /// <summary>
     /// Switches the authenticated user to a different school:

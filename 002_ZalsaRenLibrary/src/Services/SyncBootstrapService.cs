@@ -23,7 +23,7 @@ using ZalsaRen.Library.Models;
 namespace ZalsaRen.Library.Services;
 
 /// <summary>
-/// M27 — seeds a client once from the document-shaped snapshot the server
+/// Seeds a client once from the document-shaped snapshot the server
 /// assembles, then leaves replay to repair it.
 ///
 /// The earlier driver populated every dependent first, so a full outage queued
@@ -616,7 +616,7 @@ public sealed class SyncBootstrapService
     }
 
     /// <summary>
-    /// M33: the snapshot is authoritative. It carries the server's rows already at
+    /// The snapshot is authoritative. It carries the server's rows already at
     /// their allocated ids, and the server database keeps no allocator at all, so
     /// the watermark stream is always empty on the side that serves a snapshot. An
     /// empty allocator then restarted every lane at its base and the first locking

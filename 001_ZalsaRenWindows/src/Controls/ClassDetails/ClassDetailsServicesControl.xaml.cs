@@ -7,7 +7,7 @@ using System.Windows.Controls;
 namespace ZalsaRen.Windows.Controls.ClassDetails;
 
 /// <summary>
-/// Code-behind for ClassDetailsServicesControl (Student Services tab — Phase 3.6).
+/// Code-behind for ClassDetailsServicesControl (Student Services tab).
 /// </summary>
 public partial class ClassDetailsServicesControl : UserControl
 {

@@ -166,7 +166,7 @@ public EmployeeFormViewModel (
             p => PrintSlipsAsync(p is IssuedCredentialVm c ? new[] { c } : Array.Empty<IssuedCredentialVm>()),
             p => p is IssuedCredentialVm && !IsBusy);
 
-        // RF-08: Retranslate labels when language changes
+        // Retranslate labels when language changes
         _localization.LanguageChanged += (_, _) =>
         {
             OnPropertyChanged(nameof(WindowTitle));

@@ -2,7 +2,7 @@ using ZalsaRen.Library.Models.Payroll;
 
 namespace ZalsaRen.Library.Services.Payroll;
 
-/// <summary>Generation of one school's payroll — the pure calculation wired to its stores (slice S3.2). One
+/// <summary>Generation of one school's payroll — the pure calculation wired to its stores. One
 /// run per school at a time, and an approved period is never touched: a re-run re-derives only what is still
 /// a draft, saving a row that already exists rather than deleting it, because deleting a row that has already
 /// been synced as deleted would be rejected by the server (and a delete is only a suggestion anyway — the

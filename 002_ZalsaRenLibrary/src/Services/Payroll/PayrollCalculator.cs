@@ -27,12 +27,11 @@ public static class PayrollCalculator
     /// Base name for a recovery line the calculator emits for a
     /// due advance. Bare — it doubles as the stable grouping
     /// key the UI uses to constrain how many cash advances an
-    /// employee keeps in a period (PRODUCT.md §5.12.1). Loans
+    /// employee keeps in a period. Loans
     /// carry a "Loan Recovery" variant so the ledger narration
     /// can reflect the allowance kind; the UI groups by this
     /// base so a loan and a cash advance never both apply — a
-    /// rule owned by the constraint, not by the spelling
-    /// (PRODUCT.md §3.7.1).
+    /// rule owned by the constraint, not by the spelling.
     /// </summary>
     public const string AdvanceRecoveryLineName = "Salary Advance Recovery";
 
@@ -62,7 +61,7 @@ public static class PayrollCalculator
     /// applied — so component order decides what they are computed on.
     ///
     /// Advance recovery is computed LAST — against the gross AFTER
-    /// every other component has applied (PRODUCT.md §5.12.4). An
+    /// every other component has applied. An
     /// advance is repaid out of take-home; if other recurring
     /// deductions have already taken what the member is owed, only
     /// the remainder funds the repayment, and the advance stays
@@ -118,7 +117,7 @@ public static class PayrollCalculator
             long amount = c.CalculationMethod switch
             {
                 "PercentOfBase"  => (long)(baseAmount * c.EffectiveValue / 100.0),
-                // v1.21.0 (PRODUCT.md §5.12.2): Percent of Gross is
+                // v1.21.0: Percent of Gross is
                 // SEQUENTIAL — it resolves against the running gross,
                 // which counts only the earnings already applied
                 // (gross running-sum starts at base and only ever
@@ -160,7 +159,7 @@ public static class PayrollCalculator
         // deduction, so it reads net from the running amount as it is
         // reduced across recoveries — against the gross AFTER every
         // recurring component has applied, capped at what remains so
-        // recoveries never drive net below zero (PRODUCT.md §5.12.4).
+        // recoveries never drive net below zero.
         // Advances are taken oldest first; each recovered advance gets
         // its own line and the recovery accumulates into the deduction
         // total. Once nothing remains the loop stops. The unapplied

@@ -52,7 +52,7 @@ public sealed record PayrollPayoutResult(
 }
 
 /// <summary>
-/// Settlement readiness for a period (PRODUCT.md §5.4.5).
+/// Settlement readiness for a period.
 ///
 /// The settle action is gated on <c>Settled</c>, and
 /// <c>Unsettled</c> names exactly who is outstanding — the

@@ -3,9 +3,9 @@ using System.Threading.Tasks;
 namespace ZalsaRen.Library.Services.Platform;
 
 /// <summary>
-/// Platform-admin sign-in and password change (slice S6.2/§10.8 of the online-service plan) — the usual
+/// Platform-admin sign-in and password change — the usual
 /// admin-session seam, over the server's own <c>PlatformAdmins</c> account rather than any school's.
-/// Sessions are pure cache state (SM1 §3), so this service has no "sign out" and nothing to persist: a
+/// Sessions are pure cache state, so this service has no "sign out" and nothing to persist: a
 /// successful <see cref="SignInAsync"/> or <see cref="ChangePasswordAsync"/> simply means the platform
 /// admin's panel may open or stay open.
 /// </summary>
@@ -13,7 +13,7 @@ public interface IPlatformAdminAuthenticationService
 {
     /// <summary>Verifies a platform-admin's user-name and password against the server. Returns a failure
     /// result with a localized message on bad input, a wrong credential, or an unreachable server
-    /// (SM1 §6 buckets — <see cref="PlatformAuthMessages.StoreUnavailable"/> rather than a raw exception message).</summary>
+    /// (<see cref="PlatformAuthMessages.StoreUnavailable"/> rather than a raw exception message).</summary>
     Task<PlatformSignInResult> SignInAsync(string userName, string password);
 
     /// <summary>Changes a platform-admin's own password (<c>POST /api/v1/platform/auth/change-password</c>).

@@ -4,8 +4,8 @@ using ZalsaRen.Library.Models.DTOs.Platform;
 
 namespace ZalsaRen.Library.Services.Platform;
 
-/// <summary>Mints new passwords for users of a server the admin connects to (slice S6.lim of the online-service
-/// plan). It is the one platform call that produces something worth copying — a temporary password the admin
+/// <summary>Mints new passwords for users of a server the admin connects to.
+/// It is the one platform call that produces something worth copying — a temporary password the admin
 /// must hand over before it goes stale.</summary>
 public interface IPlatformPasswordResetService
 {

@@ -3,13 +3,13 @@ using ZalsaRen.Library.Models.DTOs.Platform;
 
 namespace ZalsaRen.Library.Services.Platform;
 
-/// <summary>Provisioning actions against any school, over one platform admin's connection (slice S6.3, §10.8
-/// of the online-service plan). Backs the lifecycle buttons of the school editor, the activation key's own
+/// <summary>Provisioning actions against any school, over one platform admin's connection.
+/// Backs the lifecycle buttons of the school editor, the activation key's own
 /// validation in particular: <see cref="ActivateAsync"/> runs it server-side and returns ITS warnings (a bad
 /// key, a year already in use), because a key the local store mightn't carry is exactly what that validation
 /// exists to catch. Fixing everything else about a school
 /// goes through the store directly under <c>SchoolOwned</c> replication, to be uploaded by the school's own
-/// offline client — the server never edits a school's own name or usernames (plan §3.1, §9.7).</summary>
+/// offline client — the server never edits a school's own name or usernames.</summary>
 public interface IPlatformProvisioningService
 {
     /// <summary>Records a school as provisioned in this platform — the activation key has already been
@@ -25,34 +25,34 @@ public interface IPlatformProvisioningService
     /// credentials at the school. What refuses a suspended school is
     /// <see cref="ZalsaRen.Library.Services.Licensing.ILicenseValidationService.ValidateActivationAsync"/>
     /// (which refuses anything but a live school) and nothing on this server; the school itself discovers
-    /// the change at its next successful check-in (plan §16.3, §16.5).</summary>
+    /// the change at its next successful check-in.</summary>
     Task<PlatformActionResult> SuspendAsync(long schoolId, long actorId, string ip);
 
-    /// <summary>Sets and corrects what a school itself does not own (plan §16.2) — its contact, address and
+    /// <summary>Sets and corrects what a school itself does not own — its contact, address and
     /// year cycle, which it has no user at the school to enter. The school's name, education level, country,
     /// region, city, logo and current year are not this call's to rewrite, and are left as they are. Replaces
     /// the whole snapshot — see <see cref="IPlatformStoreGateway.UpdateSchoolDetailsAsync"/>.</summary>
     Task<PlatformActionResult> UpdateSchoolDetailsAsync(long schoolId, SchoolDetailsEdit details, long actorId, string ip);
 
     /// <summary>Records that a logo finished uploading to its file store — the bytes themselves do not come
-    /// through here. A blank <paramref name="fileName"/> clears the reference (plan §15.2).</summary>
+    /// through here. A blank <paramref name="fileName"/> clears the reference.</summary>
     Task<PlatformActionResult> UpdateSchoolLogoAsync(long schoolId, string fileName, long actorId, string ip);
 
     /// <summary>Deletes a school and everything under it. Both refusals the store gives are reported in the
     /// operator's terms: a typed code that does not spell the school's own is <c>DeleteCodeMismatch</c>, and a
     /// school with registered devices is <c>DeleteHasDevices</c> — the operator revokes or replaces the
-    /// machines first (plan §29.3).</summary>
+    /// machines first.</summary>
     Task<PlatformActionResult> DeleteSchoolAsync(long schoolId, string confirmSchoolCode, long actorId, string ip);
 
-    /// <summary>Lets the school download the bytes of the database snapshot it uploaded (plan §15.3.5) and
+    /// <summary>Lets the school download the bytes of the database snapshot it uploaded and
     /// restore — or withdraws that.</summary>
     Task<PlatformActionResult> SetSyncApprovalAsync(long schoolId, bool approved, long actorId, string ip);
 
-    /// <summary>Locks or unlocks a device without deleting its row (plan §15.5): a lost machine stops
+    /// <summary>Locks or unlocks a device without deleting its row: a lost machine stops
     /// authenticating at once, but its history and codes stay on the list.</summary>
     Task<PlatformActionResult> SetDeviceRevocationAsync(long schoolId, string deviceId, bool revoked, long actorId, string ip);
 
     /// <summary>Moves a registration to a device's replacement id and carries what was recorded against the old
-    /// id into the new one, then removes the old id (plan §15.3.7).</summary>
+    /// id into the new one, then removes the old id.</summary>
     Task<PlatformActionResult> ReplaceDeviceAsync(long schoolId, string oldDeviceId, string newDeviceId, long actorId, string ip);
 }

@@ -8,7 +8,7 @@ namespace ZalsaRen.Library.Services.Platform;
 
 /// <summary>Message keys for what the platform administration surface shows on a fixed label or needs to
 /// match in order to react — never for the platform's own strings, which come back as the server sent them
-/// (SM1 §12). Results carrying them come back as <see cref="PlatformActionResult"/>.</summary>
+/// Results carrying them come back as <see cref="PlatformActionResult"/>.</summary>
 public static class PlatformMessages
 {
     /// <summary>
@@ -81,7 +81,7 @@ public static class PlatformMessages
 
     public const string SchoolDeleted = "Admin.Result.SchoolDeleted";
 
-    /// <summary>The typed code did not spell the school's own code (plan §29.3).</summary>
+    /// <summary>The typed code did not spell the school's own code.</summary>
     public const string DeleteCodeMismatch = "Admin.Result.DeleteCodeMismatch";
 
     /// <summary>The school still has registered machines; the operator acts on those first.</summary>

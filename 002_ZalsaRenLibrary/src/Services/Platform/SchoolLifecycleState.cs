@@ -8,8 +8,8 @@ using ZalsaRen.Library.Models;
 namespace ZalsaRen.Library.Services.Platform;
 
 /// <summary>
-/// A school's lifecycle reduced to one value (plan 2026-07-08 slice 3, §10.8 of
-/// the online-service plan). Two observations the platform database carries are what decide it — the school's
+/// A school's lifecycle reduced to one value.
+/// Two observations the platform database carries are what decide it — the school's
 /// status, and whether its management identity still has memberships under its current year — because those are
 /// the two things the platform administration surface acts on.
 ///
@@ -22,7 +22,7 @@ public enum SchoolLifecycleState
     AwaitingActivation,
 
     /// <summary>Every credential and management write stops at once, the school sees the change at its
-    /// next check-in (plan §16.3, §16.5). Mirrors are kept.</summary>
+    /// next check-in. Mirrors are kept.</summary>
     Suspended,
 
     /// <summary>Registered but its memberships are gone — the one state with anything wrong to show. The

@@ -10,11 +10,11 @@ namespace ZalsaRen.Library.Services.Preferences;
 /// <summary>
 /// What the user is being shown — initialised once at startup and kept current by
 /// <see cref="ILiveSettingsNotifier"/>, read from render code through <see cref="IsOn"/> /
-/// <see cref="IsHidden"/> / <see cref="Mask"/> (plan 2026-07-09, slice 2).
+/// <see cref="IsHidden"/> / <see cref="Mask"/>.
 ///
 /// The school sets the policy (<see cref="SchoolSettingKeys.HiddenSummaryGroups"/>) and the user holds a
 /// preference of their own (<see cref="UserPreferenceKeys.HideAmounts"/>, defaulting shown). Either
-/// one hides — the user cannot switch hiding back off, only on (plan §3).
+/// one hides — the user cannot switch hiding back off, only on.
 ///
 /// <para><see cref="Changed"/> fires after the values move, on whatever thread the notification arrived on —
 /// synchronous, because a subscriber hides a button rather than doing work, the same contract as

@@ -6,14 +6,14 @@ namespace ZalsaRen.Library.Services.Preferences;
 
 /// <summary>
 /// The names the school's authoritative settings are stored under — one named place, not strings
-/// scattered through MAUI and the server (plan 2026-07-08 §7 slice 3), the same role
+/// scattered through MAUI and the server, the same role
 /// <see cref="UserPreferenceKeys"/> plays for a user's own settings.
 /// </summary>
 public static class SchoolSettingKeys
 {
     /// <summary>Which <see cref="SummaryGroup"/>s the school covers, as a comma-separated run of invariant
     /// names, e.g. <c>"Money,Students,Staff"</c>. Absent, the school covers none — the empty set, not
-    /// every group (plan 2026-07-09 §4.6).</summary>
+    /// every group.</summary>
     public const string HiddenSummaryGroups = "HiddenSummaryGroups";
 
     /// <summary>

@@ -2,7 +2,7 @@ namespace ZalsaRen.Library.Services.Preferences;
 
 /// <summary>
 /// The names a user's own settings are stored under — one named place, not strings scattered through MAUI
-/// and the server (plan 2026-07-08 §7 slice 3, the same naming rule <see cref="IUserDataCachePaths.LastAppUuidKey"/>
+/// and the server (the same naming rule <see cref="IUserDataCachePaths.LastAppUuidKey"/>
 /// follows for cache files): the store's key column is free text, and a typo'd key is a preference that
 /// silently reads as its default forever.
 /// </summary>

@@ -5,7 +5,7 @@ namespace ZalsaRen.Library.Services.ReportCard;
 /// <summary>
 /// Report-card read operations. Each screen gets its own DTO
 /// shaped to what it shows, and the service does the joins/grouping in one query rather than
-/// N+1 round trips (C1 §4.2).
+/// N+1 round trips.
 /// </summary>
 public interface IReportCardService
 {

@@ -8,7 +8,7 @@ namespace ZalsaRen.Library.Services.StudentImport;
 
 /// <summary>One sheet of the import template, as read back for the form — column names exactly
 /// as written (withheld marks keep their stored name), every data row with its native
-/// cells, and the title-block lines the old tab never had (v2.md §21.8).</summary>
+/// cells, and the title-block lines the old tab never had.</summary>
 public sealed partial class StudentTemplateSheet
 {
     public StudentTemplateSheet() { }

@@ -5,13 +5,12 @@ namespace ZalsaRen.Library.Services.SubjectImport;
 
 /// <summary>
 /// Subject-catalog population from the embedded catalog.
-/// No server usage (v2.md §5.6): the catalog is a bundled embedded resource (§2.1.5/§16.4) — and
-/// writes no <c>SubjectChangeLog</c>, because the log is populated by MAUI's instruction cycles only
-/// (v2.md §14 D3).
+/// No server usage: the catalog is a bundled embedded resource — and
+/// writes no <c>SubjectChangeLog</c>, because the log is populated by MAUI's instruction cycles only.
 /// </summary>
 public interface ISubjectImportService
 {
-    /// <summary>The embedded catalog, parsed with the version-tolerant contract (v2.md §5.6)
+    /// <summary>The embedded catalog, parsed with the version-tolerant contract
     /// — the seed button lists exactly these sheets for selection.</summary>
     Task<List<SampleSubjectSheet>> LoadCatalogAsync(long schoolId);
 
@@ -20,6 +19,6 @@ public interface ISubjectImportService
     Task<HashSet<string>> GetExistingSubjectCodesAsync(long schoolId);
 
     /// <summary>Inserts the selected rows missing by subject code inside one transaction,
-    /// with newly created categories and levels minted portable BEFORE the transaction (v2.md §5.6).</summary>
+    /// with newly created categories and levels minted portable BEFORE the transaction.</summary>
     Task<SubjectImportResult> ImportAsync(long schoolId, List<SubjectImportSelection> selections);
 }

@@ -3,12 +3,12 @@ using ZalsaRen.Library.Models;
 namespace ZalsaRen.Library.Services.Timetable;
 
 /// <summary>One clash found while checking a timetable entry, in its display shape — the
-/// languages catalog §12's teacher conflict list (teacher, class, day, slot, and the
-/// catalog-English) plus the candidate's own day/slot (v2.md §18.5).
+/// languages catalog's teacher conflict list (teacher, class, day, slot, and the
+/// catalog-English) plus the candidate's own day/slot.
 ///
 /// <para><see cref="Message"/> is English-only and for logs/tests, not the UI: MAUI catalogs
 /// the fragment per <see cref="Kind"/> and composes its own locale-aware sentence from
-/// the other fields (v2.md §16.4, §25: text lives in MAUI).</para>
+/// the other fields (text lives in MAUI).</para>
 ///
 /// <para><see cref="TeachingGroupId"/> is the affected group and <see cref="ClassId"/> its first
 /// member class.</para>

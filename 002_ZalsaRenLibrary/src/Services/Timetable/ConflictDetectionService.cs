@@ -24,7 +24,7 @@ namespace ZalsaRen.Library.Services.Timetable;
 /// The availability/conflict half of what the old shared presenter carried in one
 /// class — it computed a busy/suggestion-list/conflict map in parallel with the timetable view's own
 /// one, two computations that were easy to drift apart, so this service centralizes availability
-/// semantics (v2.md §19.4) and one other class renders the grid (<c>TimetableView</c>) and consumes
+/// semantics and one other class renders the grid (<c>TimetableView</c>) and consumes
 /// the results here.
 /// </summary>
 public interface IConflictDetectionService
@@ -50,10 +50,10 @@ public interface IConflictDetectionService
 public enum ConflictKind
 {
     TeacherDoubleBooked,
-    /// <summary>Overlapping normal entries whose groups share at least one class (v2.md §18.5 rule 4).</summary>
+    /// <summary>Overlapping normal entries whose groups share at least one class.</summary>
     GroupDoubleBooked,
     /// <summary>Entries on teaching groups that would put one student in two rooms at once — the old
-    /// form's "A student in two rooms at once" (v2.md §18.5).</summary>
+    /// form's "A student in two rooms at once".</summary>
     UnderlyingClassDoubleBooked,
     /// <summary>A specialist room (<see cref="TimetableEntry.RoomResourceId"/>) booked for two entries at once.</summary>
     RoomDoubleBooked,
@@ -64,12 +64,12 @@ public enum ConflictKind
     InvalidSlot,
     /// <summary>A personal entry missing its group, or a normal entry with no classes
     /// at all — saving it would create either an unrenderable entry or one that conflicts with
-    /// nothing (v2.md §18.5 rule 9).</summary>
+    /// nothing.</summary>
     InvalidGroup,
     /// <summary>A group with no links to this timetable's class (an explicit foreign-key
-    /// preflight failure the old form blocked as its own category, v2.md §18.5 rule 10).</summary>
+    /// preflight failure the old form blocked as its own category).</summary>
     GroupNotOnThisClassTimetable,
-    /// <summary>A §18.5 #20 pedagogical rule (v2.md) reported by a soft constraint rule.</summary>
+    /// <summary>A pedagogical rule reported by a soft constraint rule.</summary>
     SoftRule,
     /// <summary>The entry, or its timetable, is locked against edits.</summary>
     LockedEntry,

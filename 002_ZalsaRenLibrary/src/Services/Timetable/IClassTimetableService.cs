@@ -15,10 +15,10 @@ public sealed record SaveEntryResult(
     bool Success,
     long EntryId,
     IReadOnlyList<Conflict> Conflicts,
-    /// <summary>Phase B§B.7: number of classes the entry was placed in. 1 for a
+    /// <summary>Number of classes the entry was placed in. 1 for a
     /// non-shared save; 2+ for a shared save (primary + auto-mirrors).</summary>
     int JointClassCount = 1,
-    /// <summary>Phase B§B.7: per-mirror skip-reasons from the atomic shared-save
+    /// <summary>Per-mirror skip-reasons from the atomic shared-save
     /// transaction. Empty unless <see cref="JointClassCount"/> &gt; 1. Each string
     /// names the class the mirror WOULD have served + the reason it was skipped
     /// (e.g. "Class 7B skipped: teacher_busy").</summary>

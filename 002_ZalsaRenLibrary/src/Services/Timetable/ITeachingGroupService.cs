@@ -9,14 +9,14 @@ using ZalsaRen.Library.Repositories;
 namespace ZalsaRen.Library.Services.Timetable;
 
 /// <summary>
-/// The module's most important user concept (v2.md §18.1) — the one correct replacement for
+/// The module's most important user concept — the one correct replacement for
 /// "return the first subject teaching of ClassSubjectID". Grouping is over
 /// <see cref="ISubjectTeachingRepository"/>'s <c>TeachingGroupId</c>, populated by whichever data
-/// path tags a subject as a teaching group (v2.md §18.1).
+/// path tags a subject as a teaching group.
 ///
-/// <para>No synchronization here (§9.2/§10.5) — a group and its member links spanning children
+/// <para>No synchronization here — a group and its member links spanning children
 /// would need to travel together, and <see cref="TeachingGroup.Description"/> is free
-/// text (v2.md §14). Read warnings go to <see cref="IDiagnosticLogger"/> directly rather than
+/// text. Read warnings go to <see cref="IDiagnosticLogger"/> directly rather than
 /// requiring a logging service.</para>
 /// </summary>
 public interface ITeachingGroupService
@@ -29,7 +29,7 @@ public interface ITeachingGroupService
 
     /// <summary>
     /// Creates a group. If <paramref name="memberClassIds"/> is supplied, also inserts one
-    /// <see cref="TeachingGroupMember"/> per class atomically (v2.md §14 D6).
+    /// <see cref="TeachingGroupMember"/> per class atomically.
     /// </summary>
     Task<long> CreateAsync(long schoolId, TeachingGroup group, IEnumerable<long>? memberClassIds = null);
 

@@ -59,7 +59,7 @@ public interface ITimetableService
     Task<long> CloneAsync(long schoolId, long sourceTimetableId, string newName, long? createdBy);
 
     /// <summary>
-    /// The generation loop (v2.md §17.7): creates the period's class
+    /// The generation loop: creates the period's class
     /// timetables with their class links, silently skips
     /// classes (or sessions) already covered per owner bucket, and the result names
     /// what was created.

@@ -10,7 +10,7 @@ namespace ZalsaRen.Library.Services.Timetable;
 
 /// <summary>
 /// The "which slot can I choose?" half of booking, against the same persisted data
-/// <see cref="IConflictDetectionService"/> reads (v2.md §18.5), scoped to one timetable at a time.
+/// <see cref="IConflictDetectionService"/> reads, scoped to one timetable at a time.
 /// </summary>
 public interface ITimetableSuggestionService
 {
@@ -21,7 +21,7 @@ public interface ITimetableSuggestionService
         int desiredDayOfWeek, long desiredTimeSlotId, int maxResults = 5, CancellationToken ct = default);
 
     /// <summary>The same question against a caller-supplied snapshot — the scheduler's own pass
-    /// (plan 2026-07-09 §4.10.7) asks the same per group this shape asks, and loading reference data it
+    /// asks the same per group this shape asks, and loading reference data it
     /// already holds for every group is what the batched caller is over.</summary>
     Task<IReadOnlyList<SlotSuggestion>> SuggestSlotsAsync(
         long schoolId, long timetableId, long teachingGroupId, long? teacherId, long? roomId,

@@ -3,7 +3,7 @@ namespace ZalsaRen.Library.Services.Timetable;
 /// <summary>
 /// An entry sitting on a timetable its own data says it should not be on --
 /// the empirical signature of a blanket DataShare PC.Timetable.id renumber.
-/// A record because the repair service reports sets of these (docs §2.3, §11.2).
+/// A record because the repair service reports sets of these.
 /// </summary>
 public sealed record MisplacedLesson(
     long EntryId,

@@ -1,6 +1,6 @@
 namespace ZalsaRen.Library.Services.Timetable;
 
-/// <summary>Outcome of diagnosing a DataShare restore (docs §2.3, §7.3).</summary>
+/// <summary>Outcome of diagnosing a DataShare restore.</summary>
 public sealed record RepairPreview(IReadOnlyList<MisplacedLesson> Misplaced)
 {
     /// <summary>Lessons with an empty target slot -- safe to move.</summary>

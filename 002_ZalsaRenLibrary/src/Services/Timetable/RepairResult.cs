@@ -1,6 +1,6 @@
 namespace ZalsaRen.Library.Services.Timetable;
 
 /// <summary>
-/// Outcome of <see cref="TimetableRepairService.Apply"/> (docs §7.3 reporting).
+/// Outcome of <see cref="TimetableRepairService.Apply"/>.
 /// </summary>
 public sealed record RepairResult(int Moved, IReadOnlyList<MisplacedLesson> NeedsAttention);

@@ -6,7 +6,7 @@ namespace ZalsaRen.Library.Services.Timetable.Scheduling;
 
 /// <summary>
 /// Loads the tables one detection pass reads and the solver plans against, once each and without the
-/// navigation views, which re-read a further table per row on this provider (F6, plan 2026-07-09 §7.5).
+/// navigation views, which re-read a further table per row on this provider.
 /// Both <see cref="IConflictDetectionService"/> and <see cref="ITimetableGenerationService"/> are thin over it.
 /// </summary>
 public interface ISchedulingSnapshotLoader
