@@ -1,5 +1,5 @@
 /*
- * Desktop jobs W79-W85 (Academic reports): the results broadsheet and the mark-completion reports,
+ * Desktop jobs (Academic reports): the results broadsheet and the mark-completion reports,
  * the report-card summary and printing, teacher timetables and transcripts. Each test gathers what
  * the page's view model gathers and hands to its report; the rendering is the report jobs' part.
  */
@@ -19,7 +19,7 @@ namespace ZalsaRen.Tests.Desktop;
 
 public class AcademicReportTests
 {
-    [Fact] // W79, W80
+    [Fact]
     public async Task ResultsPage_PicksTheTermAndExam_ShowsTheExamsBroadsheet_AndItsDeadline()
     {
         using var db = new LocalSchool().WithClass().WithMarks(16, 10, 8, 14);
@@ -44,7 +44,7 @@ public class AcademicReportTests
         Assert.Equal(closes, Assert.Single(await deadlines.GetDeadlinesAsync(1, [exam.Id])).ClosesAt);
     }
 
-    [Fact] // W81
+    [Fact]
     public async Task MarkCompletionReports_StopOnAnEmptyScope_AndListWhatEachTeacherOwes()
     {
         using var empty = new LocalSchool().WithClass();
@@ -64,7 +64,7 @@ public class AcademicReportTests
         Assert.Equal((1, 0, 2, 1), (progress.Groups, progress.Done, progress.Expected, progress.Entered));
     }
 
-    [Fact] // W82, W83
+    [Fact]
     public async Task ReportCards_RankTheWholeYear_AndPrintACardForEachPupilOrOne()
     {
         using var db = new LocalSchool().WithClass().WithMarks(16, 10, 8, 14);
@@ -80,7 +80,7 @@ public class AcademicReportTests
         Assert.Equal(Seeded.Bob, Assert.Single(await cards.GetReportCardPrintDataAsync(1, 3, Seeded.Form1, Seeded.Bob, Seeded.Term, "fr")).StudentId);
     }
 
-    [Fact] // W84
+    [Fact]
     public async Task TeacherTimetables_ShowOnlyPublishedTimetables_AndATeachersGridNamesTheClasses()
     {
         using var db = new LocalSchool().WithClass();
@@ -106,7 +106,7 @@ public class AcademicReportTests
         Assert.Equal(("F1", string.Empty), (rows[1].Cells[2].Code, rows[1].Cells[2].Teacher));
     }
 
-    [Fact] // W85
+    [Fact]
     public async Task Transcripts_CountEachPupilsYears_AndGatherTheTickedPupils()
     {
         using var db = new LocalSchool().WithClass().WithMarks(16, 10, 8, 14);

@@ -1,5 +1,5 @@
 /*
- * Desktop jobs W58-W78 (Academics): enrolment, mark entry and approval, deadlines, and the
+ * Desktop jobs (Academics): enrolment, mark entry and approval, deadlines, and the
  * timetable tools. The pages' commands need WPF, so each test makes the library calls its view
  * model makes, with the arguments the view model builds, and checks what the page would show.
  */
@@ -33,7 +33,7 @@ public class AcademicsTests
         db.Get<ICourseEnrollmentRepository>().BatchInsertAsync(1, CourseEnrolmentRows.For(1, 3, Seeded.Form1, students,
             subjects.Select(s => new EnrolmentSubject(s, 20)).ToArray(), [Seeded.Exam]));
 
-    [Fact] // W58
+    [Fact]
     public async Task EnrolmentPage_ShowsEachClassesCounts_AndTheGapBadge()
     {
         using var db = new LocalSchool().WithClass();
@@ -45,7 +45,7 @@ public class AcademicsTests
         Assert.Equal(1, (await db.Get<IQuickEnrolmentService>().ScanAsync(1, 3, scope)).NeedsAttention); // Form 1: four slots missing
     }
 
-    [Fact] // W59
+    [Fact]
     public async Task EnrolmentWizard_AddsOnlyMissingSlots_DropsTheUnmarked_AndExcusesTheMarked()
     {
         using var db = new LocalSchool().WithClass();
@@ -68,7 +68,7 @@ public class AcademicsTests
         Assert.Equal(2, db.Scalar<long>("SELECT COUNT(*) FROM courseenrollment"));
     }
 
-    [Fact] // W60
+    [Fact]
     public async Task QuickEnrolWizard_OffersTheClassesExams_PreviewsAndFillsTheGaps()
     {
         using var db = new LocalSchool().WithClass();
@@ -83,7 +83,7 @@ public class AcademicsTests
         Assert.Equal(4, (await quick.RunAsync(request, scope)).Written);
     }
 
-    [Fact] // W61, W62
+    [Fact]
     public async Task MarkGridAndBlankSheets_HaveOneColumnPerEnrolledExam_AndEachStudentsMark()
     {
         using var db = new LocalSchool().WithClass();
@@ -97,7 +97,7 @@ public class AcademicsTests
         Assert.Equal(new double?[] { 14, null }, sheet.Students.Select(s => s.MarksByExam[Seeded.Exam]));
     }
 
-    [Fact] // W63
+    [Fact]
     public async Task MarkEntry_SavesApprovedForAnApprover_PendingForATeacher_AndRefusesAfterTheDeadline()
     {
         using var db = new LocalSchool().WithClass();
@@ -135,7 +135,7 @@ public class AcademicsTests
         Assert.Equal(5, db.Scalar<double>("SELECT Coefficient FROM subjectregistration WHERE Id = 51"));
     }
 
-    [Fact] // W64
+    [Fact]
     public async Task MarkSheetWindow_OffersTheTermsExams_AndTheWorkbookForTheTickedOnesReadsBack()
     {
         using var db = new LocalSchool().WithClass();
@@ -154,7 +154,7 @@ public class AcademicsTests
         Assert.Equal(0, (await sheets.ApplyAsync(1, scope, read, 1, "desktop")).Written); // nothing filled in, nothing written
     }
 
-    [Fact] // W65, W66
+    [Fact]
     public async Task Approvals_ListPendingSheets_ReviewCorrectsAndApproves_AndTheQueueEmpties()
     {
         using var db = new LocalSchool().WithClass();
@@ -182,7 +182,7 @@ public class AcademicsTests
         Assert.Equal(13, db.Scalar<double>("SELECT StudentMark FROM courseenrollment WHERE Id = @Id", new { Id = fix.EnrollmentId }));
     }
 
-    [Fact] // W67
+    [Fact]
     public async Task Deadlines_AreSetPerExam_AClassExtensionReopensOnlyThatClass_AndBothCanBeWithdrawn()
     {
         using var db = new LocalSchool().WithClass();
@@ -229,7 +229,7 @@ public class AcademicsTests
         return new Week(p1, p2, pause, room, form1.Id, groups.Single(g => g.Code == "F1-MATH").Id, groups.Single(g => g.Code == "F1-ENG").Id);
     }
 
-    [Fact] // W70, W71, W73, W74, W75, W119
+    [Fact]
     public async Task TimetableSetup_MakesGroupsWithTheirTeachers_OneTimetablePerClass_AndKeepsSlotsAndRooms()
     {
         using var db = new LocalSchool().WithClass();
@@ -281,7 +281,7 @@ public class AcademicsTests
         Assert.Equal("Lab 1", Assert.Single(await db.Get<IRoomRepository>().GetAllAsync(1)).Name);
     }
 
-    [Fact] // W68, W69, W78
+    [Fact]
     public async Task TimetableGrid_PlacesALesson_RefusesAClashWithAlternatives_EditsItAndPrintsIt()
     {
         using var db = new LocalSchool().WithClass();
@@ -319,7 +319,7 @@ public class AcademicsTests
         Assert.Empty(await timetables.GetGridAsync(1, week.Form1Timetable));
     }
 
-    [Fact] // W76, W77
+    [Fact]
     public async Task TeacherAvailability_AndSubjectAssignments_ChangeWhereAndWhatATeacherTeaches()
     {
         using var db = new LocalSchool().WithClass();
@@ -345,7 +345,7 @@ public class AcademicsTests
         Assert.Null((await assignments.GetRegistrationsWithAssignmentAsync(1, Seeded.Teacher)).Single(r => r.RegistrationId == Seeded.EnglishInForm1).SubjectTeacherId);
     }
 
-    [Fact] // W72
+    [Fact]
     public async Task GenerateWizard_ChecksCapacity_PlansTheWeeksLessons_AndWritesThemInPlaceOfTheLastRun()
     {
         using var db = new LocalSchool().WithClass();

@@ -1,8 +1,8 @@
 /*
- * Desktop jobs W97-W101 (Finance reports). The pages hold a WPF dispatcher, so each test reads what
+ * Desktop jobs (Finance reports). The pages hold a WPF dispatcher, so each test reads what
  * the page's view model reads, with its arguments, and checks that the figures it joins on line up
- * and come out as the page shows them; the printed reports are the report jobs' part. W100 (the
- * statements) reads what W97 reads and groups it as Reporting's R28 test does.
+ * and come out as the page shows them; the printed reports are the report jobs' part. The
+ * statements read what the analysis dashboard reads and group it as Reporting's statements test does.
  */
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Models.Payroll;
@@ -29,7 +29,7 @@ public class FinanceReportTests
         return db;
     }
 
-    [Fact] // W97
+    [Fact]
     public async Task AnalysisDashboard_SumsMoneyInAndOut_AndExpectsEachClassFeeTimesItsPupils()
     {
         using var db = await WithMoneyAsync();
@@ -45,7 +45,7 @@ public class FinanceReportTests
         Assert.Equal(100000, fee.FeeAmount * pupils[codeOf[fee.ClassId]]);
     }
 
-    [Fact] // W98, W99
+    [Fact]
     public async Task FeeControlAndRequestLetters_FindEachPupilsFeesPaymentsAndDiscountsUnderTheSameKeys()
     {
         using var db = await WithMoneyAsync();
@@ -63,7 +63,7 @@ public class FinanceReportTests
         Assert.Equal("Tuition", (await db.Get<IFeeRepository>().GetFeesBySchoolAsync(1)).Single(f => f.Id == classFee.FeeId).FeeName);
     }
 
-    [Fact] // W101
+    [Fact]
     public async Task PersonnelReport_SpansTheSchoolsPeriods_AndListsPayAndWhatIsStillUnpaid()
     {
         using var db = new LocalSchool().WithClass().WithFees().WithPayroll();

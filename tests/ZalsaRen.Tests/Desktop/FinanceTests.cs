@@ -1,5 +1,5 @@
 /*
- * Desktop jobs W86-W96 (Finance): fee and service collections with their receipts, a student's fee
+ * Desktop jobs (Finance): fee and service collections with their receipts, a student's fee
  * position and discounts, cash payments, other income, the chart of accounts and its import, and
  * the fee and service catalogues. Each test makes the calls the form's view model makes, with its
  * arguments, and checks what the page shows or the receipt is built from.
@@ -24,7 +24,7 @@ public class FinanceTests
         db.Get<IFeeCollectionService>().SaveAsync(1, new FeeCollectionRequest(3, Seeded.Form1, student, Seeded.Cash, Day,
             [new FeeCollectionEntry(Seeded.Tuition, amount, existing)], "and", "Being {0} received"));
 
-    [Fact] // W86, W88
+    [Fact]
     public async Task FeePages_ListEachPaymentUnderItsFee_AndAStudentsDueDiscountPaidAndBalance()
     {
         using var db = new LocalSchool().WithClass().WithFees();
@@ -44,7 +44,7 @@ public class FinanceTests
         Assert.Equal((50000, 5000, 20000), (due.FeeAmount, discount, paid));
     }
 
-    [Fact] // W87
+    [Fact]
     public async Task CollectFees_RefusesWithoutAFeeOfTheClass_CorrectsALineInPlace_AndTheReceiptShowsTheBalance()
     {
         using var db = new LocalSchool().WithClass().WithFees();
@@ -79,7 +79,7 @@ public class FinanceTests
         Assert.Single(await collections.GetCollectionsByStudentAsync(1, Seeded.Alice, 3));
     }
 
-    [Fact] // W89
+    [Fact]
     public async Task DiscountForm_OffersOnlyFeesWithoutADiscount_AndTheDiscountLowersWhatIsOwed()
     {
         using var db = new LocalSchool().WithClass().WithFees();
@@ -93,7 +93,7 @@ public class FinanceTests
         Assert.Equal(7500, Assert.Single(sheet.Lines).Discount);
     }
 
-    [Fact] // W90
+    [Fact]
     public async Task CollectService_ShowsThePupilsServicesWithWhatIsPaid_AndListsPaymentsUnderTheService()
     {
         using var db = new LocalSchool().WithClass().WithFees();
@@ -121,7 +121,7 @@ public class FinanceTests
         Assert.Equal(5000, line.AmountPaid);
     }
 
-    [Fact] // W91
+    [Fact]
     public async Task CashPayment_PaysAnApprovedSalaryInPart_AndIsListedUnderItsExpenseAccount()
     {
         using var db = new LocalSchool().WithClass().WithFees().WithPayroll();
@@ -146,7 +146,7 @@ public class FinanceTests
         Assert.Equal(105000, Assert.Single(await entries.GetPayableForEmployeeAsync(1, Seeded.Teacher)).Outstanding);
     }
 
-    [Fact] // W92
+    [Fact]
     public async Task OtherIncome_HasItsOwnReceiptNumbers_IsListedApart_AndItsReceiptNamesTheAccounts()
     {
         using var db = new LocalSchool().WithClass().WithFees();
@@ -172,7 +172,7 @@ public class FinanceTests
         Assert.Empty(await collections.GetOtherIncomeAsync(1, 3));
     }
 
-    [Fact] // W93, W95, W96
+    [Fact]
     public async Task Catalogues_AccountsFeesAndServices_AreKeptAndAnAccountInUseCannotBeDeleted()
     {
         using var db = new LocalSchool().WithClass().WithFees();
@@ -210,7 +210,7 @@ public class FinanceTests
         Assert.Empty(await services.GetServicesBySchoolAsync(1));
     }
 
-    [Fact] // W94
+    [Fact]
     public async Task AccountImport_ReadsTheStandardChart_AndCreatesOnlyAccountsWhoseCodeAndNameAreFree()
     {
         using var db = new LocalSchool().WithClass().WithFees();

@@ -1,5 +1,5 @@
 /*
- * Desktop jobs W15 and W16: the home dashboard's figures (the queries HomePageViewModel.LoadAsync
+ * Desktop jobs: the home dashboard's figures (the queries HomePageViewModel.LoadAsync
  * runs) and the school's notices in the order the page shows them.
  */
 using System.Reflection;
@@ -13,7 +13,7 @@ namespace ZalsaRen.Tests.Desktop;
 
 public class HomeTests
 {
-    [Fact] // W15
+    [Fact]
     public async Task Dashboard_CountsTheSchool_AndItsPupilsByGenderAndClass()
     {
         using var db = new LocalSchool().WithClass();
@@ -34,7 +34,7 @@ public class HomeTests
         Assert.Equal("admin", Assert.Single(await db.Get<IUserRepository>().GetUsersForSchoolAsync(1)).UserName);
     }
 
-    [Fact] // W16
+    [Fact]
     public async Task Notices_ArePublishedUnexpiredPosts_ImportantOnesFirst()
     {
         using var db = new LocalSchool();

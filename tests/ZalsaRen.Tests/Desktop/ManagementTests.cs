@@ -1,5 +1,5 @@
 /*
- * Desktop jobs W102-W116 (Management): staff and students, user accounts, sign-up approvals and
+ * Desktop jobs (Management): staff and students, user accounts, sign-up approvals and
  * role permissions, the payroll from periods and grades to payment and payslips, pay profiles,
  * and school notices. Each test makes the calls the page's view model makes, with its arguments.
  */
@@ -30,7 +30,7 @@ public class ManagementTests
         return entry;
     }
 
-    [Fact] // W102, W103
+    [Fact]
     public async Task StaffAndStudentPages_ListPeopleWithTheirDepartmentOrClass()
     {
         using var db = new LocalSchool().WithClass().WithFees().WithPayroll();
@@ -43,7 +43,7 @@ public class ManagementTests
         Assert.Equal(new[] { ("S1", Seeded.Form1), ("S2", Seeded.Form1) }, students.Select(s => (s.StudentCode, s.ClassId)).Order());
     }
 
-    [Fact] // W104, W105
+    [Fact]
     public async Task UserAccounts_AreCreatedWithATemporaryPassword_BlockedReset_AndTheResetWaitsForSync()
     {
         using var db = new LocalSchool();
@@ -79,7 +79,7 @@ public class ManagementTests
         Assert.True(await sync.IsChangePendingAsync(1, "users", userId));
     }
 
-    [Fact] // W106, W107
+    [Fact]
     public async Task SignUps_AreApprovedWithARole_AndARolesPermissionsReachItsUsersSession()
     {
         using var db = new LocalSchool();
@@ -121,7 +121,7 @@ public class ManagementTests
         Assert.False(await roles.UserHasPermissionAsync(1, signIn.User!.Id, permission.PermissionCode));
     }
 
-    [Fact] // W108, W109, W110, W111
+    [Fact]
     public async Task Payroll_IsGenerated_ReturnedApproved_PaidFromTheChosenAccounts_AndPrintedAsPayslips()
     {
         using var db = new LocalSchool().WithClass().WithFees().WithPayroll();
@@ -157,7 +157,7 @@ public class ManagementTests
         Assert.Contains(payslip.Earnings, l => l.ComponentName == "Transport" && l.Amount == 10000);
     }
 
-    [Fact] // W112
+    [Fact]
     public async Task PayrollPeriods_OneAMonth_EditedWhileDraft_AndAPaidMonthCannotBeDeleted()
     {
         using var db = new LocalSchool().WithClass().WithFees().WithPayroll();
@@ -177,7 +177,7 @@ public class ManagementTests
         Assert.Equal((1, 105000), (refused.PaidEntries, refused.PaidTotal));
     }
 
-    [Fact] // W113, W114
+    [Fact]
     public async Task GradesComponentsAndAPayProfile_SetWhatAnEmployeeIsPaid_AndTheChangesAreRecorded()
     {
         using var db = new LocalSchool().WithClass().WithFees().WithPayroll();
@@ -202,7 +202,7 @@ public class ManagementTests
         Assert.Equal(150000 + 10000 + 5000, Assert.Single(await db.Get<IPayrollEntryRepository>().GetByPeriodAsync(1, Seeded.Period)).GrossEarnings);
     }
 
-    [Fact] // W115, W116
+    [Fact]
     public async Task Notices_AreDraftedPublishedArchivedRestoredAndDeleted()
     {
         using var db = new LocalSchool();

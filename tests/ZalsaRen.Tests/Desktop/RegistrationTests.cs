@@ -1,10 +1,10 @@
 /*
- * Desktop jobs W18-W55, the Registration module: students (register, list, edit, re-register,
+ * Desktop jobs of the Registration module: students (register, list, edit, re-register,
  * enrol, services, parents), classes (setup, details, fees, services, exams, terms), staff and
- * teachers, subjects and their registrations. W54 (a teacher's blocked periods in the setup wizard)
- * makes L57's calls and is tested there. Where a view model's command runs without WPF (class
- * and subject import, standard exams) the test runs it; elsewhere it runs the repository and service
- * calls the view model makes, with the arguments it builds.
+ * teachers, subjects and their registrations. A teacher's blocked periods in the setup wizard
+ * make the library's teacher-availability calls and are tested there. Where a view model's command
+ * runs without WPF (class and subject import, standard exams) the test runs it; elsewhere it runs the
+ * repository and service calls the view model makes, with the arguments it builds.
  */
 using SkiaSharp;
 using ZalsaRen.Library.Models;
@@ -20,7 +20,7 @@ namespace ZalsaRen.Tests.Desktop;
 
 public class RegistrationTests
 {
-    [Fact] // W18, W19, W22, W24
+    [Fact]
     public async Task Student_IsRegisteredWithCodeAndPhoto_Listed_Edited_AndDeletedWithItsRecords()
     {
         using var db = new LocalSchool().WithClass();
@@ -54,7 +54,7 @@ public class RegistrationTests
         Assert.Equal(0, db.Scalar<long>("SELECT (SELECT COUNT(*) FROM students WHERE Id = @Id) + (SELECT COUNT(*) FROM studentregistration WHERE StudentId = @Id) + (SELECT COUNT(*) FROM courseenrollment WHERE StudentId = @Id)", new { student.Id }));
     }
 
-    [Fact] // W20
+    [Fact]
     public async Task ReturningStudent_IsPromotedWithItsPreviousClass_AndDemotedBackToIt()
     {
         using var db = new LocalSchool().WithClass();
@@ -80,7 +80,7 @@ public class RegistrationTests
         Assert.Empty(await students.GetRegisteredOldStudentsByClassAsync(1, 3, 0)); // back in the class it came from: a repeater
     }
 
-    [Fact] // W21, W26
+    [Fact]
     public async Task Child_IsEnrolledOnItsClassSubjectsAndExams_AndOneSubjectIsDropped()
     {
         using var db = new LocalSchool().WithClass();
@@ -103,7 +103,7 @@ public class RegistrationTests
         Assert.Equal("ENG", Assert.Single(await enrolments.GetEnrolledDetailAsync(1, 3, Seeded.Form1, student.Id)).SubjectCode);
     }
 
-    [Fact] // W27, W36
+    [Fact]
     public async Task ClassServices_AreRegisteredWithAmounts_AndAStudentTakesTheCompulsoryOnesAndChosenOnes()
     {
         using var db = new LocalSchool().WithClass();
@@ -133,7 +133,7 @@ public class RegistrationTests
         Assert.Equal(new HashSet<long> { bus }, await enrolments.GetEnrolledRegistrationIdsAsync(1, 3, Seeded.Form1, Seeded.Alice));
     }
 
-    [Fact] // W28
+    [Fact]
     public async Task Parents_AreLinkedToAStudentOnce_AndUnlinked()
     {
         using var db = new LocalSchool().WithClass();
@@ -150,7 +150,7 @@ public class RegistrationTests
         Assert.Empty(await parents.GetParentsForStudentAsync(1, Seeded.Alice));
     }
 
-    [Fact] // W29, W30, W34
+    [Fact]
     public async Task Class_IsAddedAndRenamed_ListedWithItsCounts_AndDeletedAfterItsDependenciesAreShown()
     {
         using var db = new LocalSchool().WithClass();
@@ -175,7 +175,7 @@ public class RegistrationTests
         Assert.DoesNotContain(await classes.GetClassesAsync(1), c => c.Id == added);
     }
 
-    [Fact] // W31
+    [Fact]
     public async Task Departments_AndTheirOptions_AreAddedEditedAndRemoved()
     {
         using var db = new LocalSchool();
@@ -194,7 +194,7 @@ public class RegistrationTests
         Assert.Empty(await departments.GetDepartmentsAsync(1));
     }
 
-    [Fact] // W32
+    [Fact]
     public async Task ClassImport_CreatesTheTickedSampleClasses_AndMarksThemAdded()
     {
         using var db = new LocalSchool();
@@ -210,7 +210,7 @@ public class RegistrationTests
         Assert.Equal(2, import.SampleClasses.Count(c => c.IsAlreadyAdded));
     }
 
-    [Fact] // W33, W35
+    [Fact]
     public async Task ClassSetup_CreatesTheClassWithItsSubjectsAndFees_WhichAreThenEdited()
     {
         using var db = new LocalSchool().WithClass();
@@ -236,7 +236,7 @@ public class RegistrationTests
         Assert.Equal(65000, Assert.Single(await schoolFees.GetByClassAsync(1, classId, 3)).FeeAmount);
     }
 
-    [Fact] // W37, W38
+    [Fact]
     public async Task Terms_AndExams_AreManaged_AndAnExamIsRegisteredToAClass()
     {
         using var db = new LocalSchool().WithClass();
@@ -265,7 +265,7 @@ public class RegistrationTests
         Assert.Equal(Seeded.Term, Assert.Single(await sessions.GetSessionsByYearAsync(1, 3)).Id);
     }
 
-    [Fact] // W39
+    [Fact]
     public async Task StandardExams_CreateTheYearsTermsAndSequences_AndEnrolTheClass()
     {
         using var db = new LocalSchool().WithClass();
@@ -301,7 +301,7 @@ public class RegistrationTests
         return (userName, password, employeeId);
     }
 
-    [Fact] // W41, W42, W43, W44
+    [Fact]
     public async Task Staff_AreRegisteredWithALogin_Listed_Edited_AndDeactivatedKeepingTheLogin()
     {
         using var db = new LocalSchool().WithClass();
@@ -330,7 +330,7 @@ public class RegistrationTests
         Assert.Equal(1, db.Scalar<long>("SELECT IsActive FROM users WHERE UserName = @userName", new { userName }));
     }
 
-    [Fact] // W45, W46
+    [Fact]
     public async Task Teachers_AreAssignedToClassSubjects_FromEitherSide()
     {
         using var db = new LocalSchool().WithClass();
@@ -349,7 +349,7 @@ public class RegistrationTests
         Assert.Empty(await links.GetByRegistrationIdAsync(1, Seeded.MathsInForm1));
     }
 
-    [Fact] // W48, W49
+    [Fact]
     public async Task SubjectCatalogue_KeepsCodesUnique_AndItsCategoriesAreManaged()
     {
         using var db = new LocalSchool().WithClass();
@@ -373,7 +373,7 @@ public class RegistrationTests
         Assert.Empty(await categories.GetCategoriesAsync(1));
     }
 
-    [Fact] // W50
+    [Fact]
     public async Task SubjectImport_CreatesTheTickedSampleSubjects_AndMarksThemAdded()
     {
         using var db = new LocalSchool();
@@ -389,7 +389,7 @@ public class RegistrationTests
         Assert.Equal(3, import.SampleSubjects.Count(s => s.IsAlreadyAdded));
     }
 
-    [Fact] // W51, W52, W53
+    [Fact]
     public async Task Subjects_AreRegisteredToClasses_WithTheirTeacher_AndCopiedToAnotherClass()
     {
         using var db = new LocalSchool().WithClass();
@@ -417,7 +417,7 @@ public class RegistrationTests
         Assert.False(await registrations.ExistsAsync(1, Seeded.Form2, Seeded.English));
     }
 
-    [Fact] // W55
+    [Fact]
     public async Task Competences_AreKeptPerTermForAClassSubject()
     {
         using var db = new LocalSchool().WithClass();

@@ -1,5 +1,5 @@
 /*
- * Desktop jobs W117-W126 (Management ▸ Settings): school information, logo and report branding,
+ * Desktop jobs (Management ▸ Settings): school information, logo and report branding,
  * the grade-remark scale, promotion rules, report designs and the designer, and the teaching
  * structure workbook. Sections whose commands need WPF are tested at the calls they make.
  */
@@ -22,7 +22,7 @@ namespace ZalsaRen.Tests.Desktop;
 
 public class SettingsTests
 {
-    [Fact] // W117, W120
+    [Fact]
     public async Task SchoolCard_LogoAndBranding_AreSaved_AndTheNextReportTakesThem()
     {
         using var db = new LocalSchool();
@@ -64,7 +64,7 @@ public class SettingsTests
         Assert.Null(await signatories.GetStampAsync(1));
     }
 
-    [Fact] // W121
+    [Fact]
     public async Task RemarkScale_StandardBandsAreOffered_ACheckStopsABadScale_AndAClassCanHaveItsOwn()
     {
         using var db = new LocalSchool().WithClass();
@@ -90,7 +90,7 @@ public class SettingsTests
         Assert.Empty(await repository.GetScaleAsync(1, Seeded.Form1));
     }
 
-    [Fact] // W122
+    [Fact]
     public async Task PromotionRules_AreKeptInOrderPerClass_AndReadInPlainWords()
     {
         using var db = new LocalSchool().WithClass();
@@ -114,7 +114,7 @@ public class SettingsTests
         Assert.False(bySchool.ContainsKey(Seeded.Form2));
     }
 
-    [Fact] // W123, W124
+    [Fact]
     public async Task ReportDesigns_ChoicesAreReadBack_AndADesignIsCustomisedSavedAndReverted()
     {
         using var app = new ReportApp();
@@ -143,7 +143,7 @@ public class SettingsTests
         Assert.Empty(await designer.CustomisedLooksAsync());
     }
 
-    [Fact] // W126
+    [Fact]
     public async Task StructureWorkbook_IsWrittenReadBackAndBringsTheClassesToAnotherSchool()
     {
         using var db = new LocalSchool().WithClass();

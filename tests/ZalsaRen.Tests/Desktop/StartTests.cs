@@ -1,5 +1,5 @@
 /*
- * Desktop jobs W01-W09, W13 and W17: the start (the shipped settings, the local database, the route to
+ * Desktop jobs: the start (the shipped settings, the local database, the route to
  * setup or sign-in, the licence check), the legacy logo move, the sign-in window's sign-in, school
  * choice and sign-up, and the session, navigation catalogue and home shortcuts a sign-in opens and a
  * logout closes.
@@ -24,7 +24,7 @@ namespace ZalsaRen.Tests.Desktop;
 
 public class StartTests
 {
-    [Fact] // W01, W03
+    [Fact]
     public async Task Start_OpensTheDatabaseWithTheShippedPassword_AndRoutesAFreshInstallToSetup()
     {
         using var db = new LocalSchool(school: false);
@@ -49,7 +49,7 @@ public class StartTests
         Assert.Equal(StartupRouter.Decision.Login, await router.DecideAsync());
     }
 
-    [Fact] // W02
+    [Fact]
     public async Task LegacyLogo_IsMovedIntoThePhotoFolder_AndRecordedOnTheSchool()
     {
         using var db = new LocalSchool();
@@ -67,7 +67,7 @@ public class StartTests
         Assert.Equal((512, 256), (stored.Width, stored.Height));
     }
 
-    [Fact] // W04, W05, W06
+    [Fact]
     public async Task LoginWindow_SignsIn_AsksWhichSchool_AndSignsUp()
     {
         using var db = new LocalSchool();
@@ -113,7 +113,7 @@ public class StartTests
             """));
     }
 
-    [Fact] // W08, W09, W13, W17
+    [Fact]
     public async Task Session_OpensTheModulesItsPermissionsReach_AndLogoutClosesThem()
     {
         using var db = new LocalSchool();

@@ -1,7 +1,7 @@
 /*
- * Desktop jobs W130 and W131 (updates): the update host with its check-now and install. W127
- * (restoring a school from the server) and W129 (the Settings sync section's problem rows) make the
- * calls Library/SyncTests makes for L27 and L26, and are tested there.
+ * Desktop jobs (updates): the update host with its check-now and install. Restoring a school
+ * from the server and the Settings sync section's problem rows make the calls Library/SyncTests
+ * makes for a device's bootstrap and the sync diagnostics, and are tested there.
  */
 using ZalsaRen.Library.Models.Updates;
 using ZalsaRen.Library.Services.Updates;
@@ -13,7 +13,7 @@ namespace ZalsaRen.Tests.Desktop;
 
 public class SyncUpdateTests
 {
-    [Fact] // W130, W131
+    [Fact]
     public async Task UpdateHost_ChecksTheFeed_ButThisComputerHasNoWindowsAdministratorToInstall()
     {
         using var feed = new UpdateFeed();

@@ -1,5 +1,5 @@
 /*
- * Library jobs L37-L45: exams and sessions, enrolment upkeep, teachers' scope and requests, mark
+ * Library jobs: exams and sessions, enrolment upkeep, teachers' scope and requests, mark
  * windows and deadline notices, the mark arithmetic, completion and progress, and the report-card,
  * broadsheet and transcript figures.
  */
@@ -21,7 +21,7 @@ public class AcademicsTests
     private static Task<TeachingScope> ScopeAsync(LocalSchool db, long userId, params string[] permissions) =>
         db.Get<ITeachingScopeService>().GetScopeAsync(1, 3, userId, permissions.ToHashSet(), "MANAGE_MARKS");
 
-    [Fact] // L37
+    [Fact]
     public async Task Exams_AreValidated_EvenlyWeighted_AndRegisteredToClasses()
     {
         using var db = new LocalSchool().WithClass();
@@ -44,7 +44,7 @@ public class AcademicsTests
         Assert.Equal(0.5, sessions.Single(s => s.Id == Seeded.Term).RatioSum);
     }
 
-    [Fact] // L38
+    [Fact]
     public async Task QuickEnrolment_FillsTheMissingSlots_AndUnmarkedOnesAreDroppedAndRestored()
     {
         using var db = new LocalSchool().WithClass();
@@ -69,7 +69,7 @@ public class AcademicsTests
         Assert.Equal(4, db.Scalar<long>("SELECT COUNT(*) FROM courseenrollment"));
     }
 
-    [Fact] // L39
+    [Fact]
     public async Task TeacherScope_FollowsApprovedTeachingRequests()
     {
         using var db = new LocalSchool().WithClass().WithMarks(null, null, null, null);
@@ -98,7 +98,7 @@ public class AcademicsTests
         Assert.Equal("Robotics", Assert.Single(await requests.PendingAsync(1, 3)).ProposedTitle);
     }
 
-    [Fact] // L40
+    [Fact]
     public async Task MarkWindow_ClosesAtTheDeadline_OpensOnExtension_AndTeachersAreNotified()
     {
         using var db = new LocalSchool().WithClass().WithMarks(12, null, null, null);
@@ -133,7 +133,7 @@ public class AcademicsTests
         Assert.Null(MarkQueryLetter.WhatsAppLink("12345", "Hi"));
     }
 
-    [Fact] // L41
+    [Fact]
     public void MarkArithmetic_WeighsExamsAndSubjects_AndTheScaleGivesTheRemark()
     {
         Assert.Equal(14.0, MarkCalculator.SubjectAverage([new(30, 40, 1), new(null, 20, 1), new(12, 20, 0.5)])!.Value, 6); // 15 and 12 out of 20, weighted 2:1
@@ -151,7 +151,7 @@ public class AcademicsTests
             GradeRemarkScale.Problems(broken));
     }
 
-    [Fact] // L42
+    [Fact]
     public async Task MarkCompletion_CountsWhatIsEntered_FlagsOddMarks_AndChasesTheTeacher()
     {
         using var db = new LocalSchool().WithClass().WithMarks(25, null, 8, null);
@@ -175,7 +175,7 @@ public class AcademicsTests
         Assert.Equal("Please", db.Scalar<string>("SELECT Message FROM notifications WHERE UserId = 2"));
     }
 
-    [Fact] // L43
+    [Fact]
     public async Task ReportCards_RankTheClass_FromApprovedMarksOnly()
     {
         using var db = new LocalSchool().WithClass().WithMarks(16, 10, 8, 14);
@@ -192,7 +192,7 @@ public class AcademicsTests
         Assert.Equal(2, (await cards.GetSessionPickerItemsAsync(1, 3, "All")).Count); // "All" and the term
     }
 
-    [Fact] // L44
+    [Fact]
     public async Task Broadsheet_ListsMarksPerSubject_WithRanksAndPassRate()
     {
         using var db = new LocalSchool().WithClass().WithMarks(16, 10, 8, null);
@@ -208,7 +208,7 @@ public class AcademicsTests
         Assert.Equal(2, (await db.Get<IBroadsheetService>().GetExamPickerItemsAsync(1, Seeded.Term, "All exams")).Count);
     }
 
-    [Fact] // L45
+    [Fact]
     public async Task Transcript_GathersEachYearsSubjectsAndAverages()
     {
         using var db = new LocalSchool().WithClass().WithMarks(16, 10, 8, 14);

@@ -1,5 +1,5 @@
 /*
- * Library jobs L06, L11-L13, L15-L17: sign-in and accounts, a school's self-registration, licensing
+ * Library jobs: sign-in and accounts, a school's self-registration, licensing
  * (activation refused without the maker's key), the clock heartbeat, the first-run super-admin links
  * and staff credentials.
  */
@@ -19,7 +19,7 @@ namespace ZalsaRen.Tests.Library;
 
 public class AuthTests
 {
-    [Fact] // L11
+    [Fact]
     public async Task SignIn_SignUp_AndSchoolSwitch()
     {
         using var db = new LocalSchool();
@@ -39,7 +39,7 @@ public class AuthTests
         Assert.Equal("This account has been deactivated.", (await auth.LoginAsync("newbie", "secret1")).ErrorMessage);
     }
 
-    [Fact] // L12 (a server host's entry: no caller in the tree)
+    [Fact] // a server host's entry: no caller in the tree
     public async Task RegisterSchool_LeavesItInactive_AndItsAdminPendingActivation()
     {
         using var db = new LocalSchool();
@@ -55,7 +55,7 @@ public class AuthTests
         Assert.True((await auth.LoginAsync("gvc.admin", "secret1")).IsPendingActivation);
     }
 
-    [Fact] // L06, L13
+    [Fact]
     public void Licensing_IsRegistered_ButActivationIsRefusedWithoutTheMakersKey()
     {
         using var db = new LocalSchool(school: false);
@@ -69,7 +69,7 @@ public class AuthTests
         Assert.Contains("activation is refused", refused.Message);
     }
 
-    [Fact] // L15
+    [Fact]
     public async Task ClockHeartbeat_IsReadBack_AClockBehindItIsBackdated_AndATamperedOneIsIgnored()
     {
         using var db = new LocalSchool(school: false);
@@ -90,7 +90,7 @@ public class AuthTests
         Assert.False(await clock.IsBackdatedAsync());
     }
 
-    [Fact] // L16
+    [Fact]
     public async Task SuperAdmin_IsLinkedToTheSchool_AndGetsAStaffRecord()
     {
         using var db = new LocalSchool();
@@ -107,7 +107,7 @@ public class AuthTests
         Assert.Equal("Test School", (await schools.GetSchoolByIdAsync(1))!.SchoolName);
     }
 
-    [Fact] // L17
+    [Fact]
     public async Task StaffCredentials_AreUniqueNames_RandomPasswords_AndAWelcomeText()
     {
         using var db = new LocalSchool();

@@ -1,5 +1,5 @@
 /*
- * Library jobs L01, L03-L05, L07-L10: the local and central databases, the two containers, data
+ * Library jobs: the local and central databases, the two containers, data
  * access and transactions, repository writes with their sync log, id and code minting, and the
  * session scope after sign-in.
  */
@@ -18,7 +18,7 @@ namespace ZalsaRen.Tests.Library;
 
 public class DataTests
 {
-    [Fact] // L01
+    [Fact]
     public void InitializeDatabase_CreatesEncryptedSeededFile_AndReopensIt()
     {
         using var db = new LocalSchool(school: false);
@@ -33,7 +33,7 @@ public class DataTests
         Assert.Throws<SqliteException>(() => { wrongKey.Open(); wrongKey.ExecuteScalar("SELECT COUNT(*) FROM roles"); });
     }
 
-    [Fact] // L04
+    [Fact]
     public void SqliteContainer_ResolvesEveryRegisteredService_AndPicksTheTransportByMode()
     {
         using var db = new LocalSchool(school: false);
@@ -56,7 +56,7 @@ public class DataTests
         Assert.IsType<ApiSyncTransport>(api.Get<ISyncTransport>());
     }
 
-    [Fact] // L03, L05
+    [Fact]
     public async Task CentralDatabase_IsCreatedFromTheScripts_AndItsContainerResolvesEveryService()
     {
         using var central = new CentralDatabase("data");
@@ -70,7 +70,7 @@ public class DataTests
         Assert.IsType<ServerWriterContext>(scope.ServiceProvider.GetRequiredService<IWriterContext>());
     }
 
-    [Fact] // L07
+    [Fact]
     public async Task DataAccess_CommitsOrRollsBackTheAmbientTransaction()
     {
         using var db = new LocalSchool();
@@ -92,7 +92,7 @@ public class DataTests
         Assert.True(await data.TestConnectionAsync("Default"));
     }
 
-    [Fact] // L08, L24
+    [Fact]
     public async Task RepositoryWrites_AreLoggedForSync_UnlessTheTrackerIsSuspended()
     {
         using var db = new LocalSchool();
@@ -112,7 +112,7 @@ public class DataTests
         Assert.Contains("Sciences", db.Scalar<string>("SELECT PayloadSQL FROM synchronizationlogs WHERE OperationType = 'UPDATE'"));
     }
 
-    [Fact] // L09
+    [Fact]
     public async Task Ids_AndStudentCodes_ComeFromThisWritersSlice()
     {
         using var db = new LocalSchool();
@@ -130,7 +130,7 @@ public class DataTests
         Assert.Equal("TST012603B", await db.Get<IStudentCodeGenerator>().GenerateAsync());
     }
 
-    [Fact] // L10
+    [Fact]
     public async Task SessionScope_IsRefusedWithoutRegistrationOrWriterSlot()
     {
         using var db = new LocalSchool();

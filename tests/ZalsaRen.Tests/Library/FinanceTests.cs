@@ -1,5 +1,5 @@
 /*
- * Library jobs L46-L53: a student's class move with its money, fee collection and receipts, expense
+ * Library jobs: a student's class move with its money, fee collection and receipts, expense
  * vouchers and salary advances, fee control, statements and analysis, payroll from generation to
  * payslip, and amounts in words.
  */
@@ -20,7 +20,7 @@ public class FinanceTests
     private static Task<FeeCollectionSaveResult> CollectAsync(LocalSchool db, long amount, long cash = Seeded.Cash) =>
         db.Get<IFeeCollectionService>().SaveAsync(1, new FeeCollectionRequest(3, Seeded.Form1, Seeded.Alice, cash, Day, [new(Seeded.Tuition, amount)]));
 
-    [Fact] // L46
+    [Fact]
     public async Task ClassMove_TakesTheStudentsFeesAndDiscountToTheNewClass()
     {
         using var db = new LocalSchool().WithClass().WithFees();
@@ -38,7 +38,7 @@ public class FinanceTests
         Assert.Equal(32, db.Scalar<long>("SELECT ClassId FROM studentregistration WHERE Id = 71"));
     }
 
-    [Fact] // L47
+    [Fact]
     public async Task FeeCollection_WritesOneReceipt_ReportsOverpayment_AndDeletesIt()
     {
         using var db = new LocalSchool().WithClass().WithFees();
@@ -59,7 +59,7 @@ public class FinanceTests
         Assert.Equal(20000, db.Scalar<long>("SELECT SUM(AmountReceived) FROM collections"));
     }
 
-    [Fact] // L48
+    [Fact]
     public async Task CashPayments_AreNumbered_Checked_AndAnAdvanceIsKeptWithItsVoucher()
     {
         using var db = new LocalSchool().WithClass().WithFees();
@@ -83,7 +83,7 @@ public class FinanceTests
         Assert.Equal(0, db.Scalar<long>("SELECT COUNT(*) FROM salaryadvances"));
     }
 
-    [Fact] // L49
+    [Fact]
     public async Task FeeControl_GivesEachStudentsDueParDiscountAndBalance()
     {
         using var db = new LocalSchool().WithClass().WithFees();
@@ -98,7 +98,7 @@ public class FinanceTests
         Assert.Equal(("Tuition", 25000, 50), (breakdown.FeeName, breakdown.Balance, breakdown.PercentPaid));
     }
 
-    [Fact] // L50
+    [Fact]
     public async Task Statements_AndAnalysis_SumWhatCameInAndWentOut()
     {
         using var db = new LocalSchool().WithClass().WithFees();
@@ -114,7 +114,7 @@ public class FinanceTests
         Assert.Equal(0, (await db.Get<IFinanceAnalysisService>().GetAnalysisAsync(1, 3, new FinancePeriod(new(2027, 1, 1), null))).TotalRevenue);
     }
 
-    [Fact] // L51, L52
+    [Fact]
     public async Task Payroll_IsGenerated_ApprovedByAnother_PaidAndShownOnThePayslip()
     {
         using var db = new LocalSchool().WithClass().WithFees().WithPayroll();
@@ -141,7 +141,7 @@ public class FinanceTests
         Assert.Equal(new long[] { 5000, 10000 }, payslip.Deductions.Select(l => l.Amount).Order());
     }
 
-    [Fact] // L53
+    [Fact]
     public void Amounts_AreWrittenInEnglishAndFrench()
     {
         Assert.Equal("One franc CFA", NumberToWords.Amount(1, "en"));

@@ -1,5 +1,5 @@
 /*
- * Library jobs L58-L64: verification codes for printed documents and their check, protected
+ * Library jobs: verification codes for printed documents and their check, protected
  * signature images, the update check against the feed stand-in, school posts, phone numbers and the
  * hide-amounts preference.
  */
@@ -23,7 +23,7 @@ public class MiscTests
 {
     private sealed record CardSnapshot(string Name, double Average);
 
-    [Fact] // L58, L59
+    [Fact]
     public async Task DocumentCode_IsIssued_Verified_AndSupersededByAReprint()
     {
         using var db = new LocalSchool().WithClass();
@@ -53,7 +53,7 @@ public class MiscTests
         Assert.Equal("92\u00A0500\u00A0FCFA", VerificationPresentation.Money(92500));
     }
 
-    [Fact] // L60
+    [Fact]
     public async Task SignatureImage_IsStoredEncrypted_AndOnlyAnIntactOneComesBack()
     {
         using var db = new LocalSchool();
@@ -74,7 +74,7 @@ public class MiscTests
         Assert.False(protector.TryUnprotect(stored, out _));
     }
 
-    [Fact] // L62
+    [Fact]
     public async Task Post_IsSanitised_Excerpted_AndGivenAFreeSlug()
     {
         using var db = new LocalSchool();
@@ -102,7 +102,7 @@ public class MiscTests
         Assert.NotNull((await db.Get<IPostRepository>().GetPostByIdAsync(first))!.PublishedAtUtc);
     }
 
-    [Theory] // L63
+    [Theory]
     [InlineData("CM", "6 70 00 00 00", "+237670000000")]
     [InlineData("CM", "00229 97 00 00 00", "+22997000000")]
     [InlineData("FR", "06 12 34 56 78", "+33612345678")]
@@ -117,7 +117,7 @@ public class MiscTests
         Assert.Equal("https://wa.me/" + expected[1..] + "?text=Hello%20you", PhoneNumbers.WhatsAppLink(expected, "Hello you"));
     }
 
-    [Fact] // L64
+    [Fact]
     public async Task HideAmounts_IsRemembered_AndMasksOnlyTheCoveredGroups()
     {
         using var db = new LocalSchool();
@@ -136,7 +136,7 @@ public class MiscTests
         Assert.False(visibility.IsHidden(SummaryGroup.Students));
     }
 
-    [Fact] // L61
+    [Fact]
     public async Task Update_WithABadChecksumOrAnUntrustedFeed_Fails_AndTheManifestDecidesWhatIsOffered()
     {
         using var feed = new UpdateFeed();

@@ -1,5 +1,5 @@
 /*
- * Library jobs L18-L22 and L29, on the central database (MariaDB): a school's lifecycle on the
+ * Library jobs on the central database (MariaDB): a school's lifecycle on the
  * platform, administrator sign-in, bulk password resets, the admin console's reads, the demo
  * school's snapshot and reset, and the server's photo catalogue.
  */
@@ -29,7 +29,7 @@ public class PlatformTests
             new School { SchoolCode = code, SchoolName = "Platform School", Level = "Secondary", IsActive = false });
     }
 
-    [Fact] // L18
+    [Fact]
     public async Task School_GoesThroughActivation_Approval_Suspension_AndDeletion()
     {
         using var central = new CentralDatabase("platform_school");
@@ -57,7 +57,7 @@ public class PlatformTests
         Assert.Equal(5, central.Scalar<long>("SELECT COUNT(*) FROM platformauditlog"));
     }
 
-    [Fact] // L19
+    [Fact]
     public async Task PlatformAdmin_SignsIn_IsLockedOutAfterFiveFailures_AndChangesPassword()
     {
         using var central = new CentralDatabase("platform_admin");
@@ -73,7 +73,7 @@ public class PlatformTests
         Assert.NotNull((await auth.SignInAsync("support", "another long secret")).LockedOutFor);
     }
 
-    [Fact] // L20, L21
+    [Fact]
     public async Task PasswordReset_IssuesTemporaryPasswords_AndTheConsoleReadsTheSchool()
     {
         using var central = new CentralDatabase("platform_users");
@@ -105,7 +105,7 @@ public class PlatformTests
         Assert.Equal(1, Assert.Single(await services.GetRequiredService<ISignInFailureRepository>().GetTopTargetsAsync(DateTime.UtcNow.AddHours(-1))).Failures);
     }
 
-    [Fact] // L22
+    [Fact]
     public async Task DemoSchool_IsCapturedAndPutBack_AndVisitorsLoseAccountManagement()
     {
         using var central = new CentralDatabase("platform_demo");
@@ -127,7 +127,7 @@ public class PlatformTests
         Assert.True(new DemoAccessOptions { Enabled = true, SchoolId = schoolId, UserName = "demo", Password = "demo" }.Accepts(schoolId));
     }
 
-    [Fact] // L29
+    [Fact]
     public async Task PhotoCatalog_KeepsTheNewestChange_AndFeedsChangesBySequence()
     {
         using var central = new CentralDatabase("platform_photos");

@@ -1,8 +1,8 @@
 /*
- * Library jobs L23, L25-L28: sync between devices through the central database (Direct) and through
+ * Library jobs: sync between devices through the central database (Direct) and through
  * the sync API stand-in (Api, with photos), the background worker, the diagnostics of rejected and parked changes, and a new device's bootstrap
- * from the server's snapshot. The desktop's W127 (restore from the server) and W129 (the Settings sync
- * section's problems, resend and retry) make the calls of L27 and L26.
+ * from the server's snapshot. The desktop's restore from the server and the Settings sync
+ * section's problems, resend and retry make the calls of the bootstrap and the diagnostics.
  */
 using Microsoft.Extensions.DependencyInjection;
 using ZalsaRen.Library.Models;
@@ -28,7 +28,7 @@ public class SyncTests
         public void Report(BootstrapProgress value) => Seen.Add(value);
     }
 
-    [Fact] // L23, L27, W127
+    [Fact]
     public async Task DirectSync_CarriesChangesBetweenDevices_AndANewDeviceBootstrapsFromTheServer()
     {
         using var central = CentralDatabase.WithSchool("sync_direct");
@@ -63,7 +63,7 @@ public class SyncTests
         Assert.NotNull(await bootstrap.ProbeAsync(1));
     }
 
-    [Fact] // L23 (Api transport), L28
+    [Fact] // Api transport
     public async Task ApiSync_SignsIn_AndCarriesChangesAndPhotosThroughTheServer()
     {
         using var central = CentralDatabase.WithSchool("sync_api");
@@ -97,7 +97,7 @@ public class SyncTests
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(b.Get<PhotoFolder>().PathFor("StudentPhotos", "61.jpg")));
     }
 
-    [Fact] // L25
+    [Fact]
     public async Task SyncWorker_PushesALoggedChange_AndBasicModeStaysOff()
     {
         using var central = CentralDatabase.WithSchool("sync_worker");
@@ -117,7 +117,7 @@ public class SyncTests
         Assert.Equal("Sync", device.Get<ISyncStatusService>().ModeName);
     }
 
-    [Fact] // L26, W129
+    [Fact]
     public async Task RejectedAndParkedChanges_AreExplained_RetriedAndResent()
     {
         using var central = CentralDatabase.WithSchool("sync_problems");

@@ -1,5 +1,5 @@
 /*
- * Library jobs L36 and L54-L57: class timetables and conflict-checked lessons, generation, conflict
+ * Library jobs: class timetables and conflict-checked lessons, generation, conflict
  * checks, suggestions and repair, teaching groups and teacher availability, and the CSV/HTML export.
  */
 using ZalsaRen.Library.Models;
@@ -40,7 +40,7 @@ public class TimetableTests
     private static TimetableEntry Lesson(long timetable, long group, long? teacher, int day = 1, long slot = FirstPeriod) =>
         new() { TimetableId = timetable, TeachingGroupId = group, TeacherId = teacher, DayOfWeek = day, TimeSlotId = slot };
 
-    [Fact] // L54
+    [Fact]
     public async Task Lessons_AreConflictChecked_AndLockingAndCloningKeepTheTimetable()
     {
         var (db, form1, _, maths, english) = await ArrangeAsync();
@@ -61,7 +61,7 @@ public class TimetableTests
         Assert.True(await service.DeleteAsync(1, copy));
     }
 
-    [Fact] // L55
+    [Fact]
     public async Task Generator_PlacesEveryWeeklyLesson_WithoutClashes_AndSavesThePlan()
     {
         var (db, form1, _, maths, english) = await ArrangeAsync();
@@ -87,7 +87,7 @@ public class TimetableTests
         Assert.Equal(7, db.Scalar<long>("SELECT COUNT(*) FROM timetableentries WHERE Origin = 'Generated'"));
     }
 
-    [Fact] // L56
+    [Fact]
     public async Task Conflicts_AreListed_AlternativesSuggested_AndAMisplacedLessonMovedHome()
     {
         var (db, form1, form2, maths, english) = await ArrangeAsync();
@@ -113,7 +113,7 @@ public class TimetableTests
         Assert.Equal(form1, db.Scalar<long>("SELECT TimetableId FROM timetableentries WHERE Id = 900"));
     }
 
-    [Fact] // L57, W54 (the teacher setup wizard's blocked periods)
+    [Fact] // the teacher setup wizard's blocked periods
     public async Task Groups_TakeTheSubjectsTeachers_AndAnAbsentTeacherCannotBeTimetabled()
     {
         var (db, form1, _, maths, _) = await ArrangeAsync();
@@ -132,7 +132,7 @@ public class TimetableTests
         Assert.True((await db.Get<ITimetableService>().SaveEntryAsync(1, Lesson(form1, maths, Tom))).Success);
     }
 
-    [Fact] // L36
+    [Fact]
     public async Task Export_WritesTheGridAsCsvAndHtml()
     {
         var (db, form1, _, maths, _) = await ArrangeAsync();

@@ -1,5 +1,5 @@
 /*
- * Library jobs L02, L30-L35: a school data package exported and restored at the next start,
+ * Library jobs: a school data package exported and restored at the next start,
  * a subject structure copied to another school, students and staff imported from the Excel
  * templates the program writes, subjects from the built-in catalogue, and a mark sheet's round trip.
  */
@@ -21,7 +21,7 @@ namespace ZalsaRen.Tests.Library;
 
 public class TransferTests
 {
-    [Fact] // L31
+    [Fact]
     public async Task SubjectStructure_IsCopiedToAnotherSchool_AndReusedOnASecondImport()
     {
         using var db = new LocalSchool().WithClass();
@@ -39,7 +39,7 @@ public class TransferTests
         Assert.Equal(6, db.Scalar<long>("SELECT SUM(Coefficient) FROM subjectregistration WHERE SchoolId = 2"));
     }
 
-    [Fact] // L32
+    [Fact]
     public async Task StudentTemplate_IsFilledIn_ReadBack_AndImportedWithNewCodes()
     {
         using var db = new LocalSchool().WithClass();
@@ -66,7 +66,7 @@ public class TransferTests
         Assert.Equal("TST012601B", db.Scalar<string>("SELECT s.StudentCode FROM students s JOIN studentregistration r ON r.StudentId = s.Id WHERE s.FirstName = 'Carla' AND r.ClassId = 31"));
     }
 
-    [Fact] // L33
+    [Fact]
     public async Task StaffTemplate_IsReadBack_AndImportedAsTeachersWithSixDigitPasswords()
     {
         using var db = new LocalSchool().WithClass();
@@ -108,7 +108,7 @@ public class TransferTests
         Assert.Contains(written.Worksheets.SelectMany(s => s.CellsUsed()), c => c.GetString() == credential.Password);
     }
 
-    [Fact] // L35
+    [Fact]
     public async Task MarkSheet_IsWritten_FilledIn_AndAppliedToTheEnrolments()
     {
         using var db = new LocalSchool().WithClass();
@@ -150,7 +150,7 @@ public class TransferTests
         Assert.Equal(new[] { 15.5, 9.0 }, db.Query<double>("SELECT StudentMark FROM courseenrollment ORDER BY Id"));
     }
 
-    [Fact] // L30, L02
+    [Fact]
     public async Task SchoolDataPackage_IsExported_ReadWithItsPassphrase_AndRestoredAtTheNextStart()
     {
         using var db = new LocalSchool().WithClass();
@@ -178,7 +178,7 @@ public class TransferTests
         Assert.False(DatabaseHelper.ApplyStagedImport());
     }
 
-    [Fact] // L34
+    [Fact]
     public async Task SubjectCatalogue_ForTheSchoolsLevel_IsImportedOnce()
     {
         using var db = new LocalSchool();

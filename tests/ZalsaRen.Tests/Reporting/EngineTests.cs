@@ -1,5 +1,5 @@
 /*
- * Report engine jobs R01-R17 and R37: the shipped catalogue compiles and renders, the school's
+ * Report engine jobs: the shipped catalogue compiles and renders, the school's
  * choices (design, letterhead, patch, branding, signing) reach the printed page, and the renderers,
  * imposition and signature cleaning keep their rules.
  */
@@ -52,7 +52,7 @@ public class EngineTests : IDisposable
 
     private static StaffDepartmentGroup Science => new() { DepartmentName = "Science", Staff = [new StaffLine { FullName = "Grace Tabi", Gender = "Female" }] };
 
-    [Fact] // R01, R05, R08, R16, R37
+    [Fact]
     public void EveryCatalogueTemplate_CompilesAndPrintsItsSamples_UnderEachLetterhead()
     {
         using var host = ReportEngineHost.ForRendering();
@@ -80,7 +80,7 @@ public class EngineTests : IDisposable
         Assert.Empty(failures);
     }
 
-    [Fact] // R16
+    [Fact]
     public async Task EveryReportTypesSamplePreview_PrintsThroughItsOwnFacade()
     {
         using var app = new ReportApp();
@@ -129,7 +129,7 @@ public class EngineTests : IDisposable
             _ => throw new NotSupportedException(type),
         };
 
-    [Fact] // R01
+    [Fact]
     public void LoadTemplate_RefusesBrokenOrForeignFiles_AndRecompilesAnEditedOne()
     {
         var shipped = Path.Combine(AppContext.BaseDirectory, "Reporting");
@@ -152,7 +152,7 @@ public class EngineTests : IDisposable
         Assert.Throws<ArgumentException>(() => host.LoadTemplate("../Strings/report-strings.json"));
     }
 
-    [Theory] // R05: the expression rules every template rests on
+    [Theory] // the expression rules every template rests on
     [InlineData("{Departments[0].DepartmentName}: {Departments[0].Staff[0].FullName}", "Science: Grace Tabi")]
     [InlineData("{count(Departments, d => d.Count > 0)} of {DepartmentCount}, {sum(Departments, d => d.Men)} men", "1 of 1, 0 men")]
     [InlineData("{money(1500)} = {words(1500)}", "1 500 FCFA = One thousand five hundred francs CFA")]
@@ -172,7 +172,7 @@ public class EngineTests : IDisposable
         Assert.Equal(printed, ReportApp.PdfText(path).Trim());
     }
 
-    [Fact] // R02
+    [Fact]
     public async Task TheSchoolsChosenDesignAndLetterhead_PickTheTemplate()
     {
         using var app = new ReportApp();
@@ -194,7 +194,7 @@ public class EngineTests : IDisposable
         Assert.Equal("FeeReceipt/FeeReceipt.Bold.smrt.json", ReportCatalog.AlternateFor(portrait!));
     }
 
-    [Fact] // R03
+    [Fact]
     public async Task ASavedDesignPatch_ChangesThePrint_AndAnUnreadableOneLeavesTheShippedDesign()
     {
         using var app = new ReportApp();
@@ -211,7 +211,7 @@ public class EngineTests : IDisposable
         Assert.Contains("2026/2027", (await app.Pdf()).Text);
     }
 
-    [Fact] // R04
+    [Fact]
     public async Task TheSchoolsProfileAndChosenSignatory_HeadAndSignThePrint()
     {
         using var app = new ReportApp();
@@ -234,7 +234,7 @@ public class EngineTests : IDisposable
         Assert.Contains("The Head", text);
     }
 
-    [Fact] // R07
+    [Fact]
     public void PdfExport_EncryptsWithThePassword_SplitsPerDocument_AndRefusesEncryptedPdfA()
     {
         using var host = ReportEngineHost.ForRendering();
@@ -254,7 +254,7 @@ public class EngineTests : IDisposable
             new PdfExportOptions { PdfA = true, Encryption = new PdfEncryption { UserPassword = "x" } }));
     }
 
-    [Fact] // R09
+    [Fact]
     public void ImageExport_DrawsThePageAtTheAskedResolution()
     {
         using var host = ReportEngineHost.ForRendering();
@@ -267,7 +267,7 @@ public class EngineTests : IDisposable
         Assert.Equal(SKEncodedImageFormat.Jpeg, SKCodec.Create(new SKMemoryStream(ImageExporter.Encode(rendered.Documents[0].Pages[0], 50, ImageFormat.Jpeg))).EncodedFormat);
     }
 
-    [Fact] // R10
+    [Fact]
     public void ExcelExport_WritesOneSheetPerDocumentWithItsRows_ForListsOnly()
     {
         using var host = ReportEngineHost.ForRendering();
@@ -298,7 +298,7 @@ public class EngineTests : IDisposable
         Assert.Contains("2500", row);
     }
 
-    [Fact] // R13
+    [Fact]
     public void Imposition_GangsCardsOnA4Sheets_MirroringTheBacks()
     {
         using var host = ReportEngineHost.ForRendering();
@@ -319,7 +319,7 @@ public class EngineTests : IDisposable
         Assert.Same(SheetLayout.LandscapeCardsOnA4Landscape, SheetLayout.For(90, 60, SheetOrientation.Landscape));
     }
 
-    [Fact] // R14
+    [Fact]
     public void SignatureCleaning_MakesThePaperTransparent_AndTrimsToTheInk()
     {
         using var scan = new SKBitmap(200, 100);

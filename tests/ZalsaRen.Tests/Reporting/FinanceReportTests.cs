@@ -1,5 +1,5 @@
 /*
- * Report jobs R25-R30: receipts, fee letters and lists, statements, payslips and payroll lists,
+ * Report jobs: receipts, fee letters and lists, statements, payslips and payroll lists,
  * from the school's ledger or the rows the finance pages build, through the *Reports facades to PDF.
  */
 using Microsoft.Extensions.DependencyInjection;
@@ -21,7 +21,7 @@ namespace ZalsaRen.Tests.Reporting;
 
 public class FinanceReportTests
 {
-    [Fact] // R25, R15
+    [Fact]
     public async Task FeeReceipt_PrintsThePaymentAndBalance_WithAVerifiableCode()
     {
         using var app = new ReportApp();
@@ -39,7 +39,7 @@ public class FinanceReportTests
         Assert.Equal(VerificationOutcome.Confirmed, (await app.Get<IDocumentVerificationService>().VerifyAsync(receipt.QrContent!)).Outcome);
     }
 
-    [Fact] // R26
+    [Fact]
     public async Task FeeRequests_AreWrittenOnlyToFamiliesThatStillOwe()
     {
         using var app = new ReportApp();
@@ -58,7 +58,7 @@ public class FinanceReportTests
         Assert.False(await FeeRequestReports.PreviewAsync(app.Services, [Letter("Bob Bello", 50000)]));
     }
 
-    [Fact] // R27
+    [Fact]
     public async Task FeeControlAndSummary_ListEachClassesStudentsWithWhatTheyPaid()
     {
         using var app = new ReportApp();
@@ -82,7 +82,7 @@ public class FinanceReportTests
         Assert.Contains("Alice Abena", text);
     }
 
-    [Fact] // R28, W100 (the statements page groups the lines W97 reads)
+    [Fact] // the statements page groups the lines the analysis dashboard reads
     public async Task Statements_GroupByMonth_SummariseByDayAndHead_AndBalanceIncomeAgainstSpending()
     {
         using var app = new ReportApp();
@@ -106,7 +106,7 @@ public class FinanceReportTests
         Assert.Contains("52 000", (await app.Pdf()).Text);
     }
 
-    [Fact] // R29
+    [Fact]
     public async Task Payslip_ListsTheRunsEarningsAndDeductions()
     {
         using var app = new ReportApp();
@@ -129,7 +129,7 @@ public class FinanceReportTests
         Assert.Contains("105 000", text);
     }
 
-    [Fact] // R30
+    [Fact]
     public async Task PayrollRegisterAndBankTransfer_ListEachPeriodsEmployees()
     {
         using var app = new ReportApp();

@@ -1,5 +1,5 @@
 /*
- * Report jobs R31-R33: the class, staff and user lists and the credential slips, through their
+ * Report jobs: the class, staff and user lists and the credential slips, through their
  * *Reports facades on the school's own designs, exported to PDF as the viewer does.
  */
 using Xunit;
@@ -11,7 +11,7 @@ namespace ZalsaRen.Tests.Reporting;
 
 public class ListReportTests
 {
-    [Fact] // R31
+    [Fact]
     public async Task ClassLists_PrintStudentsByName_AndSubjectsWithTheirTeachers()
     {
         using var app = new ReportApp();
@@ -30,7 +30,7 @@ public class ListReportTests
         Assert.Contains("Tom Teacher", text);
     }
 
-    [Fact] // R32
+    [Fact]
     public async Task StaffList_PrintsEachDepartmentWithItsStaff()
     {
         using var app = new ReportApp();
@@ -45,7 +45,7 @@ public class ListReportTests
         Assert.Contains("Grace Tabi", text);
     }
 
-    [Fact] // R32
+    [Fact]
     public async Task StaffDetails_PrintTheEmployeeAndWhatTheyTeach()
     {
         using var app = new ReportApp().WithTeacher();
@@ -60,7 +60,7 @@ public class ListReportTests
         Assert.False(await StaffDetailsReports.PreviewOneAsync(app.Services, 999, null));
     }
 
-    [Fact] // R33
+    [Fact]
     public async Task Credentials_ListTheTemporaryPasswords_AndCutOneSlipPerPerson()
     {
         using var app = new ReportApp();

@@ -1,5 +1,5 @@
 /*
- * Report jobs R15 and R18-R24: the mark reports, from the school's approved marks through the
+ * Report jobs: the mark reports, from the school's approved marks through the
  * library's services and the *Reports facades to the exported PDF.
  */
 using Xunit;
@@ -24,7 +24,7 @@ public class MarkReportTests
         return app;
     }
 
-    [Fact] // R18, R15
+    [Fact]
     public async Task ReportCards_PrintOneCardPerPupil_WithAVerifiableCode()
     {
         using var app = WithMarks();
@@ -43,7 +43,7 @@ public class MarkReportTests
         Assert.Equal(VerificationOutcome.Confirmed, (await app.Get<IDocumentVerificationService>().VerifyAsync(alice.QrContent!)).Outcome);
     }
 
-    [Fact] // R18
+    [Fact]
     public async Task ReportCards_OfAPrimarySchool_UseThePrimaryTemplateOfTheChosenDesign()
     {
         using var app = WithMarks();
@@ -56,7 +56,7 @@ public class MarkReportTests
         Assert.Contains("Alice", (await app.Pdf()).Text);
     }
 
-    [Fact] // R19
+    [Fact]
     public async Task Transcript_PrintsEachYearsSubjects_WithAVerifiableCode()
     {
         using var app = WithMarks();
@@ -71,7 +71,7 @@ public class MarkReportTests
         Assert.StartsWith("HTTPS://VERIFY.ZALSAREN.TEST/V/", Assert.IsType<TranscriptDocument>(app.Previews[0].Run.Documents[0]).QrContent);
     }
 
-    [Fact] // R20
+    [Fact]
     public async Task Broadsheet_PrintsEveryPupilsMarksPerSubject()
     {
         using var app = WithMarks();
@@ -86,7 +86,7 @@ public class MarkReportTests
         Assert.Contains("Bob", text);
     }
 
-    [Fact] // R21
+    [Fact]
     public async Task Marksheets_PrintOneSheetPerSubjectOfTheClass_OrOfTheTeacher()
     {
         using var app = WithMarks();
@@ -104,7 +104,7 @@ public class MarkReportTests
         Assert.Contains("Alice", (await app.Pdf()).Text);
     }
 
-    [Fact] // R22
+    [Fact]
     public async Task FormB_ListsThePupilsCoursesPerSession()
     {
         using var app = WithMarks();
@@ -118,7 +118,7 @@ public class MarkReportTests
         Assert.Contains("English", text);
     }
 
-    [Fact] // R23
+    [Fact]
     public async Task MarkCompletion_Progress_AndSuspiciousMarks_PrintWhatTheLibraryFinds()
     {
         using var app = WithMarks();
@@ -141,7 +141,7 @@ public class MarkReportTests
         Assert.Contains("25", text);
     }
 
-    [Fact] // R24
+    [Fact]
     public async Task MarkReminders_WriteOneLetterPerTeacher_ListingOnlyWhatIsMissing()
     {
         using var app = WithMarks();

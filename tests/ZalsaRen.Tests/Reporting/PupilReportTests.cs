@@ -1,5 +1,5 @@
 /*
- * Report jobs R34-R36: student ID and access cards, admission and attendance certificates, and
+ * Report jobs: student ID and access cards, admission and attendance certificates, and
  * the general and teacher timetables, through their *Reports facades to PDF.
  */
 using Xunit;
@@ -16,7 +16,7 @@ namespace ZalsaRen.Tests.Reporting;
 
 public class PupilReportTests
 {
-    [Fact] // R34
+    [Fact]
     public async Task StudentCards_PrintEachPupilsCard_WithAVerifiableCode()
     {
         using var app = new ReportApp();
@@ -37,7 +37,7 @@ public class PupilReportTests
         }
     }
 
-    [Fact] // R35
+    [Fact]
     public async Task Certificates_StateTheAdmissionOrAttendance_WithAVerifiableCode()
     {
         using var app = new ReportApp();
@@ -56,7 +56,7 @@ public class PupilReportTests
         Assert.NotEqual(app.Previews[0].Run.Title, app.Previews[1].Run.Title);
     }
 
-    [Fact] // R36
+    [Fact]
     public async Task Timetables_PlaceEachLessonInItsDayAndPeriod_ForTheClassAndForTheTeacher()
     {
         using var app = new ReportApp().WithTeacher();
