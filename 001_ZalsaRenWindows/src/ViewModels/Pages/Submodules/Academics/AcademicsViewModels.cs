@@ -556,7 +556,7 @@ public class MarkEntryExamCellViewModel : ViewModelBase
     /// Used when the creator sets no total; it bounds validation and divides the mark for the grade
     /// ratio.
     /// </summary>
-    public double ExamTotal { get; init; } = 20.0;
+    public double ExamTotal { get; init; } = MarkCalculator.DefaultTotal;
     public bool IsDirty
     {
         get => _isDirty;

@@ -267,7 +267,7 @@ public sealed class ExamSessionCardViewModel : ViewModelBase
     /// of exactly 0.001, which counts as balanced. Three papers of 0.33 sum to 0.99, which counts
     /// as unbalanced.
     /// </summary>
-    public bool IsBalanced => Math.Abs(RatioSum - 1) <= 0.001;
+    public bool IsBalanced => Math.Abs(RatioSum - 1) <= ExamRatioPlan.Tolerance;
 
     public bool IsUnbalanced => !IsBalanced;
 
