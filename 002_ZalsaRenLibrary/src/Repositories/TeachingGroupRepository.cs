@@ -471,15 +471,11 @@ namespace ZalsaRen.Library.Repositories
         {
             // When the row is manual or the Id does not match, nothing is updated or logged and
             // false is returned.
-            const string check = @"SELECT COUNT(1) FROM teachinggroupteachers
-                             WHERE Id = @Id AND SchoolId = @SchoolId AND IsAutoAssigned = 1;";
-            var counts = await _dataAccess.LoadDataAsync<int, object>(
-                check, new { Id = teacherGroupTeacherId, SchoolId = schoolId }, ConnName);
-            if (counts.FirstOrDefault() == 0) return false;
             const string sql = @"UPDATE teachinggroupteachers
                              SET DeletedAt = @Now, UpdatedAt = @Now, RowVersion = RowVersion + 1
                              WHERE Id = @Id AND SchoolId = @SchoolId AND IsAutoAssigned = 1;";
-            await _dataAccess.SaveDataAsync(sql, new { Id = teacherGroupTeacherId, SchoolId = schoolId, Now = DateTime.UtcNow }, ConnName);
+            var rows = await _dataAccess.SaveDataAsync(sql, new { Id = teacherGroupTeacherId, SchoolId = schoolId, Now = DateTime.UtcNow }, ConnName);
+            if (rows == 0) return false;
             try { await _syncTracker.LogChangeAsync(TeacherTable, "DELETE", schoolId, teacherGroupTeacherId, null); } catch { }
             return true;
         }
