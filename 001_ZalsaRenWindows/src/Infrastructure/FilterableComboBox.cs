@@ -210,19 +210,21 @@ public static class FilterableComboBox
             }
             else if (existing is null)
             {
+                // A collection assigned directly after an earlier wrap is not a view yet, so it is
+                // wrapped as well; the wrapped view itself is left alone.
                 System.Collections.IEnumerable? fixedSource = _combo.ItemsSource;
-                if (fixedSource is not null && _markupView is null)
+                if (fixedSource is not null && (_markupView is null || fixedSource is not ICollectionView))
                 {
-                    _markupView = new PerControlView();
+                    _markupView ??= new PerControlView();
                     _combo.ItemsSource = _markupView.Wrap(fixedSource);
                 }
             }
         }
 
         /// <summary>
-        /// Copies path, mode, trigger, converter parameter, fallback and null values, plus
-        /// whichever single source kind is set. A fresh PerControlView is used as converter, so
-        /// each rebound combo gets its own view.
+        /// Copies path, mode, trigger, converter parameter and culture, fallback and null values,
+        /// plus whichever single source kind is set. A fresh PerControlView is used as converter,
+        /// so each rebound combo gets its own view; it runs the original converter first.
         /// </summary>
         private static Binding CloneWithConverter(Binding original)
         {
@@ -231,8 +233,9 @@ public static class FilterableComboBox
                 Path                = original.Path,
                 Mode                = original.Mode,
                 UpdateSourceTrigger = original.UpdateSourceTrigger,
-                Converter           = new PerControlView(),
-                ConverterParameter  = original.ConverterParameter
+                Converter           = new PerControlView(original.Converter),
+                ConverterParameter  = original.ConverterParameter,
+                ConverterCulture    = original.ConverterCulture
             };
 
             // A Binding accepts only one of Source, RelativeSource and ElementName and throws if
@@ -395,6 +398,9 @@ public static class FilterableComboBox
 
         private void ApplyFilter(string typed, int caret)
         {
+            // ItemsSource may have been replaced since Loaded, so the new items get their own view
+            // before any filter is set.
+            InstallPerControlView();
             if (View is null) return;
 
             string path = _combo.DisplayMemberPath;
@@ -776,10 +782,12 @@ public static class FilterableComboBox
     /// <summary>
     /// A converter that gives its binding its own CollectionViewSource view. The view is cached by
     /// source reference, so the same collection returns the same view and a new collection gets a
-    /// new one. Values that are not enumerable pass through. ConvertBack does nothing.
+    /// new one. Values that are not enumerable pass through. A converter taken over from the
+    /// original binding runs first. ConvertBack does nothing.
     /// </summary>
     private sealed class PerControlView : IValueConverter
     {
+        private readonly IValueConverter? _inner;
         private object? _source;
         private ICollectionView? _view;
         private CollectionViewSource? _viewSource;
@@ -795,8 +803,13 @@ public static class FilterableComboBox
             return _view;
         }
         
+        public PerControlView(IValueConverter? inner = null) => _inner = inner;
+
         public object? Convert(object value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
-            => value is System.Collections.IEnumerable ? Wrap(value) : value;
+        {
+            object? converted = _inner is null ? value : _inner.Convert(value, targetType, parameter, culture);
+            return converted is System.Collections.IEnumerable ? Wrap(converted) : converted;
+        }
 
         public object ConvertBack(object value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
             => Binding.DoNothing;

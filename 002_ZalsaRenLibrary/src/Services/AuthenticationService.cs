@@ -128,6 +128,9 @@ public class AuthenticationService : IAuthenticationService
             IsActive = true
         };
 
+        // The user, membership and role rows are one unit of work: if a later insert throws,
+        // disposing the unit rolls back the user, so a retry can take the same name.
+        await using var unit = _dataAccess.BeginTransaction();
         long userId;
         try
         {
@@ -163,6 +166,8 @@ public class AuthenticationService : IAuthenticationService
             };
             await _userRepo.InsertUserSchoolRoleAsync(userSchoolRole, request.SchoolId);
         }
+        await unit.CommitAsync();
+        await unit.DisposeAsync();
 
         // ID-scoped reload: no whole-table scan.
         var userSchools = await _userRepo.GetUserSchoolsAsync(userId);

@@ -188,6 +188,10 @@ public class ManagementTests
         Assert.True(await grades.RestoreAsync(1, senior, PayrollActor.Desktop(1)));
         var components = db.Get<IPayComponentRepository>();
         var bonus = await components.InsertAsync(1, new PayComponent { SchoolId = 1, ComponentCode = "BON", ComponentName = "Bonus", ComponentType = "Earning", CalculationMethod = "Fixed", DefaultValue = 2000, IsActive = true, SortOrder = 3 });
+        // PayrollSettingsViewModel and the employee's override row: a comma groups a fixed amount's thousands, and is a percentage's decimal point.
+        Assert.Equal(25000, new PayrollSettingsViewModel.ComponentEditVm(new PayComponent { CalculationMethod = "Fixed" }) { DefaultValueTx = "25,000" }.ToModel().DefaultValue);
+        Assert.Equal(7.5, new PayrollSettingsViewModel.ComponentEditVm(new PayComponent { CalculationMethod = "Percentage" }) { DefaultValueTx = "7,5" }.ToModel().DefaultValue);
+        Assert.Equal(25000, new ZalsaRen.Windows.ViewModels.Controls.EmployeeDetailsPayrollViewModel.ComponentOverrideRowVm(new() { CalculationMethod = "Fixed" }) { OverrideTx = "25,000" }.ParsedOverride);
 
         // EmployeeDetailsPayrollViewModel.SaveProfileAsync and SaveComponentsAsync.
         var profiles = db.Get<IEmployeePayProfileRepository>();

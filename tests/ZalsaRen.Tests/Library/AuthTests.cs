@@ -31,6 +31,10 @@ public class AuthTests
         Assert.Equal("You are not assigned to that school.", (await auth.SwitchSchoolAsync(2)).ErrorMessage);
 
         var request = new SignUpRequest { UserName = "newbie", Password = "secret1", FirstName = "New", SchoolId = 1 };
+        // A failed role insert leaves no user behind, so the same name can sign up again.
+        db.Execute("CREATE TRIGGER refuse_role BEFORE INSERT ON userschoolroles BEGIN SELECT RAISE(ABORT, 'disk full'); END");
+        await Assert.ThrowsAnyAsync<Exception>(() => auth.SignUpAsync(request));
+        db.Execute("DROP TRIGGER refuse_role");
         var signUp = await auth.SignUpAsync(request);
         Assert.Equal("New User", Assert.Single(signUp.Roles).RoleName);
         Assert.Empty(signUp.Permissions);

@@ -155,5 +155,12 @@ public class MiscTests
         Assert.Equal(UpdateAction.Required, service.Decide(listed, new ReleaseVersion(9, 0, 0, 0)).Action);
         listed.Paused = true;
         Assert.Equal(UpdateAction.UpToDate, service.Decide(listed, new ReleaseVersion(9, 0, 0, 0)).Action);
+
+        // The download throttle: a second allowance that arrives at once still waits out its own second.
+        var throttleType = typeof(UpdateDownloader).GetNestedType("Throttle", System.Reflection.BindingFlags.NonPublic)!;
+        var throttle = Activator.CreateInstance(throttleType, 1)!;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        for (var i = 0; i < 2; i++) await (Task)throttleType.GetMethod("AfterAsync")!.Invoke(throttle, [1024, CancellationToken.None])!;
+        Assert.True(clock.ElapsedMilliseconds >= 1900, $"{clock.ElapsedMilliseconds} ms");
     }
 }

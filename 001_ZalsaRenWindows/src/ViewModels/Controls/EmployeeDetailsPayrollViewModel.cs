@@ -54,6 +54,10 @@ public class EmployeeDetailsPayrollViewModel : ViewModelBase
     /// Raw text of the custom base salary, parsed only when previewing or saving.
     /// </summary>
     private string _customBaseTx = string.Empty;
+    /// <summary>
+    /// The live profile's custom base salary, which an edit starts from.
+    /// </summary>
+    private long? _customBaseSalary;
     private string _editBankName = string.Empty;
     private string _editBankAccount = string.Empty;
     private string _basePreview = string.Empty;
@@ -208,21 +212,28 @@ public class EmployeeDetailsPayrollViewModel : ViewModelBase
         {
             var schoolId = _schoolContext.CurrentSchoolId;
 
-            // All four tasks are started before any is awaited, so the queries run concurrently.
+            // All five tasks are started before any is awaited, so the queries run concurrently.
             var gradesTask     = _gradeRepo.GetActiveBySchoolAsync(schoolId);
             var summaryTask    = _profileRepo.GetPaySummaryAsync(schoolId, _employeeId);
+            var profileTask    = _profileRepo.GetByEmployeeAsync(schoolId, _employeeId);
             var historyTask    = _entryRepo.GetRecentByEmployeeAsync(schoolId, _employeeId, 12);
             // Without a history repository, a completed empty list takes its place, so WhenAll and
             // the later filter need no special case.
             var changesTask    = _historyRepo == null
                 ? Task.FromResult(new System.Collections.Generic.List<ZalsaRen.Library.Models.DTOs.Payroll.PayrollHistoryRowDto>())
                 : _historyRepo.GetForEmployeeAsync(schoolId, _employeeId);
-            await Task.WhenAll(gradesTask, summaryTask, historyTask, changesTask);
+            await Task.WhenAll(gradesTask, summaryTask, profileTask, historyTask, changesTask);
 
             // All tasks have finished after WhenAll, so reading Result here does not block.
             var grades  = gradesTask.Result.ToList();
             var summary = summaryTask.Result;
             var history = historyTask.Result.ToList();
+            _customBaseSalary = profileTask.Result?.CustomBaseSalary;
+            // A grade deactivated after the employee was put on it is still theirs, so it stays
+            // in the list and an edit keeps it.
+            if (summary?.GradeId is long gradeId && grades.All(g => g.Id != gradeId)
+                && await _gradeRepo.GetByIdAsync(schoolId, gradeId) is { } kept)
+                grades.Add(kept);
             // Resolve "changed from grade 5 to grade 7" to names before the dispatcher marshal.
             var gradeNames = grades.ToDictionary(g => g.Id, g => (g.GradeCode + " " + g.GradeName).Trim());
             // Only profile creation and change events become rows; every other event type is
@@ -284,9 +295,9 @@ public class EmployeeDetailsPayrollViewModel : ViewModelBase
         // no-grade placeholder.
         SelectedGrade   = Grades.FirstOrDefault(g => g.GradeName == GradeName && g.Id != 0)
                           ?? Grades.FirstOrDefault();
-        // The custom base always starts blank, so saving without typing one sends a null custom
-        // salary.
-        CustomBaseTx    = string.Empty;
+        // The custom base starts from the live profile's, so saving without touching it keeps
+        // it; clearing the box sends a null custom salary.
+        CustomBaseTx    = _customBaseSalary?.ToString() ?? string.Empty;
         EditBankName    = BankName ?? string.Empty;
         EditBankAccount = BankAccount ?? string.Empty;
         UpdateBasePreview();
@@ -453,10 +464,10 @@ public class EmployeeDetailsPayrollViewModel : ViewModelBase
             DefaultValue    = c.DefaultValue;
             OverrideId      = c.OverrideId;
             _isEnabled      = c.IsEnabled;
-            // Backing fields are set directly so building the row does not mark it dirty. "G" uses
-            // the current culture, so 12.5 may become "12,5", and ParsedOverride reads that back
-            // as 12.5.
-            _overrideTx     = c.OverrideValue.HasValue ? c.OverrideValue.Value.ToString("G") : string.Empty;
+            // Backing fields are set directly so building the row does not mark it dirty. A
+            // percentage uses the current culture, so 12.5 may become "12,5", and ParsedOverride
+            // reads that back as 12.5; a fixed amount uses the invariant culture.
+            _overrideTx     = c.OverrideValue.HasValue ? c.OverrideValue.Value.ToString("G", c.CalculationMethod == "Fixed" ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture) : string.Empty;
         }
 
         public long ComponentId { get; }
@@ -501,10 +512,11 @@ public class EmployeeDetailsPayrollViewModel : ViewModelBase
         public bool HasOverride => ParsedOverride.HasValue;
 
         /// <summary>
-        /// Commas become dots before an invariant-culture parse, so "7,5" and "7.5" both give 7.5.
+        /// Parsed in the invariant culture. For a percentage commas become dots, so "7,5" and "7.5"
+        /// both give 7.5; for a fixed amount commas group thousands, so "25,000" gives 25000.
         /// </summary>
         public double? ParsedOverride =>
-            !string.IsNullOrWhiteSpace(OverrideTx) && double.TryParse(OverrideTx.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var v)
+            !string.IsNullOrWhiteSpace(OverrideTx) && double.TryParse(OverrideTx.Replace(",", CalculationMethod == "Fixed" ? "" : "."), NumberStyles.Any, CultureInfo.InvariantCulture, out var v)
                 ? v : null;
 
         /// <summary>What this employee would actually get right now.</summary>

@@ -23,6 +23,7 @@ using System.Windows.Threading;
 
 using Microsoft.Win32;
 
+using ZalsaRen.Library.Infrastructure;
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Models.DTOs;
 using ZalsaRen.Library.Repositories.Interfaces;
@@ -554,6 +555,9 @@ public EmployeeFormViewModel (
                 IsActive = true,
                 MustChangePassword = true
             };
+            // The four inserts are one unit of work: if a later one throws, disposing the unit rolls
+            // back the rows written before it, so a retry starts clean.
+            await using var unit = ((IDataAccess)App.Services.GetService(typeof(IDataAccess))!).BeginTransaction();
             // The returned user id is needed by the school link and later by the sync pending
             // check.
             long userId = await _userRepo.InsertUserAsync(user, schoolId);
@@ -586,6 +590,9 @@ public EmployeeFormViewModel (
                 IsActive = true
             };
             await _employeeRepo.InsertAsync(schoolId, employee);
+            // Disposed once committed, so the send below works outside the unit.
+            await unit.CommitAsync();
+            await unit.DisposeAsync();
             // The account, its school link and its initial password have to
             // reach the server before the sheet is handed over on paper. If
             // this device is offline they stay queued and go up when it can.

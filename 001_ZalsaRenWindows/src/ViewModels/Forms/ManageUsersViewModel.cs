@@ -15,6 +15,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Windows.Threading;
+using ZalsaRen.Library.Infrastructure;
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Repositories.Interfaces;
 using ZalsaRen.Library.Services;
@@ -887,6 +888,9 @@ public class ManageUsersViewModel : ViewModelBase
                 MustChangePassword = true,
                 CreatedAt = DateTime.UtcNow,
             };
+            // The user, link and role rows are one unit of work: if a later insert throws, disposing
+            // the unit rolls back the rows written before it, so a retry starts clean.
+            await using var unit = ((IDataAccess)App.Services.GetService(typeof(IDataAccess))!).BeginTransaction();
             var userId = await _userRepo.InsertUserAsync(user, schoolId);
 
             var userSchoolId = await _userRepo.InsertUserSchoolAsync(new UserSchool
@@ -904,6 +908,8 @@ public class ManageUsersViewModel : ViewModelBase
                 await _userRepo.InsertUserSchoolRoleAsync(
                     new UserSchoolRole { UserSchoolId = userSchoolId, RoleId = role.RoleId }, schoolId);
             }
+            await unit.CommitAsync();
+            await unit.DisposeAsync();
 
             var rolesDescription = chosen.Count > 0
                 ? string.Join(", ", chosen.Select(r => r.RoleName))

@@ -419,9 +419,10 @@ namespace ZalsaRen.Windows.ViewModels.Forms
                 ComponentName     = c.ComponentName;
                 ComponentType     = c.ComponentType;
                 CalculationMethod = c.CalculationMethod;
-                // "G" uses the current culture, so 7.5 may render as "7,5". ParsedDefaultValue
-                // turns commas into dots, which lets that text parse back as 7.5.
-                DefaultValueTx    = c.DefaultValue == 0 ? string.Empty : c.DefaultValue.ToString("G");
+                // A percentage uses the current culture, so 7.5 may render as "7,5", which
+                // ParsedDefaultValue reads back as 7.5. A fixed amount uses the invariant culture,
+                // since there a comma is read as a thousands separator.
+                DefaultValueTx    = c.DefaultValue == 0 ? string.Empty : c.DefaultValue.ToString("G", c.CalculationMethod == "Fixed" ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture);
                 IsTaxable         = c.IsTaxable;
                 SortOrder         = c.SortOrder;
                 IsActive          = c.IsActive;
@@ -459,10 +460,11 @@ namespace ZalsaRen.Windows.ViewModels.Forms
             {
                 get
                 {
-                    // Every comma becomes a dot before an invariant-culture parse. "7,5" gives
-                    // 7.5, but "1,000.5" becomes "1.000.5", fails, and yields 0. NumberStyles.Any
-                    // also accepts signs, thousands separators and currency symbols.
-                    var txt = DefaultValueTx.Replace(",", ".");
+                    // For a fixed amount a comma groups thousands and is dropped, so "25,000" gives
+                    // 25000; for a percentage it becomes a dot, so "7,5" gives 7.5. The parse uses
+                    // the invariant culture; NumberStyles.Any also accepts signs and currency
+                    // symbols.
+                    var txt = DefaultValueTx.Replace(",", CalculationMethod == "Fixed" ? "" : ".");
                     return double.TryParse(txt, NumberStyles.Any, CultureInfo.InvariantCulture, out var n) ? n : 0;
                 }
             }

@@ -8,6 +8,7 @@
  */
 using System.Windows.Input;
 using MaterialDesignThemes.Wpf;
+using ZalsaRen.Library.Infrastructure;
 using ZalsaRen.Library.Models;
 using ZalsaRen.Library.Models.DTOs;
 using ZalsaRen.Library.Repositories.Interfaces;
@@ -164,6 +165,9 @@ public class QuickAddEmployeeFormViewModel : ViewModelBase
                 IsActive = true,
                 MustChangePassword = true
             };
+            // The four inserts are one unit of work: if a later one throws, disposing the unit rolls
+            // back the rows written before it, so a retry starts clean.
+            await using var unit = ((IDataAccess)App.Services.GetService(typeof(IDataAccess))!).BeginTransaction();
             long userId = await _userRepo.InsertUserAsync(user, schoolId);
             // Copied back onto the user, though the later steps use userId directly.
             user.Id = userId;
@@ -190,9 +194,10 @@ public class QuickAddEmployeeFormViewModel : ViewModelBase
                 AcademicYearId = yearId,
                 IsActive = true
             };
-            // The inserts are separate awaits; if a later one throws, the earlier rows are left as
-            // inserted, since nothing here removes them.
             long employeeId = await _employeeRepo.InsertAsync(schoolId, employee);
+            // Disposed once committed, so the reads behind the slip no longer join the unit.
+            await unit.CommitAsync();
+            await unit.DisposeAsync();
 
             var dto = new EmployeeWithUserDto
             {

@@ -369,8 +369,9 @@ namespace ZalsaRen.Windows.ViewModels.Reports
             // IsAllClasses is computed, so it has to be raised by hand whenever the selection
             // changes.
             OnPropertyChanged(nameof(IsAllClasses));
-            // Returns before touching the collections while no student rows are loaded.
-            if (_allStudentRows.Count == 0) return;
+            // Returns before touching the collections while neither student nor subject rows are
+            // loaded.
+            if (!HasData) return;
 
             if (IsAllClasses)
             {

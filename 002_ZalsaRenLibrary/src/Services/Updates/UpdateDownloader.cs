@@ -419,10 +419,9 @@
                 }
 
                 // At 512 KB/s with 64 KB chunks, the eighth chunk reaches the allowance; if that
-                // took 300 ms, the count and clock reset and 700 ms is slept.
+                // took 300 ms, the count resets, 700 ms is slept, and then the clock restarts.
                 var elapsedMilliseconds = _clock.ElapsedMilliseconds;
                 _sinceClock = 0;
-                _clock.Restart();
 
                 // The remainder of the second is slept off; a long pause while something else ran does
                 // not get queued up and served all at once afterwards.
@@ -432,6 +431,8 @@
                     // WriteAsync.
                     await Task.Delay((int)(1000 - elapsedMilliseconds), ct);
                 }
+                // Restarted after the sleep, so the sleep does not count toward the next window.
+                _clock.Restart();
             }
         }
     }

@@ -501,13 +501,14 @@ private void UpdateDates()
             // throw.
             if (SelectedYear > 0 && SelectedMonth is >= 1 and <= 12)
             {
+                var oldLabel = StartDate.ToString("MMMM yyyy");
                 StartDate = new DateTime(SelectedYear, SelectedMonth, 1);
                 // The end date is the day before the first of the next month; for February in a
                 // leap year that gives the 29th.
                 EndDate   = StartDate.AddMonths(1).AddDays(-1);
-                // The month label is filled in only when the name is blank, so an existing name
-                // stays when the month changes.
-                if (string.IsNullOrWhiteSpace(PeriodName))
+                // The month label is filled in when the name is blank or still the old month's
+                // label, so a name the user typed stays when the month changes.
+                if (string.IsNullOrWhiteSpace(PeriodName) || PeriodName == oldLabel)
                     PeriodName = StartDate.ToString("MMMM yyyy");
             }
         }
