@@ -166,6 +166,7 @@ public class AuthenticationService : IAuthenticationService
             };
             await _userRepo.InsertUserSchoolRoleAsync(userSchoolRole, request.SchoolId);
         }
+        // Disposed once committed, so the reloads below read outside the unit.
         await unit.CommitAsync();
         await unit.DisposeAsync();
 
